@@ -1,0 +1,35 @@
+using System.Globalization;
+using BravelyAccount.Onboarding;
+
+namespace Privabex.App.Services;
+
+/// <summary>
+/// The account footer's plan line (#42): an app trial shows its remaining days, a running
+/// monthly or yearly store trial shows when it ends, and anything else reads as Active.
+/// </summary>
+public static class PlanStatusLabel
+{
+    public const string Owner = "Active";
+
+    public static string For(
+        AccessStateKind access, TimeSpan remaining, BravelyAccount.TrialStatus? trial,
+        DateTimeOffset now, CultureInfo? culture = null)
+    {
+        // An app trial takes precedence over any store trial state.
+        if (access == AccessStateKind.Trial)
+            return OnboardingCopy.ChipText(remaining);
+
+        // A store trial shows its end date only while it is active, monthly or yearly, and still
+        // in the future; anything else falls through to Active.
+        if (trial is { Active: true, ExpiresAt: { } expires } && trial.KindValue is
+            BravelyAccount.BravelyTrialKind.Monthly or BravelyAccount.BravelyTrialKind.Yearly
+            && expires > now)
+        {
+            // The end date is shown in local time with the given culture, falling back to the
+            // current culture.
+            return "Free trial · ends " + expires.ToLocalTime().ToString("MMM d", culture ?? CultureInfo.CurrentCulture);
+        }
+
+        return Owner;
+    }
+}

@@ -1,0 +1,221 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading.Tasks;
+using Privabex.App.Services;
+using Privabex.Sync.Models;
+using Privabex.Sync.Sync;
+
+namespace Privabex.App.ViewModels;
+
+/// <summary>The New Project sheet.</summary>
+///
+/// <remarks>
+/// There is no Share toggle or Invite Link here; sharing comes afterwards, in its own step, against
+/// the project that now exists.
+///
+/// A group screen passes its own group id, which preselects that group when it exists.
+///
+/// Create writes the project once; a second Create updates the same record with whatever changed.
+/// </remarks>
+public sealed class NewProjectSheetModel : ViewModelBase
+{
+    public const string Title = "New Project";
+    public const string NameLabel = "Name";
+    public const string NamePlaceholder = "Project name";
+    public const string IconLabel = "Icon";
+    public const string SuggestedLabel = "Suggested";
+    public const string GroupLabel = "Group";
+    public const string ColorLabel = "Color";
+    public const string NoColorLabel = "No Color";
+    public const string CustomColorLabel = "Custom";
+    public const string CustomColorPlaceholder = "#RRGGBB";
+    public const string CreateLabel = "Create Project";
+    public const string CancelLabel = "Cancel";
+
+    public const string DefaultIcon = "folder.fill";
+
+    /// <summary>Raised once Create has written the new project.</summary>
+    public event Action<Project>? Created;
+
+    private readonly PrivabexDataService _data;
+    private readonly ProjectService _projects;
+    private string? _color;
+    private string? _groupId;
+    private string _name = "", _icon = DefaultIcon, _customColorText = "";
+    private readonly SuggestedIconRow _suggested = new SuggestedIconRow();
+
+    public NewProjectSheetModel(PrivabexDataService data, ProjectService projects, string? groupId = null)
+    {
+        _data = data ?? throw new ArgumentNullException(nameof(data));
+        _projects = projects ?? throw new ArgumentNullException(nameof(projects));
+        // Choices start with "Projects" carrying a null id, which means no group.
+        Groups = ProjectArrangement.OrderedGroups(_data.ProjectGroups);
+        GroupChoices = new[] { ("Projects", (string?)null) }
+            .Concat(Groups.Select(g => (g.Name, (string?)g.Id))).ToList();
+        // A group id that matches no existing group is dropped, so the sheet opens under no group.
+        _groupId = Groups.Any(g => g.Id == groupId) ? groupId : null;
+        Colors = new ObservableCollection<ColorSwatchViewModel>(
+            new[] { new ColorSwatchViewModel(null, null) }
+                .Concat(ProjectAppearance.Colors.Select(c => new ColorSwatchViewModel(c.Name, c.Hex))));
+        Icons = new ObservableCollection<IconChoiceViewModel>(
+            ProjectAppearance.Icons.Select(s => new IconChoiceViewModel(s)));
+        SyncSelection();
+    }
+
+    public string Name
+    {
+        get => _name;
+        set
+        {
+            // LimitName gets the previous name as well as the new one, so an over-long value can
+            // be turned into the previous name or a trimmed one.
+            if (!SetField(ref _name, ProjectLimits.LimitName(value, _name))) return;
+            OnPropertyChanged(nameof(CanCreate));
+            RefreshSuggested();
+        }
+    }
+    public bool CanCreate => !string.IsNullOrWhiteSpace(_name);
+
+    public string Icon
+    {
+        get => _icon;
+        set
+        {
+            // An icon that cannot be resolved becomes the default folder icon rather than null.
+            var symbol = ProjectAppearance.ResolveSymbol(value) ?? DefaultIcon;
+            if (SetField(ref _icon, symbol)) SyncSelection();
+        }
+    }
+
+    /// <summary>The emoji for the chosen icon, shown in the preview.</summary>
+    public string IconEmoji => ProjectAppearance.EmojiForIcon(_icon);
+
+    public ObservableCollection<IconChoiceViewModel> Icons { get; }
+    public ObservableCollection<IconChoiceViewModel> Suggested => _suggested.Items;
+    public bool HasSuggested => _suggested.HasAny;
+
+    public IReadOnlyList<ProjectGroup> Groups { get; }
+
+    /// <summary>The group picker is shown only when there are groups to choose from.</summary>
+    public bool ShowsGroup => Groups.Count > 0;
+    public IReadOnlyList<(string Name, string? Id)> GroupChoices { get; }
+    public string? GroupId
+    {
+        get => _groupId;
+        // Only ids of existing groups are accepted; anything else, including an unknown id, clears
+        // the group.
+        set => SetField(ref _groupId, Groups.Any(g => g.Id == value) ? value : null);
+    }
+
+    public ObservableCollection<ColorSwatchViewModel> Colors { get; }
+
+    /// <summary>The stored value: a named colour in lower case, a normalized custom hex, or null
+    /// for No Color.</summary>
+    public string? Color
+    {
+        get => _color;
+        set
+        {
+            // Blank means No Color. Named colours are stored trimmed and lower case; anything else
+            // goes through the custom normaliser, which may give null.
+            var normalized = string.IsNullOrWhiteSpace(value) ? null
+                : ProjectAppearance.IsNamedColor(value) ? value.Trim().ToLowerInvariant()
+                : ProjectAppearance.NormalizeCustomColor(value);
+            if (!SetField(ref _color, normalized)) return;
+            OnPropertyChanged(nameof(ColorHex));
+            OnPropertyChanged(nameof(IsCustomColor));
+            SyncSelection();
+        }
+    }
+    public string? ColorHex => ProjectAppearance.HexForColor(_color);
+    /// <summary>
+    /// Named colours never start with '#', so this tells a custom hex from a named colour.
+    /// </summary>
+    public bool IsCustomColor => _color is not null && _color.StartsWith('#');
+
+    /// <summary>Whatever the user has typed into the row after Custom. Typing a valid hex
+    /// chooses it, without another button.</summary>
+    public string CustomColorText
+    {
+        get => _customColorText;
+        set
+        {
+            var text = value ?? "";
+            if (!SetField(ref _customColorText, text)) return;
+            OnPropertyChanged(nameof(CustomColorHex));
+            // Text that is not yet a full hex leaves the chosen colour as it was.
+            if (CustomColorField.HexOf(_customColorText) is { } committed) Color = committed;
+        }
+    }
+    public string? CustomColorHex => CustomColorField.HexOf(_customColorText);
+
+    /// <summary>Written by <see cref="CreateAsync"/>, null until then.</summary>
+    public Project? Written { get; private set; }
+
+    public async Task<Project?> CreateAsync()
+    {
+        if (!CanCreate) return null;
+        var groupIds = Groups.Select(g => g.Id).ToList();
+        // The new sort order is the end of the chosen group's list, skipping the project Create
+        // already wrote so it does not count itself.
+        var end = ProjectArrangement.EndOf(ProjectListVisibility.Listable(_data.Projects)
+            .Where(p => Written == null || !string.Equals(p.Id, Written.Id, StringComparison.Ordinal))
+            .Where(p => ProjectArrangement.ListedGroupId(p, groupIds) == _groupId)
+            .Select(p => p.SortOrder));
+        // A second Create writes the record Create already made, it does not write a second project.
+        if (Written is { } existing)
+        {
+            var changed = new Dictionary<string, object?>(StringComparer.Ordinal);
+            var name = _name.Trim();
+            // Each assignment updates the kept record and the change set together, so the two
+            // cannot drift apart.
+            if (!string.Equals(existing.Name, name, StringComparison.Ordinal)) changed["name"] = existing.Name = name;
+            if (!string.Equals(existing.Icon, _icon, StringComparison.Ordinal)) changed["icon"] = existing.Icon = _icon;
+            if (!string.Equals(existing.Color, _color, StringComparison.Ordinal)) changed["color"] = existing.Color = _color;
+            if (!string.Equals(existing.GroupId, _groupId, StringComparison.Ordinal))
+            {
+                changed["groupId"] = existing.GroupId = _groupId;
+                changed["sortOrder"] = existing.SortOrder = end;
+            }
+            // Nothing changed: no write, and UpdatedAt keeps its old value.
+            if (changed.Count == 0) return existing;
+            existing.UpdatedAt = DateTimeOffset.UtcNow;
+            changed["updatedAt"] = existing.UpdatedAt;
+            // Only the fields that really changed are written.
+            await _data.MutateAsync(new[] { ProjectService.Merge("projects", existing.Id, changed) })
+                .ConfigureAwait(true);
+            return existing;
+        }
+        var project = new Project
+        {
+            Id = Guid.NewGuid().ToString(), Name = _name.Trim(), Icon = _icon, Color = _color, GroupId = _groupId,
+            SortOrder = end, DefaultView = ProjectViewMode.List, KanbanColumns = KanbanColumns.Defaults.ToList(),
+            HideFromToday = false, HideFromInbox = false,
+        };
+        await _projects.CreateAsync(project).ConfigureAwait(true);
+        // Written is set only after the create call returned, so a failed create leaves the next
+        // Create making a new project.
+        Written = project;
+        // Created fires only for the first write, never for a later update.
+        Created?.Invoke(project);
+        return project;
+    }
+
+    private void RefreshSuggested()
+    {
+        _suggested.Refresh(_name, _icon);
+        OnPropertyChanged(nameof(HasSuggested));
+    }
+
+    private void SyncSelection()
+    {
+        foreach (var icon in Icons) icon.IsSelected = string.Equals(icon.Symbol, _icon, StringComparison.Ordinal);
+        _suggested.Mark(_icon);
+        foreach (var color in Colors)
+            color.IsSelected = string.Equals(color.Name, _color, StringComparison.OrdinalIgnoreCase)
+                               || (color.IsNone && _color == null);
+        OnPropertyChanged(nameof(IconEmoji));
+    }
+}

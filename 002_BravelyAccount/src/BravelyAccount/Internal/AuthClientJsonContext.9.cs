@@ -1,0 +1,53 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using BravelyAccount;
+
+namespace BravelyAccount.Internal;
+
+/// <summary>
+/// Source-generated serializer context covering every BravelyAccount.* wire type.
+/// </summary>
+[JsonSerializable(typeof(ExchangeRequest))]
+[JsonSerializable(typeof(RefreshRequest))]
+[JsonSerializable(typeof(CheckoutRequest))]
+[JsonSerializable(typeof(SubscriptionPortalRequest))]
+[JsonSerializable(typeof(AppDataTokenRequest))]
+[JsonSerializable(typeof(AppDataTokenResponse))]
+[JsonSerializable(typeof(CreateCodeRequest))]
+[JsonSerializable(typeof(CreateCodeResponse))]
+[JsonSerializable(typeof(StartTrialRequest))]
+[JsonSerializable(typeof(StartTrialV2Request))]
+[JsonSerializable(typeof(ExtendTrialRequest))]
+[JsonSerializable(typeof(TrialEnvelopeWire))]
+[JsonSerializable(typeof(TrialStatus))]
+[JsonSerializable(typeof(OnboardingPassRequest))]
+[JsonSerializable(typeof(OnboardingPassWire))]
+[JsonSerializable(typeof(OnboardingPassState))]
+[JsonSerializable(typeof(SelfClaimRequest))]
+[JsonSerializable(typeof(SelfClaimWire))]
+[JsonSerializable(typeof(DownloadEmailRequest))]
+[JsonSerializable(typeof(TrialGrantWire))]
+[JsonSerializable(typeof(ClaimConsumeRequest))]
+[JsonSerializable(typeof(ClaimConsumeWire))]
+[JsonSerializable(typeof(ClaimWire))]
+[JsonSerializable(typeof(ClaimsPolicyWire))]
+[JsonSerializable(typeof(ErrorBody))]
+[JsonSerializable(typeof(RedeemInstallTokenRequest))]
+[JsonSerializable(typeof(CreateInstallTokenRequest))]
+[JsonSerializable(typeof(RevokeInstallTokenRequest))]
+[JsonSerializable(typeof(RevokeInstallTokenResponse))]
+[JsonSerializable(typeof(InstallTokenListWire))]
+[JsonSerializable(typeof(BravelyInstallTokenSummary))]
+[JsonSerializable(typeof(BravelyCreatedInstallToken))]
+[JsonSerializable(typeof(BasResponse))]
+[JsonSerializable(typeof(BravelyAccount.BravelyAccount))]
+[JsonSerializable(typeof(BravelyAccount.EntitlementSnapshot))]
+[JsonSerializable(typeof(BravelyAccount.ActiveEntitlementDetail))]
+[JsonSerializable(typeof(BravelyAccount.AccountEntitlements))]
+[JsonSerializable(typeof(BravelyAccount.AppEntitlement))]
+[JsonSerializable(typeof(BravelyAccount.CheckoutSessionResponse))]
+[JsonSerializable(typeof(BravelyAccount.SubscriptionPortalResponse))]
+[JsonSerializable(typeof(BravelyAccount.Entitlement))]
+internal sealed partial class AuthClientJsonContext : JsonSerializerContext
+{
+}
