@@ -2,11 +2,12 @@ namespace BravelyAccount;
 
 /// <summary>
 /// Secret values are raw bytes keyed by string, so callers do their own encoding and decoding.
+/// GetSecretAsync returns null for a key that holds nothing.
 /// </summary>
 public interface IBravelyStorage
 {
     Task SetSecretAsync(string key, byte[] value, CancellationToken ct = default);
-    Task<byte[]> GetSecretAsync(string key, CancellationToken ct = default);
+    Task<byte[]?> GetSecretAsync(string key, CancellationToken ct = default);
     Task RemoveSecretAsync(string key, CancellationToken ct = default);
 }
 
@@ -26,6 +27,7 @@ public enum StorageReadStatus
     Found,
     Unavailable,
     Unreadable,
+    Absent = Missing,
 }
 
 public enum LaunchRoute
@@ -52,4 +54,6 @@ public enum RestoreOutcome
     SessionInvalidated,
     NetworkUnavailableNoAccount,
     StorageUnavailable,
+    Network,
+    ServerError,
 }

@@ -36,12 +36,14 @@ public interface IBravelyAccountLogger
 public enum BravelyLogLevel
 {
     /// <summary>
-    /// Declaration order fixes the numeric values (Debug 0, Info 1, Warning 2). Sinks that compare
-    /// levels depend on it, so append new levels rather than reorder.
+    /// Declaration order fixes the numeric values (Debug 0, Info 1, Warning 2, Error 3). Sinks that
+    /// compare levels depend on it, so append new levels rather than reorder.
     /// </summary>
     Debug,
     Info,
     Warning,
+    Error,
+    Information = Info,
 }
 
 /// <summary>
@@ -107,7 +109,7 @@ internal static class BravelyLog
     /// the numeric status and the structured <c>error</c> code are attached — both server-side
     /// constants, never the message body.
     /// </summary>
-    public static void Handled(this IBravelyAccountLogger logger, BravelyLogLevel level, string eventName, string endpoint, Exception ex, string classification)
+    public static void Handled(this IBravelyAccountLogger logger, BravelyLogLevel level, string eventName, string route, Exception ex, string reason)
     {
         // The type test comes before any allocation, so the default logger costs neither the
         // dictionary nor the formatting.
@@ -119,8 +121,8 @@ internal static class BravelyLog
         // Ordinal keys: lookups on these fixed ASCII names must not vary with culture.
         var fields = new Dictionary<string, string>(StringComparer.Ordinal)
         {
-            ["endpoint"] = endpoint,
-            ["classification"] = classification,
+            ["endpoint"] = route,
+            ["classification"] = reason,
             ["exception"] = ex.GetType().Name,
         };
         // Only this exception type adds status and server error. Any other exception contributes

@@ -50,4 +50,10 @@ public sealed record TrialStatus
     /// expired. A trial with no ExpiresAt never expires.
     /// </summary>
     public bool IsExpiredAt(DateTimeOffset now) => ExpiresAt is { } value && value <= now;
+
+    /// <summary>
+    /// Active as the server sent it and still running at now. Unlike IsExpiredAt, a trial without
+    /// an end is not trusted.
+    /// </summary>
+    public bool TrustedActive(DateTimeOffset now) => Active && ExpiresAt is { } end && end > now;
 }

@@ -1,4 +1,4 @@
-namespace TaldaTo;
+namespace BravelyAccount;
 
 /// <summary>
 /// Thrown on a non-2xx response from the API. The status and machine-readable

@@ -1,8 +1,8 @@
-namespace TaldaTo;
+namespace BravelyAccount;
 
 /// <summary>
 /// User data claims rules. Returned by
-/// <see cref="TaldaToManager.GetClaimsPolicyAsync"/>.
+/// <see cref="BravelyAccountManager.GetClaimsPolicyAsync"/>.
 /// </summary>
 public sealed record ClaimsPolicy
 {

@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace TaldaTo;
+namespace BravelyAccount;
 
 /// <summary>
 /// Protected header of a DPoP proof (RFC 9449 §4.2). We only ever sign with

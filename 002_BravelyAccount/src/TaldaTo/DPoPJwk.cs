@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace TaldaTo;
+namespace BravelyAccount;
 
 /// <summary>
 /// Public-only JWK of an ES-256 key, shaped for embedding in a DPoP proof

@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace TaldaTo;
+namespace BravelyAccount;
 
 /// <summary>
 /// Claims of a DPoP proof. Required: <c>jti</c>, <c>htm</c>, <c>htu</c>,

@@ -4,16 +4,16 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using TaldaTo.Internal;
+using BravelyAccount.Internal;
 
-namespace TaldaTo;
+namespace BravelyAccount;
 
 /// <summary>
 /// Holds the long-lived ES-256 P-256 keypair the manager uses to sign DPoP
 /// proofs. The public-key thumbprint (RFC 7638 JWK thumbprint) identifies
 /// this exact keypair to the server.
 ///
-/// One instance per <see cref="TaldaToManager" />. Keys are persisted
+/// One instance per <see cref="BravelyAccountManager" />. Keys are persisted
 /// through an <see cref="IBravelyStorage" /> when possible; otherwise a
 /// process-wide in-memory key is used and <see cref="PersistenceFailureReason" />
 /// says why. A signer can also be constructed over an in-memory ECDsa instance.

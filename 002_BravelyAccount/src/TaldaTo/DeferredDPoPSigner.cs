@@ -1,7 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace TaldaTo;
+namespace BravelyAccount;
 
 /// <summary>
 /// Loads the signing key in the background and hands out one signer for
@@ -99,7 +99,7 @@ internal sealed class DeferredDPoPSigner : IDisposable
             toDispose = current;
         }
         // Fails pending waiters; after a successful settle this has no effect.
-        settled.TrySetException(new ObjectDisposedException(nameof(TaldaToManager)));
+        settled.TrySetException(new ObjectDisposedException(nameof(BravelyAccountManager)));
         toDispose?.Dispose();
     }
 }

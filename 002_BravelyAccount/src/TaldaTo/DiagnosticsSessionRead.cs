@@ -1,4 +1,4 @@
-namespace TaldaTo;
+namespace BravelyAccount;
 
 /// <summary>
 /// The outcome of reading a transfer token for the browserless diagnostics

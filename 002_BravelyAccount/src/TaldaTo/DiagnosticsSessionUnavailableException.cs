@@ -1,4 +1,4 @@
-namespace TaldaTo;
+namespace BravelyAccount;
 
 /// <summary>
 /// Thrown when the diagnostics session is unavailable. The customer message

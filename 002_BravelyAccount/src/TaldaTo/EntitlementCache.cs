@@ -2,9 +2,9 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using TaldaTo.Internal;
+using BravelyAccount.Internal;
 
-namespace TaldaTo;
+namespace BravelyAccount;
 
 /// <summary>
 /// Caches entitlement data locally with HMAC-SHA256 integrity protection.

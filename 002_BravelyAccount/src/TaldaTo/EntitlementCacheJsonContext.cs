@@ -1,7 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-namespace TaldaTo;
+namespace BravelyAccount;
 
 /// <summary>
 /// Source-generated <see cref="System.Text.Json.Serialization.JsonSerializerContext"/>

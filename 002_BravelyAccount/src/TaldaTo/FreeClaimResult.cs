@@ -1,7 +1,7 @@
-namespace TaldaTo;
+namespace BravelyAccount;
 
 /// <summary>
-/// Result of <see cref="TaldaToManager.ClaimFreeAsync"/>. Carries the
+/// Result of <see cref="BravelyAccountManager.ClaimFreeAsync"/>. Carries the
 /// claimed entitlement, whether it was already held, and the full current
 /// entitlement set so the caller can render it without a second round-trip.
 /// </summary>

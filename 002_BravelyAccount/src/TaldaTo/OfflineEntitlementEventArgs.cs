@@ -1,6 +1,6 @@
 using System;
 
-namespace TaldaTo;
+namespace BravelyAccount;
 
 /// <summary>
 /// Event data for entitlements that were served from the offline cache.

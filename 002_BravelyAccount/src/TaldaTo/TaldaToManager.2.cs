@@ -2,14 +2,14 @@ using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-using TaldaTo.Internal;
+using BravelyAccount.Internal;
 
-namespace TaldaTo;
+namespace BravelyAccount;
 
-public sealed partial class TaldaToManager : INotifyPropertyChanged, IAsyncDisposable, IStallObserver
+public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsyncDisposable, IStallObserver
 {
     private static async Task<RestoreResult> FinishRestoringSessionAsync(
-        TaldaToManager self,
+        BravelyAccountManager self,
         SessionRecords records,
         bool coldRestore,
         CancellationToken ct)
@@ -22,7 +22,7 @@ public sealed partial class TaldaToManager : INotifyPropertyChanged, IAsyncDispo
                 ? self.ResolveStorageUnavailable(coldRestore: true, records.AccountUnreadable)
                 : self.RetainKnownSessionOnRefusal();
         }
-        TaldaTo? account = records.Account;
+        BravelyAccount? account = records.Account;
         // A warm restore falls back to the account already held in memory; a cold restore never
         // does.
         if (account is null) account = coldRestore ? null : self.Account;
@@ -34,7 +34,7 @@ public sealed partial class TaldaToManager : INotifyPropertyChanged, IAsyncDispo
             return RestoreResult.NetworkUnavailableNoAccount() with { AccessResolved = false };
         }
         self.SetAccountForOperation(account);
-        await self.introEligibilityHistory.LoadAsync(account.TaldaToId, ct).ConfigureAwait(false);
+        await self.introEligibilityHistory.LoadAsync(account.BravelyAccountId, ct).ConfigureAwait(false);
         await self.TryServeCachedEntitlementsAsync(ct).ConfigureAwait(false);
         self.SetActivationForOperation(ActivationState.EntitlementCachedValid);
         self.SetStateForOperation(State.SignedInOffline);
@@ -68,7 +68,7 @@ public sealed partial class TaldaToManager : INotifyPropertyChanged, IAsyncDispo
         {
             epoch = sessionEpoch;
             bearer = cachedBas;
-            accountId = account?.TaldaToId;
+            accountId = account?.BravelyAccountId;
         }
         if (bearer is null || IsDisposed) { return StaleAnswer(); }
 
@@ -78,7 +78,7 @@ public sealed partial class TaldaToManager : INotifyPropertyChanged, IAsyncDispo
         if (epoch != CurrentEpoch) { return StaleAnswer(); }
         // The account check only runs when an account id was known at the start; with none, any
         // account's answer is accepted.
-        if (accountId is not null && !string.Equals(snapshot.TaldaToId, accountId, StringComparison.Ordinal))
+        if (accountId is not null && !string.Equals(snapshot.BravelyAccountId, accountId, StringComparison.Ordinal))
         {
             BravelyLog.Event(logger, BravelyLogLevel.Warning, "entitlement.answer_account_mismatch",
                 new Dictionary<string, string>(StringComparer.Ordinal) { ["endpoint"] = "/api/entitlements" });

@@ -1,9 +1,9 @@
 using System.ComponentModel;
 using System.Text;
 
-namespace TaldaTo;
+namespace BravelyAccount;
 
-public sealed partial class TaldaToManager : INotifyPropertyChanged, IAsyncDisposable, IStallObserver
+public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsyncDisposable, IStallObserver
 {
     /// <summary>
     /// Restores the persisted session under the single-flight gate. Returns the busy result when
@@ -105,7 +105,7 @@ public sealed partial class TaldaToManager : INotifyPropertyChanged, IAsyncDispo
                     await TryRemoveReadableSessionRecordsAsync(cancellationToken).ConfigureAwait(false);
                     SessionStorageStatus = StorageReadStatus.Missing;
                     hasPersistedSession = false;
-                    ActivationState = stateMachine.Next(global::TaldaTo.ActivationState.Idle, ActivationEvent.AppLaunchedNoSession, new ActivationContext(false, false));
+                    ActivationState = stateMachine.Next(global::BravelyAccount.ActivationState.Idle, ActivationEvent.AppLaunchedNoSession, new ActivationContext(false, false));
                     CurrentState = State.SignedOut;
                     return RestoreResult.NoSession();
                 }
@@ -135,7 +135,7 @@ public sealed partial class TaldaToManager : INotifyPropertyChanged, IAsyncDispo
 
                     SessionStorageStatus = StorageReadStatus.Missing;
                     hasPersistedSession = false;
-                    ActivationState = stateMachine.Next(global::TaldaTo.ActivationState.Idle, ActivationEvent.AppLaunchedNoSession, new ActivationContext(false, false));
+                    ActivationState = stateMachine.Next(global::BravelyAccount.ActivationState.Idle, ActivationEvent.AppLaunchedNoSession, new ActivationContext(false, false));
                     CurrentState = State.SignedOut;
                     return RestoreResult.NoSession();
                 }
@@ -181,7 +181,7 @@ public sealed partial class TaldaToManager : INotifyPropertyChanged, IAsyncDispo
 
                 SessionStorageStatus = StorageReadStatus.Found;
                 var meta = records.Meta;
-                SetActivationForOperation(stateMachine.Next(global::TaldaTo.ActivationState.Idle, ActivationEvent.AppLaunched, new ActivationContext(true, false)));
+                SetActivationForOperation(stateMachine.Next(global::BravelyAccount.ActivationState.Idle, ActivationEvent.AppLaunched, new ActivationContext(true, false)));
                 // An expired session is refreshed before any server call. Without a refresh token,
                 // the stored token is sent to the server as is, and a 401 decides what happens.
                 if (cachedRefreshToken != null && meta?.ExpiresAt is DateTimeOffset expiresAt && expiresAt <= DateTimeOffset.UtcNow)

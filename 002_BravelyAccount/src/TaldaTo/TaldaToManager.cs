@@ -1,4 +1,4 @@
-namespace TaldaTo;
+namespace BravelyAccount;
 
 using System;
 using System.Collections.Concurrent;
@@ -12,14 +12,14 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using TaldaTo.Authentication;
-using TaldaTo.Identity;
-using TaldaTo.Internal;
-using TaldaTo.Offer;
-using TaldaTo.Onboarding;
-using TaldaTo.Storage;
+using BravelyAccount.Authentication;
+using BravelyAccount.Identity;
+using BravelyAccount.Internal;
+using BravelyAccount.Offer;
+using BravelyAccount.Onboarding;
+using BravelyAccount.Storage;
 
-public sealed partial class TaldaToManager : INotifyPropertyChanged, IAsyncDisposable, IStallObserver
+public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsyncDisposable, IStallObserver
 {
     private sealed class SignerLoadScope
     {
@@ -35,8 +35,8 @@ public sealed partial class TaldaToManager : INotifyPropertyChanged, IAsyncDispo
     }
     private sealed class JourneyClearScope
     {
-        public global::TaldaTo.Onboarding.BravelyJourney emitter;
-        public TaldaToManager.ak outer;
+        public global::BravelyAccount.Onboarding.BravelyJourney emitter;
+        public BravelyAccountManager.ak outer;
         public Func<Task> clearPending;
         public JourneyClearScope()
         {
@@ -64,7 +64,7 @@ public sealed partial class TaldaToManager : INotifyPropertyChanged, IAsyncDispo
     }
     private sealed class OfferClaimRun
     {
-        public TaldaToManager manager;
+        public BravelyAccountManager manager;
         public string bas;
         public string accountId;
         public string offerKey;
@@ -73,13 +73,13 @@ public sealed partial class TaldaToManager : INotifyPropertyChanged, IAsyncDispo
         public long claimEpoch;
         public CancellationToken ct;
         public (string, string) key;
-        public TaskCompletionSource<global::TaldaTo.Offer.OfferClaimResult> completion;
+        public TaskCompletionSource<global::BravelyAccount.Offer.OfferClaimResult> completion;
         public OfferClaimRun()
         {
         }
         internal async Task RunAsync()
         {
-            global::TaldaTo.Offer.OfferClaimResult offerClaimResult;
+            global::BravelyAccount.Offer.OfferClaimResult offerClaimResult;
             try
             {
                 offerClaimResult = await manager.ClaimOfferCoreAsync(bas, accountId, offerKey, claimPlatform, claimInstall, claimEpoch, ct).ConfigureAwait(continueOnCapturedContext: false);
@@ -89,7 +89,7 @@ public sealed partial class TaldaToManager : INotifyPropertyChanged, IAsyncDispo
                 BravelyLog.Handled(manager.logger, BravelyLogLevel.Info, "offer.self_claim_failed", "/api/offers/self-claim", ex, "unavailable");
                 // Failures are never thrown to the callers that share this run. The reason records
                 // whether the token was cancelled.
-                offerClaimResult = global::TaldaTo.Offer.OfferClaimResult.Unavailable(ct.IsCancellationRequested ? "cancelled" : "unavailable");
+                offerClaimResult = global::BravelyAccount.Offer.OfferClaimResult.Unavailable(ct.IsCancellationRequested ? "cancelled" : "unavailable");
             }
             // Removing the entry and completing the task under the same lock lets a concurrent
             // claim for the same key either join this run or start a new one, and never join a
@@ -105,7 +105,7 @@ public sealed partial class TaldaToManager : INotifyPropertyChanged, IAsyncDispo
     private sealed class EvidenceFold
     {
         public string grantedKey;
-        public TaldaToManager manager;
+        public BravelyAccountManager manager;
         public long epoch;
         public List<Entitlement> folded;
         public long foldAnswer;
@@ -137,7 +137,7 @@ public sealed partial class TaldaToManager : INotifyPropertyChanged, IAsyncDispo
     }
     private sealed class SessionCommitScope
     {
-        public TaldaToManager manager;
+        public BravelyAccountManager manager;
         public long generation;
         public SessionCommitScope()
         {
@@ -161,7 +161,7 @@ public sealed partial class TaldaToManager : INotifyPropertyChanged, IAsyncDispo
     /// entitlements. The sign-out generation read at entry fences every later step, so a sign-out
     /// during any await ends this sign-in instead of reinstating a session the user dropped.
     /// </summary>
-    private async Task<TaldaTo> SignInCoreAsync(Func<CancellationToken, Task<SignInCode>> obtainCode, string journeyProvider, Func<Exception, bool> returnsToPriorState, CancellationToken ct)
+    private async Task<BravelyAccount> SignInCoreAsync(Func<CancellationToken, Task<SignInCode>> obtainCode, string journeyProvider, Func<Exception, bool> returnsToPriorState, CancellationToken ct)
     {
         long generation = SignOutGenerationNow;
         if (!await TryEnterSessionOperationAsync(generation, ct, "sign_in").ConfigureAwait(false))
@@ -195,9 +195,9 @@ public sealed partial class TaldaToManager : INotifyPropertyChanged, IAsyncDispo
                     }
                 }
                 long sessionEpoch = await PersistSessionAsync(response, ct).ConfigureAwait(false);
-                TaldaTo account = new TaldaTo
+                BravelyAccount account = new BravelyAccount
                 {
-                    TaldaToId = response.TaldaToId,
+                    BravelyAccountId = response.BravelyAccountId,
                     Email = response.Email,
                     FetchedAt = DateTimeOffset.UtcNow
                 };
@@ -235,7 +235,7 @@ public sealed partial class TaldaToManager : INotifyPropertyChanged, IAsyncDispo
             }
             catch (SessionEndedBySignOutException) when (IsDisposed)
             {
-                throw new ObjectDisposedException("TaldaToManager", "The account manager was disposed before this sign-in completed.");
+                throw new ObjectDisposedException("BravelyAccountManager", "The account manager was disposed before this sign-in completed.");
             }
             catch (SessionEndedBySignOutException)
             {

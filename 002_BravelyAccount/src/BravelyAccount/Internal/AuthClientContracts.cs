@@ -5,28 +5,32 @@ namespace BravelyAccount.Internal;
 // ---------- request bodies ----------
 
 public sealed record ExchangeRequest(
+    string AppSlug,
     string Code,
     string CodeVerifier,
-    string CodeChallenge,
-    string CodeChallengeMethod,
-    string AppSlug,
-    string Platform);
+    string ClientVersion,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? RedirectUri,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? InstallId);
 
-public sealed record RefreshRequest(string RefreshToken);
+public sealed record RefreshRequest(string AppSlug, string RefreshToken, string ClientVersion);
 
-public sealed record CheckoutRequest(string PriceId);
+public sealed record CheckoutRequest(string AppSlug, string Plan, string? PriceId, string Platform, string? ReturnUrl);
 
 /// <summary>
 /// ReturnUrl has no ignore condition, so a missing value is still written as an explicit null.
 /// </summary>
-public sealed record SubscriptionPortalRequest(string? ReturnUrl = null);
+public sealed record SubscriptionPortalRequest(string AppSlug, string? ReturnUrl = null);
 
 public sealed record AppDataTokenRequest(string AppSlug);
 
 public sealed record AppDataTokenResponse(
-    bool Ok,
-    string Token,
-    DateTimeOffset ExpiresAt);
+    string? AppDataToken,
+    string? CustomToken,
+    DateTimeOffset? ExpiresAt)
+{
+    [JsonIgnore]
+    public string? Token => AppDataToken ?? CustomToken;
+}
 
 /// <summary>
 /// Wire names are pinned to snake_case here. Records without JsonPropertyName attributes use
@@ -44,18 +48,39 @@ public sealed record CreateCodeResponse(
     [property: JsonPropertyName("code")] string Code,
     [property: JsonPropertyName("expires_at")] DateTimeOffset ExpiresAt);
 
-public sealed record StartTrialRequest(string AppSlug);
+public sealed record StartTrialRequest(string AppSlug, string IdempotencyKey, string Platform);
 
 /// <summary>
-/// Email and LengthDays are written as null when absent, unlike the install-token fields, which are
-/// dropped.
+/// Kind is written as null when absent; the offer setup, experiment and arm are dropped.
 /// </summary>
-public sealed record StartTrialV2Request(string AppSlug, string? Email, int? LengthDays);
+public sealed record StartTrialV2Request(
+    string AppSlug,
+    string? Kind,
+    string IdempotencyKey,
+    string Platform,
+    string InstallId,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Setup,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Experiment,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Arm);
 
-public sealed record ExtendTrialRequest(string AppSlug, string VerificationCode);
+public sealed record ExtendTrialRequest(
+    string AppSlug,
+    string IdempotencyKey,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Platform,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Setup,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Experiment,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Arm);
 
-public sealed record TrialEnvelopeWire(bool Ok, string Token);
+public sealed record TrialEnvelopeWire(
+    string? Entitlement,
+    TrialStatus? Trial,
+    IReadOnlyList<string>? ActiveEntitlements,
+    string? Status,
+    string? Error);
 
+// Another version's onboarding-pass wire; Internal/OnboardingPassWire.cs holds the one AuthClient
+// sends and reads, so these two stay out of the build.
+#if BRAVELY_OTHER_VERSION
 public sealed record OnboardingPassRequest(string AppSlug, string Email);
 
 /// <summary>
@@ -66,60 +91,65 @@ public sealed record OnboardingPassWire(
     string? OnboardingPassId,
     string? AlreadyCompleted,
     string? AlreadyIssued);
-
-public sealed record OnboardingPassState(
-    string? AlreadyIssued);
-
-public sealed record SelfClaimRequest(string AppSlug);
+#endif
 
 /// <summary>
-/// Trial is nullable, so a successful response may still carry no grant.
+/// The onboarding pass the server issued (POST /api/onboarding/pass, or the snapshot's
+/// onboarding_pass block). Access from it lasts while Active and before ExpiresAt.
 /// </summary>
-public sealed record SelfClaimWire(bool Ok, TrialGrantWire? Trial);
+public sealed record OnboardingPassState(
+    bool Active,
+    DateTimeOffset? ExpiresAt,
+    string? Id = null,
+    string? Status = null)
+{
+    public bool ActiveAt(DateTimeOffset now) => Active && (ExpiresAt is not { } end || end > now);
+}
+
+public sealed record SelfClaimRequest(
+    string OfferKey,
+    string Platform,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? InstallId);
+
+public sealed record SelfClaimWire(
+    bool? Ok,
+    string? Status,
+    string? Entitlement,
+    IReadOnlyList<string>? ActiveEntitlements,
+    string? Error);
 
 public sealed record DownloadEmailRequest(
-    string Email,
-    string DownloadUrl,
+    string AppSlug,
     string Platform,
-    string Arch);
+    string Context,
+    string Target);
 
 public sealed record TrialGrantWire(
-    string TrialId,
-    string ProductId,
-    string AppSlug,
-    DateTimeOffset StartsAt,
-    DateTimeOffset EndsAt,
-    string TrialSource,
-    int LengthDaysApplied);
+    string? Entitlement,
+    string? Status,
+    DateTimeOffset? ExpiresAt);
 
 // ---------- response envelopes ----------
 
 public sealed record ClaimConsumeRequest(string Code);
 
 public sealed record ClaimConsumeWire(
-    bool Ok,
-    string Token);
+    string? Status,
+    string? BravelyAccountId);
 
 // ---------- trusted claim policy ----------
 
 public sealed record ClaimWire(
-    string ProductId,
-    string EntitlementType,
-    string DerivedEntitlementId,
-    string Status,
-    string Source,
-    DateTimeOffset? ExpiresAt);
+    bool? Ok,
+    string Entitlement,
+    bool? AlreadyClaimed);
 
-/// <summary>
-/// The list properties are non-nullable. A JSON null or missing array still yields null at runtime,
-/// so guard before enumerating.
-/// </summary>
 public sealed record ClaimsPolicyWire(
-    string? DefaultProductId,
-    IReadOnlyList<string> BillableProductIds,
-    IReadOnlyList<string> RecommendedProductIds,
-    IReadOnlyList<ClaimWire> CanonicalAppClaims,
-    DateTimeOffset FetchedAtUtc);
+    bool? Ok,
+    string? Country,
+    bool? Prechecked,
+    string? ConsentText,
+    string? ConsentVersion);
 
 /// <summary>
 /// Every field is nullable, so error payloads in any shape deserialize without failing. Callers
@@ -133,11 +163,17 @@ public sealed record ErrorBody(
     string? Instance,
     string? Error,
     string? RetryAfter,
-    bool? ChallengeRequired);
+    bool? ChallengeRequired,
+    string? Message);
 
 // ---------- install-token wire ----------
 
-public sealed record RedeemInstallTokenRequest(string Token);
+public sealed record RedeemInstallTokenRequest(
+    string Token,
+    string AppSlug,
+    string Platform,
+    string CodeChallenge,
+    string CodeChallengeMethod);
 
 /// <summary>
 /// Null fields are left out of the body entirely rather than sent as JSON null. Omitting all three
@@ -148,16 +184,18 @@ public sealed record CreateInstallTokenRequest(
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull), JsonPropertyName("max_uses")] int? MaxUses,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull), JsonPropertyName("label")] string? Label);
 
-public sealed record RevokeInstallTokenRequest(string InstallTokenId);
+public sealed record RevokeInstallTokenRequest(
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Id,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] bool? All);
 
-public sealed record RevokeInstallTokenResponse(bool Ok);
+public sealed record RevokeInstallTokenResponse(bool? Ok, int? Revoked);
 
 /// <summary>
-/// Items holds summaries without the secret token.
+/// Tokens holds summaries without the secret token.
 /// </summary>
 public sealed record InstallTokenListWire(
-    bool Ok,
-    IReadOnlyList<BravelyInstallTokenSummary> Items);
+    bool? Ok,
+    IReadOnlyList<BravelyInstallTokenSummary>? Tokens);
 
 /// <summary>
 /// ExpiresAt, MaxUses and UsesRemaining are non-nullable and fall back to default values if the

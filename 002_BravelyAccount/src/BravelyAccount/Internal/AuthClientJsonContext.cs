@@ -11,6 +11,8 @@ namespace BravelyAccount.Internal
     // A type that is neither listed nor reachable from a listed type has no metadata here.
     // Serializing it through this context fails at run time instead of falling back to reflection,
     // so every new request or response type needs its own attribute.
+    // Wire names are snake_case; an explicit [JsonPropertyName] still wins.
+    [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower)]
     [JsonSerializable(typeof(ExchangeRequest))]
     [JsonSerializable(typeof(RefreshRequest))]
     [JsonSerializable(typeof(CheckoutRequest))]

@@ -3,7 +3,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-namespace TaldaTo.Diagnostics;
+namespace BravelyAccount.Diagnostics;
 
 /// <summary>The single owner of the device-local crash-report consent: load,
 /// default, first-launch disclosure, persist, and the per-process opt-out. One record, one

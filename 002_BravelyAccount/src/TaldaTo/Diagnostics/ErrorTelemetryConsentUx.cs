@@ -1,4 +1,4 @@
-namespace TaldaTo.Diagnostics;
+namespace BravelyAccount.Diagnostics;
 
 /// <summary>Canonical error-report consent presentation text shared by each direct host.</summary>
 public static class ErrorTelemetryConsentUx

@@ -10,7 +10,7 @@ using System.Text.Json.Serialization.Metadata;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace TaldaTo.Internal;
+namespace BravelyAccount.Internal;
 
 internal sealed class AuthClient
 {
@@ -21,12 +21,12 @@ internal sealed class AuthClient
     private readonly BravelyConfig config;
     private readonly Action<LibVersionPolicy>? onDeprecation;
     private readonly DPoPSigner? dpopSigner;
-    private readonly ITaldaToLogger logger;
+    private readonly IBravelyAccountLogger logger;
 
     private readonly Func<CancellationToken, Task<DPoPSigner?>>? signerProvider;
 
     public AuthClient(HttpClient http, BravelyConfig config, Action<LibVersionPolicy>? onDeprecation = null,
-        DPoPSigner? dpopSigner = null, ITaldaToLogger? logger = null)
+        DPoPSigner? dpopSigner = null, IBravelyAccountLogger? logger = null)
     {
         ArgumentNullException.ThrowIfNull(http);
         ArgumentNullException.ThrowIfNull(config);
@@ -34,11 +34,11 @@ internal sealed class AuthClient
         this.config = config;
         this.onDeprecation = onDeprecation;
         this.dpopSigner = dpopSigner;
-        this.logger = logger ?? NullTaldaToLogger.Instance;
+        this.logger = logger ?? NullBravelyAccountLogger.Instance;
     }
 
     internal AuthClient(HttpClient http, BravelyConfig config, Action<LibVersionPolicy>? onDeprecation,
-        Func<CancellationToken, Task<DPoPSigner?>>? signerProvider, ITaldaToLogger? logger)
+        Func<CancellationToken, Task<DPoPSigner?>>? signerProvider, IBravelyAccountLogger? logger)
         : this(http, config, onDeprecation, (DPoPSigner?)null, logger)
     {
         ArgumentNullException.ThrowIfNull(signerProvider);
@@ -74,7 +74,7 @@ internal sealed class AuthClient
         return await DeserializeAsync(resp, AuthClientJsonContext.Default.BasResponse, ct).ConfigureAwait(false);
     }
 
-    public async Task<TaldaTo> WhoamiAsync(string bas, CancellationToken ct)
+    public async Task<BravelyAccount> WhoamiAsync(string bas, CancellationToken ct)
     {
         ArgumentException.ThrowIfNullOrEmpty(bas);
 
@@ -83,7 +83,7 @@ internal sealed class AuthClient
         using var resp = await http.SendAsync(req, ct).ConfigureAwait(false);
         InspectDeprecation(resp);
         await EnsureOkAsync(resp, ct).ConfigureAwait(false);
-        return await DeserializeAsync(resp, AuthClientJsonContext.Default.TaldaTo, ct).ConfigureAwait(false);
+        return await DeserializeAsync(resp, AuthClientJsonContext.Default.BravelyAccount, ct).ConfigureAwait(false);
     }
 
     public async Task<EntitlementSnapshot> GetEntitlementsAsync(string bas, CancellationToken ct,
@@ -118,7 +118,7 @@ internal sealed class AuthClient
         var json = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
         // The result is discarded; this call runs the access-state parser over the raw entitlement
         // JSON, so a parse failure there surfaces from this method before the snapshot is built.
-        _ = global::TaldaTo.Onboarding.AccessStateInputs.FromEntitlementsResponse(json, config.AppSlug,
+        _ = global::BravelyAccount.Onboarding.AccessStateInputs.FromEntitlementsResponse(json, config.AppSlug,
             DateTimeOffset.UtcNow, false, null, false);
         var snapshot = JsonSerializer.Deserialize(json, AuthClientJsonContext.Default.EntitlementSnapshot)
                        ?? throw new JsonException("Expected an entitlement answer.");
@@ -267,7 +267,7 @@ internal sealed class AuthClient
 
     public async Task<TrialGrantResult> StartTrialAsync(string bas, BravelyTrialKind kind,
         string idempotencyKey, string platform, string installId, CancellationToken ct,
-        global::TaldaTo.Offer.OfferTrialClaim? claim = null)
+        global::BravelyAccount.Offer.OfferTrialClaim? claim = null)
     {
         ArgumentException.ThrowIfNullOrEmpty(bas);
         ArgumentException.ThrowIfNullOrEmpty(idempotencyKey);
@@ -303,7 +303,7 @@ internal sealed class AuthClient
     }
 
     public async Task<TrialExtensionResult> ExtendTrialAsync(string bas, string idempotencyKey,
-        CancellationToken ct, global::TaldaTo.Offer.OfferTrialClaim? claim = null)
+        CancellationToken ct, global::BravelyAccount.Offer.OfferTrialClaim? claim = null)
     {
         ArgumentException.ThrowIfNullOrEmpty(bas);
         ArgumentException.ThrowIfNullOrEmpty(idempotencyKey);
@@ -362,16 +362,16 @@ internal sealed class AuthClient
         return parsed.Pass;
     }
 
-    public async Task<global::TaldaTo.Offer.OfferClaimResult> ClaimOfferAsync(string bas,
+    public async Task<global::BravelyAccount.Offer.OfferClaimResult> ClaimOfferAsync(string bas,
         string offerKey, string platform, string? installId, CancellationToken ct)
     {
         // Anonymous / missing session is the caller's no_session reason, never a network call.
         if (string.IsNullOrWhiteSpace(bas))
-            return global::TaldaTo.Offer.OfferClaimResult.Unauthenticated();
+            return global::BravelyAccount.Offer.OfferClaimResult.Unauthenticated();
         if (string.IsNullOrWhiteSpace(offerKey))
-            return global::TaldaTo.Offer.OfferClaimResult.InvalidOffer("invalid_offer");
+            return global::BravelyAccount.Offer.OfferClaimResult.InvalidOffer("invalid_offer");
         if (string.IsNullOrWhiteSpace(platform))
-            return global::TaldaTo.Offer.OfferClaimResult.Unavailable("invalid_platform");
+            return global::BravelyAccount.Offer.OfferClaimResult.Unavailable("invalid_platform");
 
         try
         {
@@ -385,7 +385,7 @@ internal sealed class AuthClient
             // Unlike the other endpoints, a 426 here is reported as an unavailable result with
             // status 426 rather than thrown.
             if (resp.StatusCode == HttpStatusCode.UpgradeRequired)
-                return global::TaldaTo.Offer.OfferClaimResult.Unavailable("client_killed", 426);
+                return global::BravelyAccount.Offer.OfferClaimResult.Unavailable("client_killed", 426);
 
             // The body is read for every status, since both success and failure outcomes use it;
             // an unreadable body yields null.
@@ -407,13 +407,13 @@ internal sealed class AuthClient
                         ex: new InvalidOperationException(
                             "Response was missing the `entitlement` field."),
                         reason: "malformed_response");
-                    return global::TaldaTo.Offer.OfferClaimResult.Unavailable(
+                    return global::BravelyAccount.Offer.OfferClaimResult.Unavailable(
                         "malformed_response", status);
                 }
                 return string.Equals(wire.Status, "already_owned", StringComparison.Ordinal)
-                    ? global::TaldaTo.Offer.OfferClaimResult.AlreadyOwned(
+                    ? global::BravelyAccount.Offer.OfferClaimResult.AlreadyOwned(
                         wire.Entitlement!, wire.ActiveEntitlements)
-                    : global::TaldaTo.Offer.OfferClaimResult.Granted(
+                    : global::BravelyAccount.Offer.OfferClaimResult.Granted(
                         wire.Entitlement!, wire.ActiveEntitlements);
             }
 
@@ -425,17 +425,17 @@ internal sealed class AuthClient
             return resp.StatusCode switch
             {
                 HttpStatusCode.Unauthorized =>
-                    global::TaldaTo.Offer.OfferClaimResult.Unauthenticated(code ?? "unauthorized", status),
+                    global::BravelyAccount.Offer.OfferClaimResult.Unauthenticated(code ?? "unauthorized", status),
                 HttpStatusCode.Forbidden when code is null or "offer_not_self_claimable" =>
-                    global::TaldaTo.Offer.OfferClaimResult.NotSelfClaimable(code),
+                    global::BravelyAccount.Offer.OfferClaimResult.NotSelfClaimable(code),
                 HttpStatusCode.Forbidden =>
-                    global::TaldaTo.Offer.OfferClaimResult.Unavailable(code, status),
+                    global::BravelyAccount.Offer.OfferClaimResult.Unavailable(code, status),
                 HttpStatusCode.BadRequest =>
-                    global::TaldaTo.Offer.OfferClaimResult.InvalidOffer(code),
+                    global::BravelyAccount.Offer.OfferClaimResult.InvalidOffer(code),
                 _ => Unavailable(resp, code, status),
             };
 
-            global::TaldaTo.Offer.OfferClaimResult Unavailable(HttpResponseMessage r, string? serverCode, int httpStatus)
+            global::BravelyAccount.Offer.OfferClaimResult Unavailable(HttpResponseMessage r, string? serverCode, int httpStatus)
             {
                 BravelyLog.Handled(logger, BravelyLogLevel.Info,
                     "offer.self_claim_failed", route: "/api/offers/self-claim",
@@ -443,7 +443,7 @@ internal sealed class AuthClient
                     reason: "unavailable");
                 // Without a server code, the HTTP status in invariant digits becomes the reason,
                 // for example "503".
-                return global::TaldaTo.Offer.OfferClaimResult.Unavailable(
+                return global::BravelyAccount.Offer.OfferClaimResult.Unavailable(
                     serverCode ?? httpStatus.ToString(CultureInfo.InvariantCulture), httpStatus);
             }
         }
@@ -454,7 +454,7 @@ internal sealed class AuthClient
                 ex: cancel, reason: "cancelled_or_timeout");
             // The token tells a caller's cancellation apart from an internal timeout, such as
             // HttpClient.Timeout, which also raises OperationCanceledException.
-            return global::TaldaTo.Offer.OfferClaimResult.Unavailable(
+            return global::BravelyAccount.Offer.OfferClaimResult.Unavailable(
                 ct.IsCancellationRequested ? "cancelled" : "timeout");
         }
         catch (Exception ex)
@@ -462,7 +462,7 @@ internal sealed class AuthClient
             BravelyLog.Handled(logger, BravelyLogLevel.Info,
                 "offer.self_claim_failed", route: "/api/offers/self-claim",
                 ex: ex, reason: "network");
-            return global::TaldaTo.Offer.OfferClaimResult.Unavailable("network");
+            return global::BravelyAccount.Offer.OfferClaimResult.Unavailable("network");
         }
     }
 
@@ -599,7 +599,7 @@ internal sealed class AuthClient
                 {
                     // Empty and reserved keys are skipped so a caller property cannot overwrite a
                     // top-level field such as event.
-                    if (string.IsNullOrEmpty(key) || global::TaldaTo.Onboarding.BravelyJourney.ReservedProps.Contains(key))
+                    if (string.IsNullOrEmpty(key) || global::BravelyAccount.Onboarding.BravelyJourney.ReservedProps.Contains(key))
                         continue;
                     WriteJourneyProp(writer, key, value);
                 }
@@ -729,7 +729,7 @@ internal sealed class AuthClient
         var parsed = await DeserializeAsync(resp, AuthClientJsonContext.Default.ClaimConsumeWire, ct).ConfigureAwait(false);
         // Only 2xx responses reach this line, since EnsureOkAsync has already thrown for every
         // other status.
-        return ClaimConsumeResult.BoundResult(parsed.Status, parsed.TaldaToId);
+        return ClaimConsumeResult.BoundResult(parsed.Status, parsed.BravelyAccountId);
     }
 
     /// <summary>POST /api/{slug}/claim: grants this account its free entitlement.</summary>

@@ -1,6 +1,6 @@
 using System.Collections.Concurrent;
 
-namespace TaldaTo.Offer;
+namespace BravelyAccount.Offer;
 
 /// <summary>
 /// WCAG-legibility for links, ITEM-ac331890-aac3-436e-9eb5-4ee5ed94bdbb.

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TaldaTo.Onboarding;
+using BravelyAccount.Onboarding;
 
-namespace TaldaTo.Offer;
+namespace BravelyAccount.Offer;
 
 /// <summary>
 /// Copy and slot assembly for the onboarding offer grid. The free premium utility bonus rides

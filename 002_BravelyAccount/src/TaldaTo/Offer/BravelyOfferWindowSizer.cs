@@ -1,6 +1,6 @@
 using System;
 
-namespace TaldaTo.Offer;
+namespace BravelyAccount.Offer;
 
 /// <summary>
 /// The ONE answer to "how big should the onboarding window be on THIS display" — PER STEP.
@@ -125,16 +125,16 @@ public static class BravelyOfferWindowSizer
     }
 
     /// <summary>
-    /// Lifts the engine-internal <see cref="global::TaldaTo.Onboarding.OnboardingStepSize"/>
+    /// Lifts the engine-internal <see cref="global::BravelyAccount.Onboarding.OnboardingStepSize"/>
     /// verdict into <see cref="OfferWindowStep"/> for the window sizer.
     /// </summary>
-    public static OfferWindowStep ToWindowStep(this global::TaldaTo.Onboarding.OnboardingStepSize size) => size switch
+    public static OfferWindowStep ToWindowStep(this global::BravelyAccount.Onboarding.OnboardingStepSize size) => size switch
     {
-        global::TaldaTo.Onboarding.OnboardingStepSize.Welcome => OfferWindowStep.Welcome,
-        global::TaldaTo.Onboarding.OnboardingStepSize.Chooser => OfferWindowStep.Chooser,
-        global::TaldaTo.Onboarding.OnboardingStepSize.Experience => OfferWindowStep.Experience,
+        global::BravelyAccount.Onboarding.OnboardingStepSize.Welcome => OfferWindowStep.Welcome,
+        global::BravelyAccount.Onboarding.OnboardingStepSize.Chooser => OfferWindowStep.Chooser,
+        global::BravelyAccount.Onboarding.OnboardingStepSize.Experience => OfferWindowStep.Experience,
         // The offers surface (both tiers).
-        global::TaldaTo.Onboarding.OnboardingStepSize.Offers => OfferWindowStep.Offer,
+        global::BravelyAccount.Onboarding.OnboardingStepSize.Offers => OfferWindowStep.Offer,
         _ => throw new ArgumentOutOfRangeException(nameof(size), size, "Unknown onboarding step size."),
     };
 
