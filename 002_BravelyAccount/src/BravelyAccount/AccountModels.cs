@@ -38,12 +38,13 @@ public sealed record Entitlement
 }
 
 /// <summary>
-/// GET /api/account/entitlements: what this account owns across apps.
+/// GET /api/account/entitlements: what this account owns across apps. The lists here have
+/// setters, as in EntitlementSnapshot, so an absent key keeps the empty default.
 /// </summary>
 public sealed record AccountEntitlements
 {
     [JsonPropertyName("apps")]
-    public IReadOnlyList<AppEntitlement> Apps { get; init; } = Array.Empty<AppEntitlement>();
+    public IReadOnlyList<AppEntitlement> Apps { get; set; } = Array.Empty<AppEntitlement>();
 
     /// <summary>Set locally when the answer was read without full credentials; never sent.</summary>
     [JsonIgnore]
@@ -65,7 +66,7 @@ public sealed record AppEntitlement
     public bool Active { get; init; }
 
     [JsonPropertyName("active_entitlements")]
-    public IReadOnlyList<string> ActiveEntitlements { get; init; } = Array.Empty<string>();
+    public IReadOnlyList<string> ActiveEntitlements { get; set; } = Array.Empty<string>();
 
     [JsonPropertyName("override")]
     public EntitlementOverride? Override { get; init; }
@@ -114,7 +115,7 @@ public sealed record BasResponse
     [JsonPropertyName("platform")] public string? Platform { get; init; }
 
     [JsonPropertyName("active_entitlements")]
-    public IReadOnlyList<Entitlement> ActiveEntitlements { get; init; } = Array.Empty<Entitlement>();
+    public IReadOnlyList<Entitlement> ActiveEntitlements { get; set; } = Array.Empty<Entitlement>();
 
     [JsonPropertyName("bravely_lib_version")] public JsonElement? BravelyLibVersion { get; init; }
     [JsonPropertyName("app_data_token")] public string? AppDataToken { get; init; }
@@ -185,9 +186,19 @@ public sealed record SignOutResult
 }
 
 /// <summary>
-/// One showing of a money surface; a resumed showing keeps the identity of the first.
+/// One opening or resumption of a money surface; each spends the server-cache bypass at most once.
 /// </summary>
-public readonly record struct MoneySurfaceOccasion(Guid Identity, bool Resume);
+public readonly record struct MoneySurfaceOccasion
+{
+    public MoneySurfaceOccasion(Guid identity, bool resume)
+    {
+        Identity = identity;
+        Resume = resume;
+    }
+
+    public Guid Identity { get; }
+    public bool Resume { get; }
+}
 
 public sealed class TrialGrantResult
 {

@@ -136,7 +136,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
         var bas = await storage.ReadSecretAsync(BasKey, ct).ConfigureAwait(false);
         if (bas.Status == StorageReadStatus.Unavailable)
         {
-            return SessionRecords.StorageUnavailable(bas.Unreadable);
+            return SetAsideSessionRecords(bas.Unreadable);
         }
         if (bas.Value is null)
         {
@@ -157,7 +157,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
         if (refresh.Status == StorageReadStatus.Unavailable || meta.Status == StorageReadStatus.Unavailable)
         {
             // The result is marked unreadable only when both records report unreadable.
-            return SessionRecords.StorageUnavailable(refresh.Unreadable && meta.Unreadable);
+            return SetAsideSessionRecords(refresh.Unreadable && meta.Unreadable);
         }
         SessionMeta? sessionMeta = null;
         if (meta.Value is { } metaBytes)
@@ -203,9 +203,8 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
             DecodeToken(refresh.Value),
             sessionMeta,
             account,
-            RecordsMissAccount: accountRepairable,
-            BasMissing: false,
-            Unreadable: accountRead.Unreadable);
+            AccountUnavailable: accountRepairable,
+            AccountUnreadable: accountRead.Unreadable);
     }
 
     private static string? DecodeToken(byte[]? bytes)

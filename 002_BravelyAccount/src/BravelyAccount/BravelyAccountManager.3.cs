@@ -61,7 +61,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
                     // without another attempt.
                     if (!IsKnownSignedOut || !SignOutCleanupPending)
                         return;
-                    await FinishSignOutCleanupAsync(commitColdTombstone: true, TimeSpan.Zero, lifetime.Token)
+                    await FinishSignOutCleanupAsync(allowTombstone: true, TimeSpan.Zero, lifetime.Token)
                         .ConfigureAwait(false);
                     if (!SignOutCleanupPending)
                         return;
@@ -77,7 +77,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
     {
         if (!IsKnownSignedOut || !SignOutCleanupPending)
             return;
-        await FinishSignOutCleanupAsync(commitColdTombstone: true, TimeSpan.Zero, ct).ConfigureAwait(false);
+        await FinishSignOutCleanupAsync(allowTombstone: true, TimeSpan.Zero, ct).ConfigureAwait(false);
     }
 
     private RestoreResult RemainSignedOut()
@@ -364,9 +364,10 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
             activationPoll: false).ConfigureAwait(false)).Entitlements;
 
     /// <summary>
-    /// Last known answer for bridge paths. A fresh same-account cache row wins;
-    /// then one chain-anchored read and that read's cache row; otherwise the last
-    /// projection. A cold store returns an identity-empty outcome.
+    /// One read of the activation poll: a chain-anchored server read (activation ladder, no
+    /// server-cache bypass). A 401 refreshes the session and reads once more; a 429 reads as
+    /// throttled with its Retry-After; any other failure is answered by a fresh same-account cache
+    /// row, else the last projection. A cold store returns an identity-empty outcome.
     /// </summary>
     public async Task<ActivationPollRead> ReadForActivationPollAsync(CancellationToken ct = default)
     {
@@ -382,47 +383,17 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
                 return StaleAnswer();
         }
 
-        if (cachedBas is not null)
-        {
-            var jkt = await DpopJktAsync(ct).ConfigureAwait(false);
-            var cached = jkt is null
-                ? null
-                : await entitlementCache.GetCachedForAccountAsync(
-                    jkt, Account?.BravelyAccountId, ct).ConfigureAwait(false);
-            // Only an authoritative fresh row answers an activation poll; non-authoritative rows
-            // fall through to the anchored read.
-            if (cached is { Authoritative: true }
-                && StandingOf(cached, AccessClock.GetUtcNow()) == CacheStanding.Fresh)
-            {
-                return new ActivationPollRead(cached.Entitlements, true);
-            }
-        }
-
-        // No fresh cache: one chain-anchored read, without a cache-bypass request.
         if (cachedBas is null)
             return StaleAnswer();
         try
         {
-            var read = await FetchAndApplyEntitlementReadAsync(
+            return await FetchAndApplyEntitlementReadAsync(
                     ct,
-                    IdentityRequestClass.ActivationRecovery,
+                    IdentityRequestClass.ActivationPoll,
                     bypassServerCache: false,
+                    bypassOnce: false,
                     activationPoll: true)
                 .ConfigureAwait(false);
-            if (read.Accepted is { Authoritative: true } evidence)
-                return new ActivationPollRead(evidence.Entitlements, true);
-            // During a storage hold a cache row is not consulted after an unaccepted read; the
-            // last projection is returned instead.
-            if (IsStorageHold)
-                return StaleAnswer();
-            var jkt = await DpopJktAsync(ct).ConfigureAwait(false);
-            var accepted = jkt is null
-                ? null
-                : await entitlementCache.GetCachedForAccountAsync(
-                    jkt, Account?.BravelyAccountId, ct).ConfigureAwait(false);
-            return accepted is { Authoritative: true }
-                ? new ActivationPollRead(accepted.Entitlements, true)
-                : StaleAnswer();
         }
         catch (BravelyApiException ex) when (ex.StatusCode == 401)
         {
@@ -430,26 +401,23 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
                 "entitlement.read_unauthorized", "/api/entitlements", ex, "activation;refresh_retry");
             if (await TryRefreshSessionOutOfBandAsync(ct).ConfigureAwait(false))
             {
-                var anchoredRead = await FetchAndApplyEntitlementReadAsync(
+                return await FetchAndApplyEntitlementReadAsync(
                         ct,
-                        IdentityRequestClass.ActivationRecovery,
-                        false,
+                        IdentityRequestClass.AuthRecovery,
+                        bypassServerCache: false,
+                        bypassOnce: false,
                         activationPoll: true)
                     .ConfigureAwait(false);
-                if (anchoredRead.Accepted is { Authoritative: true } anchored)
-                    return new ActivationPollRead(anchored.Entitlements, true);
-                if (IsStorageHold)
-                    return StaleAnswer();
-                var jkt = await DpopJktAsync(ct).ConfigureAwait(false);
-                var accepted = jkt is null
-                    ? null
-                    : await entitlementCache.GetCachedForAccountAsync(
-                        jkt, Account?.BravelyAccountId, ct).ConfigureAwait(false);
-                return accepted is { Authoritative: true }
-                    ? new ActivationPollRead(accepted.Entitlements, true)
-                    : StaleAnswer();
             }
             return StaleAnswer();
+        }
+        catch (BravelyApiException ex) when (ex.StatusCode == 429)
+        {
+            return new ActivationPollRead(Entitlements, true)
+            {
+                ActivationPollLimited = true,
+                RetryAfter = ex.RetryAfter ?? TimeSpan.Zero,
+            };
         }
         catch (Exception ex)
             when (ex is BravelyApiException || IsTransientNetworkFailure(ex, ct))
@@ -459,7 +427,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
                 ? null
                 : await entitlementCache.GetCachedForAccountAsync(
                     jkt, Account?.BravelyAccountId, ct).ConfigureAwait(false);
-            if (cached is { Authoritative: true }
+            if (cached is not null
                 && StandingOf(cached, AccessClock.GetUtcNow()) == CacheStanding.Fresh)
             {
                 return new ActivationPollRead(cached.Entitlements, true);
@@ -476,15 +444,15 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
     // An incoming trial replaces the current one unless the current trial is still trusted
     // and active while the incoming one is not; then only evidence at or after the current
     // trial's start may replace it.
-    internal static TrialStatus ResolveTrial(
-        TrialStatus current,
-        TrialStatus incoming,
+    internal static TrialStatus? ResolveTrial(
+        TrialStatus? current,
+        TrialStatus? incoming,
         DateTimeOffset? fetchedAt,
         DateTimeOffset now)
     {
         // Replacement is the default; the guard below applies only when a trusted active trial
-        // would be replaced by one that is not.
-        if (!current.TrustedActive(now) || incoming.TrustedActive(now))
+        // would be replaced by one that is not (or by none).
+        if (current?.TrustedActive(now) != true || incoming?.TrustedActive(now) == true)
             return incoming;
 
         if (current.StartedAt is { } anchor)
@@ -546,6 +514,9 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
             _ => IdentityRequestClass.Steady
         };
 
+    // An older version of TryRefreshSessionOutOfBandAsync; the public one in
+    // BravelyAccountManager.6.cs stands.
+#if BRAVELY_OTHER_VERSION
     private async Task<bool> TryRefreshSessionOutOfBandAsync(CancellationToken ct)
     {
         // ownsEnding is true, so a refresh that fails hard may end the session from here.
@@ -571,6 +542,8 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
         }
     }
 
+#endif
+
     /// <summary>
     /// Account-level entitlements.
     ///
@@ -585,7 +558,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
             return null;
         // The stale account slot is cleared only once the ended account's cache invalidation has
         // succeeded.
-        if (await TryClearEndedAccountCacheAsync(ct).ConfigureAwait(false))
+        if (await TryClearEndedAccountCacheAsync(ct).ConfigureAwait(false) && IsKnownSignedOut)
             ClearAccountStaleCache();
         // An ended (sign-out) account must neither reach the wire nor become a
         // retained slot.
@@ -597,64 +570,29 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
         {
             var result = await authClient.GetAccountEntitlementsAsync(
                 await RequireBasAsync(ct).ConfigureAwait(false),
-                ct).ConfigureAwait(false);
-            // Checked after the network call and again after the cache accept, since each await
-            // can span a sign-out.
+                ct,
+                confirmation ? IdentityRequestClass.Confirmation : IdentityRequestClass.Steady).ConfigureAwait(false);
+            // A response from an abandoned session is not returned into the new one.
             EnsureSameSession(epoch);
-            AccountEntitlements? entitlements;
-            if (await entitlementCache.AcceptAccountAsync(result, ct).ConfigureAwait(false) is { } accepted)
-            {
-                if (accepted.Applied)
-                    entitlements = accepted.Observation;
-                else
-                    entitlements = accepted.Observation is null || IsKnownSignedOut ? null : lastKnownAccountEntitlements;
-            }
-            else
-            {
-                entitlements = null;
-            }
-            EnsureSameSession(epoch);
-            // The stale slot is cleared after a defendable or fresh answer, or after a
-            // non-authoritative answer for an account other than the one the slot belongs to.
-            if (entitlements is not null
-                && (result.PoisoningDefendable || result.Observation == CacheObservation.Fresh
-                    || (result.Observation == CacheObservation.NotAuthoritative
-                        && Account?.BravelyAccountId is { } idOnSuccess
-                        && !string.Equals(idOnSuccess, lastKnownAccountId, StringComparison.Ordinal))))
-            {
-                ClearAccountStaleCache();
-            }
-            return entitlements;
+            return RememberAccountEntitlements(result, readAccountId);
         }
         catch (BravelyApiException ex) when (ex.StatusCode == 401)
         {
             BravelyLog.Handled(logger, BravelyLogLevel.Info,
                 "entitlement.account.unauthorized", "/api/account/entitlements",
                 ex, "refresh_retry");
-            // Only confirmation reads retry; a retry also runs after a failed refresh when the
-            // last entitlement read resolved.
-            var canConfirm = confirmation
-                && (await TryRefreshSessionOutOfBandAsync(ct).ConfigureAwait(false)
-                    || LastEntitlementReadResolved);
-
-            if (canConfirm)
+            // Only confirmation reads retry, and only after the session was refreshed.
+            if (confirmation && await TryRefreshSessionOutOfBandAsync(ct).ConfigureAwait(false))
             {
                 try
                 {
                     var retry = await authClient.GetAccountEntitlementsAsync(
                             await RequireBasAsync(ct).ConfigureAwait(false),
-                            ct)
+                            ct,
+                            IdentityRequestClass.AuthRecovery)
                         .ConfigureAwait(false);
                     EnsureSameSession(epoch);
-                    var retryAccepted = await entitlementCache
-                        .AcceptAccountAsync(retry, ct)
-                        .ConfigureAwait(false);
-                    EnsureSameSession(epoch);
-                    if (retryAccepted is not null)
-                    {
-                        if (retryAccepted.Applied) return retryAccepted.Observation;
-                        if (!IsKnownSignedOut) return lastKnownAccountEntitlements;
-                    }
+                    return RememberAccountEntitlements(retry, readAccountId);
                 }
                 catch (BravelyApiException retryEx) when (retryEx.StatusCode == 401)
                 {
@@ -667,9 +605,6 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
             // A degraded last known answer is served only for the same account as the current one.
             if (TryServeLastKnownAccount(ex, out var blankStale))
                 return blankStale with { Degraded = true };
-            if (!canConfirm)
-                return null;
-            await RetryWithoutRefreshCredentialsAsync(ct).ConfigureAwait(false);
             return null;
         }
         catch (Exception ex)
@@ -679,6 +614,15 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
                 return lastKnownAccount with { Degraded = true };
             return null;
         }
+    }
+
+    /// <summary>A fresh answer ends any stale episode and becomes the account's last known one.</summary>
+    private AccountEntitlements RememberAccountEntitlements(AccountEntitlements result, string? accountId)
+    {
+        ClearAccountStaleCache();
+        lastKnownAccountEntitlements = result;
+        lastKnownAccountId = accountId;
+        return result;
     }
 
     private bool TryServeLastKnownAccount(
@@ -719,6 +663,8 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
         accountStaleSuppressed = 0;
     }
 
+    // An older version of HasEntitlementAsync; the one in TaldaToManager.2.cs stands.
+#if BRAVELY_OTHER_VERSION
     /// <summary>
     /// Convenience lookup against the just-fetched entitlement (or cached, when
     /// the network was skipped). Calling this triggers one network read on cold
@@ -729,6 +675,8 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
         var list = await GetEntitlementsAsync(false, ct).ConfigureAwait(false);
         return EntitlementCache.ContainsEntitlement(list, lookupKey);
     }
+
+#endif
 
     /// <summary>
     /// Get an app-data token for the current session. The host app passes this Bearer

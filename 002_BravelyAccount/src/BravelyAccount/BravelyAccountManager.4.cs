@@ -10,7 +10,6 @@ using BravelyAccount.Diagnostics;
 using BravelyAccount.Internal;
 using BravelyAccount.Offer;
 using BravelyAccount.Onboarding;
-using BravelyAccount.Product;
 
 namespace BravelyAccount;
 
@@ -127,7 +126,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
         DesktopPlatform desktop,
         string? context = null,
         CancellationToken ct = default) => RequestDownloadEmailAsync(
-            desktop == DesktopPlatform.direct ? config.Platform : desktop.TargetPlatformValue(),
+            desktop == DesktopPlatform.Unspecified ? config.Platform : desktop.TargetPlatformValue(),
             context,
             CrossDeviceTarget.Desktop,
             ct);
@@ -197,13 +196,10 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
         IReadOnlyList<Entitlement> refreshed = Array.Empty<Entitlement>();
         try
         {
-            // writeGrant is false and tolerateUnresolved is false, so this refresh must resolve to
-            // count; on failure the result carries an empty list.
+            // On failure the result carries an empty list.
             refreshed = await FetchAndApplyEntitlementsAsync(
                 ct,
-                IdentityRequestClass.Confirmation,
-                writeGrant: false,
-                tolerateUnresolved: false).ConfigureAwait(false);
+                IdentityRequestClass.Confirmation).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
@@ -414,7 +410,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
         DateTimeOffset expiry;
         // An unknown, inactive trial with no expiry counts as not running; a known-kind trial with
         // no expiry falls through to its Active flag.
-        if (trial.KindValue == TrialKind.Unknown && !trial.Active)
+        if (trial.KindValue == BravelyTrialKind.None && !trial.Active)
         {
             if (!trial.ExpiresAt.HasValue) return false;
         }
@@ -871,9 +867,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
         {
             await FetchAndApplyEntitlementsAsync(
                 ct,
-                IdentityRequestClass.Confirmation,
-                writeGrant: false,
-                tolerateUnresolved: false).ConfigureAwait(false);
+                IdentityRequestClass.Confirmation).ConfigureAwait(false);
         }
         catch (Exception e)
         {

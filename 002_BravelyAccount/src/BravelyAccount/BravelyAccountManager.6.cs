@@ -36,6 +36,8 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
             SignedInOffline,
             Failed,
             SessionStorageUnavailable,
+            Refreshing,
+            StorageUnavailable = SessionStorageUnavailable,
         }
 
         public async Task<RestoreResult> RestoreAsync(CancellationToken ct)

@@ -171,7 +171,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
 
     private readonly object offerClaimLock = new() { };
 
-    private readonly Dictionary<(string Daily, string Store), Task<OfferClaimResult>> offerClaims = [];
+    private readonly Dictionary<(string, string), Task<OfferClaimResult>> offerClaims = [];
 
     private int revalidationScheduled;
 
@@ -1005,7 +1005,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
     {
         try
         {
-            await ReadEntitlementsAsync(refresh: true, ct, kind, occasion)
+            await ReadEntitlementsAsync(forceRefresh: true, ct, kind, occasion)
                 .ConfigureAwait(false);
         }
         catch (Exception e) when (e is not OperationCanceledException)

@@ -21,10 +21,11 @@ public sealed record EntitlementSnapshot
     public required string AppSlug { get; init; }
 
     /// <summary>
-    /// Defaults to an empty list, not null, when the key is absent.
+    /// Defaults to an empty list, not null, when the key is absent. Both lists have setters: the
+    /// source-generated reader passes every init-only property, absent ones as null.
     /// </summary>
     [JsonPropertyName("active_entitlements")]
-    public IReadOnlyList<string> ActiveEntitlements { get; init; } = Array.Empty<string>();
+    public IReadOnlyList<string> ActiveEntitlements { get; set; } = Array.Empty<string>();
 
     /// <summary>
     /// Per-entitlement metadata (RevenueCat <c>expires_at</c> / renewal /
@@ -39,7 +40,7 @@ public sealed record EntitlementSnapshot
     /// </summary>
     [JsonPropertyName("active_entitlement_details")]
     [JsonConverter(typeof(ActiveEntitlementDetailListConverter))]
-    public IReadOnlyList<ActiveEntitlementDetail> ActiveEntitlementDetails { get; init; } =
+    public IReadOnlyList<ActiveEntitlementDetail> ActiveEntitlementDetails { get; set; } =
         Array.Empty<ActiveEntitlementDetail>();
 
     /// <summary>

@@ -154,4 +154,31 @@ internal static class StorageTransaction
 
         return new SetAsideOutcome(moved, superseded, exhausted);
     }
+
+    /// <summary>
+    /// Writes record under key as kept work on the store's lane, trying again (backing off from
+    /// one second to thirty) while keepGoing holds, until a read returns the record. False once
+    /// keepGoing stops it first.
+    /// </summary>
+    internal static Task<bool> KeepReplacing(BoundedStorage storage, string key, byte[] record, Func<bool> keepGoing) =>
+        storage.Keep(async inner =>
+        {
+            var delay = TimeSpan.FromSeconds(1);
+            while (keepGoing())
+            {
+                try
+                {
+                    await inner.SetSecretAsync(key, record, CancellationToken.None).ConfigureAwait(false);
+                    if (SecretFileIo.Equal(await inner.GetSecretAsync(key, CancellationToken.None).ConfigureAwait(false), record))
+                        return true;
+                }
+                catch (Exception)
+                {
+                    // The store refused this try; the next one runs after the backoff.
+                }
+                await Task.Delay(delay, StorageLane.Clock).ConfigureAwait(false);
+                delay = TimeSpan.FromTicks(Math.Min(delay.Ticks * 2, TimeSpan.FromSeconds(30).Ticks));
+            }
+            return false;
+        });
 }

@@ -19,7 +19,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
             // When storage cannot be read, a cold restore resolves the failure, while a warm one
             // keeps the known session.
             return coldRestore
-                ? self.ResolveStorageUnavailable(coldRestore: true, records.AccountUnreadable)
+                ? self.ResolveStorageUnavailable(rollbackRestoredSession: true, records.AccountUnreadable)
                 : self.RetainKnownSessionOnRefusal();
         }
         BravelyAccount? account = records.Account;
@@ -52,7 +52,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
         return RestoreResult.SignedIn(Account) with { AccessResolved = RestoreAccessResolved };
     }
 
-    private async Task<ActivationPollRead> PollActivationUnlockedCoreAsync(
+    private async Task<ActivationPollRead> FetchAndApplyEntitlementReadAsync(
         CancellationToken ct,
         IdentityRequestClass requestClass,
         bool bypassServerCache,

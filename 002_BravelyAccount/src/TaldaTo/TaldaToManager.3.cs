@@ -9,7 +9,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
     /// Restores the persisted session under the single-flight gate. Returns the busy result when
     /// another session operation already holds the gate.
     /// </summary>
-    private async Task<RestoreResult> RestoreSessionCoreAsync(RestoreFlight flight, TimeSpan lockWait)
+    private async Task<RestoreResult> RestoreCoreAsync(RestoreFlight flight, TimeSpan lockWait)
     {
         // Restore is never cancelled by a caller; every awaited step runs with a token that cannot
         // fire.

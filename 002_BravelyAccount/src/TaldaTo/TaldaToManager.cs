@@ -12,15 +12,15 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using BravelyAccount.Authentication;
-using BravelyAccount.Identity;
-using BravelyAccount.Internal;
-using BravelyAccount.Offer;
-using BravelyAccount.Onboarding;
-using BravelyAccount.Storage;
+using global::BravelyAccount.Internal;
+using global::BravelyAccount.Offer;
+using global::BravelyAccount.Onboarding;
 
 public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsyncDisposable, IStallObserver
 {
+    // Closure classes of another build of this class: nothing refers to them, so they stay out
+    // of the build.
+#if BRAVELY_OTHER_VERSION
     private sealed class SignerLoadScope
     {
         public IBravelyStorage bounded;
@@ -155,6 +155,8 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
             manager.NoteSessionCommitted(generation);
         }
     }
+
+#endif
 
     /// <summary>
     /// Signs in by obtaining a code, exchanging it, persisting the session and then resolving

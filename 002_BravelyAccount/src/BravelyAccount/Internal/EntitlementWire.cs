@@ -10,12 +10,6 @@ namespace BravelyAccount.Internal;
 /// </summary>
 internal static class EntitlementWire
 {
-    internal static readonly IReadOnlySet<string> PaidStores = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-        { "app_store", "mac_app_store", "play_store", "paddle", "stripe", "amazon", "rc_billing", "external" };
-
-    /// <summary>An app entitlement ending this close to the trial's end is the trial's mirror.</summary>
-    internal static readonly TimeSpan TrialMirrorExpiryTolerance = TimeSpan.FromSeconds(60);
-
     internal sealed record Projection(IReadOnlyList<Entitlement> Entitlements, bool HasPaidMarker, bool SawTrialsMirror);
 
     /// <summary>
@@ -56,21 +50,24 @@ internal static class EntitlementWire
         return new Projection(list, HasPaidMarker(list, snapshot.AppSlug), HasTrialMirror(list, snapshot.Trial, snapshot.AppSlug));
     }
 
-    internal static bool IsPaidStore(string? store) => store is not null && PaidStores.Contains(store);
+    internal static bool IsPaidStore(string? store) => store is not null && BravelyAccountManager.PaidStores.Contains(store);
 
     /// <summary>An active app or bundle entitlement billed by a paid store.</summary>
     internal static bool HasPaidMarker(IReadOnlyList<Entitlement> list, string appSlug) =>
         list.Any(e => e.Active && IsAccessKey(e.LookupKey, appSlug) && IsPaidStore(e.Store));
 
-    /// <summary>The app entitlement, not billed by a paid store, ends with the trial.</summary>
+    /// <summary>
+    /// The app entitlement, not billed by a paid store, ends within TrialMirrorExpiryTolerance of
+    /// the trial.
+    /// </summary>
     internal static bool HasTrialMirror(IReadOnlyList<Entitlement> list, TrialStatus? trial, string appSlug) =>
         trial?.ExpiresAt is { } trialEnd
         && list.Any(e => string.Equals(e.LookupKey, appSlug + "_pro", StringComparison.Ordinal)
                          && !IsPaidStore(e.Store)
                          && e.ExpiresAt is { } end
-                         && (end - trialEnd).Duration() <= TrialMirrorExpiryTolerance);
+                         && (end - trialEnd).Duration() <= BravelyAccountManager.TrialMirrorExpiryTolerance);
 
     private static bool IsAccessKey(string key, string appSlug) =>
         string.Equals(key, appSlug + "_pro", StringComparison.Ordinal)
-        || string.Equals(key, AccessStateInputs.BundleEntitlementKey, StringComparison.Ordinal);
+        || string.Equals(key, BravelyAccountManager.BundleEntitlementKey, StringComparison.Ordinal);
 }

@@ -10,9 +10,6 @@ namespace BravelyAccount.Onboarding;
 /// </summary>
 public readonly record struct AccessStateInputs
 {
-    /// <summary>The bundle entitlement that unlocks every app.</summary>
-    public const string BundleEntitlementKey = "bravely_premium";
-
     public DateTimeOffset Now { get; init; }
     public string AppSlug { get; init; }
     public IReadOnlyList<Entitlement> Entitlements { get; init; }
@@ -116,7 +113,7 @@ public sealed record AccessState
             e.Active
             && (e.ExpiresAt is not { } end || end > now)
             && (string.Equals(e.LookupKey, appKey, StringComparison.Ordinal)
-                || string.Equals(e.LookupKey, AccessStateInputs.BundleEntitlementKey, StringComparison.Ordinal)));
+                || string.Equals(e.LookupKey, BravelyAccountManager.BundleEntitlementKey, StringComparison.Ordinal)));
         if (paid && (inputs.HasPaidEntitlementMarker || !inputs.SawTrialsMirror))
             return new AccessState(AccessStateKind.Entitled, inputs.Trial, null);
 
