@@ -20,7 +20,8 @@ public sealed record BravelyAccount
 }
 
 /// <summary>
-/// One entitlement the server reports for this account.
+/// One entitlement the server reports for this account. An entry the server lists (or grants)
+/// is active unless it says otherwise; Active has a setter so an absent key keeps that default.
 /// </summary>
 public sealed record Entitlement
 {
@@ -28,7 +29,7 @@ public sealed record Entitlement
     public required string LookupKey { get; init; }
 
     [JsonPropertyName("active")]
-    public bool Active { get; init; }
+    public bool Active { get; set; } = true;
 
     [JsonPropertyName("expires_at")]
     public DateTimeOffset? ExpiresAt { get; init; }
