@@ -21,6 +21,63 @@ public enum ActivityEventType
     MemberLeft,
     MemberRemoved,
     RoleChanged,
+    UpdateRequired,
+    SpaceJoined,
+    BoardArchived,
+    BoardTransfer,
+    RepeatSpawned,
+    // The names other callers use for the same events.
+    TaskCreated = TaskAdded,
+    TaskReopened = TaskUncompleted,
+    TaskRenamed = TaskEdited,
+    TaskAssigneeAdded = TaskAssigned,
+    MemberAdded = MemberJoined,
+    OwnershipChanged = RoleChanged,
+}
+
+/// <summary>
+/// One entry of a shared project's activity (collection sharedActivity). Details carries
+/// assigneeName, assigneeIds and restored where they apply.
+/// </summary>
+public sealed class ActivityEvent
+{
+    public string Id { get; set; } = "";
+    [JsonConverter(typeof(ActivityEventTypeConverter))]
+    public ActivityEventType Type { get; set; }
+    public string ActorId { get; set; } = "";
+    public string? ActorName { get; set; }
+    public string? TargetId { get; set; }
+    public string? TargetName { get; set; }
+    public Dictionary<string, string>? Details { get; set; }
+    public DateTimeOffset CreatedAt { get; set; }
+
+    /// <summary>The entry as a sentence for the feed: who did what to which task or member.</summary>
+    public string DisplayMessage()
+    {
+        var who = string.IsNullOrWhiteSpace(ActorName) ? "Someone" : ActorName.Trim();
+        var what = string.IsNullOrWhiteSpace(TargetName) ? "a task" : $"\u201c{TargetName.Trim()}\u201d";
+        var member = string.IsNullOrWhiteSpace(TargetName) ? "a member" : TargetName.Trim();
+        return Type switch
+        {
+            ActivityEventType.TaskAdded when Details?.GetValueOrDefault("restored") == "true" => $"{who} restored {what}",
+            ActivityEventType.TaskAdded => $"{who} added {what}",
+            ActivityEventType.TaskCompleted => $"{who} completed {what}",
+            ActivityEventType.TaskUncompleted => $"{who} reopened {what}",
+            ActivityEventType.TaskEdited => $"{who} edited {what}",
+            ActivityEventType.TaskDeleted => $"{who} deleted {what}",
+            ActivityEventType.TaskAssigned => $"{who} assigned {what} to {Details?.GetValueOrDefault("assigneeName") ?? "someone"}",
+            ActivityEventType.MemberJoined => $"{member} joined",
+            ActivityEventType.MemberLeft => $"{member} left",
+            ActivityEventType.MemberRemoved => $"{who} removed {member}",
+            ActivityEventType.RoleChanged => $"{who} changed {member}'s role",
+            ActivityEventType.UpdateRequired => $"{who} needs a newer version of the app",
+            ActivityEventType.SpaceJoined => $"{who} joined the project",
+            ActivityEventType.BoardArchived => $"{who} archived the project",
+            ActivityEventType.BoardTransfer => $"{who} transferred the project to {member}",
+            ActivityEventType.RepeatSpawned => $"The next repeat of {what} was added",
+            _ => $"{who} made a change",
+        };
+    }
 }
 
 /// <summary>
@@ -46,6 +103,11 @@ public sealed class ActivityEventTypeConverter : JsonConverter<ActivityEventType
         ["member_left"] = ActivityEventType.MemberLeft,
         ["member_removed"] = ActivityEventType.MemberRemoved,
         ["role_changed"] = ActivityEventType.RoleChanged,
+        ["update_required"] = ActivityEventType.UpdateRequired,
+        ["space_joined"] = ActivityEventType.SpaceJoined,
+        ["board_archived"] = ActivityEventType.BoardArchived,
+        ["board_transfer"] = ActivityEventType.BoardTransfer,
+        ["repeat_spawned"] = ActivityEventType.RepeatSpawned,
     };
 
     public override ActivityEventType Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
@@ -76,6 +138,11 @@ public sealed class ActivityEventTypeConverter : JsonConverter<ActivityEventType
             ActivityEventType.MemberLeft => "member_left",
             ActivityEventType.MemberRemoved => "member_removed",
             ActivityEventType.RoleChanged => "role_changed",
+            ActivityEventType.UpdateRequired => "update_required",
+            ActivityEventType.SpaceJoined => "space_joined",
+            ActivityEventType.BoardArchived => "board_archived",
+            ActivityEventType.BoardTransfer => "board_transfer",
+            ActivityEventType.RepeatSpawned => "repeat_spawned",
             _ => throw new JsonException("Unknown activity event type."),
         });
 }
