@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Privabex.Sync.Models;
 
 namespace Privabex.Sync.Sync;
 
@@ -19,7 +20,9 @@ public static class SyncJson
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
             PropertyNameCaseInsensitive = true,
-            Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase) },
+            // The two enums with their own spellings come before the general enum converter, which
+            // would otherwise take them.
+            Converters = { new SyncOpTypeConverter(), new ActivityEventTypeConverter(), new JsonStringEnumConverter(JsonNamingPolicy.CamelCase) },
         };
         options.MakeReadOnly(populateMissingResolver: true);
         return options;
