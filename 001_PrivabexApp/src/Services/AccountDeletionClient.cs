@@ -53,7 +53,7 @@ public sealed class AccountDeletionClient
     /// Identity's Bearer account-deletion endpoint. Bearer — no signing secret
     /// ever reaches the device.
     /// </summary>
-    public const string CloseAccountUrl = "https://identity.accounts.example/api/account/delete";
+    public static readonly string CloseAccountUrl = Utilities.Constants.Identity.At("https://identity.accounts.example/api/account/delete");
 
     /// <summary>
     /// The app's own HTTPS callable that deletes the signed-in user's app

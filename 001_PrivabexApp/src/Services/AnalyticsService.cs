@@ -160,7 +160,7 @@ public sealed class AnalyticsService
         if (!MirroredEvents.Contains(logicalEvent))
             return;
 
-        var ledger = "https://identity.example/api/app-events";
+        var ledger = Constants.Identity.At("https://identity.example/api/app-events");
         if (string.IsNullOrWhiteSpace(ledger))
             return;
 

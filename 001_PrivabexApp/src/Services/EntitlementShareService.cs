@@ -73,7 +73,7 @@ public sealed class EntitlementShareService
         }
 
         using var request = new HttpRequestMessage(method,
-            $"https://identity.accounts.example/api/account/entitlement-shares{query ?? string.Empty}");
+            Constants.Identity.At($"https://identity.accounts.example/api/account/entitlement-shares{query ?? string.Empty}"));
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         request.Headers.TryAddWithoutValidation("X-Bravely-App-Slug", "privabex");
         request.Headers.TryAddWithoutValidation("X-Bravely-App-Version", Constants.Version);

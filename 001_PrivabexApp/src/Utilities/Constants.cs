@@ -68,14 +68,21 @@ namespace Privabex.App.Utilities
 
         public static class Identity
         {
+            /// <summary>
+            /// PRIVABEX_IDENTITY_URL, when set, takes the place of an identity address's host (a
+            /// stand-in on this machine); the path and query stay. Unset, the address stands.
+            /// </summary>
+            public static string At(string url) => Environment.GetEnvironmentVariable("PRIVABEX_IDENTITY_URL") is { Length: > 0 } b
+                ? new Uri(new Uri(b), new Uri(url).PathAndQuery).ToString() : url;
+
             public const string AppSlug = "privabex";
-            public const string EntitlementsUrl = "https://identity.vendor.example/api/entitlements";
-            public const string CheckoutSessionsUrl = "https://identity.vendor.example/api/checkout/sessions";
-            public const string EntitlementSharesUrl = "https://identity.vendor.example/api/account/entitlement-shares";
-            public const string WhoamiUrl = "https://identity.vendor.example/api/whoami";
-            public const string DiagnosticsUrl = "https://identity.vendor.example/diagnostics";
-            public const string AppEventsUrl = "https://identity.vendor.example/api/app-events";
-            public const string AppDataTokenUrl = "https://identity.vendor.example/api/app-data-token";
+            public static readonly string EntitlementsUrl = At("https://identity.vendor.example/api/entitlements");
+            public static readonly string CheckoutSessionsUrl = At("https://identity.vendor.example/api/checkout/sessions");
+            public static readonly string EntitlementSharesUrl = At("https://identity.vendor.example/api/account/entitlement-shares");
+            public static readonly string WhoamiUrl = At("https://identity.vendor.example/api/whoami");
+            public static readonly string DiagnosticsUrl = At("https://identity.vendor.example/diagnostics");
+            public static readonly string AppEventsUrl = At("https://identity.vendor.example/api/app-events");
+            public static readonly string AppDataTokenUrl = At("https://identity.vendor.example/api/app-data-token");
         }
 
         public static class Links

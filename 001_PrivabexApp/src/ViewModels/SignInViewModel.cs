@@ -174,7 +174,7 @@ public sealed class SignInViewModel : ViewModelBase
     {
         try
         {
-            using var response = await Http.GetAsync("https://identity.accounts.example/api/whoami");
+            using var response = await Http.GetAsync(Constants.Identity.At("https://identity.accounts.example/api/whoami"));
             _ = response.StatusCode; // any status means the service is reachable; only network failure matters
             // Even when reachable, the page stays offline until an account is attached, which
             // keeps sign-in disabled.
