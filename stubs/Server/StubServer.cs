@@ -2,6 +2,7 @@
 // line, and maps each stand-in's endpoints. Tests start it in-process through Create.
 using System.Text.Json;
 using Privabex.Stubs.Account;
+using Privabex.Stubs.Sync;
 
 namespace Privabex.Stubs;
 
@@ -14,8 +15,10 @@ public static class StubServer
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower);
         builder.Services.AddSingleton<AccountState>();
+        builder.Services.AddSingleton<SyncState>();
         var app = builder.Build();
         app.MapAccount();
+        app.MapSync();
         return app;
     }
 }
