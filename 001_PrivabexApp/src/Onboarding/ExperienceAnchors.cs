@@ -40,8 +40,8 @@ public static class ExperienceAnchors
     }
 
     public static bool SectionShowsQuickAdd(SidebarSection section) => section is
-        SidebarSection.Today or SidebarSection.Upcoming or SidebarSection.Anytime or
-        SidebarSection.Someday or SidebarSection.Logbook;
+        SidebarSection.Today or SidebarSection.Upcoming or SidebarSection.Inbox or
+        SidebarSection.AllTasks;
 
     public static SidebarSection SectionWithQuickAdd => SidebarSection.Today;
 

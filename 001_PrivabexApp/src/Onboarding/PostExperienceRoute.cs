@@ -16,11 +16,11 @@ public static class PostExperienceRoute
         if (AccessHoldPolicy.ShouldHold(access)) return PostExperienceStep.Hold;
         return MoneySurfaceRouter.For(access) switch
         {
-            MoneySurface.Offers => freshSignIn ? PostExperienceStep.SignedInPlanChoice : PostExperienceStep.Offers,
+            MoneySurface.TrialChooser => freshSignIn ? PostExperienceStep.AccountAwareSignIn : PostExperienceStep.Chooser,
             MoneySurface.ExpiryChooser => PostExperienceStep.ExpiryChooser,
             MoneySurface.FinalWall => PostExperienceStep.FinalWall,
             _ => access.IsUsable && access.Kind != AccessStateKind.Subscription
-                ? PostExperienceStep.Main
+                ? PostExperienceStep.App
                 : PostExperienceStep.Hold,
         };
     }

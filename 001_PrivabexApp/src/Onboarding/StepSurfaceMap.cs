@@ -25,7 +25,7 @@ public static class StepSurfaceMap
         => screen switch
         {
             ShellScreen.Welcome => StepSurface.Welcome,
-            ShellScreen.SignIn => accountAware ? StepSurface.SignInWithAccounts : StepSurface.SignIn,
+            ShellScreen.SignIn => accountAware ? StepSurface.AccountAwareSignIn : StepSurface.SignIn,
             ShellScreen.Paywall => money switch
             {
                 MoneySurfaceKind.Offers => StepSurface.Offers,
@@ -36,20 +36,4 @@ public static class StepSurfaceMap
             },
             _ => StepSurface.None,
         };
-}
-
-/// <summary>A shell screen's surface.</summary>
-public enum StepSurface
-{
-    None,
-    Welcome,
-    /// <summary>The sign-in screen without account data.</summary>
-    SignIn,
-    /// <summary>The sign-in screen with account data.</summary>
-    SignInWithAccounts,
-    Chooser,
-    Offers,
-    ExpiryChooser,
-    FinalWall,
-    Nudge,
 }

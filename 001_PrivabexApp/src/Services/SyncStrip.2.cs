@@ -7,5 +7,5 @@ namespace Privabex.App.Services;
 /// </summary>
 public enum SyncStripKind { Hidden, NotSent, Offline, NotSyncing }
 
-public enum SyncConnection { Unknown, Online, Offline, Stalled }
+public enum SyncConnection { Unknown, Online, Offline, Stalled, SignedOut }
 #endregion

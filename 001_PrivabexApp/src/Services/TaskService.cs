@@ -571,7 +571,7 @@ public sealed partial class TaskService
                 spawned.Add((task, op.SharedProjectId));
         }
         _data.Undo.Enqueue(
-            completed.Count == 1 ? UndoKind.Completed : UndoKind.CompletedMany,
+            completed.Count == 1 ? UndoKind.TaskCompleted : UndoKind.TasksCompleted,
             UndoCopy.Completed(completed.Count),
             () => UncompleteAllAsync(ids, spawned, default));
     }
@@ -583,7 +583,7 @@ public sealed partial class TaskService
         if (deleted.Count == 0) return;
         var ids = deleted.Select(t => t.Id).ToList();
         _data.Undo.Enqueue(
-            deleted.Count == 1 ? UndoKind.Trashed : UndoKind.TrashedMany,
+            deleted.Count == 1 ? UndoKind.TaskDeleted : UndoKind.TasksDeleted,
             UndoCopy.Deleted(deleted.Count),
             () => RestoreAllAsync(ids));
     }
@@ -596,7 +596,7 @@ public sealed partial class TaskService
         // A destination without a project name reads as "Inbox" in the snackbar copy.
         var to = _data.ProjectName(toProjectId) ?? "Inbox";
         _data.Undo.Enqueue(
-            moved.Count == 1 ? UndoKind.Moved : UndoKind.MovedMany,
+            moved.Count == 1 ? UndoKind.TaskMoved : UndoKind.TasksMoved,
             UndoCopy.Moved(moved.Count, to),
             () => MoveBackAsync(moved));
     }

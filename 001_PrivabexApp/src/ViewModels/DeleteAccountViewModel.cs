@@ -125,7 +125,7 @@ public sealed class DeleteAccountViewModel : ViewModelBase
             // error.
             Error = AccountCopy.DeleteError(outcome);
 
-            if (outcome == AccountDeletionOutcome.Succeeded)
+            if (outcome == AccountDeletionOutcome.Deleted)
             {
                 try
                 {

@@ -259,7 +259,7 @@ public sealed partial class MainWindowViewModel
         // a screen.
         var access = await ResolveAccessAsync().ConfigureAwait(false);
         var step = Privabex.App.Onboarding.PostExperienceRoute.For(access, freshSignIn);
-        if (step == Privabex.App.Onboarding.PostExperienceStep.None)
+        if (step == Privabex.App.Onboarding.PostExperienceStep.Hold)
         {
             await HoldForUnresolvedAccessAsync(freshSignIn).ConfigureAwait(false);
             return;

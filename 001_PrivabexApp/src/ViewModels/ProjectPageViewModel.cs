@@ -23,11 +23,4 @@ public enum NewProjectFriendState
     Adding,
     Added,
 }
-
-public enum ProjectPageTab
-{
-    Tasks,
-    Notes,
-    Activity,
-}
 #endregion

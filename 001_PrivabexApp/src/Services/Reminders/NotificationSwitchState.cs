@@ -12,29 +12,29 @@ namespace Privabex.App.Services.Reminders
     {
         public static NotificationSwitchState For(bool choice, NotificationOsStatus os)
         {
-            // Provisional permission counts as granted, so it shows the same as Granted.
-            bool granted = os == NotificationOsStatus.Granted || os == NotificationOsStatus.Provisional;
+            // Provisional permission counts as granted, so it shows the same as Allowed.
+            bool granted = os == NotificationOsStatus.Allowed || os == NotificationOsStatus.Provisional;
             bool displayedOn = choice && granted;
 
             NotificationSwitchTap tap;
 
-            // Reaching TurnOff needs both the choice and a grant; a choice made while permission
+            // Reaching TurnsOff needs both the choice and a grant; a choice made while permission
             // is missing falls through to the branches below.
             if (choice && displayedOn)
             {
-                tap = NotificationSwitchTap.TurnOff;
+                tap = NotificationSwitchTap.TurnsOff;
             }
             else if (granted)
             {
-                tap = NotificationSwitchTap.TurnOn;
+                tap = NotificationSwitchTap.TurnsOn;
             }
             else
             {
                 // Only Refused gets its own message; every other non-granted status gets
-                // ShowNotAsk.
+                // Prompts.
                 tap = os == NotificationOsStatus.Refused
-                    ? NotificationSwitchTap.ShowRefusedMessage
-                    : NotificationSwitchTap.ShowNotAsk;
+                    ? NotificationSwitchTap.OpensDialog
+                    : NotificationSwitchTap.Prompts;
             }
 
             return new NotificationSwitchState(

@@ -92,13 +92,13 @@ public static class ReminderPlanner
             {
                 tasks.Add(new PlannedNotification(
                     PlannedNotification.ReminderId(task.Id),
-                    ReminderKind.TaskReminder,
+                    ReminderKind.Reminder,
                     value.At,
                     title,
                     body,
                     due,
                     true,
-                    new ReminderPayload(ReminderKind.TaskReminder, task.Id, tree.TreeId, fireAt, input.AccountId)));
+                    new ReminderPayload(ReminderKind.Reminder, task.Id, tree.TreeId, fireAt, input.AccountId)));
             }
         }
 
