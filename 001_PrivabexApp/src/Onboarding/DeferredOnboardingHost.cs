@@ -24,7 +24,7 @@ public sealed class DeferredOnboardingHost : IOnboardingHost
     public void Resize(OnboardingStepSize size) => Inner?.Resize(size);
 
     public Task<ExperienceStepOutcome> PresentAsync(ExperienceStepContext context, CancellationToken ct) =>
-        Inner?.PresentAsync(context, ct) ?? Task.FromResult(ExperienceStepOutcome.Cancelled);
+        Inner?.PresentAsync(context, ct) ?? Task.FromResult(ExperienceStepOutcome.Aborted);
 
     public Task ShowSuccessBeatAsync(ExperienceStepContext context, CancellationToken ct) =>
         Inner?.ShowSuccessBeatAsync(context, ct) ?? Task.CompletedTask;

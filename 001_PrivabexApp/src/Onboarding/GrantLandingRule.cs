@@ -9,6 +9,6 @@ public static class GrantLandingRule
 {
     /// <summary>Whether a platform report landed a new grant rather than restating the old one.</summary>
     public static bool IsNewGrant(AccessStateKind mintedFor, AccessStateKind landed) =>
-        landed is AccessStateKind.Paid or AccessStateKind.Trial or AccessStateKind.Subscription
+        landed is AccessStateKind.Entitled or AccessStateKind.TrialActive
             && landed != mintedFor;
 }

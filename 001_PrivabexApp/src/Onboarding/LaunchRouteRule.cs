@@ -34,7 +34,7 @@ public static class LaunchRouteRule
         if (hold != LaunchHold.None)
             return new LaunchDecision(LaunchStep.Hold, hold);
 
-        var paidAccess = access.Kind is AccessStateKind.Paid or AccessStateKind.Trial;
+        var paidAccess = access.Kind is AccessStateKind.Entitled or AccessStateKind.TrialActive;
 
         // Access counts as resolved for every kind except Unresolved and Resolving, so a trial or
         // paid launch still being fetched is not treated as settled.
@@ -44,7 +44,7 @@ public static class LaunchRouteRule
             paidAccess: paidAccess,
             developFree: false,
             onboardingCompleted: state.OnboardingCompleted,
-            accessResolved: access.Kind is not AccessStateKind.Unresolved and not AccessStateKind.Resolving)
+            accessResolved: access.Kind is not AccessStateKind.Unknown)
         { SessionStorageUnavailable = sessionStorageHolding };
         var route = BravelyLaunchRouter.Route(ref pwDecision);
 

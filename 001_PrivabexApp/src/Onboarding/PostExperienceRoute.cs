@@ -19,7 +19,7 @@ public static class PostExperienceRoute
             MoneySurface.TrialChooser => freshSignIn ? PostExperienceStep.AccountAwareSignIn : PostExperienceStep.Chooser,
             MoneySurface.ExpiryChooser => PostExperienceStep.ExpiryChooser,
             MoneySurface.FinalWall => PostExperienceStep.FinalWall,
-            _ => access.IsUsable && access.Kind != AccessStateKind.Subscription
+            _ => access.IsUsable && access.Kind != AccessStateKind.OnboardingPass
                 ? PostExperienceStep.App
                 : PostExperienceStep.Hold,
         };

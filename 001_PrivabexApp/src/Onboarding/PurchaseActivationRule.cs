@@ -17,13 +17,13 @@ public static class PurchaseActivationRule
     /// not when the account already held a trial or a subscription.
     /// </summary>
     public static bool KeyMatchProvesThePurchase(AccessStateKind kindAtCheckout) =>
-        kindAtCheckout is not (AccessStateKind.Trial or AccessStateKind.Subscription);
+        kindAtCheckout is not (AccessStateKind.TrialActive or AccessStateKind.Entitled);
 
     /// <summary>
     /// Whether the landing's activation step proves something here: only a paid grant may
     /// advance the wall.
     /// </summary>
-    public static bool PurchaseLanded(AccessStateKind kind) => kind == AccessStateKind.Paid;
+    public static bool PurchaseLanded(AccessStateKind kind) => kind == AccessStateKind.Entitled;
 
     /// <summary>
     /// The refused-report tick loop: reads until the verdict shows the purchase landed, the

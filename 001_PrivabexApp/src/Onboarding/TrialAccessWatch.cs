@@ -25,7 +25,7 @@ public static class TrialAccessWatch
     };
 
     public static bool ShouldWatch(ShellScreen screen, AccessStateKind kind)
-        => screen == ShellScreen.Main && kind == AccessStateKind.Trial;
+        => screen == ShellScreen.Main && kind == AccessStateKind.TrialActive;
 
     /// <summary>
     /// A missing last read, or one in the future after a clock change, counts as infinitely long

@@ -331,7 +331,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
 
     /// <summary>The uniform access signal: true ONLY for an in-force Pro or an active Trial.</summary>
     public bool HasAppAccess => manager.AccessState.Kind is
-        AccessStateKind.Pro or AccessStateKind.TrialDaysLeft;
+        AccessStateKind.Entitled or AccessStateKind.TrialActive;
 
     /// <summary>Whether the last entitlement read resolved real data (vs a non-adverse miss).</summary>
     public bool LastEntitlementReadResolved => manager.LastEntitlementReadResolved;
@@ -418,7 +418,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
         string? context = null,
         CancellationToken ct = default)
         => manager.RequestDownloadEmailAsync(
-            desktop == DesktopPlatform.Unknown ? null : desktop.TargetPlatformValue(),
+            desktop == DesktopPlatform.Unspecified ? null : desktop.TargetPlatformValue(),
             context, target, ct);
 
     /// <summary>Create a Paddle checkout for the given plan key AND open it in the system browser.
@@ -627,7 +627,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
             {
                 case BravelyLogLevel.Error: AppLog.Error("bravely-account", message); break;
                 case BravelyLogLevel.Warning: AppLog.Warn("bravely-account", message); break;
-                case BravelyLogLevel.Information: AppLog.Info("bravely-account", message); break;
+                case BravelyLogLevel.Info: AppLog.Info("bravely-account", message); break;
                 default: AppLog.Debug("bravely-account", message); break;
             }
         });

@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 using Privabex.App.Logging;
 using Privabex.Sync.Models;
 using Privabex.Sync.Sync;
+using Privabex.App.Data;
 
 namespace Privabex.App.Services;
 

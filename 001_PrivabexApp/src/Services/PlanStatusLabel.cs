@@ -16,7 +16,7 @@ public static class PlanStatusLabel
         DateTimeOffset now, CultureInfo? culture = null)
     {
         // An app trial takes precedence over any store trial state.
-        if (access == AccessStateKind.Trial)
+        if (access == AccessStateKind.TrialActive)
             return OnboardingCopy.ChipText(remaining);
 
         // A store trial shows its end date only while it is active, monthly or yearly, and still

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Privabex.Sync.Models;
 using Privabex.Sync.Sync;
+using Privabex.App.Data;
 
 namespace Privabex.App.Services;
 

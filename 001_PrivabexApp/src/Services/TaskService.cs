@@ -1,13 +1,10 @@
 using Privabex.App.Logging;
 using Privabex.Sync;
 using Privabex.Sync.Models;
-using Privabex.Sync.Reminders;
-using ActivityEvents = Privabex.Sync.Activity.ActivityEvents;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using Privabex.Sync.Sync;
-using TaskOps = Privabex.Sync.TaskOps;
 
 namespace Privabex.App.Services;
 

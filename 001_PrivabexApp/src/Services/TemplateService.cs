@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Privabex.Sync.Models;
 using Privabex.Sync.Sync;
+using Privabex.App.Data;
 
 namespace Privabex.App.Services;
 

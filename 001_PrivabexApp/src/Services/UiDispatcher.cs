@@ -26,6 +26,9 @@ public static class UiDispatcher
     static int _uiThreadId = -1;
     static Action<Action> _enqueue;
 
+    /// <summary>Told of an exception a posted action threw (CrashHandler logs it); null = none.</summary>
+    internal static Action<Exception>? UnhandledException;
+
     /// <summary>
     /// Registers the host's "run this on the UI thread" delegate (Avalonia: composition root's
     /// <c>UiThread.Post</c>). Called once at startup, on the UI thread.
@@ -59,12 +62,12 @@ public static class UiDispatcher
         {
             // Inline exceptions are swallowed, so a Post caller never learns of a failure. Use
             // InvokeAsync when the outcome matters.
-            try { action(); } catch { /* never fault the caller */ }
+            try { action(); } catch (Exception ex) { UnhandledException?.Invoke(ex); /* never fault the caller */ }
             return;
         }
         // The action is wrapped before it is enqueued, so an exception on the UI thread never
         // escapes into the host's dispatcher loop.
-        enqueue(() => { try { action(); } catch { /* disposed-view-model race: caller is gone */ } });
+        enqueue(() => { try { action(); } catch (Exception ex) { UnhandledException?.Invoke(ex); /* disposed-view-model race: caller is gone */ } });
     }
 
     /// <summary>

@@ -1,15 +1,10 @@
 using System.Globalization;
 using Privabex.App.Logging;
-using Privabex.App.Localization;
-using Privabex.App.Reliability;
 using Privabex.App.Services;
 using Privabex.Sync.Models;
 using Privabex.Sync.Parsing;
-using Privabex.Sync.Recurrence;
 using Privabex.App.Models;
 using Privabex.Sync.Sync;
-using Privabex.App.Views;
-using Privabex.Storage;
 
 namespace Privabex.App.ViewModels;
 

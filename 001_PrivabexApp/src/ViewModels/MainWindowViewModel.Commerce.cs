@@ -44,7 +44,7 @@ public sealed partial class MainWindowViewModel
             // A cancelled run returns here, and the finally block below still clears the running
             // flag. Routing and the state reload are skipped, because whatever cancelled the run
             // owns what happens next.
-            if (result.Outcome == OnboardingRunOutcome.Cancelled)
+            if (result.Outcome == OnboardingRunOutcome.Aborted)
             {
                 return;
             }
@@ -107,8 +107,8 @@ public sealed partial class MainWindowViewModel
             var state = account.AccessState.Kind;
             // The pass is requested only while access is unresolved. A resolved state skips
             // straight to the session refresh.
-            if (state is AccessStateKind.Unknown or AccessStateKind.EntitlementRequired
-                or AccessStateKind.GatewayUnreachable)
+            if (state is AccessStateKind.Unknown or AccessStateKind.Unentitled
+                or AccessStateKind.ReconnectRequired)
             {
                 try
                 {
@@ -146,8 +146,8 @@ public sealed partial class MainWindowViewModel
 
             // The state is read again here, because the pass request above may have changed it.
             var afterSignIn = account.AccessState.Kind;
-            if (afterSignIn is AccessStateKind.Unknown or AccessStateKind.EntitlementRequired
-                or AccessStateKind.GatewayUnreachable)
+            if (afterSignIn is AccessStateKind.Unknown or AccessStateKind.Unentitled
+                or AccessStateKind.ReconnectRequired)
             {
                 // Unresolved access must leave an operative failure path on the shell
                 // (plans/hardening-wave-one-findings.md), and Retry must arm a refresh that can
@@ -207,7 +207,7 @@ public sealed partial class MainWindowViewModel
 
         // Loading is shown first, so the paywall overlay and the old screen go away while
         // preparation awaits the network.
-        if (route == LaunchRoute.ShowOnboarding)
+        if (route == LaunchRoute.Experience)
         {
             await UiDispatcher.InvokeAsync(() =>
             {
@@ -232,7 +232,7 @@ public sealed partial class MainWindowViewModel
             return;
         }
 
-        if (route == LaunchRoute.EnterApp)
+        if (route == LaunchRoute.App)
         {
             await UiDispatcher.InvokeAsync(async () => await EnterMainAsync());
             return;
@@ -448,7 +448,7 @@ public sealed partial class MainWindowViewModel
             && Privabex.App.Onboarding.PrivabexOffers.OpensOffersDirectly(_account.OfferScreensNow()))
         {
             surface = MoneySurfaceKind.Offers;
-            origin = OffersOrigin.ChooserShortcut;
+            origin = OffersOrigin.Direct;
         }
 
         var money = new PaywallViewModel(
@@ -725,7 +725,7 @@ public sealed partial class MainWindowViewModel
             _access = await account.GetAccessStateAsync(kind).ConfigureAwait(false);
             // The Trial-to-Pro change is only logged here. The redraw below is what takes the chip
             // down.
-            if (before == AccessStateKind.TrialActive && _access.Kind == AccessStateKind.Pro)
+            if (before == AccessStateKind.TrialActive && _access.Kind == AccessStateKind.Entitled)
             {
                 // A purchase that landed while no offers window was open: the gate closes here
                 // rather than at this screen — no blocker stands for it
@@ -764,7 +764,7 @@ public sealed partial class MainWindowViewModel
             return;
         }
 
-        ShowMoney(MoneySurfaceKind.Offers, OffersOrigin.ExpiredChipClick);
+        ShowMoney(MoneySurfaceKind.Offers, OffersOrigin.Chip);
     }
 
     // Fired once per launch from every route that shows the app (docs/plans/onboarding.md §4.6):

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using BravelyAccount.Offer;
 using BravelyAccount.Onboarding;
-using BravelyAccount.Updates;
 using Privabex.App.Models;
 using Privabex.App.Onboarding;
 using Privabex.App.Services;
@@ -687,7 +686,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, ITaskRowHost
     /// <summary>
     /// This is false without an account.
     /// </summary>
-    public bool IsTrial => _account?.AccessState.Kind == AccessStateKind.Trial;
+    public bool IsTrial => _account?.AccessState.Kind == AccessStateKind.TrialActive;
 
     /// <summary>
     /// It is zero without an account. The value is worked out from the current UTC time on every

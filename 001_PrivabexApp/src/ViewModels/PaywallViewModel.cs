@@ -79,13 +79,13 @@ public sealed class PaywallViewModel : ViewModelBase
 		Theme = OfferTheme.For("privabex");
 
 		// An explicit origin wins; otherwise it comes from the starting surface, and any surface
-		// not listed counts as the Wall origin.
+		// not listed counts as the Chooser origin.
 		_origin = origin ?? surface switch
 		{
 			MoneySurfaceKind.ExpiryChooser => OffersOrigin.Expiry,
-			MoneySurfaceKind.FinalWall => OffersOrigin.FinalWall,
+			MoneySurfaceKind.FinalWall => OffersOrigin.Final,
 			MoneySurfaceKind.Nudge => OffersOrigin.Nudge,
-			_ => OffersOrigin.Wall,
+			_ => OffersOrigin.Chooser,
 		};
 		// This is where Back returns: the expiry chooser when opened from it, the plain chooser
 		// otherwise.
@@ -218,8 +218,8 @@ public sealed class PaywallViewModel : ViewModelBase
 	/// </summary>
 	public void Back()
 	{
-		// The Expired origin has no way back; the user has to buy, restore or quit.
-		if (_origin == OffersOrigin.Expired)
+		// The Final origin has no way back; the user has to buy, restore or quit.
+		if (_origin == OffersOrigin.Final)
 		{
 			return;
 		}
@@ -234,7 +234,7 @@ public sealed class PaywallViewModel : ViewModelBase
 		// chooser it returns to.
 		_origin = _chooserBehindOffers == MoneySurfaceKind.ExpiryChooser
 			? OffersOrigin.Expiry
-			: OffersOrigin.Wall;
+			: OffersOrigin.Chooser;
 		OnPropertyChanged(nameof(Origin));
 		Surface = _chooserBehindOffers;
 	}
@@ -262,8 +262,8 @@ public sealed class PaywallViewModel : ViewModelBase
 	{
 		MoneySurfaceKind.Chooser or MoneySurfaceKind.ExpiryChooser
 			or MoneySurfaceKind.FinalWall => true,
-		MoneySurfaceKind.Offers => origin is OffersOrigin.Wall or OffersOrigin.Expiry
-			or OffersOrigin.FinalWall or OffersOrigin.Expired,
+		MoneySurfaceKind.Offers => origin is OffersOrigin.Chooser or OffersOrigin.Expiry
+			or OffersOrigin.Final,
 		_ => false,
 	};
 
@@ -277,8 +277,8 @@ public sealed class PaywallViewModel : ViewModelBase
 		OffersOrigin origin,
 		AccessStateKind kind) => kind switch
 		{
-			AccessStateKind.Pro => true,
-			AccessStateKind.InTrial => IsWall(surface, origin),
+			AccessStateKind.Entitled => true,
+			AccessStateKind.TrialActive => IsWall(surface, origin),
 			_ => false,
 		};
 
@@ -362,16 +362,16 @@ public sealed class PaywallViewModel : ViewModelBase
 			var kind = access.Kind;
 			// The computer's snapshot is refreshed before the UI unlocks, so the app opens against
 			// current access.
-			if (kind is AccessStateKind.Pro or AccessStateKind.InTrial) await RefreshEntitlementSessionAsync().ConfigureAwait(false);
+			if (kind is AccessStateKind.Entitled or AccessStateKind.TrialActive) await RefreshEntitlementSessionAsync().ConfigureAwait(false);
 			await UiDispatcher.InvokeAsync(() =>
 			{
 				SyncFromAccess(access);
 				switch (access.Kind)
 				{
-					case AccessStateKind.Pro or AccessStateKind.InTrial:
+					case AccessStateKind.Entitled or AccessStateKind.TrialActive:
 						Unlocked?.Invoke();
 						break;
-					case AccessStateKind.LockedOut:
+					case AccessStateKind.TrialExpired or AccessStateKind.Unentitled:
 						// A locked read goes to the expiry chooser while an extension is still on
 						// offer and to the final wall once it is not.
 						Surface = access.ExtensionAvailable
@@ -419,7 +419,7 @@ public sealed class PaywallViewModel : ViewModelBase
 			var access = await account.GetAccessStateAsync(BravelyEntitlementReadKind.Extension)
 				.ConfigureAwait(false);
 			if (result.Extended
-				|| access.Kind is AccessStateKind.Pro or AccessStateKind.InTrial)
+				|| access.Kind is AccessStateKind.Entitled or AccessStateKind.TrialActive)
 			{
 				await RefreshEntitlementSessionAsync().ConfigureAwait(false);
 			}
@@ -428,7 +428,7 @@ public sealed class PaywallViewModel : ViewModelBase
 			{
 				SyncFromAccess(access);
 				if (result.Extended
-					|| access.Kind is AccessStateKind.Pro or AccessStateKind.InTrial)
+					|| access.Kind is AccessStateKind.Entitled or AccessStateKind.TrialActive)
 				{
 					Unlocked?.Invoke();
 					return;
@@ -438,7 +438,7 @@ public sealed class PaywallViewModel : ViewModelBase
 				// locked; an unknown or unreachable read keeps the current surface with the error
 				// shown.
 				if (!presentation.ExtensionAvailable
-					&& access.Kind == AccessStateKind.LockedOut)
+					&& access.Kind is AccessStateKind.TrialExpired or AccessStateKind.Unentitled)
 				{
 					Surface = MoneySurfaceKind.FinalWall;
 				}
@@ -693,7 +693,7 @@ public sealed class PaywallViewModel : ViewModelBase
 				{
 					// Unknown and unreachable reads say the state could not be confirmed, so the
 					// user is not told a live purchase is missing.
-					StatusMessage = access.Kind is AccessStateKind.Unknown or AccessStateKind.Unreachable
+					StatusMessage = access.Kind is AccessStateKind.Unknown or AccessStateKind.ReconnectRequired
 						? "We can't confirm your purchases right now. Try again in a moment."
 						: "No active purchase found on this account.";
 				}
@@ -729,7 +729,7 @@ public sealed class PaywallViewModel : ViewModelBase
 	/// Whether Back from the plan picker returns to the running app.
 	public static bool BackReturnsToTheApp(OffersOrigin origin) => origin switch
 	{
-		OffersOrigin.Nudge or OffersOrigin.Settings or OffersOrigin.TrialCountdown => true,
+		OffersOrigin.Nudge or OffersOrigin.InApp or OffersOrigin.Chip => true,
 		_ => false,
 	};
 

@@ -69,7 +69,7 @@ public sealed class SettingsViewModel : ViewModelBase
 
     /// <summary>Owning this app is the session's ACCESS STATE, which holds shared plans and trials
     /// — never a local flag. Read at the moment the row is built.</summary>
-    bool OwnsThisApp => account.AccessState.Kind == BravelyAccount.Onboarding.AccessStateKind.Unlocked;
+    bool OwnsThisApp => account.AccessState.Kind == BravelyAccount.Onboarding.AccessStateKind.Entitled;
 
     async System.Threading.Tasks.Task LoadAccountAppsAsync()
     {
