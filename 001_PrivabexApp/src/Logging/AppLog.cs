@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.IO;
 using System.Text;
-using TaldaTo.Diagnostics;
+using BravelyAccount.Diagnostics;
 
 namespace Privabex.App.Logging;
 

@@ -11,7 +11,7 @@ public static class PrivabexExperience
 {
     public const string Promise = "Tasks that stay in sync, wherever you are.";
 
-    public const AppValueType ValueType = AppValueType.FocusedWork;
+    public const AppValueType ValueType = AppValueType.Rva;
 
     /// <summary>
     /// Builds the experience config.

@@ -23,7 +23,7 @@ public static class PrivabexOffers
     public static OfferScreensBuiltin Builtin { get; } = OfferScreensBuiltin.Desktop(
         productName: "Todoing.ly",
         productKey: "privabex",
-        valueType: AppValueType.Subscription,
+        valueType: AppValueType.Rva,
         includeGuarantee: ShowGuarantee,
         prices: null,
         introOffers: null,

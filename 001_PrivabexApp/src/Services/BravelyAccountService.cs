@@ -2,7 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using BravelyAccount;
-using BravelyAccount.OAuthClient;
+using static BravelyAccount.OAuthClient;
 using BravelyAccount.Onboarding;
 using BravelyAccount.Offer;
 using Privabex.App.Logging;
@@ -316,7 +316,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
         if (!IsSignedIn) return false;
         try
         {
-            await manager.GetEntitlementsAsync(forceRefresh: true, ct, BravelyEntitlementReadKind.ActiveHotPath)
+            await manager.GetEntitlementsAsync(forceRefresh: true, ct, BravelyEntitlementReadKind.Foreground)
                 .ConfigureAwait(false);
             return HasAppAccess;
         }
@@ -387,7 +387,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
 
     /// <summary>Bravely access-state intent, delegated to the library.</summary>
     public Task<AccessState> GetAccessStateAsync(
-        BravelyEntitlementReadKind kind = BravelyEntitlementReadKind.AccessState,
+        BravelyEntitlementReadKind kind = BravelyEntitlementReadKind.Foreground,
         CancellationToken ct = default)
         => manager.GetAccessStateAsync(kind, ct);
 

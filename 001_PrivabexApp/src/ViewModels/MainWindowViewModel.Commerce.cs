@@ -130,7 +130,7 @@ public sealed partial class MainWindowViewModel
                         // Access is re-read only when the pass came back active, so an inactive or
                         // null pass keeps the earlier state, and the check below then decides.
                         await account.GetAccessStateAsync(
-                            BravelyEntitlementReadKind.SenseRevalidate).ConfigureAwait(false);
+                            BravelyEntitlementReadKind.Confirmation).ConfigureAwait(false);
                         await UiDispatcher.InvokeAsync(RaiseProState).ConfigureAwait(false);
                     }
                 }
@@ -390,18 +390,18 @@ public sealed partial class MainWindowViewModel
     // instant gateway answer first (proven now), so sign-in, the consent shortcut, and the
     // unreachable screen never wait behind the StoreKit run; Launch only ever routes on what
     // StoreKit itself confirms (PROCON22 decision 1).
-    private async Task<BravelyAccount.Onboarding.AccessState> ResolveAccessAsync()
+    private async Task<AccessState> ResolveAccessAsync()
     {
         // With no account this returns Unknown without touching _access.
         var account = _account;
         if (account == null)
         {
-            return BravelyAccount.Onboarding.AccessState.Unknown;
+            return AccessState.Unknown;
         }
 
         try
         {
-            _access = await account.GetAccessStateAsync(BravelyEntitlementReadKind.SenseRevalidate)
+            _access = await account.GetAccessStateAsync(BravelyEntitlementReadKind.Confirmation)
                 .ConfigureAwait(false);
         }
         catch (Exception ex)
@@ -497,7 +497,7 @@ public sealed partial class MainWindowViewModel
         }
 
         // A follow-up is scheduled only when this activation actually started a read.
-        if (WatchTrialAccess(BravelyEntitlementReadKind.SenseRevalidate))
+        if (WatchTrialAccess(BravelyEntitlementReadKind.Confirmation))
         {
             FollowUpTheResume();
         }
@@ -542,7 +542,7 @@ public sealed partial class MainWindowViewModel
                         Screen, account.AccessState.Kind);
                     if (watching)
                     {
-                        WatchTrialAccess(BravelyEntitlementReadKind.SenseRevalidate);
+                        WatchTrialAccess(BravelyEntitlementReadKind.Confirmation);
                     }
                 });
                 // The follow-ups stop at the first moment watching no longer applies, such as a
@@ -696,7 +696,7 @@ public sealed partial class MainWindowViewModel
             return;
         }
 
-        _ = WatchTrialAccess(BravelyEntitlementReadKind.Sense);
+        _ = WatchTrialAccess(BravelyEntitlementReadKind.Foreground);
     }
 
     // Returns whether a watch read actually started: the resume path only follows up on reads it
@@ -778,6 +778,6 @@ public sealed partial class MainWindowViewModel
         }
 
         // With no account, the counter reports Unknown access.
-        return flow.TryEmitAppLandedAsync(_account?.AccessState ?? BravelyAccount.Onboarding.AccessState.Unknown);
+        return flow.TryEmitAppLandedAsync(_account?.AccessState ?? AccessState.Unknown);
     }
 }

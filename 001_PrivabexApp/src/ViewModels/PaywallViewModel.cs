@@ -357,7 +357,7 @@ public sealed class PaywallViewModel : ViewModelBase
 			// every anonymous start on this computer shares one key.
 			var key = "privabex:no_cc_24h:" + (account.BravelyAccountId ?? "anon");
 			var result = await account.StartTrialAsync(key).ConfigureAwait(false);
-			var access = await account.GetAccessStateAsync(BravelyEntitlementReadKind.PurchaseActivation)
+			var access = await account.GetAccessStateAsync(BravelyEntitlementReadKind.ActivationPoll)
 				.ConfigureAwait(false);
 			var kind = access.Kind;
 			// The computer's snapshot is refreshed before the UI unlocks, so the app opens against
@@ -676,7 +676,7 @@ public sealed class PaywallViewModel : ViewModelBase
 			await account.RefreshIsProAsync();
 			await entitlements.RefreshAsync();
 
-			var access = await account.GetAccessStateAsync(BravelyEntitlementReadKind.SettingsVoice)
+			var access = await account.GetAccessStateAsync(BravelyEntitlementReadKind.Confirmation)
 				.ConfigureAwait(false);
 
 			await UiDispatcher.InvokeAsync(() =>
