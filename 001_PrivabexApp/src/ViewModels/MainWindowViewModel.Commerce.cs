@@ -44,7 +44,7 @@ public sealed partial class MainWindowViewModel
             // A cancelled run returns here, and the finally block below still clears the running
             // flag. Routing and the state reload are skipped, because whatever cancelled the run
             // owns what happens next.
-            if (result.Outcome == OnboardingRunOutcome.Cancelled)
+            if (result.Outcome == OnboardingRunOutcome.Aborted)
             {
                 return;
             }
@@ -107,8 +107,8 @@ public sealed partial class MainWindowViewModel
             var state = account.AccessState.Kind;
             // The pass is requested only while access is unresolved. A resolved state skips
             // straight to the session refresh.
-            if (state is AccessStateKind.Unknown or AccessStateKind.EntitlementRequired
-                or AccessStateKind.GatewayUnreachable)
+            if (state is AccessStateKind.Unknown or AccessStateKind.Unentitled
+                or AccessStateKind.ReconnectRequired)
             {
                 try
                 {
@@ -130,7 +130,7 @@ public sealed partial class MainWindowViewModel
                         // Access is re-read only when the pass came back active, so an inactive or
                         // null pass keeps the earlier state, and the check below then decides.
                         await account.GetAccessStateAsync(
-                            BravelyEntitlementReadKind.SenseRevalidate).ConfigureAwait(false);
+                            BravelyEntitlementReadKind.Confirmation).ConfigureAwait(false);
                         await UiDispatcher.InvokeAsync(RaiseProState).ConfigureAwait(false);
                     }
                 }
@@ -146,8 +146,8 @@ public sealed partial class MainWindowViewModel
 
             // The state is read again here, because the pass request above may have changed it.
             var afterSignIn = account.AccessState.Kind;
-            if (afterSignIn is AccessStateKind.Unknown or AccessStateKind.EntitlementRequired
-                or AccessStateKind.GatewayUnreachable)
+            if (afterSignIn is AccessStateKind.Unknown or AccessStateKind.Unentitled
+                or AccessStateKind.ReconnectRequired)
             {
                 // Unresolved access must leave an operative failure path on the shell
                 // (plans/hardening-wave-one-findings.md), and Retry must arm a refresh that can
@@ -207,7 +207,7 @@ public sealed partial class MainWindowViewModel
 
         // Loading is shown first, so the paywall overlay and the old screen go away while
         // preparation awaits the network.
-        if (route == LaunchRoute.ShowOnboarding)
+        if (route == LaunchRoute.Experience)
         {
             await UiDispatcher.InvokeAsync(() =>
             {
@@ -232,7 +232,7 @@ public sealed partial class MainWindowViewModel
             return;
         }
 
-        if (route == LaunchRoute.EnterApp)
+        if (route == LaunchRoute.App)
         {
             await UiDispatcher.InvokeAsync(async () => await EnterMainAsync());
             return;
@@ -259,7 +259,7 @@ public sealed partial class MainWindowViewModel
         // a screen.
         var access = await ResolveAccessAsync().ConfigureAwait(false);
         var step = Privabex.App.Onboarding.PostExperienceRoute.For(access, freshSignIn);
-        if (step == Privabex.App.Onboarding.PostExperienceStep.None)
+        if (step == Privabex.App.Onboarding.PostExperienceStep.Hold)
         {
             await HoldForUnresolvedAccessAsync(freshSignIn).ConfigureAwait(false);
             return;
@@ -390,18 +390,18 @@ public sealed partial class MainWindowViewModel
     // instant gateway answer first (proven now), so sign-in, the consent shortcut, and the
     // unreachable screen never wait behind the StoreKit run; Launch only ever routes on what
     // StoreKit itself confirms (PROCON22 decision 1).
-    private async Task<BravelyAccount.Onboarding.AccessState> ResolveAccessAsync()
+    private async Task<AccessState> ResolveAccessAsync()
     {
         // With no account this returns Unknown without touching _access.
         var account = _account;
         if (account == null)
         {
-            return BravelyAccount.Onboarding.AccessState.Unknown;
+            return AccessState.Unknown;
         }
 
         try
         {
-            _access = await account.GetAccessStateAsync(BravelyEntitlementReadKind.SenseRevalidate)
+            _access = await account.GetAccessStateAsync(BravelyEntitlementReadKind.Confirmation)
                 .ConfigureAwait(false);
         }
         catch (Exception ex)
@@ -448,7 +448,7 @@ public sealed partial class MainWindowViewModel
             && Privabex.App.Onboarding.PrivabexOffers.OpensOffersDirectly(_account.OfferScreensNow()))
         {
             surface = MoneySurfaceKind.Offers;
-            origin = OffersOrigin.ChooserShortcut;
+            origin = OffersOrigin.Direct;
         }
 
         var money = new PaywallViewModel(
@@ -497,7 +497,7 @@ public sealed partial class MainWindowViewModel
         }
 
         // A follow-up is scheduled only when this activation actually started a read.
-        if (WatchTrialAccess(BravelyEntitlementReadKind.SenseRevalidate))
+        if (WatchTrialAccess(BravelyEntitlementReadKind.Confirmation))
         {
             FollowUpTheResume();
         }
@@ -542,7 +542,7 @@ public sealed partial class MainWindowViewModel
                         Screen, account.AccessState.Kind);
                     if (watching)
                     {
-                        WatchTrialAccess(BravelyEntitlementReadKind.SenseRevalidate);
+                        WatchTrialAccess(BravelyEntitlementReadKind.Confirmation);
                     }
                 });
                 // The follow-ups stop at the first moment watching no longer applies, such as a
@@ -696,7 +696,7 @@ public sealed partial class MainWindowViewModel
             return;
         }
 
-        _ = WatchTrialAccess(BravelyEntitlementReadKind.Sense);
+        _ = WatchTrialAccess(BravelyEntitlementReadKind.Foreground);
     }
 
     // Returns whether a watch read actually started: the resume path only follows up on reads it
@@ -725,7 +725,7 @@ public sealed partial class MainWindowViewModel
             _access = await account.GetAccessStateAsync(kind).ConfigureAwait(false);
             // The Trial-to-Pro change is only logged here. The redraw below is what takes the chip
             // down.
-            if (before == AccessStateKind.TrialActive && _access.Kind == AccessStateKind.Pro)
+            if (before == AccessStateKind.TrialActive && _access.Kind == AccessStateKind.Entitled)
             {
                 // A purchase that landed while no offers window was open: the gate closes here
                 // rather than at this screen — no blocker stands for it
@@ -764,7 +764,7 @@ public sealed partial class MainWindowViewModel
             return;
         }
 
-        ShowMoney(MoneySurfaceKind.Offers, OffersOrigin.ExpiredChipClick);
+        ShowMoney(MoneySurfaceKind.Offers, OffersOrigin.Chip);
     }
 
     // Fired once per launch from every route that shows the app (docs/plans/onboarding.md §4.6):
@@ -778,6 +778,6 @@ public sealed partial class MainWindowViewModel
         }
 
         // With no account, the counter reports Unknown access.
-        return flow.TryEmitAppLandedAsync(_account?.AccessState ?? BravelyAccount.Onboarding.AccessState.Unknown);
+        return flow.TryEmitAppLandedAsync(_account?.AccessState ?? AccessState.Unknown);
     }
 }
