@@ -42,8 +42,7 @@ public sealed class BravelyProviderButtonStyle
 
     private string WithAlpha(double opacity)
     {
-        var c = GtkUi.Rgba(Accent);
-        return string.Format(CultureInfo.InvariantCulture, "rgba({0},{1},{2},{3:0.##})",
-            (int)Math.Round(c.Red * 255), (int)Math.Round(c.Green * 255), (int)Math.Round(c.Blue * 255), opacity);
+        var (_, r, g, b) = GtkUi.Channels(Accent);
+        return string.Format(CultureInfo.InvariantCulture, "rgba({0},{1},{2},{3:0.##})", r, g, b, opacity);
     }
 }

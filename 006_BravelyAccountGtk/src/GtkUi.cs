@@ -6,7 +6,7 @@ using System.Text;
 namespace BravelyAccountGtk;
 
 /// <summary>Small GTK helpers shared by the account screens and the host app.</summary>
-public static class GtkUi
+public static partial class GtkUi
 {
     /// <summary>
     /// Passed to GirCore's <c>params ConstructArgument[]</c> constructors, so a subclass or a plain
@@ -80,7 +80,7 @@ public static class GtkUi
         return luminance < Math.Sqrt(1.05 * 0.05) - 0.05;
     }
 
-    static (byte A, byte R, byte G, byte B) Channels(string hex)
+    internal static (byte A, byte R, byte G, byte B) Channels(string hex)
     {
         string s = hex.Trim().TrimStart('#');
         uint v = uint.Parse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
