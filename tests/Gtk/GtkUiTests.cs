@@ -33,7 +33,7 @@ public sealed class GtkUiTests
     }
 
     [TestMethod]
-    public async Task UiDispatcher_RunsInlineOnUiThreadAndQueuesFromAnother()
+    public void UiDispatcher_RunsInlineOnUiThreadAndQueuesFromAnother()
     {
         var queued = new ConcurrentQueue<Action>();
         UiDispatcher.Initialize(queued.Enqueue);
@@ -43,7 +43,9 @@ public sealed class GtkUiTests
         Assert.AreEqual(1, runs);
         Assert.IsTrue(queued.IsEmpty);
 
-        await Task.Run(() => UiDispatcher.Post(() => runs++));
+        var other = new Thread(() => UiDispatcher.Post(() => runs++));
+        other.Start();
+        other.Join();
         Assert.AreEqual(1, runs);
         Assert.IsTrue(queued.TryDequeue(out var pending));
         pending();
