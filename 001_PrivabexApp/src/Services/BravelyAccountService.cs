@@ -2,7 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using BravelyAccount;
-using BravelyAccount.OAuthClient;
+using static BravelyAccount.OAuthClient;
 using BravelyAccount.Onboarding;
 using BravelyAccount.Offer;
 using Privabex.App.Logging;
@@ -316,7 +316,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
         if (!IsSignedIn) return false;
         try
         {
-            await manager.GetEntitlementsAsync(forceRefresh: true, ct, BravelyEntitlementReadKind.ActiveHotPath)
+            await manager.GetEntitlementsAsync(forceRefresh: true, ct, BravelyEntitlementReadKind.Foreground)
                 .ConfigureAwait(false);
             return HasAppAccess;
         }
@@ -331,7 +331,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
 
     /// <summary>The uniform access signal: true ONLY for an in-force Pro or an active Trial.</summary>
     public bool HasAppAccess => manager.AccessState.Kind is
-        AccessStateKind.Pro or AccessStateKind.TrialDaysLeft;
+        AccessStateKind.Entitled or AccessStateKind.TrialActive;
 
     /// <summary>Whether the last entitlement read resolved real data (vs a non-adverse miss).</summary>
     public bool LastEntitlementReadResolved => manager.LastEntitlementReadResolved;
@@ -387,7 +387,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
 
     /// <summary>Bravely access-state intent, delegated to the library.</summary>
     public Task<AccessState> GetAccessStateAsync(
-        BravelyEntitlementReadKind kind = BravelyEntitlementReadKind.AccessState,
+        BravelyEntitlementReadKind kind = BravelyEntitlementReadKind.Foreground,
         CancellationToken ct = default)
         => manager.GetAccessStateAsync(kind, ct);
 
@@ -418,7 +418,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
         string? context = null,
         CancellationToken ct = default)
         => manager.RequestDownloadEmailAsync(
-            desktop == DesktopPlatform.Unknown ? null : desktop.TargetPlatformValue(),
+            desktop == DesktopPlatform.Unspecified ? null : desktop.TargetPlatformValue(),
             context, target, ct);
 
     /// <summary>Create a Paddle checkout for the given plan key AND open it in the system browser.
@@ -627,7 +627,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
             {
                 case BravelyLogLevel.Error: AppLog.Error("bravely-account", message); break;
                 case BravelyLogLevel.Warning: AppLog.Warn("bravely-account", message); break;
-                case BravelyLogLevel.Information: AppLog.Info("bravely-account", message); break;
+                case BravelyLogLevel.Info: AppLog.Info("bravely-account", message); break;
                 default: AppLog.Debug("bravely-account", message); break;
             }
         });
