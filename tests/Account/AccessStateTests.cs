@@ -91,4 +91,16 @@ public sealed class AccessStateTests
         Assert.AreEqual(AccessStateKind.OnboardingPass, AccessState.Derive(inputs).Kind);
         Assert.AreEqual(AccessStateKind.Unentitled, AccessState.Derive(inputs with { Now = Now.AddHours(1) }).Kind);
     }
+
+    [TestMethod]
+    public void ResolveTrial_KeepsATrustedTrialAgainstOlderEvidenceOnly()
+    {
+        var running = new TrialStatus { Active = true, Kind = "no_cc_24h", StartedAt = Now.AddHours(-1), ExpiresAt = Now.AddHours(23) };
+        var older = running with { Active = false, StartedAt = Now.AddHours(-3) };
+
+        Assert.AreSame(running, BravelyAccountManager.ResolveTrial(null, running, null, Now));
+        Assert.AreSame(running, BravelyAccountManager.ResolveTrial(running, null, Now.AddHours(-2), Now));
+        Assert.AreSame(running, BravelyAccountManager.ResolveTrial(running, older, Now.AddHours(-2), Now));
+        Assert.AreSame(older, BravelyAccountManager.ResolveTrial(running, older, Now, Now));
+    }
 }
