@@ -516,33 +516,6 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
 
     // An older version of TryRefreshSessionOutOfBandAsync; the public one in
     // BravelyAccountManager.6.cs stands.
-#if BRAVELY_OTHER_VERSION
-    private async Task<bool> TryRefreshSessionOutOfBandAsync(CancellationToken ct)
-    {
-        // ownsEnding is true, so a refresh that fails hard may end the session from here.
-        try { return await RefreshAsync(Account?.BravelyAccountId, ownsEnding: true, ct).ConfigureAwait(false); }
-        catch (OperationCanceledException) { throw; }
-        catch (Exception ex) when (IsRefreshOutageFailure(ex))
-        {
-            TransientRefreshFailure = true;
-            return false;
-        }
-        catch (BravelyApiException ex)
-        {
-            BravelyLog.Handled(logger, BravelyLogLevel.Info,
-                "session.out_of_band_refresh_refused", "/api/session/refresh",
-                ex, $"status={ex.StatusCode};hard={RefreshFailure.IsHard(ex)}");
-            return false;
-        }
-        catch (Exception ex)
-        {
-            BravelyLog.Handled(logger, BravelyLogLevel.Info,
-                "session.out_of_band_refresh_refused", "/api/session/refresh", ex, "process_state");
-            return false;
-        }
-    }
-
-#endif
 
     /// <summary>
     /// Account-level entitlements.
@@ -664,19 +637,6 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
     }
 
     // An older version of HasEntitlementAsync; the one in TaldaToManager.2.cs stands.
-#if BRAVELY_OTHER_VERSION
-    /// <summary>
-    /// Convenience lookup against the just-fetched entitlement (or cached, when
-    /// the network was skipped). Calling this triggers one network read on cold
-    /// cache.
-    /// </summary>
-    public async Task<bool> HasEntitlementAsync(string lookupKey, CancellationToken ct = default)
-    {
-        var list = await GetEntitlementsAsync(false, ct).ConfigureAwait(false);
-        return EntitlementCache.ContainsEntitlement(list, lookupKey);
-    }
-
-#endif
 
     /// <summary>
     /// Get an app-data token for the current session. The host app passes this Bearer

@@ -80,18 +80,6 @@ public sealed record TrialEnvelopeWire(
 
 // Another version's onboarding-pass wire; Internal/OnboardingPassWire.cs holds the one AuthClient
 // sends and reads, so these two stay out of the build.
-#if BRAVELY_OTHER_VERSION
-public sealed record OnboardingPassRequest(string AppSlug, string Email);
-
-/// <summary>
-/// Pass id and the two status strings are all optional. A response may carry only one of them.
-/// </summary>
-public sealed record OnboardingPassWire(
-    bool Ok,
-    string? OnboardingPassId,
-    string? AlreadyCompleted,
-    string? AlreadyIssued);
-#endif
 
 /// <summary>
 /// The onboarding pass the server issued (POST /api/onboarding/pass, or the snapshot's
