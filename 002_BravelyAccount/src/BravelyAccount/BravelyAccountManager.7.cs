@@ -56,7 +56,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
         introEligibilityHistory = new IntroEligibilityHistory(bounded);
         stateMachine = new ActivationStateMachine();
         offerSetup = new OfferSetupStore(FetchOfferSetupAsync, config.AppSlug, config.Platform, config.LibVersion);
-        journey = new Lazy<BravelyJourney>(() => new BravelyJourney(SendJourneyEvent));
+        journey = new Lazy<BravelyJourney>(() => new BravelyJourney(SendJourneyEvent) { OfferSetup = offerSetup });
         verdict = new BravelyAccessVerdict();
         lifetime = new CancellationTokenSource();
         disposing = new CancellationTokenSource();
