@@ -71,6 +71,7 @@ public static class AccountEndpoints
         app.MapPost("/api/analytics/events", (HttpRequest req, AccountState state) => KeepAsync(req, state, "analytics"));
         app.MapPost("/api/app-events", (HttpRequest req, AccountState state) => KeepAsync(req, state, "app-events"));
         app.MapPost("/diagnostics", (HttpRequest req, AccountState state) => KeepAsync(req, state, "diagnostics"));
+        app.MapPost("/api/errors", (HttpRequest req, AccountState state) => KeepAsync(req, state, "errors"));
 
         app.MapGet("/checkout/{id}", (string id) => Page("Checkout",
             "This stand-in takes no payment, and nothing is granted here. Return to the app."));

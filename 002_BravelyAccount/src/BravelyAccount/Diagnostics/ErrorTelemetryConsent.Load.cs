@@ -8,7 +8,7 @@ public sealed partial class ErrorTelemetryConsent
     /// Loads the record with whether it was stored and its stored bytes (for a compare-and-update).
     /// A missing record reads as defaults for a user's choice, otherwise only once a probe proves
     /// the store works and holds nothing; else it throws, so telemetry stays off. An unreadable
-    /// record throws, unless a user's choice sets it aside and starts from defaults.
+    /// record throws, unless a user's choice sets it aside (or finds it replaced) and goes on from there.
     /// </summary>
     private async Task<(ConsentRecord, bool, byte[]?)> LoadWithAbsenceLockedAsync(CancellationToken ct,
         bool forUserChoice = false, bool setAsideUnreadable = true)
@@ -18,10 +18,17 @@ public sealed partial class ErrorTelemetryConsent
         {
             bytes = await storage.GetSecretAsync(StorageKey, ct).ConfigureAwait(false);
         }
-        catch (BravelyStorageUnreadableException) when (forUserChoice && setAsideUnreadable && storage is IBravelySetAsideStorage setAside)
+        catch (BravelyStorageUnreadableException) when (forUserChoice && setAsideUnreadable)
         {
-            if ((await setAside.SetAsideUnreadableAsync(new Cas<string>(StorageKey), ct).ConfigureAwait(false)).Count == 0) throw;
-            return (new ConsentRecord(), false, null);
+            var resolved = storage switch
+            {
+                SuccessorView view => (await view.SetAsideOrSupersedeAsync(new Cas<string>(StorageKey), ct).ConfigureAwait(false)).Resolved.Count,
+                IBravelySetAsideStorage setAside => (await setAside.SetAsideUnreadableAsync(new Cas<string>(StorageKey), ct).ConfigureAwait(false)).Count,
+                _ => 0,
+            };
+            if (resolved == 0) throw;
+            // Set aside reads as absent; superseded reads as what replaced it.
+            bytes = await storage.GetSecretAsync(StorageKey, ct).ConfigureAwait(false);
         }
         if (bytes != null)
             return (JsonSerializer.Deserialize(bytes, ConsentJsonContext.Default.ConsentRecord)
