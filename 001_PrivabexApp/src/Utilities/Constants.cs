@@ -69,11 +69,12 @@ namespace Privabex.App.Utilities
         public static class Identity
         {
             /// <summary>
-            /// PRIVABEX_IDENTITY_URL, when set, takes the place of an identity address's host (a
-            /// stand-in on this machine); the path and query stay. Unset, the address stands.
+            /// PRIVABEX_IDENTITY_URL, read as the account library reads it, takes the place of an
+            /// identity address's host (a stand-in on this machine); the path and query stay. Unset,
+            /// the address stands.
             /// </summary>
-            public static string At(string url) => Environment.GetEnvironmentVariable("PRIVABEX_IDENTITY_URL") is { Length: > 0 } b
-                ? new Uri(new Uri(b), new Uri(url).PathAndQuery).ToString() : url;
+            public static string At(string url) => BravelyAccount.BravelyConfig.IdentityUrlOverride() is { } b
+                ? new Uri(b, new Uri(url).PathAndQuery).ToString() : url;
 
             public const string AppSlug = "privabex";
             public static readonly string EntitlementsUrl = At("https://identity.vendor.example/api/entitlements");
