@@ -200,7 +200,7 @@ public sealed class BravelyGtkOnboardingHost : IOnboardingHost
             };
             row.Append(button);
         }
-        row.Visible = RequestDownloadEmailForPlatformAsync is not null;
+        row.Visible = step.OffersDownloadEmail && RequestDownloadEmailForPlatformAsync is not null;
         card.Append(row);
         card.Append(status);
     }
