@@ -66,7 +66,7 @@ public static class EditorFields
     /// number with the meridiem half on its own <see cref="Am"/>/<see cref="Pm"/> toggle.
     /// </summary>
     public static int PickerHour(int hour24, bool use24Hour) =>
-        use24Hour ? Math.Clamp(hour24, 0, 23) : TimeFormat.To12Hour(hour24).Hour;
+        use24Hour ? Math.Clamp(hour24, 0, 23) : TimeFormat.To12Hour(hour24).Hour12;
 
     /// <summary>The 24-hour value a picker setting stands for, with the toggle switching between the clock faces.</summary>
     public static int Hour24(int pickerHour, bool use24Hour, bool isPm) =>

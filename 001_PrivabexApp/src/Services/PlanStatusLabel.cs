@@ -19,10 +19,10 @@ public static class PlanStatusLabel
         if (access == AccessStateKind.TrialActive)
             return OnboardingCopy.ChipText(remaining);
 
-        // A store trial shows its end date only while it is active, monthly or yearly, and still
+        // A store trial shows its end date only while it is an active store trial, still
         // in the future; anything else falls through to Active.
         if (trial is { Active: true, ExpiresAt: { } expires } && trial.KindValue is
-            BravelyAccount.BravelyTrialKind.Monthly or BravelyAccount.BravelyTrialKind.Yearly
+            BravelyAccount.BravelyTrialKind.StoreIntro
             && expires > now)
         {
             // The end date is shown in local time with the given culture, falling back to the

@@ -30,7 +30,7 @@ public static class ProjectTagAutocomplete
         var suggestions = listable
             .Where(p => canAdd?.Invoke(p) ?? true)
             .Where(p => q.Length == 0 || (p.Name ?? string.Empty).Contains(q, StringComparison.OrdinalIgnoreCase))
-            .Select(p => new ProjectTagSuggestion(p.Id, p.Name ?? string.Empty, ProjectAppearance.EmojiForIcon(p.Icon)))
+            .Select(p => new ProjectTagSuggestion(p.Id, p.Name ?? string.Empty, ProjectAppearance.EmojiForIcon(p.Icon), false))
             .ToList();
 
         // Case-insensitive: no create row when the typed text already names a

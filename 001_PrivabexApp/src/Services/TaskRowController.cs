@@ -139,7 +139,7 @@ public sealed class TaskRowController
         // and project reflect edits made since the row's copy was taken.
         var t = _data.LocateTask(task.Id)?.Task ?? task;
         return TaskRowMenu.Build(
-            t.IsCompleted, canComplete: true, PermissionsFor(t), t.Priority, t.ProjectId,
+            t.IsCompleted, pointer: true, PermissionsFor(t), t.Priority, t.ProjectId,
             MoveTargets(), columns, currentColumn);
     }
 

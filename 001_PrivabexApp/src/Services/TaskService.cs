@@ -383,6 +383,31 @@ public sealed partial class TaskService
         => DuplicateAsync(_data.LocateTask(task.Id)?.Task ?? task, "row", ct);
 
     /// <summary>
+    /// Duplicate <paramref name="task"/> as given (TaskOps.Duplicate): the copy lands at the end
+    /// of its project's list and counts as a new task, under the ADD right of a shared project.
+    /// <paramref name="surface"/> names where the duplicate was asked for.
+    /// </summary>
+    public async Task DuplicateAsync(TLTask task, string surface, CancellationToken ct = default)
+    {
+        var now = DateTimeOffset.UtcNow;
+        var shared = _data.SharedProjectIdForProject(task.ProjectId);
+        if (shared is not null && !CanAdd(shared))
+        {
+            Refuse(RefusedWriteMessage.Add);
+            return;
+        }
+        var (copy, _) = TaskOps.Duplicate(task, NextSortOrder(task.ProjectId), now, shared);
+        // The creator is stamped before the write is built, as CreateAsync does.
+        if (shared is not null) StampCreator(copy, shared);
+        var ops = new List<SyncOp>(TaskOps.Create(copy, shared));
+        AddStats(ops, StatsIncrements.Created(1, now));
+        ops.AddRange(_activity.OpsFor(shared, null, copy, ActivityEvents.TaskAction.Added, now));
+        await Mutate(ops, ct).ConfigureAwait(false);
+        ViewsTelemetry.Track("task_duplicated", new Dictionary<string, object> { ["surface"] = surface });
+        TaskCreated?.Invoke(copy);
+    }
+
+    /// <summary>
     /// Move across the project ⇄ shared-list boundary: write the destination tree's
     /// record, then remove the source. Two guards: the ADD right on the destination
     /// and the EDIT right on the source. False when refused, also when the server
@@ -927,7 +952,7 @@ public sealed partial class TaskService
         // Rows the store does not know are dropped; if none are left, no telemetry is recorded and
         // nothing is sent.
         if (ops.Count == 0) return Task.CompletedTask;
-        ViewsTelemetry.Track("task_reordered", new()
+        ViewsTelemetry.Track("task_reordered", new Dictionary<string, object>
         {
             ["surface"] = surface,
             ["renumbered"] = plan.Renumbered,

@@ -15,7 +15,8 @@ public sealed class DailySlotViewModel : ViewModelBase
     private readonly NotificationSettingsViewModel _owner;
     private bool _enabled;
     private int _minuteOfDay;
-    private List<int> _timeMinutes = new(), _timeChoices = new();
+    private List<int> _timeMinutes = new();
+    private List<string> _timeChoices = new();
 
     internal DailySlotViewModel(NotificationSettingsViewModel owner, DailySlot slot, bool use24Hour)
     {

@@ -9,9 +9,6 @@ using Privabex.Sync.Models;
 
 namespace Privabex.App.ViewModels;
 
-/// <summary>Top segment of a project page, and the rail icon that opens it.</summary>
-public enum ProjectPageTab { Tasks, Notes, Activity }
-
 public sealed partial class ProjectDetailViewModel : ViewModelBase, IDisposable, ITaskRowHost
 {
     private readonly PrivabexDataService _data;
@@ -390,7 +387,7 @@ public sealed partial class ProjectDetailViewModel : ViewModelBase, IDisposable,
     private Task PersistColumn(TLTask task, string columnKey)
     {
         task.KanbanColumn = columnKey;
-        return _tasks.UpdateAsync(task, checkDiscard: false);
+        return _tasks.UpdateAsync(task);
     }
 
     public void Refresh()
@@ -554,7 +551,7 @@ public sealed partial class ProjectDetailViewModel : ViewModelBase, IDisposable,
     {
         if (!CanReorder || task.IsCompleted) return Task.CompletedTask;
         var plan = ManualOrder.PlanStep(ActiveOrder(), task.Id, delta);
-        return plan.IsEmpty ? Task.CompletedTask : _tasks.ApplyReorderAsync(plan, source: "project_list");
+        return plan.IsEmpty ? Task.CompletedTask : _tasks.ApplyReorderAsync(plan, surface: "project_list");
     }
 
     /// <summary>Drag commit: place the dragged row among the active tasks at
@@ -569,7 +566,7 @@ public sealed partial class ProjectDetailViewModel : ViewModelBase, IDisposable,
         if (!order.Any(r => string.Equals(r.Id, movedId, StringComparison.Ordinal))) return Task.CompletedTask;
         var plan = ManualOrder.PlanDrop(order, movedId,
             Math.Clamp(targetIndex, 0, order.Count));
-        return plan.IsEmpty ? Task.CompletedTask : _tasks.ApplyReorderAsync(plan, source: "project_list");
+        return plan.IsEmpty ? Task.CompletedTask : _tasks.ApplyReorderAsync(plan, surface: "project_list");
     }
 
     /// <summary>
@@ -601,6 +598,9 @@ public sealed partial class ProjectDetailViewModel : ViewModelBase, IDisposable,
             Refresh();
         }
     }
+
+    /// <summary>Whether a sort or a priority filter is set (what <see cref="ClearFilter"/> clears).</summary>
+    public bool IsFilterActive => _sort != ProjectSort.Manual || _priorityFilter != null;
 
     /// <summary>Clear the sort and the priority filter.</summary>
     public void ClearFilter()
@@ -774,7 +774,7 @@ public sealed partial class ProjectDetailViewModel : ViewModelBase, IDisposable,
             if (!_completedExpanded)
             {
                 Tasks.Add(TaskItemViewModel.HeaderRow(header, TaskSectionKind.Completed,
-                    onGroupTap: () => ToggleCompleted()));
+                    null, () => ToggleCompleted()));
             }
             else
             {
@@ -815,7 +815,7 @@ public sealed partial class ProjectDetailViewModel : ViewModelBase, IDisposable,
     private TaskItemViewModel Row(TLTask t)
     {
         var item = new TaskItemViewModel(t,
-            complete: v => _ = _tasks.ToggleCompleteAsync(v.Model));
+            onToggleComplete: v => _ = _tasks.ToggleCompleteAsync(v.Model));
         // The page is the project, so no row shows a project badge.
         var name = IsInboxPage ? "Inbox" : string.IsNullOrEmpty(_project.Name) ? "Project" : _project.Name;
         item.ProjectName = name;
@@ -1119,7 +1119,7 @@ public sealed partial class ProjectDetailViewModel : ViewModelBase, IDisposable,
         var plan = ManualOrder.PlanInsert(rows, new OrderedRow(dragging.Id, dragging.SortOrder),
             Math.Clamp(targetIndex, 0, rows.Count));
         return plan.IsEmpty ? Task.CompletedTask
-            : _tasks.ApplyReorderAsync(plan, source: "kanban_column");
+            : _tasks.ApplyReorderAsync(plan, surface: "kanban_column");
     }
 
     /// <summary>

@@ -23,4 +23,12 @@ public enum NewProjectFriendState
     Adding,
     Added,
 }
+
+/// <summary>Top segment of a project page, and the rail icon that opens it.</summary>
+public enum ProjectPageTab
+{
+    Tasks,
+    Notes,
+    Activity,
+}
 #endregion

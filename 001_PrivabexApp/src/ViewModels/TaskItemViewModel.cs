@@ -131,6 +131,9 @@ public sealed partial class TaskItemViewModel : ViewModelBase
 
     public bool HasDueDate => _task.DueDate.HasValue;
 
+    /// <summary>A priority is set and the task is not done.</summary>
+    private bool HasPriorityStyle => _task.Priority is not null && !_task.IsCompleted;
+
     /// <summary>
     /// Zero unless HasPriorityStyle holds; Low and any other priority share the smallest tint.
     /// </summary>

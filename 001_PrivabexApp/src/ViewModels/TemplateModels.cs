@@ -67,7 +67,7 @@ public sealed class TemplateEditorModel : ViewModelBase
             (existing?.Items ?? new List<TemplateItem>())
             .Select((item, index) => (item, index))
             .OrderBy(x => x.item.SortOrder).ThenBy(x => x.index)
-            .Select(x => new SubtaskEditItem(x.item.Id, x.item.Title)));
+            .Select(x => new SubtaskEditItem(x.item.Id, x.item.Title, false)));
         Checklist = new ChecklistModel(Items);
         Items.CollectionChanged += (_, _) => OnPropertyChanged(nameof(ItemsHeader));
 
