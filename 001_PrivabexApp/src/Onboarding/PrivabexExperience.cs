@@ -88,7 +88,7 @@ public static class PrivabexExperience
             "Turn Upcoming on and Today also shows the days ahead, as far out as you like. Settings is where you choose how many days that is."),
 
         BravelyAccount.Onboarding.ExperienceStep.CrossDevice(StepAnyDevice, "Check it on any device",
-            CrossDeviceTarget.AnyNonThisWindowsDevice, AnyDeviceContext, true,
+            CrossDeviceTarget.Mobile, AnyDeviceContext, true,
             AnyDeviceDetail),
     };
 }

@@ -406,7 +406,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
 
     /// <summary>Bravely "email download links to me", via the library's intent.</summary>
     public Task<DownloadEmailResult> RequestDownloadEmailAsync(
-        string? context = null, CrossDeviceTarget target = CrossDeviceTarget.CrossPlatform, CancellationToken ct = default)
+        string? context = null, CrossDeviceTarget target = CrossDeviceTarget.Desktop, CancellationToken ct = default)
         => manager.RequestDownloadEmailAsync(null, context, target, ct);
 
     /// <summary>Same as <see cref="RequestDownloadEmailAsync(string?,CrossDeviceTarget,CancellationToken)"/>,
@@ -414,7 +414,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
     /// platform. An unknown platform falls through to the server default.</summary>
     public Task<DownloadEmailResult> RequestDownloadEmailAsync(
         DesktopPlatform desktop,
-        CrossDeviceTarget target = CrossDeviceTarget.CrossPlatform,
+        CrossDeviceTarget target = CrossDeviceTarget.Desktop,
         string? context = null,
         CancellationToken ct = default)
         => manager.RequestDownloadEmailAsync(
