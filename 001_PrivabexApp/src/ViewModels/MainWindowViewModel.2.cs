@@ -527,7 +527,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, ITaskRowHost
                 openNote: OpenNote,
                 // Re-resolved at call time, so a row controller set up later is picked up.
                 rows: () => Rows,
-                activityButton: t => CreateListRow(t, allowActivity: true));
+                makeRow: t => CreateListRow(t, spansProjects: true));
 
     /// <summary>Raised when a note is opened, for the notes list that holds it.</summary>
     public event Action<TLNote>? NoteOpenRequested;

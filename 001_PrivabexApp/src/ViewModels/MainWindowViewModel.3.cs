@@ -99,7 +99,7 @@ namespace Privabex.App.ViewModels
             // The freshest copy of the task is used when it can still be found; otherwise the
             // editor's own model is reopened.
             var task = _data?.LocateTask(open.Model.Id)?.Task ?? open.Model;
-            OpenTaskEditor(task);
+            OpenTaskEditor(task, isNew: false);
         }
 
         /// <summary>The lists offered as a task's move targets; none when the task's list does not allow moving.</summary>
@@ -108,7 +108,7 @@ namespace Privabex.App.ViewModels
             var data = _data; var tasks = _tasksSvc;
             if (data is null || tasks is null) { return System.Array.Empty<Project>(); }
 
-            if (!SharedPermissionGate.Allows(SharedControl.MoveToProject, tasks.PermissionsFor(task), isNew: false)) { return System.Array.Empty<Project>(); }
+            if (!SharedPermissionGate.Allows(SharedControl.MoveToProject, tasks.PermissionsFor(task))) { return System.Array.Empty<Project>(); }
 
             return data.DestinationProjects(task.ProjectId);
         }

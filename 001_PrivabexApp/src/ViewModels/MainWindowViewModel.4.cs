@@ -612,7 +612,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, ITaskRowHost
             // A collapsed Completed section shows only its disclosure header.
             if (section.Kind == TaskSectionKind.Completed && !_settings.Views.AllTasksCompletedExpanded)
             {
-                rows.Add(TaskItemViewModel.HeaderRow(section.Header!, TaskSectionKind.Completed, expanderToggle: ToggleCompleted));
+                rows.Add(TaskItemViewModel.HeaderRow(section.Header!, TaskSectionKind.Completed, null, ToggleCompleted));
                 continue;
             }
             var first = true;

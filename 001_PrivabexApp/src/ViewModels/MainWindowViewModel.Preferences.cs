@@ -130,9 +130,8 @@ public sealed partial class MainWindowViewModel
         _reminders = new ReminderCoordinator(
             sink,
             _notificationSwitch,
-            analytics: TrackReminderEvent,
-            active: true,
-            suppressed: () => Screen == ShellScreen.Loading);
+            track: TrackReminderEvent,
+            isStartingUp: () => Screen == ShellScreen.Loading);
         _reminders.OpenRequested += OnReminderOpenRequested;
         _reminders.ShowAppRequested += RaiseWindowActivation;
 
@@ -187,7 +186,7 @@ public sealed partial class MainWindowViewModel
 
         // A change on the open task repaints the list's bell: the edited task's own row may
         // not be on screen at all.
-        editor.Reminder.ChangeSaved += (tenths, inFuture) => RepaintSavedRow(editor.Task, tenths, inFuture);
+        editor.Reminder.ChangeSaved += (tenths, inFuture) => RepaintSavedRow(editor.Model, tenths, inFuture);
 
         // An editor that has let go of its task retires its control too, and detaches the
         // control's host wiring.
