@@ -1,3 +1,4 @@
+using BravelyAccount;
 using BravelyAccount.Onboarding;
 
 namespace Privabex.App.Onboarding;

@@ -31,7 +31,7 @@ public static class LaunchHoldRule
         if (restoreOutcome is null)
             return LaunchHold.Storage;
 
-        var unreadable = restoreOutcome is RestoreOutcome.StorageUnreadable or RestoreOutcome.RestoreFailed;
+        var unreadable = restoreOutcome is RestoreOutcome.StorageUnavailable;
         // Either an unreadable restore or a holding session store keeps the launch held; both
         // clear only when neither applies.
         if (!(unreadable || sessionStorageHolding))

@@ -36,17 +36,18 @@ public static class LaunchRouteRule
 
         var paidAccess = access.Kind is AccessStateKind.Entitled or AccessStateKind.TrialActive;
 
-        // Access counts as resolved for every kind except Unresolved and Resolving, so a trial or
-        // paid launch still being fetched is not treated as settled.
+        // Access counts as resolved for every kind except Unknown, so a trial or paid launch
+        // still being fetched is not treated as settled.
         var pwDecision = new LaunchInputs(
-            firstRunCompleted: state.FirstRunCompleted,
-            isSignedIn: isSignedIn,
-            paidAccess: paidAccess,
-            developFree: false,
-            onboardingCompleted: state.OnboardingCompleted,
-            accessResolved: access.Kind is not AccessStateKind.Unknown)
-        { SessionStorageUnavailable = sessionStorageHolding };
-        var route = BravelyLaunchRouter.Route(ref pwDecision);
+            FirstRunCompleted: state.FirstRunCompleted,
+            IsSignedIn: isSignedIn,
+            IsEntitled: paidAccess,
+            OnboardingCompleted: state.OnboardingCompleted)
+        {
+            SessionStorageUnavailable = sessionStorageHolding,
+            AccessResolved = access.Kind is not AccessStateKind.Unknown,
+        };
+        var route = BravelyLaunchRouter.Route(in pwDecision);
 
         // A router hold while signed out becomes the storage hold's spinner; while signed in, the
         // account goes to the post-auth step.

@@ -34,7 +34,7 @@ public static class PrivabexOffers
     /// resolved screens.
     /// </summary>
     public static bool OpensOffersDirectly(ResolvedOfferScreens screens) =>
-        MoneySurfaceRouter.OpensOffersDirectly(MoneySurface.ConsumerApp, screens);
+        MoneySurfaceRouter.OpensOffersDirectly(MoneySurface.TrialChooser, screens);
 
     // ---------------------------------------------------------- bind facts
 

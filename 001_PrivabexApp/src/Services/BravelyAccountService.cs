@@ -5,6 +5,7 @@ using BravelyAccount;
 using static BravelyAccount.OAuthClient;
 using BravelyAccount.Onboarding;
 using BravelyAccount.Offer;
+using BravelyAccount.Internal;
 using Privabex.App.Logging;
 using Privabex.App.Utilities;
 
