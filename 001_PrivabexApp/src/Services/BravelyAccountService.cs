@@ -395,7 +395,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
     /// <summary>Client intent: explicitly request the Privabex first-run trial. The shared library
     /// owns duration and server calls; the app supplies the stable attempt key.</summary>
     public Task<TrialGrantResult> StartTrialAsync(string idempotencyKey, CancellationToken ct = default)
-        => manager.StartTrialAsync(BravelyTrialKind.FirstRun, idempotencyKey, ct: ct);
+        => manager.StartTrialAsync(BravelyTrialKind.NoCard24h, idempotencyKey, ct: ct);
 
     /// <summary>Client intent delegated to the library: request a trial extension.</summary>
     public Task<TrialExtensionResult> ExtendTrialAsync(string? idempotencyKey = null, CancellationToken ct = default)
