@@ -62,7 +62,7 @@ public sealed class DisplayNameGate
 
         var vm = new DisplayNamePromptViewModel(
             DisplayNameRule.Prefill(signInName: null, _data.AccountEmail),
-            isRequired: false,
+            isEdit: false,
             save: name => SaveAsync(name, source: "prompt"));
         // The prompt's result is passed through unchanged, so false here means the user dismissed
         // it. ConfigureAwait(true) keeps the continuation on the caller's context.
@@ -81,8 +81,8 @@ public sealed class DisplayNameGate
         }
 
         var vm = new DisplayNamePromptViewModel(
-            text: Current ?? "",
-            isRequired: true,
+            initialName: Current ?? "",
+            isEdit: true,
             save: name => SaveAsync(name, source: "settings"));
         return prompt(vm);
     }

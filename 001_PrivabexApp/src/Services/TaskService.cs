@@ -927,7 +927,7 @@ public sealed partial class TaskService
         // Rows the store does not know are dropped; if none are left, no telemetry is recorded and
         // nothing is sent.
         if (ops.Count == 0) return Task.CompletedTask;
-        ViewsTelemetry.Track("task_reordered", new()
+        ViewsTelemetry.Track("task_reordered", new Dictionary<string, object>
         {
             ["surface"] = surface,
             ["renumbered"] = plan.Renumbered,
