@@ -279,7 +279,7 @@ public static class KanbanColumns
     /// The column a task with this stored key shows under: the key itself when it is a
     /// working column of this board, otherwise the first working column.
     /// </summary>
-    private static string ShownColumn(string? stored, IReadOnlyList<string> columns, string firstWorking)
+    internal static string ShownColumn(string? stored, IReadOnlyList<string> columns, string firstWorking)
         => string.IsNullOrEmpty(stored) || stored == DoneKey || !columns.Contains(stored)
             ? firstWorking
             : stored;

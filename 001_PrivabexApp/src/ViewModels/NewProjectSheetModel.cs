@@ -56,13 +56,18 @@ public sealed class NewProjectSheetModel : ViewModelBase
             .Concat(Groups.Select(g => (g.Name, (string?)g.Id))).ToList();
         // A group id that matches no existing group is dropped, so the sheet opens under no group.
         _groupId = Groups.Any(g => g.Id == groupId) ? groupId : null;
-        Colors = new ObservableCollection<ColorSwatchViewModel>(
-            new[] { new ColorSwatchViewModel(null, null) }
-                .Concat(ProjectAppearance.Colors.Select(c => new ColorSwatchViewModel(c.Name, c.Hex))));
-        Icons = new ObservableCollection<IconChoiceViewModel>(
-            ProjectAppearance.Icons.Select(s => new IconChoiceViewModel(s)));
+        Colors = ColorChoices();
+        Icons = IconChoices();
         SyncSelection();
     }
+
+    /// <summary>No Color, then every named colour (the Project Settings sheet offers the same).</summary>
+    internal static ObservableCollection<ColorSwatchViewModel> ColorChoices() =>
+        new(new[] { new ColorSwatchViewModel(null, null) }
+            .Concat(ProjectAppearance.Colors.Select(c => new ColorSwatchViewModel(c.Name, c.Hex))));
+
+    internal static ObservableCollection<IconChoiceViewModel> IconChoices() =>
+        new(ProjectAppearance.Icons.Select(s => new IconChoiceViewModel(s)));
 
     public string Name
     {
@@ -118,18 +123,20 @@ public sealed class NewProjectSheetModel : ViewModelBase
         get => _color;
         set
         {
-            // Blank means No Color. Named colours are stored trimmed and lower case; anything else
-            // goes through the custom normaliser, which may give null.
-            var normalized = string.IsNullOrWhiteSpace(value) ? null
-                : ProjectAppearance.IsNamedColor(value) ? value.Trim().ToLowerInvariant()
-                : ProjectAppearance.NormalizeCustomColor(value);
-            if (!SetField(ref _color, normalized)) return;
+            if (!SetField(ref _color, NormalizeColor(value))) return;
             OnPropertyChanged(nameof(ColorHex));
             OnPropertyChanged(nameof(IsCustomColor));
             SyncSelection();
         }
     }
     public string? ColorHex => ProjectAppearance.HexForColor(_color);
+
+    internal static string? NormalizeColor(string? value) =>
+        // Blank means No Color. Named colours are stored trimmed and lower case; anything else
+        // goes through the custom normaliser, which may give null.
+        string.IsNullOrWhiteSpace(value) ? null
+            : ProjectAppearance.IsNamedColor(value) ? value.Trim().ToLowerInvariant()
+            : ProjectAppearance.NormalizeCustomColor(value);
     /// <summary>
     /// Named colours never start with '#', so this tells a custom hex from a named colour.
     /// </summary>
@@ -211,11 +218,18 @@ public sealed class NewProjectSheetModel : ViewModelBase
 
     private void SyncSelection()
     {
-        foreach (var icon in Icons) icon.IsSelected = string.Equals(icon.Symbol, _icon, StringComparison.Ordinal);
-        _suggested.Mark(_icon);
-        foreach (var color in Colors)
-            color.IsSelected = string.Equals(color.Name, _color, StringComparison.OrdinalIgnoreCase)
-                               || (color.IsNone && _color == null);
+        MarkSelection(Icons, _suggested, Colors, _icon, _color);
         OnPropertyChanged(nameof(IconEmoji));
+    }
+
+    /// <summary>Marks the chosen icon and colour among the choices.</summary>
+    internal static void MarkSelection(IEnumerable<IconChoiceViewModel> icons, SuggestedIconRow suggested,
+        IEnumerable<ColorSwatchViewModel> colors, string chosenIcon, string? chosenColor)
+    {
+        foreach (var icon in icons) icon.IsSelected = string.Equals(icon.Symbol, chosenIcon, StringComparison.Ordinal);
+        suggested.Mark(chosenIcon);
+        foreach (var color in colors)
+            color.IsSelected = string.Equals(color.Name, chosenColor, StringComparison.OrdinalIgnoreCase)
+                               || (color.IsNone && chosenColor == null);
     }
 }

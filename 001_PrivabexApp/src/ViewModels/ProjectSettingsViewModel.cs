@@ -53,11 +53,8 @@ public sealed class ProjectSettingsViewModel : ViewModelBase
         // A group that no longer exists reads as no group.
         _groupIndex = _groups.ToList().FindIndex(g => g.Id == project.GroupId) + 1;
 
-        Colors = new ObservableCollection<ColorSwatchViewModel>(
-            new[] { new ColorSwatchViewModel(null, null) }
-                .Concat(ProjectAppearance.Colors.Select(c => new ColorSwatchViewModel(c.Name, c.Hex))));
-        Icons = new ObservableCollection<IconChoiceViewModel>(
-            ProjectAppearance.Icons.Select(s => new IconChoiceViewModel(s)));
+        Colors = NewProjectSheetModel.ColorChoices();
+        Icons = NewProjectSheetModel.IconChoices();
         if (IsCustomColor) _customColorText = _color!;
 
         var tasksHere = _data?.TasksForProject(project.Id) ?? [];
@@ -65,7 +62,7 @@ public sealed class ProjectSettingsViewModel : ViewModelBase
         var firstWorking = KanbanColumns.FirstWorkingColumn(stored);
         Columns = new ObservableCollection<KanbanColumnEditViewModel>(stored.Select(key =>
             new KanbanColumnEditViewModel(key, KanbanColumns.DisplayTitle(key),
-                tasksHere.Count(t => !t.IsCompleted && ShownColumn(t.KanbanColumn, stored, firstWorking) == key))));
+                tasksHere.Count(t => !t.IsCompleted && KanbanColumns.ShownColumn(t.KanbanColumn, stored, firstWorking) == key))));
         Columns.CollectionChanged += (_, _) => OnColumnsChanged();
         RefreshColumnFlags();
 
@@ -133,13 +130,7 @@ public sealed class ProjectSettingsViewModel : ViewModelBase
     private string? Color
     {
         get => _color;
-        set
-        {
-            var normalized = string.IsNullOrWhiteSpace(value) ? null
-                : ProjectAppearance.IsNamedColor(value) ? value.Trim().ToLowerInvariant()
-                : ProjectAppearance.NormalizeCustomColor(value);
-            if (SetField(ref _color, normalized)) SyncSelection();
-        }
+        set { if (SetField(ref _color, NewProjectSheetModel.NormalizeColor(value))) SyncSelection(); }
     }
 
     private bool IsCustomColor => _color is not null && _color.StartsWith('#');
@@ -262,10 +253,6 @@ public sealed class ProjectSettingsViewModel : ViewModelBase
         foreach (var col in Columns) col.SetIsLastWorkingColumn(lastWorking);
     }
 
-    /// <summary>The column a task shows under: its own when on this board, else the first working one.</summary>
-    private static string ShownColumn(string? stored, IReadOnlyList<string> columns, string firstWorking)
-        => string.IsNullOrEmpty(stored) || stored == KanbanColumns.DoneKey || !columns.Contains(stored) ? firstWorking : stored;
-
     // ---- reorder ----
 
     private ProjectArrangementService? Arrange => _data is null ? null : new ProjectArrangementService(_data);
@@ -339,8 +326,7 @@ public sealed class ProjectSettingsViewModel : ViewModelBase
         }
         if (ColumnPlan() is not { } columns) return false;
         var before = SharedSettings.Fields(_project);
-        var renamed = Columns.Where(c => c.CanRename && KanbanColumns.KeyForNewColumn(c.Title) != c.Key)
-            .ToDictionary(c => c.Key, c => KanbanColumns.KeyForNewColumn(c.Title));
+        var renamed = Columns.Where(IsRenamed).ToDictionary(c => c.Key, c => KanbanColumns.KeyForNewColumn(c.Title));
         var removed = _project.KanbanColumns.Where(k => !Columns.Any(c => c.Key == k)).ToList();
 
         _project.HideFromToday = _hideFromToday;
@@ -380,7 +366,7 @@ public sealed class ProjectSettingsViewModel : ViewModelBase
         var result = new List<string>(keys.Count);
         foreach (var col in Columns)
         {
-            var key = col.CanRename ? KanbanColumns.KeyForNewColumn(col.Title) : col.Key;
+            var key = IsRenamed(col) ? KanbanColumns.KeyForNewColumn(col.Title) : col.Key;
             if (key != col.Key)
             {
                 var check = KanbanColumns.ValidateName(col.Title, result.Concat(keys.Where(k => k != col.Key)), col.Key);
@@ -396,6 +382,10 @@ public sealed class ProjectSettingsViewModel : ViewModelBase
         ColumnError = null;
         return result;
     }
+
+    /// <summary>A column whose title was edited; its new key is the typed name.</summary>
+    private static bool IsRenamed(KanbanColumnEditViewModel col) =>
+        col.CanRename && !string.Equals(col.Title, col.OriginalTitle, StringComparison.Ordinal);
 
     /// <summary>Tasks follow a renamed column; done tasks of a removed one go to the first working column.</summary>
     private async Task RefileTasksAsync(IReadOnlyList<string> columns, Dictionary<string, string> renamed, List<string> removed)
@@ -433,12 +423,5 @@ public sealed class ProjectSettingsViewModel : ViewModelBase
         return false;
     }
 
-    private void SyncSelection()
-    {
-        foreach (var icon in Icons) icon.IsSelected = string.Equals(icon.Symbol, _icon, StringComparison.Ordinal);
-        _suggested.Mark(_icon);
-        foreach (var color in Colors)
-            color.IsSelected = string.Equals(color.Name, _color, StringComparison.OrdinalIgnoreCase)
-                               || (color.IsNone && _color == null);
-    }
+    private void SyncSelection() => NewProjectSheetModel.MarkSelection(Icons, _suggested, Colors, _icon, _color);
 }
