@@ -5,6 +5,7 @@ using BravelyAccount;
 using static BravelyAccount.OAuthClient;
 using BravelyAccount.Onboarding;
 using BravelyAccount.Offer;
+using BravelyAccount.Internal;
 using Privabex.App.Logging;
 using Privabex.App.Utilities;
 
@@ -394,7 +395,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
     /// <summary>Client intent: explicitly request the Privabex first-run trial. The shared library
     /// owns duration and server calls; the app supplies the stable attempt key.</summary>
     public Task<TrialGrantResult> StartTrialAsync(string idempotencyKey, CancellationToken ct = default)
-        => manager.StartTrialAsync(BravelyTrialKind.FirstRun, idempotencyKey, ct: ct);
+        => manager.StartTrialAsync(BravelyTrialKind.NoCard24h, idempotencyKey, ct: ct);
 
     /// <summary>Client intent delegated to the library: request a trial extension.</summary>
     public Task<TrialExtensionResult> ExtendTrialAsync(string? idempotencyKey = null, CancellationToken ct = default)
@@ -406,7 +407,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
 
     /// <summary>Bravely "email download links to me", via the library's intent.</summary>
     public Task<DownloadEmailResult> RequestDownloadEmailAsync(
-        string? context = null, CrossDeviceTarget target = CrossDeviceTarget.CrossPlatform, CancellationToken ct = default)
+        string? context = null, CrossDeviceTarget target = CrossDeviceTarget.Desktop, CancellationToken ct = default)
         => manager.RequestDownloadEmailAsync(null, context, target, ct);
 
     /// <summary>Same as <see cref="RequestDownloadEmailAsync(string?,CrossDeviceTarget,CancellationToken)"/>,
@@ -414,7 +415,7 @@ public sealed class BravelyAccountService : IAsyncDisposable
     /// platform. An unknown platform falls through to the server default.</summary>
     public Task<DownloadEmailResult> RequestDownloadEmailAsync(
         DesktopPlatform desktop,
-        CrossDeviceTarget target = CrossDeviceTarget.CrossPlatform,
+        CrossDeviceTarget target = CrossDeviceTarget.Desktop,
         string? context = null,
         CancellationToken ct = default)
         => manager.RequestDownloadEmailAsync(
