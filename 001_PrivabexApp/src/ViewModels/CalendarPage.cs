@@ -178,7 +178,7 @@ public sealed class CalendarPage : ViewModelBase, ITaskRowHost
         DayRows.Clear();
         foreach (var task in visible)
         {
-            DayRows.Add(_shell.CreateListRow(task, isTodaySurface: true));
+            DayRows.Add(_shell.CreateListRow(task, spansProjects: true));
         }
 
         // These properties are computed from the fields, so each one is raised by name after a

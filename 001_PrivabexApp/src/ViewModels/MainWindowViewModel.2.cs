@@ -822,6 +822,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, ITaskRowHost
     private void ShowWelcome()
     {
         CancelAccessHold();
+        EndDataSession();
         Screen = ShellScreen.Welcome;
         StatusBanner = "";
         OverlayViewModel = null;

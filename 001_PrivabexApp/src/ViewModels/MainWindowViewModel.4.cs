@@ -581,7 +581,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase, ITaskRowHost
         };
         // Both a false result and a thrown write return false, so the caller keeps the draft
         // either way.
-        try { return await _tasksSvc.CreateAsync(task); }
+        try
+        {
+            if (!await _tasksSvc.CreateAsync(task)) return false;
+            FireFirstTaskSignal();
+            return true;
+        }
         catch (Exception ex) { AppLog.Warn("tasks", "QuickAddToProjectAsync: the write failed; the draft is kept.", ex); return false; }
     }
 

@@ -293,6 +293,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, ITaskRowHost
             ShowInboxToastIfDue(task);
         }
         ResetQuickAddBar();
+        FireFirstTaskSignal();
         return true;
 
         async Task FollowSendAsync()

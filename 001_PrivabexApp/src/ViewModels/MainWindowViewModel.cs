@@ -470,7 +470,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, ITaskRowHost
         OpenSettingsCommand = new RelayCommand(OpenSettings, () => Screen == ShellScreen.Main);
         // The command stays disabled until a task service exists, so no blank task is opened
         // without one.
-        NewTaskCommand = new RelayCommand(() => OpenTaskEditor(NewBlankTask()), () => _tasksSvc != null);
+        NewTaskCommand = new RelayCommand(() => OpenTaskEditor(NewBlankTask(), isNew: true), () => _tasksSvc != null);
         SelectTaskSubsectionCommand = new RelayCommand(p =>
         {
             // Only the three task subsections are accepted. Any other parameter is ignored and the
