@@ -1,9 +1,15 @@
+using System.Net.Http.Json;
 using BravelyAccount;
+using BravelyAccount.Onboarding;
+using Microsoft.AspNetCore.Builder;
+using Privabex.App.Services;
 using Privabex.App.Utilities;
 using Privabex.App.ViewModels;
+using Privabex.Stubs;
 
 namespace Privabex.Tests.App;
 
+/// <summary>The shell as the program composes it, against the running stand-ins.</summary>
 [TestClass]
 public sealed class MainWindowCompositionTests
 {
@@ -30,25 +36,110 @@ public sealed class MainWindowCompositionTests
         public bool OpenUrl(string url) => false;
     }
 
+    /// <summary>The first-run tour as a person who skips every step.</summary>
+    private sealed class SkippingHost : IOnboardingHost
+    {
+        public void Resize(OnboardingStepSize size) { }
+        public Task<ExperienceStepOutcome> PresentAsync(ExperienceStepContext context, CancellationToken ct) => Task.FromResult(ExperienceStepOutcome.Skipped);
+        public Task ShowSuccessBeatAsync(ExperienceStepContext context, CancellationToken ct) => Task.CompletedTask;
+        public AnchorRect? AnchorFrame(AnchorRef anchor) => null;
+        public void Dismiss() { }
+    }
+
+    private string _dir = "";
+    private WebApplication _server = null!;
+    private string _url = "";
+    private readonly Dictionary<string, string?> _savedEnv = new();
+
+    [TestInitialize]
+    public async Task StartAsync()
+    {
+        _dir = Directory.CreateTempSubdirectory("privabex-shell-").FullName;
+        _server = StubServer.Create(["0", "--Logging:LogLevel:Default=Warning"]);
+        await _server.StartAsync();
+        _url = _server.Urls.First();
+        // The library opens the sign-in address with xdg-open; here that is the stand-in browser,
+        // signing in the person PRIVABEX_STUB_USER names.
+        var repo = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(repo, "stubs", "browser", "browser"))) repo = Path.GetDirectoryName(repo)!;
+        File.CreateSymbolicLink(Path.Combine(_dir, "xdg-open"), Path.Combine(repo, "stubs", "browser", "browser"));
+        foreach (var (name, value) in new[] { ("PRIVABEX_IDENTITY_URL", _url), ("PRIVABEX_SYNC_URL", _url),
+            ("PRIVABEX_STUB_USER", "ann@example.test"), ("PATH", _dir + ":" + Environment.GetEnvironmentVariable("PATH")) })
+        {
+            _savedEnv[name] = Environment.GetEnvironmentVariable(name);
+            Environment.SetEnvironmentVariable(name, value);
+        }
+    }
+
+    [TestCleanup]
+    public async Task StopAsync()
+    {
+        foreach (var (name, value) in _savedEnv) Environment.SetEnvironmentVariable(name, value);
+        await _server.DisposeAsync();
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    /// <summary>Waits for the shell to reach a screen: the routes run on after the calls return.</summary>
+    private static async Task Reach(MainWindowViewModel vm, ShellScreen screen)
+    {
+        for (var i = 0; i < 200 && vm.Screen != screen; i++) await Task.Delay(50);
+        Assert.AreEqual(screen, vm.Screen);
+    }
+
     [TestMethod]
     public async Task AFreshSignedOutStartShowsWelcomeThenSignIn()
     {
-        var dir = Directory.CreateTempSubdirectory("privabex-shell-").FullName;
-        try
-        {
-            var vm = new MainWindowViewModel(new TestPlatform(dir));
-            await vm.InitializeAsync();
-            Assert.AreEqual(ShellScreen.Welcome, vm.Screen);
+        var vm = new MainWindowViewModel(new TestPlatform(_dir));
+        await vm.InitializeAsync();
+        Assert.AreEqual(ShellScreen.Welcome, vm.Screen);
 
-            await vm.CompleteWelcomeAsync();
-            Assert.AreEqual(ShellScreen.SignIn, vm.Screen);
-            Assert.IsInstanceOfType<SignInViewModel>(vm.OverlayViewModel);
-            Assert.IsNull(vm.HeadData, "no data session without an account");
-            Assert.IsFalse(vm.OpenSettingsCommand.CanExecute(null));
-        }
-        finally
-        {
-            Directory.Delete(dir, recursive: true);
-        }
+        await vm.CompleteWelcomeAsync();
+        Assert.AreEqual(ShellScreen.SignIn, vm.Screen);
+        Assert.IsInstanceOfType<SignInViewModel>(vm.OverlayViewModel);
+        Assert.IsNull(vm.HeadData, "no data session without an account");
+        Assert.IsFalse(vm.OpenSettingsCommand.CanExecute(null));
+    }
+
+    /// <summary>
+    /// The whole way in: a first sign-in opens the app under the tour with adding shut; after the
+    /// tour an account without a plan is offered the plans; the test's own grant lets it into
+    /// Main; a quick add lands in Today; signing out ends the data session.
+    /// </summary>
+    [TestMethod]
+    public async Task SignInPlansGrantMainAndSignOut()
+    {
+        var vm = new MainWindowViewModel(new TestPlatform(_dir));
+        await vm.InitializeAsync();
+        await vm.CompleteWelcomeAsync();
+        await ((SignInViewModel)vm.OverlayViewModel).SignInAsync(AuthProvider.Email);
+        await Reach(vm, ShellScreen.Main);
+        Assert.IsTrue(vm.ExperiencePending);
+        Assert.IsFalse(vm.QuickAddCommand.CanExecute(null));
+
+        vm.AttachOnboardingHost(new SkippingHost());
+        vm.StartPendingExperience();
+        for (var i = 0; i < 200 && vm.OverlayViewModel is not SignInViewModel; i++) await Task.Delay(50);
+        var card = (SignInViewModel)vm.OverlayViewModel;
+        Assert.IsTrue(card.IsAccountAware);
+        card.ContinueToPlans();
+        await Reach(vm, ShellScreen.Paywall);
+
+        using var http = new HttpClient { BaseAddress = new Uri(_url) };
+        (await http.PostAsJsonAsync("/test/grant", new { email = "ann@example.test", app_slug = "privabex" })).EnsureSuccessStatusCode();
+        await vm.Money!.ConfirmOnOpenAsync();
+        await Reach(vm, ShellScreen.Main);
+        Assert.IsNotNull(vm.HeadData);
+
+        vm.QuickAddText = "Buy milk today";
+        Assert.IsTrue(await vm.QuickAddAsync());
+        Assert.AreEqual(SidebarSection.Today, vm.SelectedSection);
+        Assert.IsTrue(vm.Tasks.Any(t => t.Model.Title == "Buy milk"));
+
+        vm.OpenSettingsCommand.Execute(null);
+        await Reach(vm, ShellScreen.Settings);
+        ((SettingsViewModel)vm.OverlayViewModel).SignOutCommand.Execute(null);
+        await Reach(vm, ShellScreen.SignIn);
+        Assert.IsNull(vm.HeadData);
+        Assert.AreEqual(0, vm.Tasks.Count);
     }
 }

@@ -345,7 +345,9 @@ public sealed partial class MainWindowViewModel
         var signIn = new SignInViewModel(_account, _entitlements, _analytics, _platform) { IsAccountAware = accountAware };
         signIn.SignedIn += () => _ = RouteAfterAuthAsync(true);
         signIn.AccountStackRebuildRequested += RebuildAccountStackAsync;
-        signIn.ContinueToPlansRequested += ContinueToPlans;
+        // The signed-in card's Continue goes on to the plans the access calls for (not the fresh
+        // sign-in step again, which is this page).
+        signIn.ContinueToPlansRequested += () => _ = RouteAfterExperienceAsync(false);
         _money = null;
         OnPropertyChanged(nameof(Money));
         Screen = ShellScreen.SignIn;
