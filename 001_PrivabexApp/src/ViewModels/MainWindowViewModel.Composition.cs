@@ -72,7 +72,11 @@ public sealed partial class MainWindowViewModel
     private async Task RebuildAccountStackAsync()
     {
         var old = _account;
-        if (old != null) old.EntitlementsChanged -= OnEntitlementsChanged;
+        if (old != null)
+        {
+            old.AccountChanged -= OnAccountChanged;
+            old.EntitlementsChanged -= OnEntitlementsChanged;
+        }
         BravelyAccountService? account;
         try
         {
@@ -87,6 +91,8 @@ public sealed partial class MainWindowViewModel
             account = null;
         }
 
+        // A rebuild shared with another caller is wired by that caller.
+        if (account != null && ReferenceEquals(_account, account)) return;
         _account = account;
         _entitlements = account == null ? null : new EntitlementService(account);
         _subscription = account == null ? null : new SubscriptionService(account, _entitlements);
@@ -94,6 +100,7 @@ public sealed partial class MainWindowViewModel
         _diagnostics = account == null ? null : new DiagnosticUploader(_platform, () => account.GetBasAsync());
         if (account != null)
         {
+            account.AccountChanged += OnAccountChanged;
             account.EntitlementsChanged += OnEntitlementsChanged;
             // A restored session is the same person the last sign-in named.
             if (account.IsSignedIn && account.BravelyAccountId is { } id)
@@ -112,9 +119,10 @@ public sealed partial class MainWindowViewModel
             await UiDispatcher.InvokeAsync(() => (OverlayViewModel as SignInViewModel)?.AttachAccount(account)).ConfigureAwait(false);
     }
 
-    /// <summary>An entitlement change is a landed (or lost) grant: the landing check reads it.</summary>
-    private void OnEntitlementsChanged(object? sender, EntitlementsChangedEventArgs e)
-        => UiDispatcher.Post(() => _ = OnAccessStateChangedAsync());
+    /// <summary>A new principal or entitlement is a landed (or lost) grant: the landing check reads it.</summary>
+    private void OnAccountChanged() => UiDispatcher.Post(() => _ = OnAccessStateChangedAsync());
+
+    private void OnEntitlementsChanged(object? sender, EntitlementsChangedEventArgs e) => OnAccountChanged();
 
     private async Task ResolveStartScreenAsync()
     {
@@ -304,8 +312,8 @@ public sealed partial class MainWindowViewModel
     }
 
     /// <summary>
-    /// Ends the data session when its account leaves (sign-out, switch, deletion): reminders
-    /// unbound, panels disposed, the services dropped. The local copy stays on disk.
+    /// Ends the data session when its account leaves (sign-out, switch, deletion; each has
+    /// stopped the data service already): reminders unbound, panels disposed, the services dropped.
     /// </summary>
     private void EndDataSession()
     {
@@ -316,7 +324,6 @@ public sealed partial class MainWindowViewModel
         RaiseSectionPanels();
         data.SyncStatusChanged -= OnSyncStatusChanged;
         data.ChangesRefused -= OnChangesRefused;
-        _ = data.StopAsync();
         _data = null;
         _tasksSvc = null;
         _projectsSvc = null;
@@ -341,7 +348,8 @@ public sealed partial class MainWindowViewModel
     private void ShowSignIn(bool accountAware)
     {
         CancelAccessHold();
-        EndDataSession();
+        // The signed-in card keeps the account, and its session, on the way to the plans.
+        if (!accountAware) EndDataSession();
         var signIn = new SignInViewModel(_account, _entitlements, _analytics, _platform) { IsAccountAware = accountAware };
         signIn.SignedIn += () => _ = RouteAfterAuthAsync(true);
         signIn.AccountStackRebuildRequested += RebuildAccountStackAsync;
@@ -354,6 +362,9 @@ public sealed partial class MainWindowViewModel
         StatusBanner = "";
         OverlayViewModel = signIn;
     }
+
+    /// <summary>The signed-in card's "use a different account": the same sign-out as the plans' switch.</summary>
+    public Task SignOutAndReturnToSignInAsync() => OnSwitchAccountAsync();
 
     private async Task OpenSettings()
     {
