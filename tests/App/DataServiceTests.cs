@@ -18,31 +18,29 @@ public sealed class DataServiceTests
 
     private PrivabexDataService Open() => new(_dir, "acct-1", "ann@example.test", _ => Task.FromResult<string?>(null));
 
-    // TaskService and the other services wait on AppLog (the account library's diagnostics): until
-    // they build, the writes go in through the op builders they use.
     [TestMethod]
-    public async Task TaskLifecycleSurvivesAReload()
+    public async Task TaskLifecycleThroughTheServicesSurvivesAReload()
     {
         var data = Open();
+        var tasks = new TaskService(data);
         var updates = 0;
         data.SnapshotUpdated += () => updates++;
-        var now = DateTimeOffset.UtcNow;
 
-        await data.MutateAsync([SyncOp.ForModel("projects", "p1", SyncOpType.Put, new Project { Id = "p1", Name = "Home" })]);
-        var task = new TLTask { Id = "t1", Title = "Buy milk", CreatedAt = now, UpdatedAt = now };
-        await data.MutateAsync([.. TaskOps.Create(task), PrivabexDataService.StatsOp(StatsIncrements.Created(1, now))!]);
+        await new ProjectService(data).CreateAsync(new Project { Id = "p1", Name = "Home" });
+        var task = new TLTask { Id = "t1", Title = "Buy milk" };
+        Assert.IsTrue(await tasks.CreateAsync(task));
         task.Title = "Buy oat milk";
-        await data.MutateAsync(TaskOps.Update(task, now));
-        await data.MutateAsync([.. TaskOps.SetCompleted(data.LocateTask("t1")!.Task, true, now),
-            StatsCalculator.StreakOnCompletionOp(data.Streaks, now)!, PrivabexDataService.StatsOp(StatsIncrements.Completed(1, now))!]);
-        await data.MutateAsync(TaskOps.SetProject(task, "p1", now));
-        await data.MutateAsync(TaskOps.SoftDelete(task, now));
+        Assert.IsTrue(await tasks.UpdateAsync(task));
+        await tasks.SetCompletedAsync(task, true);
+        await tasks.SetProjectAsync(task, "p1");
+        await tasks.DeleteAsync(task);
         Assert.AreEqual("t1", data.DeletedTasks.Single().Id);
-        Assert.AreEqual(0, data.VisibleTasks.Count);
-        await data.MutateAsync(TaskOps.Restore(task, now));
-        await data.MutateAsync([SyncOp.ForModel("notes", "n1", SyncOpType.Add, new TLNote { Id = "n1", Title = "Shop", Body = "Oat milk", ProjectId = "p1" })]);
-        await data.MutateAsync([SyncOp.ForModel("templates", "tp1", SyncOpType.Put, new Template { Id = "tp1", Name = "Weekly", Items = [new TemplateItem { Id = "i1", Title = "Plan" }] })]);
-        Assert.AreEqual(9, updates);
+        await tasks.RestoreAsync(task);
+        await tasks.DeleteAsync(task);
+        await data.Undo.UndoLastAsync();
+        await new NoteService(data).CreateAsync(new TLNote { Id = "n1", Title = "Shop", Body = "Oat milk", ProjectId = "p1" });
+        await new TemplateService(data).CreateAsync(new Template { Id = "tp1", Name = "Weekly", Items = [new TemplateItem { Id = "i1", Title = "Plan" }] });
+        Assert.AreEqual(11, updates);
 
         foreach (var d in new[] { data, Open() })
         {

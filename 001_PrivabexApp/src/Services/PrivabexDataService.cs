@@ -22,7 +22,7 @@ namespace Privabex.App.Services;
 /// changes wait in the outbox, and the online calls throw <see cref="HttpRequestException"/>,
 /// which their callers show as "You're offline".
 /// </remarks>
-public sealed partial class PrivabexDataService
+public sealed class PrivabexDataService
 {
     private const string Tasks = "tasks";
     private const string SharedTasks = "sharedTasks";
@@ -147,6 +147,9 @@ public sealed partial class PrivabexDataService
     public bool IsConfigured => true;
 
     public DisplayNameGate DisplayNames { get; }
+
+    /// <summary>The one undo stack of this account's session.</summary>
+    public UndoService Undo { get; } = new();
 
     public Task<string?> TakeDataTokenAsync(CancellationToken ct = default) => _dataToken(ct);
 
