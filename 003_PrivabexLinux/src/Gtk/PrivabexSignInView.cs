@@ -1,4 +1,4 @@
-using BravelyAccount.OAuthClient;
+using static BravelyAccount.OAuthClient;
 using BravelyAccountGtk;
 using Gtk;
 using Privabex.App.Services;

@@ -4,7 +4,7 @@ using Gdk;
 using Gtk;
 using Pango;
 using Privabex.App.Services;
-using Privabex.App.Services.TaskViews;
+using static Privabex.App.Services.TaskViews;
 using Privabex.App.ViewModels;
 using Privabex.Sync.Models;
 using static BravelyAccountGtk.GtkUi;

@@ -10,6 +10,9 @@ using Privabex.App.ViewModels;
 using Privabex.Sync.Models;
 using SkiaSharp;
 using Task = System.Threading.Tasks.Task;
+using Action = System.Action;
+using Array = System.Array;
+using Functions = GLib.Functions;
 
 namespace Privabex.Linux.Gtk.Views;
 
