@@ -63,7 +63,14 @@ public sealed class DataServiceTests
     [TestMethod]
     public async Task WithoutTheSyncServerChangesWaitAndOnlineCallsReportOffline()
     {
-        var data = Open();
+        // Nothing listens on a port just freed on this machine: the sync server can't be reached.
+        var saved = Environment.GetEnvironmentVariable(PrivabexDataService.SyncUrlEnvVar);
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        Environment.SetEnvironmentVariable(PrivabexDataService.SyncUrlEnvVar, $"http://127.0.0.1:{((System.Net.IPEndPoint)probe.LocalEndpoint).Port}");
+        probe.Stop();
+        var data = new PrivabexDataService(_dir, "acct-1", null, _ => Task.FromResult<string?>("token"));
+        Environment.SetEnvironmentVariable(PrivabexDataService.SyncUrlEnvVar, saved);
         SyncStatus? reported = null;
         data.SyncStatusChanged += s => reported = s;
         await data.StartAsync();

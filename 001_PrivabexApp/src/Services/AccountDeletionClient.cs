@@ -58,8 +58,12 @@ public sealed class AccountDeletionClient
     /// <summary>
     /// The app's own HTTPS callable that deletes the signed-in user's app
     /// data. Called only after <see cref="CloseAccountUrl"/> accepted the close.
+    /// <see cref="PrivabexDataService.SyncUrlEnvVar"/> points it at the sync server's stand-in.
     /// </summary>
-    public const string PurgeAppDataUrl = "https://functions.app-data.example/deleteCurrentUserAccount";
+    public static string PurgeAppDataUrl
+        => Environment.GetEnvironmentVariable(PrivabexDataService.SyncUrlEnvVar) is { Length: > 0 } url
+            ? url.TrimEnd('/') + "/deleteCurrentUserAccount"
+            : "https://functions.app-data.example/deleteCurrentUserAccount";
 
     /// <summary>
     /// Shared transport-focused client: a finite 30s ceiling so an offline /

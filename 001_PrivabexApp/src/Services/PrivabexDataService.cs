@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Privabex.App.Logging;
 using Privabex.App.Utilities;
 using Privabex.Sync.Models;
 using Privabex.Sync.Sync;
@@ -17,10 +18,12 @@ namespace Privabex.App.Services;
 /// </summary>
 /// <remarks>
 /// Talking to the sync server (sending the outbox, fetching snapshots, sharing, friends, template
-/// sharing) goes through <see cref="ServerAsync"/>. This build has no sync connection yet, so
-/// every server call fails the way an unreachable server does: the status says Offline, the
-/// changes wait in the outbox, and the online calls throw <see cref="HttpRequestException"/>,
-/// which their callers show as "You're offline".
+/// sharing) goes through <see cref="ServerAsync"/>, with a fresh app-data token per request. Once
+/// started, the sync loop sends the outbox and fetches the snapshot after every write, every
+/// <see cref="Constants.Sync.StreamPollInterval"/>, on a network change and on retry. Unreachable,
+/// the status says Offline and the changes wait in the outbox; an op the server refuses is parked
+/// until it is sent again or discarded. The online calls throw <see cref="SyncException"/> with
+/// the server's status and text, or <see cref="HttpRequestException"/> when it can't be reached.
 /// </remarks>
 public sealed class PrivabexDataService
 {
@@ -35,8 +38,12 @@ public sealed class PrivabexDataService
     /// <summary>Points the sync server at another host (this machine's stand-in); unset, the app's own host.</summary>
     public const string SyncUrlEnvVar = "PRIVABEX_SYNC_URL";
 
-    /// <summary>One unsent op, with the id the server dedupes a resend by; parked = the server refused it.</summary>
-    private sealed record OutboxEntry(string OpId, SyncOp Op, bool Parked);
+    /// <summary>How long a write waits for its send before it returns; the send goes on after.</summary>
+    private static readonly TimeSpan SendWait = TimeSpan.FromSeconds(5);
+
+    /// <summary>One unsent op, with the id the server dedupes a resend by; parked = the server
+    /// refused it, for the reason it gave.</summary>
+    private sealed record OutboxEntry(string OpId, SyncOp Op, bool Parked, string? Reason = null);
 
     /// <summary>The saved form of the confirmed side.</summary>
     private sealed class SavedState
@@ -50,6 +57,9 @@ public sealed class PrivabexDataService
     private readonly string _folder;
     private readonly Func<CancellationToken, Task<string?>> _dataToken;
     private readonly HttpClient _http;
+    private readonly ISystemNetwork _network = new SystemNetworkSource();
+    /// <summary>One sync pass at a time: send the outbox, then fetch the snapshot.</summary>
+    private readonly SemaphoreSlim _pass = new(1, 1);
 
     private DocumentStore _confirmed = new();
     private List<OutboxEntry> _outbox = new();
@@ -58,6 +68,10 @@ public sealed class PrivabexDataService
     private bool _hasEverSynced;
     private bool _hasSavedContent;
     private SyncConnection _connection = SyncConnection.Unknown;
+    private NotSyncingReason _reason;
+    private string? _cursor;
+    /// <summary>Set while the service syncs (between start and stop).</summary>
+    private CancellationTokenSource? _running;
     private bool _collaboration, _sharedSettings, _templateSharing;
 
     /// <param name="configDir">The app's data folder, <see cref="AppPaths.ConfigDir"/>.</param>
@@ -74,6 +88,7 @@ public sealed class PrivabexDataService
         {
             BaseAddress = new Uri(Environment.GetEnvironmentVariable(SyncUrlEnvVar) is { Length: > 0 } url
                 ? url : Constants.Sync.SyncBaseUrl),
+            Timeout = TimeSpan.FromSeconds(30),
         };
         DisplayNames = new DisplayNameGate(this);
         Load();
@@ -88,7 +103,7 @@ public sealed class PrivabexDataService
     public event Action? FriendRequestsChanged;
     public event Action? TemplateSharingChanged;
 
-    // Raised when the server refuses an op of the outbox; that answer comes with the sync loop.
+    // Raised when the server refuses an op of the outbox.
     public event Action<IncompleteMove>? MoveNotCompleted;
     public event Action<RefusedWriteMessage.Refusal>? SharedWriteRefused;
     public event Action<IReadOnlyList<SyncOp>>? ChangesRefused;
@@ -100,19 +115,30 @@ public sealed class PrivabexDataService
 
     // ---- lifecycle ----
 
-    /// <summary>Shows the local copy, then asks the server what it offers.</summary>
+    /// <summary>Shows the local copy, asks the server what it offers and starts the sync loop.</summary>
     public async Task StartAsync(CancellationToken ct = default)
     {
         SnapshotUpdated?.Invoke();
+        var running = new CancellationTokenSource();
+        if (Interlocked.CompareExchange(ref _running, running, null) is not null) return;
+        _network.Changed += OnNetworkChanged;
         await ProbeCapabilitiesAsync(ct).ConfigureAwait(false);
+        _ = SyncLoopAsync(running.Token);
     }
 
     /// <summary>Stops syncing; the local copy stays for the next sign-in.</summary>
-    public Task StopAsync()
+    public async Task StopAsync()
     {
+        if (Interlocked.Exchange(ref _running, null) is { } running)
+        {
+            _network.Changed -= OnNetworkChanged;
+            running.Cancel();
+            // A pass still running ends before the local copy is saved (or deleted).
+            await _pass.WaitAsync().ConfigureAwait(false);
+            _pass.Release();
+        }
         lock (_gate) Save();
         SetConnection(SyncConnection.SignedOut);
-        return Task.CompletedTask;
     }
 
     /// <summary>Stops and removes this account's local copy.</summary>
@@ -159,6 +185,7 @@ public sealed class PrivabexDataService
         var session = await TryServerAsync(HttpMethod.Get, "v1/session", null, ct).ConfigureAwait(false);
         if (session is not { } s) return false;
         DataUid = s.TryGetProperty("uid", out var uid) ? uid.GetString() : DataUid;
+        await SyncNowAsync().ConfigureAwait(false);
         return true;
     }
 
@@ -333,10 +360,10 @@ public sealed class PrivabexDataService
     /// A step a chained op holds (a move's source delete) is applied after its parent.
     /// </summary>
     /// <exception cref="ArgumentException">An op whose data doesn't fit its type; nothing is applied.</exception>
-    public Task MutateAsync(IReadOnlyList<SyncOp> ops, CancellationToken ct = default)
+    public async Task MutateAsync(IReadOnlyList<SyncOp> ops, CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
-        if (ops.Count == 0) return Task.CompletedTask;
+        if (ops.Count == 0) return;
         lock (_gate)
         {
             var next = _visible.Clone();
@@ -348,7 +375,8 @@ public sealed class PrivabexDataService
         }
         SnapshotUpdated?.Invoke();
         SyncStatusChanged?.Invoke(SyncStatus);
-        return Task.CompletedTask;
+        // The send's answer (a refusal, a stall) is known when this returns, unless it takes long.
+        await Task.WhenAny(SyncNowAsync(), Task.Delay(SendWait, ct)).ConfigureAwait(false);
     }
 
     public static SyncOp? StatsOp(IReadOnlyDictionary<string, int> deltas) => StatsIncrements.Op(deltas);
@@ -366,8 +394,10 @@ public sealed class PrivabexDataService
         {
             lock (_gate)
             {
-                var parked = _outbox.Count(e => e.Parked);
-                return new SyncStatus(_connection, _outbox.Count - parked, parked, _hasEverSynced, _hasSavedContent);
+                var parked = _outbox.Where(e => e.Parked).ToList();
+                return new SyncStatus(_connection, _outbox.Count - parked.Count, parked.Count, _hasEverSynced, _hasSavedContent,
+                    _connection == SyncConnection.Stalled ? _reason : NotSyncingReason.None,
+                    parked.Count > 0 && parked.All(e => e.Reason == IncompleteMove.PermissionDenied));
             }
         }
     }
@@ -375,16 +405,16 @@ public sealed class PrivabexDataService
     /// <summary>The HTTP status of the server's last refusal.</summary>
     public int? LastRejectionStatus { get; private set; }
 
-    /// <summary>Puts the refused changes back in line to be sent.</summary>
-    public Task RequeueParkedAsync(CancellationToken ct = default)
+    /// <summary>Puts the refused changes back in line and sends them.</summary>
+    public async Task RequeueParkedAsync(CancellationToken ct = default)
     {
         lock (_gate)
         {
-            _outbox = _outbox.Select(e => e with { Parked = false }).ToList();
+            _outbox = _outbox.Select(e => e with { Parked = false, Reason = null }).ToList();
             Save();
         }
         SyncStatusChanged?.Invoke(SyncStatus);
-        return Task.CompletedTask;
+        await SyncNowAsync().ConfigureAwait(false);
     }
 
     /// <summary>Drops the refused changes from this computer; the account keeps its version.</summary>
@@ -476,10 +506,15 @@ public sealed class PrivabexDataService
     public Task RemoveTemplateMemberAsync(string sharedTemplateId, string userId, CancellationToken ct = default)
         => ServerAsync(HttpMethod.Delete, $"v1/shared-templates/{Esc(sharedTemplateId)}/members/{Esc(userId)}", null, ct);
 
-    /// <summary>A recipient's edit, sent at once (not queued) as the route op the server applies.</summary>
-    public Task UpdateSharedTemplateAsync(string sharedTemplateId, string name, string? icon,
+    /// <summary>A recipient's edit, sent at once (not queued) as the route op the server applies;
+    /// its refusal throws like any other.</summary>
+    public async Task UpdateSharedTemplateAsync(string sharedTemplateId, string name, string? icon,
         IReadOnlyList<TemplateItem> items, CancellationToken ct = default)
-        => ServerAsync(HttpMethod.Post, "v1/ops", new { ops = new[] { TemplateUpdateOp.For(sharedTemplateId, name, icon, items) } }, ct);
+    {
+        var answer = await ServerAsync(HttpMethod.Post, "v1/ops", new { ops = new[] { TemplateUpdateOp.For(sharedTemplateId, name, icon, items) } }, ct).ConfigureAwait(false);
+        foreach (var result in Results(answer))
+            if (!result.Ok) throw new SyncException(result.Status, result.Error);
+    }
 
     public Task SaveSharedTemplateAsOwnerAsync(string sharedTemplateId, string name, string? icon,
         IReadOnlyList<TemplateItem> items, CancellationToken ct = default)
@@ -517,27 +552,241 @@ public sealed class PrivabexDataService
     public Task SetAllowNewFriendsAsync(bool allow, CancellationToken ct = default)
         => ServerAsync(HttpMethod.Put, "v1/friend-settings", new { allowNewFriends = allow }, ct);
 
+    // ---- the sync loop ----
+
+    /// <summary>A pass now, then one every poll interval, until the service stops.</summary>
+    private async Task SyncLoopAsync(CancellationToken ct)
+    {
+        try
+        {
+            while (true)
+            {
+                await SyncNowAsync().ConfigureAwait(false);
+                await Task.Delay(Constants.Sync.StreamPollInterval, ct).ConfigureAwait(false);
+            }
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+    }
+
+    private void OnNetworkChanged() => _ = SyncNowAsync();
+
+    /// <summary>
+    /// One pass, after any pass still running: send the outbox, then fetch the snapshot. Nothing
+    /// while the service isn't started. Never throws: the outcome shows in <see cref="SyncStatus"/>.
+    /// </summary>
+    private async Task SyncNowAsync()
+    {
+        if (_running is not { } running) return;
+        var ct = running.Token;
+        try
+        {
+            await _pass.WaitAsync(ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) { return; }
+        try
+        {
+            await SendOutboxAsync(ct).ConfigureAwait(false);
+            await FetchSnapshotAsync(ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+        catch (SyncException e) { Stall(e.Status, e.ServerError); }
+        catch (Exception e) when (IsUnreachable(e, ct)) { /* ServerAsync reported Offline */ }
+        catch (Exception e)
+        {
+            AppLog.Warn("sync", "A sync pass failed; the changes stay on this computer.", e);
+            Stall(0, null);
+        }
+        finally { _pass.Release(); }
+    }
+
+    /// <summary>
+    /// Sends the unsent ops, oldest first. An accepted op joins the confirmed side; a refused one
+    /// is parked (kept on this computer, shown, not sent again until requeued) and announced.
+    /// </summary>
+    private async Task SendOutboxAsync(CancellationToken ct)
+    {
+        List<OutboxEntry> batch;
+        lock (_gate) batch = _outbox.Where(e => !e.Parked).ToList();
+        if (batch.Count == 0) return;
+        var answer = await ServerAsync(HttpMethod.Post, "v1/ops", new { ops = batch.Select(Wire).ToList() }, ct, refresh: false).ConfigureAwait(false);
+        var refused = new List<(SyncOp Op, OpResult Result)>();
+        lock (_gate)
+        {
+            foreach (var result in Results(answer))
+            {
+                var i = _outbox.FindIndex(e => e.OpId == result.OpId);
+                if (i < 0) continue;
+                var entry = _outbox[i];
+                if (result.Ok)
+                {
+                    _confirmed.Apply(entry.Op);
+                    _outbox.RemoveAt(i);
+                    continue;
+                }
+                _outbox[i] = entry with { Parked = true, Reason = result.Reason };
+                LastRejectionStatus = result.Status;
+                refused.Add((entry.Op, result));
+            }
+            Rebuild();
+            Save();
+        }
+        foreach (var (op, result) in refused)
+        {
+            // "then" = the op was applied and its chained step (a move's source delete) refused.
+            var step = result.Phase == "then" && op.Then is not null ? op.Then : op;
+            if (step.SharedProjectId is not null && RefusedWriteMessage.For(step, step.AfterMove) is { } message)
+                SharedWriteRefused?.Invoke(message);
+            if (op.Then is { } source)
+                MoveNotCompleted?.Invoke(new IncompleteMove(op.DocId, step == op, result.Reason ?? "", SourceName(source),
+                    op.Collection is PersonalNotes or SharedNotes));
+        }
+        if (refused.Count > 0)
+        {
+            ChangesRefused?.Invoke(refused.Select(r => r.Op).ToList());
+            SnapshotUpdated?.Invoke();
+        }
+        SyncStatusChanged?.Invoke(SyncStatus);
+    }
+
+    /// <summary>The server's snapshot becomes the confirmed side (304 = unchanged since the last).</summary>
+    private async Task FetchSnapshotAsync(CancellationToken ct)
+    {
+        var answer = await ServerAsync(HttpMethod.Get, _cursor is null ? "v1/snapshot" : $"v1/snapshot?since={Esc(_cursor)}", null, ct).ConfigureAwait(false);
+        if (answer is { ValueKind: JsonValueKind.Object } body)
+        {
+            var snapshot = JsonObject.Create(body)!;
+            var store = FromSnapshot(snapshot);
+            lock (_gate)
+            {
+                _confirmed = store;
+                _cursor = (string?)snapshot["cursor"];
+                _hasEverSynced = true;
+                Rebuild();
+                Save();
+            }
+            SnapshotUpdated?.Invoke();
+        }
+        SetConnection(SyncConnection.Online);
+    }
+
+    /// <summary>
+    /// The snapshot as this side keeps it: the caller's own documents, the shared projects, shared
+    /// templates, friends and friend requests as own collections by id, and each shared project's
+    /// tasks, notes and activity in its tree.
+    /// </summary>
+    private static DocumentStore FromSnapshot(JsonObject snapshot)
+    {
+        var own = snapshot["docs"]?.DeepClone() as JsonObject ?? new JsonObject();
+        var trees = new JsonObject();
+        var projects = Rows(snapshot["sharedProjects"]).Select(sp => (JsonObject)sp.DeepClone()).ToList();
+        foreach (var sp in projects)
+        {
+            var tree = new JsonObject();
+            foreach (var (field, collection) in new[] { ("tasks", SharedTasks), ("notes", SharedNotes), ("activity", SharedActivity) })
+            {
+                tree[collection] = ById(Rows(sp[field]));
+                sp.Remove(field);
+            }
+            trees[(string)sp["id"]!] = tree;
+        }
+        own["sharedProjects"] = ById(projects);
+        own["sharedTemplates"] = ById(Rows(snapshot["sharedTemplates"]));
+        own["friends"] = ById(Rows(snapshot["friends"]));
+        own["friendRequests"] = ById(Rows(snapshot["friendRequests"]?["incoming"]).Concat(Rows(snapshot["friendRequests"]?["outgoing"])));
+        return DocumentStore.FromJson(new JsonObject { ["own"] = own, ["trees"] = trees });
+    }
+
+    private static IEnumerable<JsonObject> Rows(JsonNode? list) => (list as JsonArray)?.OfType<JsonObject>() ?? [];
+
+    private static JsonObject ById(IEnumerable<JsonObject> docs)
+        => new(docs.Select(d => KeyValuePair.Create((string)d["id"]!, (JsonNode?)d.DeepClone())));
+
+    /// <summary>An outbox op as the server reads it: the op with its id.</summary>
+    private static JsonNode Wire(OutboxEntry entry)
+    {
+        var op = JsonSerializer.SerializeToNode(entry.Op, SyncJson.Options)!;
+        op["opId"] = entry.OpId;
+        return op;
+    }
+
+    /// <summary>One op's answer in <c>{results:[…]}</c>.</summary>
+    private sealed record OpResult(string? OpId, bool Ok, int Status, string? Error, string? Reason, string? Phase);
+
+    private static IEnumerable<OpResult> Results(JsonElement? answer)
+        => answer is { ValueKind: JsonValueKind.Object } a && a.TryGetProperty("results", out var results)
+            ? results.Deserialize<List<OpResult>>(SyncJson.Options) ?? []
+            : [];
+
+    /// <summary>The name of the project a move's source delete would have removed it from.</summary>
+    private string SourceName(SyncOp source)
+    {
+        if (source.SharedProjectId is { } tree) return SharedTreeName(tree) ?? "";
+        lock (_gate) return ProjectName((string?)_confirmed.Get(source.Collection, source.DocId)?["projectId"]) ?? "";
+    }
+
+    /// <summary>Writes are held: the reason comes from the server's status and text.</summary>
+    private void Stall(int status, string? error)
+    {
+        LastRejectionStatus = status;
+        _reason = SyncStrip.ReasonFor(status, error);
+        _connection = SyncConnection.Stalled;
+        SyncStatusChanged?.Invoke(SyncStatus);
+    }
+
     // ---- the server ----
 
     /// <summary>
-    /// One call to the sync server at <see cref="HttpClient.BaseAddress"/>, with the body as the
-    /// sync format writes it; the answer's JSON, or null when it has none. A refusal throws
-    /// <see cref="SyncException"/>, an unreachable server <see cref="HttpRequestException"/>.
-    /// This build holds no sync connection yet, so the server is never reached.
+    /// One call to the sync server at <see cref="HttpClient.BaseAddress"/>, with a fresh app-data
+    /// token and the body as the sync format writes it; the answer's JSON, or null when it has
+    /// none (304: not modified). A refusal throws <see cref="SyncException"/> with the status and
+    /// the server's text; an unreachable server sets Offline and throws what the transport threw
+    /// (<see cref="HttpRequestException"/>). A change the server accepted (not a read, not the
+    /// loop's own send) is followed by a sync pass, as the app learns its outcome from the snapshot.
     /// </summary>
-    private Task<JsonElement?> ServerAsync(HttpMethod method, string path, object? body, CancellationToken ct)
+    private async Task<JsonElement?> ServerAsync(HttpMethod method, string path, object? body, CancellationToken ct, bool refresh = true)
     {
-        ct.ThrowIfCancellationRequested();
-        SetConnection(SyncConnection.Offline);
-        return Task.FromException<JsonElement?>(new HttpRequestException(
-            $"Not connected to the sync server ({_http.BaseAddress}); the changes stay on this computer."));
+        JsonElement? answer = null;
+        try
+        {
+            using var request = new HttpRequestMessage(method, path);
+            request.Headers.Authorization = new("Bearer", await TokenAsync(ct).ConfigureAwait(false));
+            if (body is not null) request.Content = JsonContent.Create(body, options: SyncJson.Options);
+            using var response = await _http.SendAsync(request, ct).ConfigureAwait(false);
+            if (response.Content.Headers.ContentType?.MediaType == "application/json")
+                answer = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false)).RootElement.Clone();
+            if (!response.IsSuccessStatusCode && response.StatusCode != System.Net.HttpStatusCode.NotModified)
+                throw new SyncException((int)response.StatusCode,
+                    answer is { ValueKind: JsonValueKind.Object } a && a.TryGetProperty("error", out var error) ? error.GetString() : null);
+        }
+        catch (Exception e) when (IsUnreachable(e, ct))
+        {
+            SetConnection(SyncConnection.Offline);
+            throw;
+        }
+        if (refresh && method != HttpMethod.Get) _ = SyncNowAsync();
+        return answer;
     }
 
-    /// <summary>A read that leaves things as they are when the server can't be reached.</summary>
+    /// <summary>A fresh app-data token from the account; none (signed out, refused) counts as the server's 401.</summary>
+    private async Task<string> TokenAsync(CancellationToken ct)
+    {
+        string? token = null;
+        try { token = await _dataToken(ct).ConfigureAwait(false); }
+        catch (Exception e) when (e is not OperationCanceledException && !IsUnreachable(e, ct))
+        {
+            AppLog.Warn("sync", "No app-data token for the sync server.", e);
+        }
+        return token is { Length: > 0 } ? token : throw new SyncException(401, null, "No app-data token for this account.");
+    }
+
+    private static bool IsUnreachable(Exception e, CancellationToken ct)
+        => e is HttpRequestException or IOException or TimeoutException || (e is TaskCanceledException && !ct.IsCancellationRequested);
+
+    /// <summary>A read that leaves things as they are when the server can't be reached or refuses.</summary>
     private async Task<JsonElement?> TryServerAsync(HttpMethod method, string path, object? body, CancellationToken ct)
     {
         try { return await ServerAsync(method, path, body, ct).ConfigureAwait(false); }
-        catch (HttpRequestException) { return null; }
+        catch (Exception e) when (e is SyncException || IsUnreachable(e, ct)) { return null; }
     }
 
     private static string? IdOf(JsonElement? body)
