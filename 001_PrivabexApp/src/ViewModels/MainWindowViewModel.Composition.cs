@@ -173,16 +173,19 @@ public sealed partial class MainWindowViewModel
         await RouteAfterAuthAsync(false).ConfigureAwait(false);
     }
 
+    private Task RouteAfterAuthAsync(bool freshSignIn) => CommitPostAuthAsync(() => RouteAfterAuthV2Async(freshSignIn));
+
     /// <summary>
-    /// The post-auth route, counted in <see cref="_postAuthRoutes"/> while it runs so a landing
-    /// that arrives meanwhile waits for it, and runs once it has finished.
+    /// A post-auth commit (the route after sign-in, or a purchase's), counted in
+    /// <see cref="_postAuthRoutes"/> while it runs so a landing that arrives meanwhile waits for
+    /// it, and runs once it has finished.
     /// </summary>
-    private async Task RouteAfterAuthAsync(bool freshSignIn)
+    private async Task CommitPostAuthAsync(Func<Task> route)
     {
         lock (_postAuthRouteGate) _postAuthRoutes++;
         try
         {
-            await RouteAfterAuthV2Async(freshSignIn).ConfigureAwait(false);
+            await route().ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -225,7 +228,7 @@ public sealed partial class MainWindowViewModel
     /// server confirms it (a few tries), then routed as after the experience, which enters Main
     /// only for access that allows it.
     /// </summary>
-    private async Task OnUnlockedAsync()
+    private Task OnUnlockedAsync() => CommitPostAuthAsync(async () =>
     {
         var access = await ResolveAccessAsync().ConfigureAwait(false);
         for (var attempt = 1; attempt < EntitlementConfirmAttempts
@@ -239,7 +242,7 @@ public sealed partial class MainWindowViewModel
         else
             _pendingActivationStatus = "We can't confirm your purchases right now. Try again in a moment.";
         await RouteAfterExperienceAsync(false).ConfigureAwait(false);
-    }
+    });
 
     /// <summary>Main, on the UI thread: the data session for the signed-in account, then the screen.</summary>
     private async Task EnterMainAsync()
