@@ -21,8 +21,8 @@ internal sealed class LinuxNotificationDevice : INotificationDevice
         }
     }
 
-    // There is no system setting to read here, so this always reports Ready.
-    public NotificationOsStatus ReadOsStatus() => NotificationOsStatus.Ready;
+    // There is no system setting to read here, so this always reports Allowed.
+    public NotificationOsStatus ReadOsStatus() => NotificationOsStatus.Allowed;
 
     public string? SystemSettingsName => null;
     public string? OpenSystemSettingsLabel => null;

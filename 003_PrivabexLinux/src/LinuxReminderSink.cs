@@ -114,9 +114,9 @@ internal sealed class LinuxReminderSink : IReminderSink, IDisposable
         var changed = false;
         foreach (var item in plan.Items)
         {
-            // Missed items and items still in the future are skipped here. Future ones wake the
+            // Badge-only items and items still in the future are skipped here. Future ones wake the
             // app through ArmTimer instead.
-            if (item.Kind == ReminderKind.Missed || item.FireAt > now) continue;
+            if (item.Kind == ReminderKind.BadgeOnly || item.FireAt > now) continue;
             if (!fired.ShouldFire(item.Identifier, item.FireAt, now)) continue;
             // A silent item still counts as changed and is recorded as fired, so it stays
             // suppressed later even though nothing was shown.
@@ -189,7 +189,7 @@ internal sealed class LinuxReminderSink : IReminderSink, IDisposable
             if (item.CanComplete) notification.AddButtonWithTarget("Complete", "app." + ActionComplete, parameter);
             if (item.CanSnooze) notification.AddButtonWithTarget("Snooze 15 min", "app." + ActionSnooze, parameter);
 
-            if (item.Kind == ReminderKind.DailyList)
+            if (item.Kind == ReminderKind.Daily)
             {
                 // A missing slot falls back to 0, so such items share the daily-0 id.
                 var id = DailyNotificationId(item.Payload.Slot.GetValueOrDefault());
@@ -224,10 +224,9 @@ internal sealed class LinuxReminderSink : IReminderSink, IDisposable
     private void ArmTimer(ReminderPlan plan, DateTimeOffset now)
     {
         CancelTimer();
-        // Only the next VISIBLE firing may wake the app. A missed reminder is
-        // evaluated from its stored time at startup (it is never pending), and a
-        // daily occurrence already shown must not re-arm the same instant.
-        var next = plan.Items.Where(i => i.Kind != ReminderKind.Missed && i.FireAt > now)
+        // Only the next VISIBLE firing may wake the app. A badge-only item shows
+        // nothing, and a daily occurrence already shown must not re-arm the same instant.
+        var next = plan.Items.Where(i => i.Kind != ReminderKind.BadgeOnly && i.FireAt > now)
                              .Select(i => i.FireAt)
                              .DefaultIfEmpty()
                              .Min();
@@ -309,7 +308,7 @@ internal sealed class LinuxReminderSink : IReminderSink, IDisposable
         var act = SimpleAction.New(name, VariantType.New("s"));
         // Fire-and-forget call. HandleAsync catches its own exceptions, and a missing or
         // unreadable parameter ends up presenting the app.
-        act.OnActivate += (_, e) => _ = HandleAsync(e.Parameter?.GetString(out _), action);
+        act.OnActivate += (sender, e) => _ = HandleAsync(e.Parameter?.GetString(out _), action);
         _app.AddAction(act);
     }
 

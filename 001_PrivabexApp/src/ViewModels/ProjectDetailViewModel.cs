@@ -1127,7 +1127,7 @@ public sealed partial class ProjectDetailViewModel : ViewModelBase, IDisposable,
     /// </summary>
     public static readonly IReadOnlyList<ProjectSort> SortChoices = Enum.GetValues<ProjectSort>();
 
-    public static readonly IReadOnlyList<(string, TaskPriority?)> PriorityChoices =
+    public static readonly IReadOnlyList<(string Label, TaskPriority? Value)> PriorityChoices =
     [
         ("All", null),
         ("High", TaskPriority.High),

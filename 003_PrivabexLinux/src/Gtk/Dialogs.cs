@@ -165,14 +165,14 @@ internal static class ActivityFeedWidget
     };
 
     /// <summary>
-    /// Attention and Connected use app classes, Success and Warning use stock GTK style classes,
+    /// Destructive and Accent use app classes, Positive and Warning use stock GTK style classes,
     /// and anything else is muted.
     /// </summary>
     private static string? ToneClass(Tone tone) => tone switch
     {
-        Tone.Attention => "td-danger",
-        Tone.Connected => "td-accent",
-        Tone.Success   => "success",
+        Tone.Destructive => "td-danger",
+        Tone.Accent => "td-accent",
+        Tone.Positive  => "success",
         Tone.Warning   => "warning",
         _              => "td-muted"
     };

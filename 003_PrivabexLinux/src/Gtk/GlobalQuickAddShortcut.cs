@@ -34,7 +34,7 @@ internal sealed class GlobalQuickAddShortcut : IDisposable
     public string? Trigger { get; private set; }
     /// <summary>Whether the portal, or the absence of one, has had its say yet.</summary>
     public bool Settled { get; private set; }
-    public LinuxHotkeyState State { get; private set; } = LinuxHotkeyState.Unbound;
+    public LinuxHotkeyState State { get; private set; } = LinuxHotkeyState.Waiting;
     public event Action? StateChanged;
 
     /// <summary>
@@ -79,7 +79,7 @@ internal sealed class GlobalQuickAddShortcut : IDisposable
             if (string.IsNullOrEmpty(address))
             {
                 AppLog.Info("hotkey", "No D-Bus session bus; global quick-add shortcut unavailable.");
-                SetState(LinuxHotkeyState.Unavailable, null);
+                SetState(LinuxHotkeyState.PortalMissing, null);
                 return;
             }
 
@@ -152,7 +152,7 @@ internal sealed class GlobalQuickAddShortcut : IDisposable
                     }
 
                     SetState(string.IsNullOrWhiteSpace(trigger)
-                        ? LinuxHotkeyState.Unbound
+                        ? LinuxHotkeyState.Waiting
                         : LinuxHotkeyState.Bound, trigger);
                 },
                 emitOnCapturedContext: false).ConfigureAwait(false);
@@ -161,17 +161,17 @@ internal sealed class GlobalQuickAddShortcut : IDisposable
             if (string.IsNullOrEmpty(sessionHandle))
             {
                 AppLog.Info("hotkey", "GlobalShortcuts portal unavailable; using tray quick-add only.");
-                SetState(LinuxHotkeyState.Unavailable, null);
+                SetState(LinuxHotkeyState.PortalMissing, null);
                 return;
             }
 
             // The portal exists, but the user has not answered yet, so Settled stays false until
             // BindShortcuts returns.
-            SetState(LinuxHotkeyState.Unbound, null, settled: false);
+            SetState(LinuxHotkeyState.Waiting, null, settled: false);
             var trigger2 = await BindShortcutAsync(connection, sessionHandle).ConfigureAwait(false);
             // Null or blank means the dialog was dismissed, the two-minute wait ran out, or no
             // trigger came back; each counts as Unbound.
-            SetState(string.IsNullOrWhiteSpace(trigger2) ? LinuxHotkeyState.Unbound : LinuxHotkeyState.Bound, trigger2);
+            SetState(string.IsNullOrWhiteSpace(trigger2) ? LinuxHotkeyState.Waiting : LinuxHotkeyState.Bound, trigger2);
             AppLog.Info("hotkey", string.IsNullOrWhiteSpace(trigger2)
                 ? "Global quick-add shortcut requested; the desktop has not bound a key yet."
                 : "Global quick-add shortcut bound by the desktop portal.");
@@ -179,7 +179,7 @@ internal sealed class GlobalQuickAddShortcut : IDisposable
         catch (Exception ex)
         {
             AppLog.Info("hotkey", $"Global quick-add shortcut unavailable ({ex.GetType().Name}); using tray quick-add only.");
-            SetState(LinuxHotkeyState.Unavailable, null);
+            SetState(LinuxHotkeyState.PortalMissing, null);
         }
     }
 

@@ -152,9 +152,9 @@ internal sealed partial class MainShellWindow
         bool done = LinuxDesktopIntegration.SetOpenAtLogin(true);
         // The default is marked spent whether or not the desktop write worked, so it is never
         // tried again.
-        _openAtLogin = new OpenAtLoginDefault.State(Offered: false,
-                                                    Enabled: true);
-        LinuxPrefs.SetOpenAtLoginDefault(offered: false, enabled: true);
+        _openAtLogin = new OpenAtLoginDefault.State(PendingDefault: false,
+                                                    DefaultApplied: true);
+        LinuxPrefs.SetOpenAtLoginDefault(pending: false, applied: true);
         if (done)
             _vm.LaunchAtLoginAutoEnabled();
         AppLog.Info("login-item",
@@ -232,7 +232,7 @@ internal sealed partial class MainShellWindow
     private LinuxHotkeyState CurrentHotkeyState =>
         LinuxPrefs.GlobalQuickAddHotkey && _hotkey is not null
             ? _hotkey.State
-            : LinuxHotkeyState.NotWanted;
+            : LinuxHotkeyState.Off;
 
     // The settings pane's hotkey switch.
     public void ApplyGlobalHotkey(bool on)
@@ -340,7 +340,7 @@ internal sealed partial class MainShellWindow
                 && KeyboardShortcuts.Resolve(
                         new KeyChord("Escape", false, false),
                         new ShortcutContext(editing, false))
-                    is { Id: ShortcutId.CancelTaskDraft })
+                    is { Id: ShortcutId.Close })
             {
                 // Escape is consumed only when the active editor can cancel; otherwise it passes
                 // on.
@@ -355,7 +355,7 @@ internal sealed partial class MainShellWindow
                 && KeyboardShortcuts.Resolve(
                         new KeyChord("?", false, false),
                         new ShortcutContext(editing, false))
-                    is { Id: ShortcutId.ShowKeyboardShortcuts })
+                    is { Id: ShortcutId.ShowShortcuts })
             {
                 ShowKeyboardShortcuts("key");
                 return true;

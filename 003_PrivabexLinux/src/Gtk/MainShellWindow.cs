@@ -2,6 +2,7 @@ using Gtk;
 using BravelyAccount;
 using BravelyAccount.Offer;
 using BravelyAccountGtk;
+using Privabex.App;
 using Privabex.App.ViewModels;
 using Privabex.App.Models;
 using Privabex.App.Services;
@@ -93,7 +94,7 @@ internal sealed partial class MainShellWindow : ApplicationWindow
         SetDefaultSize(LoadedWidth > 0 ? LoadedWidth : 1180,
                        LoadedHeight > 0 ? LoadedHeight : 760);
         ApplyAppCss();
-        _theme = new PrivabexTheme(this);
+        _theme = new PrivabexTheme();
         // The theme is applied before any page is built, so the first frame already uses the
         // account's colors.
         _theme.Apply(_vm.HeadThemeId, _vm.HeadAppearanceMode);
@@ -871,11 +872,11 @@ internal sealed partial class MainShellWindow : ApplicationWindow
                     () => UiDispatcher.Post(PresentFromTray)
             };
             _reminderSink = sink;
-            // startsForeground is true because the window exists when reminders are attached.
+            // Reminders arrive only while the app runs (the sink's own timers).
             _vm.AttachReminderHost(
                 sink,
                 new LinuxNotificationDevice(),
-                startsForeground: true);
+                remindersNeedAppRunning: true);
             _vm.WindowActivationRequested +=
                 () => UiDispatcher.Post(PresentFromTray);
             // The sink is disposed on application shutdown; a failure there is ignored so shutdown
@@ -1458,13 +1459,13 @@ internal sealed partial class MainShellWindow : ApplicationWindow
         OfferWindowStep? step = screen switch
         {
             ShellScreen.Welcome =>
-                OfferWindowStep.Explainer,
+                OfferWindowStep.Welcome,
             ShellScreen.SignIn =>
-                OfferWindowStep.Invite,
+                OfferWindowStep.SignIn,
             ShellScreen.Paywall => _vm.Money?.Surface
-                is MoneySurfaceKind.Paygate or MoneySurfaceKind.DenomSheetPaid
-                    ? OfferWindowStep.Paystep
-                    : OfferWindowStep.Offers,
+                is MoneySurfaceKind.Chooser or MoneySurfaceKind.ExpiryChooser
+                    ? OfferWindowStep.Chooser
+                    : OfferWindowStep.Offer,
             _ => null
         };
         ShellScreen? sizeClass = screen switch

@@ -45,7 +45,7 @@ internal sealed class PrivabexMoneyView : Box
             Journey = journey,
             Screens = vm.Screens
         };
-        _chooser.SeeOffersRequested += (_, _) => _vm.ShowOffers(OffersOrigin.FromIntro);
+        _chooser.SeeOffersRequested += (_, _) => _vm.ShowOffers(OffersOrigin.Chooser);
         // The IsBusy check stops a second trial start while an operation is in progress. Restore
         // and account switching are not guarded this way.
         _chooser.TryNowRequested += (_, _) => { if (!_vm.IsBusy) _ = _vm.TryNowAsync(); };
@@ -104,7 +104,7 @@ internal sealed class PrivabexMoneyView : Box
             Screens = vm.Screens
         };
         // The origin tells the offers page it was opened from expiry rather than from the intro.
-        _expiry.SeeOffersRequested += (_, _) => _vm.ShowOffers(OffersOrigin.FromExpiry);
+        _expiry.SeeOffersRequested += (_, _) => _vm.ShowOffers(OffersOrigin.Expiry);
         _expiry.ExtendRequested += (_, _) => { if (!_vm.IsBusy) _ = _vm.ExtendAsync(); };
         _expiry.QuitRequested += (_, _) => _vm.Quit();
         ChooserDoors.ApplyDoorShape(_expiry);
@@ -179,7 +179,7 @@ internal sealed class PrivabexMoneyView : Box
         {
             MoneySurfaceKind.Offers => "offers",
             MoneySurfaceKind.Nudge => "nudge",
-            MoneySurfaceKind.Expiry => "expiry",
+            MoneySurfaceKind.ExpiryChooser => "expiry",
             MoneySurfaceKind.FinalWall => "finalwall",
             _ => "chooser"
         });

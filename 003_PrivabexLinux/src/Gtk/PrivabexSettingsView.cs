@@ -443,7 +443,7 @@ internal sealed class PrivabexSettingsView : Box
         void refreshHotkeyStatus() =>
             hotkeyStatus.SetText(_windowAccessor() is MainShellWindow shell
                 ? shell.HotkeyStatusLine
-                : HotkeyStatusCopy.Linux(LinuxHotkeyState.Disabled));
+                : HotkeyStatusCopy.Linux(LinuxHotkeyState.Off, ""));
         refreshHotkeyStatus();
         if (_windowAccessor() is MainShellWindow owner)
         {
@@ -558,13 +558,30 @@ internal sealed class PrivabexSettingsView : Box
             // The export bytes are built before the dialog opens, so the suggested file name comes
             // from the export itself.
             var file = build(_vm);
-            var dialog = FileDialog.New();
-            dialog.SetTitle(title);
-            dialog.SetInitialName(file.FileName);
-
             global::Gio.File? chosen;
-            try { chosen = await dialog.SaveAsync(window); }
-            catch (Exception) { return; } // dismissing the dialog surfaces as a GTK error — treat as cancel
+            if (global::Gtk.Functions.GetMinorVersion() < 10)
+            {
+                // Gtk.FileDialog is GTK 4.10; an older runtime (Debian's 4.8) asks through the
+                // native chooser, kept referenced until it answers.
+                var chooser = FileChooserNative.New(title, window, FileChooserAction.Save, "Save", "Cancel");
+                chooser.SetCurrentName(file.FileName);
+                chooser.SetModal(true);
+                var answer = new TaskCompletionSource<global::Gio.File?>();
+                chooser.OnResponse += (_, e) => answer.TrySetResult(
+                    e.ResponseId == (int)ResponseType.Accept ? chooser.GetFile() : null);
+                chooser.Show();
+                chosen = await answer.Task;
+                chooser.Destroy();
+            }
+            else
+            {
+                var dialog = FileDialog.New();
+                dialog.SetTitle(title);
+                dialog.SetInitialName(file.FileName);
+
+                try { chosen = await dialog.SaveAsync(window); }
+                catch (Exception) { return; } // dismissing the dialog surfaces as a GTK error — treat as cancel
+            }
             var path = chosen?.GetPath();
             // A chosen file with no local path, such as a non-local location, is treated like a
             // cancel.

@@ -17,7 +17,7 @@ internal static class ChooseDestinationDialog
         var dialog = ViewsDialog.Window(owner, title, width: 400);
         var body = ViewsDialog.Body();
         body.Append(ViewsDialog.Heading(title));
-        body.Append(ViewsDialog.Text(heading, dim: true));
+        body.Append(ViewsDialog.Text(heading, muted: true));
         var list = GtkUi.Box(Orientation.Vertical, 2);
         foreach (var target in targets)
         {

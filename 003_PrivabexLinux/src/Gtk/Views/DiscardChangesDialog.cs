@@ -17,7 +17,7 @@ internal static class DiscardChangesDialog
 
         var content = ViewsDialog.Body();
         content.Append(ViewsDialog.Heading("Discard changes?"));
-        content.Append(ViewsDialog.Text(message, dim: true));
+        content.Append(ViewsDialog.Text(message, muted: true));
 
         var buttons = GtkUi.Box();
         buttons.Halign = Align.End;

@@ -56,10 +56,10 @@ internal static class NewProjectDialog
             content.Append(Section("Group"));
             // Bound positionally to GroupChoices, which the host rebuilds on group-set
             // notifications (ShareProjectDialog pattern); GroupId mirrors the selection.
-            DropDown group = DropDown.NewFromStrings(model.GroupChoices.Select(c => c.name).ToArray());
+            DropDown group = DropDown.NewFromStrings(model.GroupChoices.Select(c => c.Name).ToArray());
             // An unknown or null GroupId finds index -1, which is clamped to the first choice,
             // while GroupId itself stays unchanged until the user picks.
-            group.SetSelected((uint)Math.Max(0, model.GroupChoices.Select(c => c.id).ToList().FindIndex(id => id == model.GroupId)));
+            group.SetSelected((uint)Math.Max(0, model.GroupChoices.Select(c => c.Id).ToList().FindIndex(id => id == model.GroupId)));
             group.Halign = Align.Start;
             group.OnNotify += (_, e) =>
             {
@@ -67,7 +67,7 @@ internal static class NewProjectDialog
                 int index = (int)group.GetSelected();
                 // Guards against a selection index outside the current choices, including GTK's
                 // invalid-position value, which wraps negative as an int.
-                if (index >= 0 && index < model.GroupChoices.Count) model.GroupId = model.GroupChoices[index].id;
+                if (index >= 0 && index < model.GroupChoices.Count) model.GroupId = model.GroupChoices[index].Id;
             };
             content.Append(group);
         }

@@ -49,7 +49,7 @@ internal static class PickDateDialog
         grid.ColumnHomogeneous = true;
         body.Append(grid);
 
-        if (model.ShowsRemoveDate)
+        if (model.CurrentlyDue is not null)
         {
             // Reports removal and closes; onSet is never called on this path.
             var remove = ViewsDialog.Button("Remove Date", "td-flat", () => { onRemove(); dialog.Close(); });

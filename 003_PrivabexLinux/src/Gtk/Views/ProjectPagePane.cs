@@ -4,7 +4,7 @@ using Gdk;
 using Gtk;
 using Pango;
 using Privabex.App.Services;
-using static Privabex.App.Services.TaskViews;
+using ProjectSorting = Privabex.App.Services.TaskViews;
 using Privabex.App.ViewModels;
 using Privabex.Sync.Models;
 using static BravelyAccountGtk.GtkUi;
@@ -182,11 +182,11 @@ sealed class ProjectPagePane : Box
 
         Append(_filterBar);
 
-        _boardNotice = ViewsDialog.Text("", info: true);
+        _boardNotice = ViewsDialog.Text("", muted: true);
         _boardNotice.Visible = false;
         Append(_boardNotice);
 
-        _boardError = ViewsDialog.Text("", info: false);
+        _boardError = ViewsDialog.Text("", muted: false);
         _boardError.AddCssClass("td-danger");
         _boardError.Visible = false;
         Append(_boardError);

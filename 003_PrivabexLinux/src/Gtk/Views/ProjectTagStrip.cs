@@ -217,17 +217,17 @@ internal sealed class ProjectTagStrip : Box
             bool shift = (e.State & Gdk.ModifierType.ShiftMask) != 0;
             var key = (uint)e.Keyval switch
             {
-                Gdk.Constants.KEY_Down when !shift => ProjectTagKey.Next,
-                Gdk.Constants.KEY_Up when !shift => ProjectTagKey.Previous,
-                Gdk.Constants.KEY_Right when !shift => ProjectTagKey.Next,
-                Gdk.Constants.KEY_Left when !shift => ProjectTagKey.Previous,
+                Gdk.Constants.KEY_Down when !shift => ProjectTagKey.Down,
+                Gdk.Constants.KEY_Up when !shift => ProjectTagKey.Up,
+                Gdk.Constants.KEY_Right when !shift => ProjectTagKey.Down,
+                Gdk.Constants.KEY_Left when !shift => ProjectTagKey.Up,
                 Gdk.Constants.KEY_Tab when !shift => ProjectTagKey.Accept,
                 Gdk.Constants.KEY_Escape when !shift => ProjectTagKey.Dismiss,
                 _ => ProjectTagKey.None,
             };
             // The view model decides whether it consumed the key; false lets the entry handle it,
             // so arrows and Tab keep their normal meaning when no strip is active.
-            return vm.HandleProjectTagKey(key);
+            return vm.HandleProjectTagKey(key) != ProjectTagKeyResult.NotHandled;
         };
         entry.AddController(keys);
     }

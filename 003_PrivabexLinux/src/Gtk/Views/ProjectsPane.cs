@@ -607,7 +607,7 @@ internal sealed class ProjectsPane : Box
         panel.MarginBottom = 6;
 
         panel.Append(MenuCaption("Reorder"));
-        foreach (var move in new[] { ProjectMove.Up, ProjectMove.Down, ProjectMove.Top, ProjectMove.Bottom })
+        foreach (var move in new[] { ProjectMove.Up, ProjectMove.Down, ProjectMove.ToTop, ProjectMove.ToBottom })
         {
             var captured = move;
             panel.Append(MenuItem(ProjectArrangement.MoveLabel(move), _vm.CanMove(p, move), () => FireAndForget(_vm.MoveAsync(p, captured)), pop));

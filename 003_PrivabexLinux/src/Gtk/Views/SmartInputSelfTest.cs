@@ -62,7 +62,7 @@ internal static class SmartInputSelfTest
                     break;
                 default:
                     // Keeps the keyboard up so the entry stays focused for the logged state.
-                    quickAdd = new QuickAddBar(vm, dismissKeyboard: false);
+                    quickAdd = new QuickAddBar(vm);
                     body.Append(quickAdd);
                     break;
             }
@@ -84,7 +84,7 @@ internal static class SmartInputSelfTest
                     vm.QuickAddText = "Email Sam tomorrow at 9am !!! #wo";
                     // Pins a project on top of the draft text, so the pinned flag and project name
                     // become true in the logs.
-                    vm.AcceptProjectTag(new ProjectTagSuggestion("selftest", "Work", "📁", false), saveAsDefault: false);
+                    vm.AcceptProjectTag(new ProjectTagSuggestion("selftest", "Work", "📁", false));
                     break;
                 case "popup":
                     vm.QuickAddText = "Call mom friday at 5pm #ho";

@@ -17,13 +17,13 @@ internal static class StarterTemplateDialog
         var content = ViewsDialog.Body();
         // The icon is shown as its emoji, followed by two spaces and the name.
         content.Append(ViewsDialog.Heading(ProjectAppearance.EmojiForIcon(starter.Icon) + "  " + starter.Name));
-        content.Append(ViewsDialog.Text(TemplateArrangement.Detail(starter.Items.Count, true), dim: true));
+        content.Append(ViewsDialog.Text(TemplateArrangement.Detail(starter.Items.Count, true), muted: true));
 
         var items = GtkUi.Box(Orientation.Vertical, 4);
         // Items are listed in SortOrder, not in their stored order.
         foreach (var item in starter.Items.OrderBy(i => i.SortOrder))
         {
-            items.Append(ViewsDialog.Text("•  " + item.Title, dim: false));
+            items.Append(ViewsDialog.Text("•  " + item.Title, muted: false));
         }
         var scroll = new ScrolledWindow { PropagateNaturalHeight = true, MaxContentHeight = 320 };
         scroll.SetPolicy(PolicyType.Never, PolicyType.Automatic);

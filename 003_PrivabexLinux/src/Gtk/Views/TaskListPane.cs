@@ -570,7 +570,7 @@ sealed class TaskListPane : Box
             // chips are revealed
             _todayBar.Visible = today && _todayChips.GetVisible();
             _allBar.Visible = section == SidebarSection.AllTasks;
-            _historyScroll.Visible = section == SidebarSection.HistoryLog;
+            _historyScroll.Visible = section == SidebarSection.Completed;
 
             // Must run before the project indices are selected, since it can replace the model and
             // the counts that SelectIndex checks.

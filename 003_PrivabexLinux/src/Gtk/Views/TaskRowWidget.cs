@@ -518,20 +518,20 @@ internal sealed partial class TaskRowWidget
         if (match is null) { return false; }
         switch (match.Value.Id)
         {
-            case ShortcutId.FocusRow:
+            case ShortcutId.MoveSelection:
                 _list.FocusNeighbour(this, match.Value.Argument);
                 return true;
-            case ShortcutId.EnterRow:
+            case ShortcutId.OpenSelected:
                 c.Open(Vm.Model);
                 return true;
-            case ShortcutId.CheckRow:
+            case ShortcutId.ToggleSelectedComplete:
                 var selection = Host?.Selection;
                 // In selecting mode, the check key toggles membership in the selection instead of
                 // completing the task.
                 if (selection is { IsSelecting: true }) { selection.Toggle(Vm.Id); }
                 else if (Vm.CanCheck) { c.ToggleCompleteAsync(Vm.Model); }
                 return true;
-            case ShortcutId.DeleteRow:
+            case ShortcutId.DeleteSelected:
                 if (Vm.CanEdit) { c.DeleteAsync(Vm.Model); }
                 return true;
             default:

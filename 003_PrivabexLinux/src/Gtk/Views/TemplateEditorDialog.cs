@@ -28,7 +28,7 @@ internal static class TemplateEditorDialog
 
         if (model.ReadOnlyNotice is { } notice)
         {
-            content.Append(ViewsDialog.Text(notice, dim: true));
+            content.Append(ViewsDialog.Text(notice, muted: true));
         }
 
         content.Append(Section("Name"));
@@ -92,10 +92,9 @@ internal static class TemplateEditorDialog
         content.Append(itemsHeader);
         var checklist = new ChecklistEditorBox(
             model.Checklist,
-            allowsEditing: false,
-            footerPlaceholder: "Add item...",
-            reorderable: true,
-            editable: model.CanEdit);
+            showsToggle: false,
+            addPlaceholder: "Add item...",
+            canEdit: model.CanEdit);
         var checklistScroll = new ScrolledWindow { PropagateNaturalHeight = true, MaxContentHeight = 280 };
         checklistScroll.SetPolicy(PolicyType.Never, PolicyType.Automatic);
         checklistScroll.SetChild(checklist);
@@ -113,7 +112,7 @@ internal static class TemplateEditorDialog
             content.Append(SharingBox.Root);
         }
 
-        var saveError = ViewsDialog.Text("", dim: false);
+        var saveError = ViewsDialog.Text("", muted: false);
         saveError.AddCssClass("td-danger");
         saveError.Visible = false;
         content.Append(saveError);

@@ -189,10 +189,10 @@ internal sealed class TemplatesPane : Box
         EditGroupDialog.Show(
             this,
             _vm.StarterGroupName,
-            rename: name => _vm.RenameStarterGroup(name),
-            delete: () => _vm.HideAllStarters(),
+            onSave: name => _vm.RenameStarterGroup(name),
+            onDelete: () => _vm.HideAllStarters(),
             title: "Starter Templates",
-            restore: _vm.ShowsRestoreStarters
+            extra: _vm.ShowsRestoreStarters
                 ? ("Show Hidden Starters", () => _vm.ShowHiddenStarters())
                 : null);
     }
@@ -202,7 +202,7 @@ internal sealed class TemplatesPane : Box
         EditGroupDialog.Show(
             this,
             group.Name,
-            rename: name =>
+            onSave: name =>
             {
                 // An unchanged name sends no rename, which avoids a needless save.
                 if (name != group.Name)
@@ -210,7 +210,7 @@ internal sealed class TemplatesPane : Box
                     FireAndForget(_vm.RenameGroupAsync(group, name));
                 }
             },
-            delete: () => ConfirmDeleteGroup(group),
+            onDelete: () => ConfirmDeleteGroup(group),
             title: "Edit Template Group");
     }
 
@@ -308,8 +308,8 @@ internal sealed class TemplatesPane : Box
             StarterTemplateDialog.Show(
                 this,
                 row.Template,
-                apply: () => ShowApplyPicker(row.Template),
-                edit: () => UiDispatcher.Post(async () => OpenEditor(_vm.EditorFor(await _vm.CopyStarterAsync(row.Template)))));
+                onApply: () => ShowApplyPicker(row.Template),
+                onCopy: () => UiDispatcher.Post(async () => OpenEditor(_vm.EditorFor(await _vm.CopyStarterAsync(row.Template)))));
             return;
         }
 
@@ -344,7 +344,7 @@ internal sealed class TemplatesPane : Box
         else if (!_vm.IsSharedWithMe(template))
         {
             menu.Append(Separator.New(Orientation.Horizontal));
-            foreach (var move in new[] { ProjectMove.MoveUp, ProjectMove.MoveDown, ProjectMove.MoveTop, ProjectMove.MoveBottom })
+            foreach (var move in new[] { ProjectMove.Up, ProjectMove.Down, ProjectMove.ToTop, ProjectMove.ToBottom })
             {
                 // Each closure gets its own copy of the loop value, so every menu item keeps its
                 // own move.

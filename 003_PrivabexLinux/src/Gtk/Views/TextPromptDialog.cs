@@ -21,7 +21,7 @@ internal static class TextPromptDialog
         var body = ViewsDialog.Body();
         body.Append(ViewsDialog.Heading(title));
         if (!string.IsNullOrEmpty(message))
-            body.Append(ViewsDialog.Text(message, dim: true));
+            body.Append(ViewsDialog.Text(message, muted: true));
 
         var entry = new Entry { Hexpand = true };
         entry.AddCssClass("td-input");
@@ -33,7 +33,7 @@ internal static class TextPromptDialog
         entry.SetText(initial);
         body.Append(entry);
 
-        var error = ViewsDialog.Text("", dim: false);
+        var error = ViewsDialog.Text("", muted: false);
         error.AddCssClass("td-danger");
         error.Visible = false;
         body.Append(error);

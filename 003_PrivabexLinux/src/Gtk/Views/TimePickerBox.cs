@@ -27,12 +27,12 @@ internal sealed class TimePickerBox : Box
         Hour = Math.Clamp(hour24, 0, 23);
         Minute = Math.Clamp(minute, 0, 59);
 
-        _hour = DropDown.NewFromStrings(EditorFields.HourChoices(_use24).Select(c => c.Option).ToArray());
+        _hour = DropDown.NewFromStrings(EditorFields.HourChoices(_use24).Select(c => c.Label).ToArray());
         _hour.TooltipText = "Hour";
         Append(_hour);
         Append(Label.New(":"));
 
-        _minute = DropDown.NewFromStrings(EditorFields.MinuteChoices.Select(c => c.Option).ToArray());
+        _minute = DropDown.NewFromStrings(EditorFields.MinuteChoices.Select(c => c.Label).ToArray());
         _minute.TooltipText = "Minute";
         Append(_minute);
 
@@ -95,7 +95,7 @@ internal sealed class TimePickerBox : Box
         Sync();
     }
 
-    private bool IsPm => TimeFormat.To12Hour(Hour).Pm;
+    private bool IsPm => TimeFormat.To12Hour(Hour).IsPm;
 
     private void Sync()
     {
@@ -106,7 +106,7 @@ internal sealed class TimePickerBox : Box
         var pickerHour = EditorFields.PickerHour(Hour, _use24);
         // An hour that isn't among the choices falls back to the first entry rather than a
         // negative index.
-        _hour.SetSelected((uint)Math.Max(0, choices.FindIndex(c => c.Value == pickerHour)));
+        _hour.SetSelected((uint)Math.Max(0, choices.FindIndex(c => c.Hour == pickerHour)));
         // The minute index equals the minute itself, which depends on MinuteChoices listing 0
         // through 59 in order.
         _minute.SetSelected((uint)Minute);
@@ -129,7 +129,7 @@ internal sealed class TimePickerBox : Box
         if (index < 0 || index >= choices.Count) return;
         // In 12-hour mode, the hour that was picked is combined with the current AM/PM state to
         // give a 24-hour value.
-        Hour = EditorFields.Hour24(choices[index].Value, _use24, IsPm);
+        Hour = EditorFields.Hour24(choices[index].Hour, _use24, IsPm);
         Changed?.Invoke(Hour, Minute);
     }
 
@@ -149,8 +149,8 @@ internal sealed class TimePickerBox : Box
         if (_syncing || pm == IsPm) return;
         // The 12-hour face value is kept and only the half of the day changes. For example 09:00
         // switched to PM becomes 21:00.
-        var picker = EditorFields.PickerHour(Hour, use24HourTime: false);
-        Hour = EditorFields.Hour24(picker, use24HourTime: false, pm);
+        var picker = EditorFields.PickerHour(Hour, use24Hour: false);
+        Hour = EditorFields.Hour24(picker, use24Hour: false, pm);
         Changed?.Invoke(Hour, Minute);
     }
 }
