@@ -46,6 +46,369 @@ internal sealed class TaskDetailPane : Gtk.Box
 
     private readonly List<Gtk.Widget> _editFields = [];
 
+    public TaskDetailPane(TaskEditViewModel vm) : base(GtkUi.NoArgs)
+    {
+        _vm = vm;
+        GtkUi.ConfigureBox(this, Gtk.Orientation.Vertical, 0);
+        ViewsCss.Ensure();
+        AddCssClass("td-surface");
+        WidthRequest = 380;
+        Vexpand = true;
+
+        // Toolbar: the heading and Close, which asks before dropping unsaved edits.
+        var toolbar = GtkUi.Box(Gtk.Orientation.Horizontal, 8);
+        toolbar.MarginStart = 16; toolbar.MarginEnd = 10; toolbar.MarginTop = 12; toolbar.MarginBottom = 6;
+        var heading = Gtk.Label.New(vm.Heading);
+        heading.AddCssClass("td-h2");
+        heading.Halign = Gtk.Align.Start;
+        heading.Hexpand = true;
+        toolbar.Append(heading);
+        var close = ViewsCss.IconButton("✕", "Close", "window-close-symbolic");
+        close.OnClicked += (_, _) => Leave();
+        toolbar.Append(close);
+        Append(toolbar);
+
+        var scroller = new Gtk.ScrolledWindow { Hexpand = true, Vexpand = true };
+        scroller.SetPolicy(Gtk.PolicyType.Never, Gtk.PolicyType.Automatic);
+        var body = GtkUi.Box(Gtk.Orientation.Vertical, 14);
+        body.MarginStart = 16; body.MarginEnd = 16; body.MarginBottom = 16;
+        scroller.SetChild(body);
+        Append(scroller);
+
+        var notice = Gtk.Label.New(vm.ReadOnlyNotice ?? "");
+        notice.AddCssClass("td-muted");
+        notice.Wrap = true;
+        notice.Xalign = 0;
+        notice.Visible = vm.HasReadOnlyNotice;
+        body.Append(notice);
+
+        // Title, with its links listed under it while it carries any.
+        var title = new Gtk.Entry { Hexpand = true };
+        title.AddCssClass("td-input");
+        title.SetPlaceholderText(EditorFields.TitlePlaceholder);
+        title.SetText(vm.Title ?? "");
+        title.OnNotify += (_, e) =>
+        {
+            if (e.Pspec.GetName() != "text") return;
+            _vm.Title = title.GetText();
+            RebuildLinkRows(_vm.Title);
+        };
+        title.OnActivate += (_, _) => _vm.SaveCommand.Execute(null);
+        body.Append(title);
+        _editFields.Add(title);
+        _linkRows = GtkUi.Box(Gtk.Orientation.Vertical, 4);
+        _linkSection = Labeled(EditorFields.Link, _linkRows);
+        body.Append(_linkSection);
+        RebuildLinkRows(vm.Title ?? "");
+
+        var notes = new Gtk.TextView { WrapMode = Gtk.WrapMode.WordChar, AcceptsTab = false };
+        notes.AddCssClass("td-input");
+        notes.SetSizeRequest(-1, 140);
+        var buffer = notes.GetBuffer();
+        buffer.SetText(vm.Notes ?? "", -1);
+        buffer.OnChanged += (_, _) => _vm.Notes = GetAllText(buffer);
+        body.Append(Labeled(EditorFields.Notes, notes));
+        _editFields.Add(notes);
+
+        // Due date: a switch, the date text and a calendar captioned with the picked day.
+        var dueBox = GtkUi.Box(Gtk.Orientation.Vertical, 6);
+        var (dueRow, dueSwitch) = SwitchRow(EditorFields.HasDueDate, vm.HasDueDate, on => _vm.HasDueDate = on);
+        dueBox.Append(dueRow);
+        _dueLabel = Gtk.Label.New(DueText(vm.DueDate));
+        _dueLabel.AddCssClass("td-muted");
+        _dueLabel.Halign = Gtk.Align.Start;
+        dueBox.Append(_dueLabel);
+        var calendar = Gtk.Calendar.New();
+        var picked = Gtk.Label.New("");
+        picked.AddCssClass("td-muted");
+        picked.Halign = Gtk.Align.Start;
+        var syncingCalendar = false;
+        void SyncCalendar()
+        {
+            calendar.Visible = picked.Visible = _vm.DueDate.HasValue;
+            if (_vm.DueDate is not { } due) return;
+            var day = due.LocalDateTime.Date;
+            picked.SetText(SelectedText(day));
+            syncingCalendar = true;
+            calendar.SelectDay(GDateTime.NewLocal(day.Year, day.Month, day.Day, 0, 0, 0));
+            syncingCalendar = false;
+        }
+        calendar.OnDaySelected += (_, _) =>
+        {
+            if (syncingCalendar) return;
+            var date = calendar.GetDate();
+            _vm.DueDate = DueDates.ForCalendarDay(date.GetYear(), date.GetMonth(), date.GetDayOfMonth());
+        };
+        dueBox.Append(calendar);
+        dueBox.Append(picked);
+        SyncCalendar();
+        body.Append(Labeled(EditorFields.DueDate, dueBox));
+        _editFields.Add(dueSwitch);
+        _editFields.Add(calendar);
+
+        var timeBox = GtkUi.Box(Gtk.Orientation.Vertical, 6);
+        var (timeRow, timeSwitch) = SwitchRow(EditorFields.HasDueTime, vm.HasDueTime, on => _vm.HasDueTime = on);
+        timeBox.Append(timeRow);
+        var time = new TimePickerBox(vm.TimeHour, vm.TimeMinute, vm.Use24HourTime) { Visible = vm.HasDueTime };
+        time.Changed += (hour, minute) => _vm.SetTime(hour, minute);
+        timeBox.Append(time);
+        var timeError = Gtk.Label.New(vm.DueTimeError ?? "");
+        timeError.AddCssClass("td-danger");
+        timeError.Halign = Gtk.Align.Start;
+        timeError.Visible = vm.DueTimeError != null;
+        timeBox.Append(timeError);
+        body.Append(Labeled(EditorFields.Time, timeBox));
+        _editFields.Add(timeSwitch);
+        _editFields.Add(time);
+
+        // Project: the Inbox first (an empty id), then every project the task may move to.
+        _projectIds = [];
+        var project = Gtk.DropDown.NewFromStrings([]);
+        var syncingProjects = false;
+        void SyncProjects()
+        {
+            syncingProjects = true;
+            _projectIds.Clear();
+            _projectIds.Add("");
+            var labels = new List<string> { "Inbox" };
+            foreach (var p in _vm.AvailableProjects)
+            {
+                _projectIds.Add(p.Id);
+                labels.Add(string.IsNullOrEmpty(p.Icon) ? p.Name : p.Icon + "  " + p.Name);
+            }
+            project.SetModel(Gtk.StringList.New([.. labels]));
+            project.SetSelected((uint)Math.Max(0, _projectIds.IndexOf(_vm.ProjectId ?? "")));
+            syncingProjects = false;
+        }
+        project.OnNotify += (_, e) =>
+        {
+            if (syncingProjects || e.Pspec.GetName() != "selected") return;
+            var i = (int)project.GetSelected();
+            if (i >= 0 && i < _projectIds.Count)
+                _vm.ProjectId = _projectIds[i].Length == 0 ? null : _projectIds[i];
+        };
+        SyncProjects();
+        body.Append(Labeled(EditorFields.Project, project));
+        _editFields.Add(project);
+
+        var priority = Gtk.DropDown.NewFromStrings(PriorityLabels);
+        priority.SetSelected((uint)Math.Max(0, Array.IndexOf(PriorityValues, vm.Priority)));
+        priority.OnNotify += (_, e) =>
+        {
+            if (e.Pspec.GetName() != "selected") return;
+            var i = (int)priority.GetSelected();
+            if (i >= 0 && i < PriorityValues.Length) _vm.Priority = PriorityValues[i];
+        };
+        body.Append(Labeled(EditorFields.Priority, priority));
+        _editFields.Add(priority);
+
+        // Recurrence: the switch, then frequency, interval stepper, weekdays (weekly only) and the
+        // optional end date.
+        var repeatBox = GtkUi.Box(Gtk.Orientation.Vertical, 8);
+        _recurrenceDetail = GtkUi.Box(Gtk.Orientation.Vertical, 8);
+        _recurrenceDetail.Visible = vm.IsRecurring;
+        var (repeatRow, repeatSwitch) = SwitchRow(EditorFields.Repeats, vm.IsRecurring, on =>
+        {
+            _vm.IsRecurring = on;
+            _recurrenceDetail.Visible = on;
+        });
+        repeatBox.Append(repeatRow);
+        repeatBox.Append(_recurrenceDetail);
+        _editFields.Add(repeatSwitch);
+
+        var frequency = Gtk.DropDown.NewFromStrings(FrequencyLabels);
+        frequency.SetSelected((uint)Math.Max(0, Array.IndexOf(FrequencyValues, vm.RecurrenceFrequency)));
+        frequency.OnNotify += (_, e) =>
+        {
+            if (e.Pspec.GetName() != "selected") return;
+            var i = (int)frequency.GetSelected();
+            if (i < 0 || i >= FrequencyValues.Length) return;
+            _vm.RecurrenceFrequency = FrequencyValues[i];
+            _weekdayRow.Visible = FrequencyValues[i] == RecurringFrequency.Weekly;
+        };
+        _recurrenceDetail.Append(Labeled(EditorFields.Frequency, frequency));
+        _editFields.Add(frequency);
+
+        var stepper = GtkUi.Box(Gtk.Orientation.Horizontal, 8);
+        var fewer = Gtk.Button.NewWithLabel("−");
+        var more = Gtk.Button.NewWithLabel("+");
+        var interval = Gtk.Label.New(vm.RecurrenceIntervalLabel);
+        fewer.OnClicked += (_, _) => _vm.DecrementInterval();
+        more.OnClicked += (_, _) => _vm.IncrementInterval();
+        stepper.Append(fewer);
+        stepper.Append(interval);
+        stepper.Append(more);
+        _recurrenceDetail.Append(stepper);
+        _editFields.Add(stepper);
+
+        _weekdayRow = GtkUi.Box(Gtk.Orientation.Horizontal, 4);
+        _weekdayRow.Visible = vm.RecurrenceFrequency == RecurringFrequency.Weekly;
+        var dayButtons = new List<Gtk.ToggleButton>();
+        for (var i = 0; i < WeekdayShort.Length; i++)
+        {
+            var isoDay = i + 1;
+            var day = Gtk.ToggleButton.NewWithLabel(WeekdayShort[i]);
+            day.SetActive(vm.IsRecurrenceDaySelected(isoDay));
+            // Only a change the view model doesn't hold yet toggles the day, so a resync is no edit.
+            day.OnToggled += (_, _) =>
+            {
+                if (day.GetActive() != _vm.IsRecurrenceDaySelected(isoDay)) _vm.ToggleRecurrenceDay(isoDay);
+            };
+            dayButtons.Add(day);
+            _weekdayRow.Append(day);
+        }
+        _recurrenceDetail.Append(Labeled(EditorFields.DaysOfWeek, _weekdayRow));
+        _editFields.Add(_weekdayRow);
+
+        var (endRow, endSwitch) = SwitchRow(EditorFields.EndDate, vm.HasRecurrenceEndDate, on => _vm.HasRecurrenceEndDate = on);
+        _recurrenceDetail.Append(endRow);
+        var endDate = Gtk.MenuButton.New();
+        endDate.Halign = Gtk.Align.Start;
+        var endCalendar = Gtk.Calendar.New();
+        endCalendar.OnDaySelected += (_, _) =>
+        {
+            var date = endCalendar.GetDate();
+            // A refused day (before the earliest allowed) leaves the rule's end date as it was.
+            if (_vm.TrySetRecurrenceEndDay(new DateTime(date.GetYear(), date.GetMonth(), date.GetDayOfMonth())))
+                endDate.Popdown();
+        };
+        var endPopover = Gtk.Popover.New();
+        endPopover.SetChild(endCalendar);
+        endDate.SetPopover(endPopover);
+        _recurrenceDetail.Append(endDate);
+        _editFields.Add(endSwitch);
+        _editFields.Add(endDate);
+        body.Append(Labeled(EditorFields.Recurring, repeatBox));
+
+        var checklist = new ChecklistEditorBox(vm.Checklist, true, EditorFields.AddItemPlaceholder,
+            vm.CanTickChecklist, vm.CanEditFields);
+        body.Append(Labeled(EditorFields.Checklist, checklist));
+
+        var assignees = BuildAssignees();
+        assignees.Visible = vm.ShowAssignees;
+        body.Append(assignees);
+        body.Append(BuildReminderSection());
+
+        var addedBy = Gtk.Label.New(vm.AddedByLine ?? "");
+        addedBy.AddCssClass("td-muted");
+        addedBy.Halign = Gtk.Align.Start;
+        addedBy.Visible = vm.HasAddedBy;
+        body.Append(addedBy);
+
+        // Actions: Save, Duplicate and Delete, each shown only where the task allows it.
+        var actions = GtkUi.Box(Gtk.Orientation.Horizontal, 8);
+        actions.MarginStart = 16; actions.MarginEnd = 16; actions.MarginTop = 8; actions.MarginBottom = 14;
+        var delete = Gtk.Button.NewWithLabel(EditorFields.DeleteTask);
+        delete.AddCssClass("td-flat");
+        delete.AddCssClass("td-danger");
+        delete.OnClicked += (_, _) => TaskDeleteConfirm.Show(this, _vm.DeletePrompt, () => _vm.DeleteCommand.Execute(null));
+        actions.Append(delete);
+        var duplicate = Gtk.Button.NewWithLabel(EditorFields.DuplicateTask);
+        duplicate.AddCssClass("td-flat");
+        duplicate.Visible = vm.ShowsDuplicate;
+        duplicate.OnClicked += async (_, _) =>
+        {
+            try { await _vm.DuplicateAsync(); }
+            catch (Exception ex) { AppLog.Warn("editor", "Duplicating the task failed.", ex); }
+        };
+        actions.Append(duplicate);
+        var spacer = GtkUi.Box(Gtk.Orientation.Horizontal, 0);
+        spacer.Hexpand = true;
+        actions.Append(spacer);
+        var save = Gtk.Button.NewWithLabel(EditorFields.Save);
+        save.AddCssClass("td-cta");
+        save.OnClicked += (_, _) => _vm.SaveCommand.Execute(null);
+        actions.Append(save);
+        Append(actions);
+
+        void SyncActions()
+        {
+            save.Visible = _vm.ShowSave;
+            save.Sensitive = _vm.SaveCommand.CanExecute(null);
+            delete.Visible = _vm.ShowDelete;
+            foreach (var field in _editFields) field.Sensitive = _vm.CanEditFields;
+        }
+        void SyncRecurrence()
+        {
+            interval.SetText(_vm.RecurrenceIntervalLabel);
+            fewer.Sensitive = _vm.CanDecrementInterval;
+            more.Sensitive = _vm.CanIncrementInterval;
+            endSwitch.SetActive(_vm.HasRecurrenceEndDate);
+            endDate.Visible = _vm.HasRecurrenceEndDate;
+            endDate.SetLabel(_vm.HasRecurrenceEndDate ? EditorFields.EndsOn + " " + DueText(_vm.RecurrenceEndDate) : "");
+            for (var i = 0; i < dayButtons.Count; i++) dayButtons[i].SetActive(_vm.IsRecurrenceDaySelected(i + 1));
+        }
+        SyncActions();
+        SyncRecurrence();
+        _vm.SaveCommand.CanExecuteChanged += (_, _) => BravelyAccountGtk.UiDispatcher.Post(SyncActions);
+        _vm.PropertyChanged += (_, e) => BravelyAccountGtk.UiDispatcher.Post(() =>
+        {
+            switch (e.PropertyName)
+            {
+                case nameof(TaskEditViewModel.Title):
+                    if (title.GetText() != (_vm.Title ?? "")) title.SetText(_vm.Title ?? "");
+                    break;
+                case nameof(TaskEditViewModel.Notes):
+                    if (GetAllText(buffer) != (_vm.Notes ?? "")) buffer.SetText(_vm.Notes ?? "", -1);
+                    break;
+                case nameof(TaskEditViewModel.DueDate):
+                    _dueLabel.SetText(DueText(_vm.DueDate));
+                    dueSwitch.SetActive(_vm.HasDueDate);
+                    SyncCalendar();
+                    break;
+                case nameof(TaskEditViewModel.DueTime):
+                    timeSwitch.SetActive(_vm.HasDueTime);
+                    time.Visible = _vm.HasDueTime;
+                    time.Set(_vm.TimeHour, _vm.TimeMinute);
+                    break;
+                case nameof(TaskEditViewModel.DueTimeError):
+                    timeError.SetText(_vm.DueTimeError ?? "");
+                    timeError.Visible = _vm.DueTimeError != null;
+                    break;
+                case nameof(TaskEditViewModel.ProjectId):
+                case nameof(TaskEditViewModel.AvailableProjects):
+                    SyncProjects();
+                    break;
+                case nameof(TaskEditViewModel.Priority):
+                    priority.SetSelected((uint)Math.Max(0, Array.IndexOf(PriorityValues, _vm.Priority)));
+                    break;
+                case nameof(TaskEditViewModel.IsRecurring):
+                    repeatSwitch.SetActive(_vm.IsRecurring);
+                    break;
+                case nameof(TaskEditViewModel.RecurrenceFrequency):
+                    frequency.SetSelected((uint)Math.Max(0, Array.IndexOf(FrequencyValues, _vm.RecurrenceFrequency)));
+                    break;
+                case nameof(TaskEditViewModel.RecurrenceInterval):
+                case nameof(TaskEditViewModel.RecurrenceDays):
+                case nameof(TaskEditViewModel.RecurrenceEndDate):
+                    SyncRecurrence();
+                    break;
+                case nameof(TaskEditViewModel.ShowAssignees):
+                    assignees.Visible = _vm.ShowAssignees;
+                    break;
+                case nameof(TaskEditViewModel.ReadOnlyNotice):
+                    notice.SetText(_vm.ReadOnlyNotice ?? "");
+                    notice.Visible = _vm.HasReadOnlyNotice;
+                    break;
+                case nameof(TaskEditViewModel.CanEditFields):
+                case nameof(TaskEditViewModel.ShowSave):
+                case nameof(TaskEditViewModel.ShowDelete):
+                    SyncActions();
+                    break;
+            }
+        });
+
+        // Escape anywhere in the editor leaves it the way Close does.
+        var keys = Gtk.EventControllerKey.New();
+        keys.OnKeyPressed += (_, e) =>
+        {
+            if (e.Keyval != Gdk.Constants.KEY_Escape) return false;
+            Leave();
+            return true;
+        };
+        AddController(keys);
+    }
+
     // Esc / Close: a clean task closes right away; a dirty one asks first.
     private void Leave()
     {
