@@ -12,55 +12,40 @@ internal static class SmartInputReferenceWindow
     {
         var body = GtkUi.Box(Orientation.Vertical, 14);
         body.MarginStart = body.MarginEnd = body.MarginTop = body.MarginBottom = 18;
-        var heading = Label.New("Smart Input Reference");
-        heading.AddCssClass("td-h2");
-        heading.Halign = Align.Start;
-        body.Append(heading);
+        body.Append(Text("Smart Input Reference", "td-h2"));
 
         foreach (var section in SmartInputReference.Sections)
         {
-            var title = Label.New(section.Emoji + "  " + section.Title);
-            title.AddCssClass("td-h3");
-            title.Halign = Align.Start;
-            body.Append(title);
+            body.Append(Text(section.Emoji + "  " + section.Title, "td-h3"));
             var grid = Grid.New();
             grid.ColumnSpacing = 16;
             grid.RowSpacing = 4;
             for (var i = 0; i < section.Rows.Count; i++)
             {
-                var keyword = Label.New(section.Rows[i].Keyword);
-                keyword.AddCssClass("td-accent");
-                keyword.Halign = Align.Start;
-                keyword.Xalign = 0;
-                grid.Attach(keyword, 0, i, 1, 1);
-                var description = Label.New(section.Rows[i].Description);
-                description.AddCssClass("td-muted");
-                description.Halign = Align.Start;
-                description.Xalign = 0;
-                description.Wrap = true;
-                grid.Attach(description, 1, i, 1, 1);
+                grid.Attach(Text(section.Rows[i].Keyword, "td-accent"), 0, i, 1, 1);
+                grid.Attach(Text(section.Rows[i].Description, "td-muted"), 1, i, 1, 1);
             }
             body.Append(grid);
         }
 
-        var tips = Label.New("Tips");
-        tips.AddCssClass("td-h3");
-        tips.Halign = Align.Start;
-        body.Append(tips);
+        body.Append(Text("Tips", "td-h3"));
         foreach (var tip in SmartInputReference.Tips)
-        {
-            var line = Label.New(tip.Emoji + "  " + tip.Text);
-            line.AddCssClass("td-muted");
-            line.Halign = Align.Start;
-            line.Xalign = 0;
-            line.Wrap = true;
-            body.Append(line);
-        }
+            body.Append(Text(tip.Emoji + "  " + tip.Text, "td-muted"));
 
         var scroller = new ScrolledWindow { Hexpand = true, Vexpand = true };
         scroller.SetPolicy(PolicyType.Never, PolicyType.Automatic);
         scroller.SetChild(body);
         return scroller;
+    }
+
+    private static Label Text(string text, string css)
+    {
+        var label = Label.New(text);
+        label.AddCssClass(css);
+        label.Halign = Align.Start;
+        label.Xalign = 0;
+        label.Wrap = true;
+        return label;
     }
 
     public static void Present(global::Gtk.Window? parent)

@@ -191,14 +191,7 @@ internal sealed class TaskDetailPane : Gtk.Box
         body.Append(Labeled(EditorFields.Project, project));
         _editFields.Add(project);
 
-        var priority = Gtk.DropDown.NewFromStrings(PriorityLabels);
-        priority.SetSelected((uint)Math.Max(0, Array.IndexOf(PriorityValues, vm.Priority)));
-        priority.OnNotify += (_, e) =>
-        {
-            if (e.Pspec.GetName() != "selected") return;
-            var i = (int)priority.GetSelected();
-            if (i >= 0 && i < PriorityValues.Length) _vm.Priority = PriorityValues[i];
-        };
+        var priority = Choice(PriorityLabels, PriorityValues, vm.Priority, picked => _vm.Priority = picked);
         body.Append(Labeled(EditorFields.Priority, priority));
         _editFields.Add(priority);
 
@@ -216,16 +209,11 @@ internal sealed class TaskDetailPane : Gtk.Box
         repeatBox.Append(_recurrenceDetail);
         _editFields.Add(repeatSwitch);
 
-        var frequency = Gtk.DropDown.NewFromStrings(FrequencyLabels);
-        frequency.SetSelected((uint)Math.Max(0, Array.IndexOf(FrequencyValues, vm.RecurrenceFrequency)));
-        frequency.OnNotify += (_, e) =>
+        var frequency = Choice(FrequencyLabels, FrequencyValues, vm.RecurrenceFrequency, picked =>
         {
-            if (e.Pspec.GetName() != "selected") return;
-            var i = (int)frequency.GetSelected();
-            if (i < 0 || i >= FrequencyValues.Length) return;
-            _vm.RecurrenceFrequency = FrequencyValues[i];
-            _weekdayRow.Visible = FrequencyValues[i] == RecurringFrequency.Weekly;
-        };
+            _vm.RecurrenceFrequency = picked;
+            _weekdayRow.Visible = picked == RecurringFrequency.Weekly;
+        });
         _recurrenceDetail.Append(Labeled(EditorFields.Frequency, frequency));
         _editFields.Add(frequency);
 
@@ -423,6 +411,20 @@ internal sealed class TaskDetailPane : Gtk.Box
         // editor open with its edits.
         DiscardChangesDialog.Show(this, "You have unsaved changes to this task.",
             () => _vm.CancelCommand.Execute(null));
+    }
+
+    // A dropdown over fixed choices, starting on the current value; a pick reports its value.
+    private static Gtk.DropDown Choice<T>(string[] labels, T[] values, T current, Action<T> picked)
+    {
+        var drop = Gtk.DropDown.NewFromStrings(labels);
+        drop.SetSelected((uint)Math.Max(0, Array.IndexOf(values, current)));
+        drop.OnNotify += (_, e) =>
+        {
+            if (e.Pspec.GetName() != "selected") return;
+            var i = (int)drop.GetSelected();
+            if (i >= 0 && i < values.Length) picked(values[i]);
+        };
+        return drop;
     }
 
     private static (Gtk.Box Row, Gtk.Switch Switch) SwitchRow(string label, bool on, Action<bool> changed)
