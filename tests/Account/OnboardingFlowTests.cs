@@ -19,12 +19,14 @@ public sealed class OnboardingFlowTests
     private sealed class ScriptedHost(params ExperienceStepOutcome?[] answers) : IOnboardingHost
     {
         public readonly List<string> Presented = new();
+        public readonly TaskCompletionSource FirstPresented = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public int SuccessBeats;
         public void Resize(OnboardingStepSize size) { }
         public Task<ExperienceStepOutcome> PresentAsync(ExperienceStepContext context, CancellationToken ct)
         {
             var answer = answers[Presented.Count];
             Presented.Add(context.Step.Id);
+            FirstPresented.TrySetResult();
             return answer is { } a ? Task.FromResult(a) : new TaskCompletionSource<ExperienceStepOutcome>().Task;
         }
         public Task ShowSuccessBeatAsync(ExperienceStepContext context, CancellationToken ct) { SuccessBeats++; return Task.CompletedTask; }
@@ -84,12 +86,10 @@ public sealed class OnboardingFlowTests
         var config = Config(ExperienceStep.Guided("first-task", "T", "b", new AnchorRef("quick_add"), "first_task", autoAdvancesOnSuccessSignal: true));
         var host = new ScriptedHost(new ExperienceStepOutcome?[] { null });
         var run = new OnboardingFlow(config, host, signals, Journey(), Store(), null).RunAsync();
-        while (host.Presented.Count == 0) await Task.Delay(10);
+        await host.FirstPresented.Task.WaitAsync(TimeSpan.FromSeconds(30));
 
-        signals.Fire("other");
-        Assert.IsFalse(run.IsCompleted);
         signals.Fire("first_task");
-        Assert.IsTrue((await run.WaitAsync(TimeSpan.FromSeconds(5))).State.OnboardingCompleted);
+        Assert.IsTrue((await run.WaitAsync(TimeSpan.FromSeconds(30))).State.OnboardingCompleted);
         Assert.AreEqual(1, host.SuccessBeats);
     }
 

@@ -123,6 +123,7 @@ public sealed class DataServiceSyncTests
         SyncOp Rename(string title) => SyncOp.ForSharedModel("sharedTasks", "t1", SyncOpType.Merge, new { title }, "p1");
 
         await member.MutateAsync([Rename("Oat milk")]);
+        await SyncAsync(member);
 
         Assert.AreEqual(RefusedWriteMessage.Edit, refusals.Single());
         Assert.AreEqual(403, member.LastRejectionStatus);
@@ -135,6 +136,7 @@ public sealed class DataServiceSyncTests
         Assert.AreEqual("Milk", member.TasksForProject("p1").Single().Title);
 
         await member.MutateAsync([Rename("Bread")]);
+        await SyncAsync(member);
         await owner.SetMemberPermissionsAsync("p1", bo.Id, new SharingPermissions { CanView = true, CanEdit = true });
         await member.RequeueParkedAsync();
         await SyncAsync(owner);

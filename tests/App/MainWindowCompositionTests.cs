@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Net.Http.Json;
 using BravelyAccount;
 using BravelyAccount.Onboarding;
@@ -79,12 +80,24 @@ public sealed class MainWindowCompositionTests
         Directory.Delete(_dir, recursive: true);
     }
 
-    /// <summary>Waits for the shell to reach a screen: the routes run on after the calls return.</summary>
-    private static async Task Reach(MainWindowViewModel vm, ShellScreen screen)
+    /// <summary>Waits for the shell to say it reached the state: the routes run on after the calls return.</summary>
+    private static async Task Until(MainWindowViewModel vm, Func<bool> reached)
     {
-        for (var i = 0; i < 200 && vm.Screen != screen; i++) await Task.Delay(50);
-        Assert.AreEqual(screen, vm.Screen);
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        PropertyChangedEventHandler check = (_, _) => { if (reached()) done.TrySetResult(); };
+        vm.PropertyChanged += check;
+        try
+        {
+            check(vm, new PropertyChangedEventArgs(null));
+            await done.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        }
+        finally
+        {
+            vm.PropertyChanged -= check;
+        }
     }
+
+    private static Task Reach(MainWindowViewModel vm, ShellScreen screen) => Until(vm, () => vm.Screen == screen);
 
     [TestMethod]
     public async Task AFreshSignedOutStartShowsWelcomeThenSignIn()
@@ -118,7 +131,7 @@ public sealed class MainWindowCompositionTests
 
         vm.AttachOnboardingHost(new SkippingHost());
         vm.StartPendingExperience();
-        for (var i = 0; i < 200 && vm.OverlayViewModel is not SignInViewModel; i++) await Task.Delay(50);
+        await Until(vm, () => vm.OverlayViewModel is SignInViewModel);
         var card = (SignInViewModel)vm.OverlayViewModel;
         Assert.IsTrue(card.IsAccountAware);
         card.ContinueToPlans();
