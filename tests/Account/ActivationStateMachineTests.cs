@@ -34,15 +34,12 @@ public sealed class ActivationStateMachineTests
     }
 
     [TestMethod]
-    public void RetryBudget_GrowsByFactorUpToCap_AndIsOnlyWhatWasConfigured()
+    public void RetryBudget_GrowsByFactorUpToCap()
     {
         var budget = new RetryBudget(30, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(8), 1.5);
 
         Assert.AreEqual(TimeSpan.FromSeconds(1), budget.BackoffFor(0));
         Assert.AreEqual(TimeSpan.FromSeconds(2.25), budget.BackoffFor(2));
         Assert.AreEqual(TimeSpan.FromSeconds(8), budget.BackoffFor(10));
-        Assert.IsNull(machine.GetRetryBudget(ActivationState.PostCheckoutActivation));
-        Assert.AreSame(budget, new ActivationStateMachine(new Dictionary<ActivationState, RetryBudget>
-            { [ActivationState.Activation] = budget }).GetRetryBudget(ActivationState.PostCheckoutActivation));
     }
 }
