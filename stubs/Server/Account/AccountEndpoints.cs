@@ -59,13 +59,10 @@ public static class AccountEndpoints
             return Results.Json(new { ok = true, code = state.IssueCode(person, b.CodeChallenge, null), expires_at = DateTimeOffset.UtcNow + AccountState.CodeLifetime });
         });
 
-        app.MapGet("/api/claims/policy", (IConfiguration config) => Results.Json(new
+        app.MapGet("/api/claims/policy", () => Results.Json(new
         {
-            ok = true,
-            country = config["Country"] ?? "US",
-            prechecked = false,
-            consent_text = config["ConsentText"] ?? "Send me product updates and offers.",
-            consent_version = config["ConsentVersion"] ?? "v1",
+            ok = true, country = "US", prechecked = false,
+            consent_text = "Send me product updates and offers.", consent_version = "v1",
         }));
 
         app.MapPost("/api/analytics/events", (HttpRequest req, AccountState state) => KeepAsync(req, state, "analytics"));
