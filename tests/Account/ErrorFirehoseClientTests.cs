@@ -7,14 +7,6 @@ namespace Privabex.Tests.Account;
 [TestClass]
 public sealed class ErrorFirehoseClientTests
 {
-    private sealed class MemoryStorage : IBravelyStorage
-    {
-        public readonly Dictionary<string, byte[]> Values = new();
-        public Task SetSecretAsync(string key, byte[] value, CancellationToken ct = default) { Values[key] = value; return Task.CompletedTask; }
-        public Task<byte[]?> GetSecretAsync(string key, CancellationToken ct = default) => Task.FromResult(Values.GetValueOrDefault(key));
-        public Task RemoveSecretAsync(string key, CancellationToken ct = default) { Values.Remove(key); return Task.CompletedTask; }
-    }
-
     private sealed class Recorder : HttpMessageHandler
     {
         public readonly List<string> Bodies = new();
@@ -36,7 +28,7 @@ public sealed class ErrorFirehoseClientTests
     [TestMethod]
     public async Task ReportsGoOutOnlyWhileConsentAllowsThem()
     {
-        var (client, recorder, consent) = Client(new MemoryStorage());
+        var (client, recorder, consent) = Client(new StorageTransactionTests.PlainStorage());
         await consent.ConfirmOptOutAsync();
         Assert.AreEqual(BreadcrumbVerdict.Kept, client.Observe("error", "sync", "secret task title", new IOException()));
         await client.Idle;
@@ -54,7 +46,7 @@ public sealed class ErrorFirehoseClientTests
     [TestMethod]
     public async Task AnUnreadableConsentRecordSendsNothing()
     {
-        var storage = new MemoryStorage();
+        var storage = new StorageTransactionTests.PlainStorage();
         storage.Values["error_telemetry_consent.v1"] = "{not json"u8.ToArray();
         var (client, recorder, _) = Client(storage);
         client.Observe("warn", "sync", "m", null);

@@ -15,7 +15,7 @@ public sealed class StorageTransactionTests
     public void Cleanup() => dir.Delete(true);
 
     /// <summary>A store with no compare-and-swap of its own, as 003's file storage is.</summary>
-    private sealed class PlainStorage : IBravelyStorage
+    internal sealed class PlainStorage : IBravelyStorage
     {
         public readonly Dictionary<string, byte[]> Values = new();
         public Task SetSecretAsync(string key, byte[] value, CancellationToken ct = default) { Values[key] = value; return Task.CompletedTask; }

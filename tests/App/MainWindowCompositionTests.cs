@@ -7,6 +7,7 @@ using Privabex.App.Services;
 using Privabex.App.Utilities;
 using Privabex.App.ViewModels;
 using Privabex.Stubs;
+using Privabex.Tests.Account;
 
 namespace Privabex.Tests.App;
 
@@ -14,17 +15,9 @@ namespace Privabex.Tests.App;
 [TestClass]
 public sealed class MainWindowCompositionTests
 {
-    private sealed class MemoryStorage : IBravelyStorage
-    {
-        private readonly Dictionary<string, byte[]> _values = new();
-        public Task SetSecretAsync(string key, byte[] value, CancellationToken ct = default) { _values[key] = value; return Task.CompletedTask; }
-        public Task<byte[]?> GetSecretAsync(string key, CancellationToken ct = default) => Task.FromResult(_values.GetValueOrDefault(key));
-        public Task RemoveSecretAsync(string key, CancellationToken ct = default) { _values.Remove(key); return Task.CompletedTask; }
-    }
-
     private sealed class TestPlatform(string configDir) : IPlatform
     {
-        private readonly MemoryStorage _storage = new();
+        private readonly StorageTransactionTests.PlainStorage _storage = new();
         public string PlatformName => "test";
         public string DiagnosticsClientKind => "privabex-test";
         public string ConfigDir => configDir;
