@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using System.Net.Http.Json;
 using BravelyAccount;
+using BravelyAccount.Onboarding;
 using Microsoft.AspNetCore.Builder;
 using Privabex.Stubs;
 
@@ -54,6 +56,31 @@ public sealed class AccountStandInTests
     {
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         return await manager.SignInAsync(cts.Token);
+    }
+
+    [TestMethod]
+    public async Task SignIn_ThroughTheBrowserStandIn_IsUnpaidAndGivesNoAccess()
+    {
+        var account = await SignInAsync();
+
+        Assert.AreEqual(Person, account.Email);
+        Assert.IsTrue(manager.IsSignedInOrOffline);
+        var access = await manager.GetAccessStateAsync();
+        Assert.AreEqual(AccessStateKind.Unentitled, access.Kind);
+        Assert.IsFalse(access.IsUsable);
+    }
+
+    [TestMethod]
+    public async Task TestGrant_MakesTheNextEntitlementReadGiveAccess()
+    {
+        var account = await SignInAsync();
+        using var http = new HttpClient { BaseAddress = new Uri(server.Urls.First()) };
+
+        (await http.PostAsJsonAsync("/test/grant", new { bravely_account_id = account.BravelyAccountId, app_slug = "privabex" })).EnsureSuccessStatusCode();
+
+        var access = await manager.GetAccessStateAsync();
+        Assert.AreEqual(AccessStateKind.Entitled, access.Kind);
+        Assert.IsTrue(access.IsUsable);
     }
 
     [TestMethod]

@@ -47,6 +47,27 @@ public sealed class SyncJsonTests
     }
 
     [TestMethod]
+    public void Project_RoundTripsUnderProjectServiceNames()
+    {
+        var project = new Project
+        {
+            Id = "p1", Name = "Home", Icon = "🏠", DefaultView = ProjectViewMode.Kanban,
+            KanbanColumns = ["todo", "later", "done"], HideFromToday = true, GroupId = "g1", SortOrder = 4,
+        };
+
+        var wire = Wire(project);
+
+        Assert.AreEqual("kanban", (string?)wire["defaultView"]);
+        Assert.AreEqual("later", (string?)wire["kanbanColumns"]![1]);
+        Assert.IsTrue((bool)wire["hideFromToday"]!);
+        Assert.AreEqual("g1", (string?)wire["groupId"]);
+        var back = Back<Project>(wire);
+        Assert.AreEqual(ProjectViewMode.Kanban, back.DefaultView);
+        CollectionAssert.AreEqual(project.KanbanColumns, back.KanbanColumns);
+        Assert.AreEqual(4, back.SortOrder);
+    }
+
+    [TestMethod]
     public void Template_RoundTripsAndTravelsInTheTemplateUpdateOp()
     {
         var template = new Template
@@ -74,6 +95,20 @@ public sealed class SyncJsonTests
     [TestMethod]
     [DataRow("task_added", ActivityEventType.TaskAdded, "task_added")]
     [DataRow("task_created", ActivityEventType.TaskAdded, "task_added")]
+    [DataRow("task_completed", ActivityEventType.TaskCompleted, "task_completed")]
+    [DataRow("task_uncompleted", ActivityEventType.TaskUncompleted, "task_uncompleted")]
+    [DataRow("task_edited", ActivityEventType.TaskEdited, "task_edited")]
+    [DataRow("task_deleted", ActivityEventType.TaskDeleted, "task_deleted")]
+    [DataRow("task_assigned", ActivityEventType.TaskAssigned, "task_assigned")]
+    [DataRow("member_joined", ActivityEventType.MemberJoined, "member_joined")]
+    [DataRow("member_left", ActivityEventType.MemberLeft, "member_left")]
+    [DataRow("member_removed", ActivityEventType.MemberRemoved, "member_removed")]
+    [DataRow("role_changed", ActivityEventType.RoleChanged, "role_changed")]
+    [DataRow("update_required", ActivityEventType.UpdateRequired, "update_required")]
+    [DataRow("space_joined", ActivityEventType.SpaceJoined, "space_joined")]
+    [DataRow("board_archived", ActivityEventType.BoardArchived, "board_archived")]
+    [DataRow("board_transfer", ActivityEventType.BoardTransfer, "board_transfer")]
+    [DataRow("repeat_spawned", ActivityEventType.RepeatSpawned, "repeat_spawned")]
     public void ActivityEventType_ReadsEachSpellingAndWritesTheCurrentOne(string wire, ActivityEventType expected, string written)
     {
         var evt = JsonSerializer.Deserialize<ActivityEvent>($$"""{"id":"e1","type":"{{wire}}","actorId":"u1"}""", SyncJson.Options)!;
