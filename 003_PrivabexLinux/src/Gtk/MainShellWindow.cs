@@ -1378,6 +1378,7 @@ internal sealed partial class MainShellWindow : ApplicationWindow
                 as ProjectsPane)?.CloseSharing();
         }
         _contentStack.SetVisibleChildName(wanted);
+        (_contentStack.GetVisibleChild() as SearchPane)?.FocusSearch();
         SyncToolbar();
     }
 
