@@ -18,8 +18,8 @@ if ! command -v xdg-open >/dev/null 2>&1; then
   export PATH="$bin:$PATH"
 fi
 
-dotnet build -v q -nologo -clp:ErrorsOnly stubs/Server/StubServer.csproj
-dotnet build -v q -nologo -clp:ErrorsOnly 003_PrivabexLinux/Privabex.Linux.csproj
+dotnet build -v q -nologo "-clp:ErrorsOnly;NoSummary" stubs/Server/StubServer.csproj
+dotnet build -v q -nologo "-clp:ErrorsOnly;NoSummary" 003_PrivabexLinux/Privabex.Linux.csproj
 dotnet stubs/Server/bin/Debug/net10.0/Privabex.StubServer.dll "$port" --Logging:LogLevel:Default=Warning &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT

@@ -151,11 +151,15 @@ public sealed class BravelyGtkOnboardingHost : IOnboardingHost
     private void ShowGuided(ExperienceStep step, AnchorRect frame, TaskCompletionSource<ExperienceStepOutcome> done, CancellationToken ct)
     {
         const int pad = 6;
+        // An anchor near the bottom is measured from the bottom and right edges, so the frame and
+        // its mark stay on it when the window is resized for the step after they are placed.
+        double width = _overlay.GetWidth(), height = _overlay.GetHeight();
         var spotlight = GtkUi.Box();
         spotlight.AddCssClass("bravely-spotlight");
         spotlight.CanTarget = false;
         Place(spotlight, frame.X - pad, frame.Y - pad);
-        spotlight.WidthRequest = (int)frame.Width + 2 * pad;
+        spotlight.Halign = Gtk.Align.Fill;
+        spotlight.MarginEnd = Math.Max(0, (int)(width - frame.X - frame.Width - pad));
         spotlight.HeightRequest = (int)frame.Height + 2 * pad;
         AddLayer(spotlight);
 
@@ -165,8 +169,14 @@ public sealed class BravelyGtkOnboardingHost : IOnboardingHost
         mark.Append(Label("muted", step.Body));
         mark.Append(Buttons(done, "Next"));
         double below = frame.Y + frame.Height + 2 * pad;
-        bool fitsBelow = below + 220 < _overlay.GetHeight();
-        Place(mark, Math.Max(12, frame.X), fitsBelow ? below : Math.Max(12, frame.Y - 220));
+        Place(mark, Math.Max(12, frame.X), below);
+        if (below + 220 >= height)
+        {
+            spotlight.Valign = mark.Valign = Gtk.Align.End;
+            spotlight.MarginTop = mark.MarginTop = 0;
+            spotlight.MarginBottom = Math.Max(0, (int)(height - below + pad));
+            mark.MarginBottom = Math.Max(12, (int)(height - frame.Y + 2 * pad));
+        }
         AddLayer(mark);
     }
 
