@@ -111,7 +111,7 @@ public partial class MainWindow : Window
             case ShellScreen.Paywall:
             {
                 OfferWindowSize size = BravelyOfferWindowSizer.Preferred(
-                    workWidth, workHeight, OfferWindowStep.Paywall);
+                    workWidth, workHeight, OfferWindowStep.Offer);
                 MinWidth = 640;
                 MinHeight = 480;
                 ResizeAndCenter(size.Width, size.Height, screen2, scale);

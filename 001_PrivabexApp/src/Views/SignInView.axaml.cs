@@ -1,7 +1,7 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
-using BravelyAccount.OAuthClient;
+using static BravelyAccount.OAuthClient;
 using BravelyAccountAvalonia;
 using Privabex.App.Services;
 using Privabex.App.ViewModels;
@@ -9,7 +9,7 @@ using AuthProvider = Privabex.App.Services.AuthProvider;
 
 namespace Privabex.App.Views;
 
-public class SignInView : UserControl
+public partial class SignInView : UserControl
 {
     private readonly BravelySignInScreen _screen;
 
