@@ -15,8 +15,12 @@ public sealed class WindowsPlatform : IPlatform
 {
     public string PlatformName => "windows";
     public string DiagnosticsClientKind => "privabex-windows";
-    public string ConfigDir => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "privabex");
+    /// <summary>
+    /// Create: without it a missing application data folder reads as "", which would put the
+    /// config in the working directory.
+    /// </summary>
+    public string ConfigDir => Path.Combine(Environment.GetFolderPath(
+        Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "privabex");
 
     public IBravelyStorage CreateSecretStorage() => BravelyStorageFactory.CreateDefault("privabex");
 
