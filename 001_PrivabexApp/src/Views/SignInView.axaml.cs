@@ -24,7 +24,7 @@ public partial class SignInView : UserControl
             // If the icon asset fails to load, the screen still shows, just without an icon.
             _screen.AppIcon = new Avalonia.Media.Imaging.Bitmap(
                 Avalonia.Platform.AssetLoader.Open(new Uri(
-                    "avares://Privabex.App/Assets/privabex-icon-256.png")));
+                    "avares://Privabex.Windows/Assets/privabex-icon-256.png")));
         }
         catch { }
         _screen.ProviderStyle = BravelyProviderButtonStyle.Light(
