@@ -30,18 +30,22 @@ public sealed class BravelySignInScreenTests
     }
 
     [TestMethod]
-    public void OneStateShows_BusyThenOfflineThenProviders()
+    public void OneStateShows_BusyThenOfflineThenSignedInThenProviders()
     {
         var screen = new BravelySignInScreen { ErrorMessage = "Sign-in failed." };
         var apple = ButtonNamed(screen, "Continue with Apple");
         var tryAgain = ButtonNamed(screen, "Try again");
+        var continueToPlans = ButtonNamed(screen, "Continue");
         var retry = ButtonNamed(screen, "Retry");
-        Assert.IsTrue(Shown(apple) && Shown(tryAgain) && !Shown(retry));
+        Assert.IsTrue(Shown(apple) && Shown(tryAgain) && !Shown(continueToPlans) && !Shown(retry));
+
+        screen.SignedInEmail = "alice@example.com";
+        Assert.IsTrue(!Shown(apple) && !Shown(tryAgain) && Shown(continueToPlans) && !Shown(retry));
 
         screen.IsOffline = true;
-        Assert.IsTrue(!Shown(apple) && !Shown(tryAgain) && Shown(retry));
+        Assert.IsTrue(!Shown(apple) && !Shown(continueToPlans) && Shown(retry));
 
         screen.IsBusy = true;
-        Assert.IsTrue(!Shown(apple) && !Shown(tryAgain) && !Shown(retry));
+        Assert.IsTrue(!Shown(apple) && !Shown(tryAgain) && !Shown(continueToPlans) && !Shown(retry));
     }
 }

@@ -37,6 +37,17 @@ public partial class SignInView : UserControl
             (DataContext as SignInViewModel)?.SignInAsync(MapHint(hint));
         _screen.RetryRequested += (_, _) =>
             (DataContext as SignInViewModel)?.RetryAsync();
+        _screen.ContinueToPlansRequested += (_, _) =>
+            (DataContext as SignInViewModel)?.ContinueToPlans();
+        _screen.UseDifferentAccountRequested += (_, _) =>
+            (TopLevel.GetTopLevel(this)?.DataContext as MainWindowViewModel)?.SignOutAndReturnToSignInAsync();
+        // A new page probes the connection, and shows the account only on the account-aware entry.
+        DataContextChanged += (_, _) =>
+        {
+            if (DataContext is not SignInViewModel vm) return;
+            _screen.SignedInEmail = vm.IsAccountAware ? vm.SignedInEmail : null;
+            vm.OnShownAsync();
+        };
     }
 
     private void InitializeComponent()

@@ -48,6 +48,14 @@ public partial class App : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             var vm = new MainWindowViewModel(_platform);
+            vm.AttachOnboardingHost(new Privabex.Windows.WindowsOnboardingHost());
+            // A first-run experience waits for the main screen, as in the GTK shell; its end
+            // routes on to the plans the access calls for.
+            vm.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(MainWindowViewModel.Screen) && vm.IsMain)
+                    vm.StartPendingExperience();
+            };
             desktop.MainWindow = new MainWindow { DataContext = vm };
             desktop.Exit += (_, _) =>
             {
