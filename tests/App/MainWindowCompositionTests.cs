@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Net.Http.Json;
 using BravelyAccount;
 using BravelyAccount.Onboarding;
@@ -6,6 +7,7 @@ using Privabex.App.Services;
 using Privabex.App.Utilities;
 using Privabex.App.ViewModels;
 using Privabex.Stubs;
+using Privabex.Tests.Account;
 
 namespace Privabex.Tests.App;
 
@@ -13,17 +15,9 @@ namespace Privabex.Tests.App;
 [TestClass]
 public sealed class MainWindowCompositionTests
 {
-    private sealed class MemoryStorage : IBravelyStorage
-    {
-        private readonly Dictionary<string, byte[]> _values = new();
-        public Task SetSecretAsync(string key, byte[] value, CancellationToken ct = default) { _values[key] = value; return Task.CompletedTask; }
-        public Task<byte[]?> GetSecretAsync(string key, CancellationToken ct = default) => Task.FromResult(_values.GetValueOrDefault(key));
-        public Task RemoveSecretAsync(string key, CancellationToken ct = default) { _values.Remove(key); return Task.CompletedTask; }
-    }
-
     private sealed class TestPlatform(string configDir) : IPlatform
     {
-        private readonly MemoryStorage _storage = new();
+        private readonly StorageTransactionTests.PlainStorage _storage = new();
         public string PlatformName => "test";
         public string DiagnosticsClientKind => "privabex-test";
         public string ConfigDir => configDir;
@@ -79,12 +73,24 @@ public sealed class MainWindowCompositionTests
         Directory.Delete(_dir, recursive: true);
     }
 
-    /// <summary>Waits for the shell to reach a screen: the routes run on after the calls return.</summary>
-    private static async Task Reach(MainWindowViewModel vm, ShellScreen screen)
+    /// <summary>Waits for the shell to say it reached the state: the routes run on after the calls return.</summary>
+    private static async Task Until(MainWindowViewModel vm, Func<bool> reached)
     {
-        for (var i = 0; i < 200 && vm.Screen != screen; i++) await Task.Delay(50);
-        Assert.AreEqual(screen, vm.Screen);
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        PropertyChangedEventHandler check = (_, _) => { if (reached()) done.TrySetResult(); };
+        vm.PropertyChanged += check;
+        try
+        {
+            check(vm, new PropertyChangedEventArgs(null));
+            await done.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        }
+        finally
+        {
+            vm.PropertyChanged -= check;
+        }
     }
+
+    private static Task Reach(MainWindowViewModel vm, ShellScreen screen) => Until(vm, () => vm.Screen == screen);
 
     [TestMethod]
     public async Task AFreshSignedOutStartShowsWelcomeThenSignIn()
@@ -118,7 +124,7 @@ public sealed class MainWindowCompositionTests
 
         vm.AttachOnboardingHost(new SkippingHost());
         vm.StartPendingExperience();
-        for (var i = 0; i < 200 && vm.OverlayViewModel is not SignInViewModel; i++) await Task.Delay(50);
+        await Until(vm, () => vm.OverlayViewModel is SignInViewModel);
         var card = (SignInViewModel)vm.OverlayViewModel;
         Assert.IsTrue(card.IsAccountAware);
         card.ContinueToPlans();
