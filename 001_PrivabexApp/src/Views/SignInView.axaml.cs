@@ -1,7 +1,7 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
-using BravelyAccount.OAuthClient;
+using static BravelyAccount.OAuthClient;
 using BravelyAccountAvalonia;
 using Privabex.App.Services;
 using Privabex.App.ViewModels;
@@ -9,7 +9,7 @@ using AuthProvider = Privabex.App.Services.AuthProvider;
 
 namespace Privabex.App.Views;
 
-public class SignInView : UserControl
+public partial class SignInView : UserControl
 {
     private readonly BravelySignInScreen _screen;
 
@@ -24,7 +24,7 @@ public class SignInView : UserControl
             // If the icon asset fails to load, the screen still shows, just without an icon.
             _screen.AppIcon = new Avalonia.Media.Imaging.Bitmap(
                 Avalonia.Platform.AssetLoader.Open(new Uri(
-                    "avares://Privabex.App/Assets/privabex-icon-256.png")));
+                    "avares://Privabex.Windows/Assets/privabex-icon-256.png")));
         }
         catch { }
         _screen.ProviderStyle = BravelyProviderButtonStyle.Light(
@@ -37,6 +37,17 @@ public class SignInView : UserControl
             (DataContext as SignInViewModel)?.SignInAsync(MapHint(hint));
         _screen.RetryRequested += (_, _) =>
             (DataContext as SignInViewModel)?.RetryAsync();
+        _screen.ContinueToPlansRequested += (_, _) =>
+            (DataContext as SignInViewModel)?.ContinueToPlans();
+        _screen.UseDifferentAccountRequested += (_, _) =>
+            (TopLevel.GetTopLevel(this)?.DataContext as MainWindowViewModel)?.SignOutAndReturnToSignInAsync();
+        // A new page probes the connection, and shows the account only on the account-aware entry.
+        DataContextChanged += (_, _) =>
+        {
+            if (DataContext is not SignInViewModel vm) return;
+            _screen.SignedInEmail = vm.IsAccountAware ? vm.SignedInEmail : null;
+            vm.OnShownAsync();
+        };
     }
 
     private void InitializeComponent()
