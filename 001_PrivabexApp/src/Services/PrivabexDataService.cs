@@ -585,8 +585,10 @@ public sealed class PrivabexDataService
         catch (OperationCanceledException) { return; }
         try
         {
-            await SendOutboxAsync(ct).ConfigureAwait(false);
-            await FetchSnapshotAsync(ct).ConfigureAwait(false);
+            // One token a pass: the account library asks the identity server for each one.
+            var token = await TokenAsync(ct).ConfigureAwait(false);
+            await SendOutboxAsync(token, ct).ConfigureAwait(false);
+            await FetchSnapshotAsync(token, ct).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
         catch (SyncException e) { Stall(e.Status, e.ServerError); }
@@ -603,12 +605,12 @@ public sealed class PrivabexDataService
     /// Sends the unsent ops, oldest first. An accepted op joins the confirmed side; a refused one
     /// is parked (kept on this computer, shown, not sent again until requeued) and announced.
     /// </summary>
-    private async Task SendOutboxAsync(CancellationToken ct)
+    private async Task SendOutboxAsync(string token, CancellationToken ct)
     {
         List<OutboxEntry> batch;
         lock (_gate) batch = _outbox.Where(e => !e.Parked).ToList();
         if (batch.Count == 0) return;
-        var answer = await ServerAsync(HttpMethod.Post, "v1/ops", new { ops = batch.Select(Wire).ToList() }, ct, refresh: false).ConfigureAwait(false);
+        var answer = await ServerAsync(HttpMethod.Post, "v1/ops", new { ops = batch.Select(Wire).ToList() }, ct, refresh: false, token: token).ConfigureAwait(false);
         var refused = new List<(SyncOp Op, OpResult Result)>();
         lock (_gate)
         {
@@ -649,9 +651,9 @@ public sealed class PrivabexDataService
     }
 
     /// <summary>The server's snapshot becomes the confirmed side (304 = unchanged since the last).</summary>
-    private async Task FetchSnapshotAsync(CancellationToken ct)
+    private async Task FetchSnapshotAsync(string token, CancellationToken ct)
     {
-        var answer = await ServerAsync(HttpMethod.Get, _cursor is null ? "v1/snapshot" : $"v1/snapshot?since={Esc(_cursor)}", null, ct).ConfigureAwait(false);
+        var answer = await ServerAsync(HttpMethod.Get, _cursor is null ? "v1/snapshot" : $"v1/snapshot?since={Esc(_cursor)}", null, ct, token: token).ConfigureAwait(false);
         if (answer is { ValueKind: JsonValueKind.Object } body)
         {
             var snapshot = JsonObject.Create(body)!;
@@ -736,20 +738,20 @@ public sealed class PrivabexDataService
     // ---- the server ----
 
     /// <summary>
-    /// One call to the sync server at <see cref="HttpClient.BaseAddress"/>, with a fresh app-data
-    /// token and the body as the sync format writes it; the answer's JSON, or null when it has
+    /// One call to the sync server at <see cref="HttpClient.BaseAddress"/>, with the sync pass's
+    /// app-data token or a fresh one, and the body as the sync format writes it; the answer's JSON, or null when it has
     /// none (304: not modified). A refusal throws <see cref="SyncException"/> with the status and
     /// the server's text; an unreachable server sets Offline and throws what the transport threw
     /// (<see cref="HttpRequestException"/>). A change the server accepted (not a read, not the
     /// loop's own send) is followed by a sync pass, as the app learns its outcome from the snapshot.
     /// </summary>
-    private async Task<JsonElement?> ServerAsync(HttpMethod method, string path, object? body, CancellationToken ct, bool refresh = true)
+    private async Task<JsonElement?> ServerAsync(HttpMethod method, string path, object? body, CancellationToken ct, bool refresh = true, string? token = null)
     {
         JsonElement? answer = null;
         try
         {
             using var request = new HttpRequestMessage(method, path);
-            request.Headers.Authorization = new("Bearer", await TokenAsync(ct).ConfigureAwait(false));
+            request.Headers.Authorization = new("Bearer", token ?? await TokenAsync(ct).ConfigureAwait(false));
             if (body is not null) request.Content = JsonContent.Create(body, options: SyncJson.Options);
             using var response = await _http.SendAsync(request, ct).ConfigureAwait(false);
             if (response.Content.Headers.ContentType?.MediaType == "application/json")
