@@ -174,7 +174,7 @@ internal sealed class TaskDetailPane : Gtk.Box
             foreach (var p in _vm.AvailableProjects)
             {
                 _projectIds.Add(p.Id);
-                labels.Add(string.IsNullOrEmpty(p.Icon) ? p.Name : p.Icon + "  " + p.Name);
+                labels.Add(string.IsNullOrEmpty(p.Icon) ? p.Name : ProjectAppearance.EmojiForIcon(p.Icon) + "  " + p.Name);
             }
             project.SetModel(Gtk.StringList.New([.. labels]));
             project.SetSelected((uint)Math.Max(0, _projectIds.IndexOf(_vm.ProjectId ?? "")));
