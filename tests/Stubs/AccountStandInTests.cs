@@ -70,17 +70,23 @@ public sealed class AccountStandInTests
         Assert.IsFalse(access.IsUsable);
     }
 
+    /// <summary>A re-read with the same entries is no change (listeners re-fetch on each); the grant is one.</summary>
     [TestMethod]
     public async Task TestGrant_MakesTheNextEntitlementReadGiveAccess()
     {
         var account = await SignInAsync();
         using var http = new HttpClient { BaseAddress = new Uri(server.Urls.First()) };
+        var changes = 0;
+        manager.EntitlementsChanged += (_, _) => changes++;
+        await manager.GetAccessStateAsync();
+        Assert.AreEqual(0, changes);
 
         (await http.PostAsJsonAsync("/test/grant", new { bravely_account_id = account.BravelyAccountId, app_slug = "privabex" })).EnsureSuccessStatusCode();
 
         var access = await manager.GetAccessStateAsync();
         Assert.AreEqual(AccessStateKind.Entitled, access.Kind);
         Assert.IsTrue(access.IsUsable);
+        Assert.AreEqual(1, changes);
     }
 
     [TestMethod]

@@ -862,8 +862,10 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
             : Array.Empty<Entitlement>();
         private set
         {
-            // Listeners hear only about real changes, as reported by SetField.
-            if (this.SetField(ref entitlements, value, nameof(Entitlements)))
+            // Listeners hear only about real changes: the same entries in a new list are none, but
+            // the first answer after the reset (the empty singleton) is one.
+            if ((ReferenceEquals(entitlements, Array.Empty<Entitlement>()) || !entitlements.SequenceEqual(value))
+                && this.SetField(ref entitlements, value, nameof(Entitlements)))
             {
                 RaiseEntitlementsChanged(value);
             }
