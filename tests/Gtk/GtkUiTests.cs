@@ -6,9 +6,9 @@ using BravelyAccountGtk;
 [TestClass]
 public sealed class GtkUiTests
 {
-    /// <summary>Gdk.RGBA is allocated by GLib; only GLib is loaded, so no GTK or display is needed.</summary>
+    /// <summary>Gdk.RGBA is allocated by GLib and released through Gdk; no display is needed.</summary>
     [ClassInitialize]
-    public static void LoadBindings(TestContext _) => GLib.Module.Initialize();
+    public static void LoadBindings(TestContext _) => Gdk.Module.Initialize();
 
     [TestMethod]
     public void Rgba_ReadsAlphaFirstEightDigitsAndOpaqueSixDigits()
