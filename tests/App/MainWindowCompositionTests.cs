@@ -3,10 +3,12 @@ using System.Net.Http.Json;
 using BravelyAccount;
 using BravelyAccount.Onboarding;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using Privabex.App.Services;
 using Privabex.App.Utilities;
 using Privabex.App.ViewModels;
 using Privabex.Stubs;
+using Privabex.Stubs.Sync;
 using Privabex.Tests.Account;
 
 namespace Privabex.Tests.App;
@@ -114,6 +116,43 @@ public sealed class MainWindowCompositionTests
     [TestMethod]
     public async Task SignInPlansGrantMainAndSignOut()
     {
+        var vm = await SignInAndBuyAsync();
+
+        vm.QuickAddText = "Buy milk today";
+        Assert.IsTrue(await vm.QuickAddAsync());
+        Assert.AreEqual(SidebarSection.Today, vm.SelectedSection);
+        Assert.IsTrue(vm.Tasks.Any(t => t.Model.Title == "Buy milk"));
+
+        vm.OpenSettingsCommand.Execute(null);
+        await Reach(vm, ShellScreen.Settings);
+        ((SettingsViewModel)vm.OverlayViewModel).SignOutCommand.Execute(null);
+        await Reach(vm, ShellScreen.SignIn);
+        Assert.IsNull(vm.HeadData);
+        Assert.AreEqual(0, vm.Tasks.Count);
+    }
+
+    /// <summary>Deleting the account closes it, then purges its synced data on the sync stand-in
+    /// with the app-data token taken before the close, and returns to Welcome.</summary>
+    [TestMethod]
+    public async Task DeleteAccountPurgesTheSyncedData()
+    {
+        var vm = await SignInAndBuyAsync();
+        vm.QuickAddText = "Buy milk today";
+        Assert.IsTrue(await vm.QuickAddAsync());
+        var sync = _server.Services.GetRequiredService<SyncState>();
+        var uid = vm.HeadData!.DataUid!;
+        string Synced() { lock (sync.Gate) return sync.Snapshot(uid)["docs"]!.ToJsonString(); }
+        StringAssert.Contains(Synced(), "Buy milk");
+
+        var prompt = vm.CreateDeleteAccount();
+        prompt.Typed = "delete";
+        prompt.DeleteCommand.Execute(null);
+        await Reach(vm, ShellScreen.Welcome);
+        Assert.IsFalse(Synced().Contains("Buy milk"), "the purge was refused");
+    }
+
+    private async Task<MainWindowViewModel> SignInAndBuyAsync()
+    {
         var vm = new MainWindowViewModel(new TestPlatform(_dir));
         await vm.InitializeAsync();
         await vm.CompleteWelcomeAsync();
@@ -135,17 +174,6 @@ public sealed class MainWindowCompositionTests
         await vm.Money!.ConfirmOnOpenAsync();
         await Reach(vm, ShellScreen.Main);
         Assert.IsNotNull(vm.HeadData);
-
-        vm.QuickAddText = "Buy milk today";
-        Assert.IsTrue(await vm.QuickAddAsync());
-        Assert.AreEqual(SidebarSection.Today, vm.SelectedSection);
-        Assert.IsTrue(vm.Tasks.Any(t => t.Model.Title == "Buy milk"));
-
-        vm.OpenSettingsCommand.Execute(null);
-        await Reach(vm, ShellScreen.Settings);
-        ((SettingsViewModel)vm.OverlayViewModel).SignOutCommand.Execute(null);
-        await Reach(vm, ShellScreen.SignIn);
-        Assert.IsNull(vm.HeadData);
-        Assert.AreEqual(0, vm.Tasks.Count);
+        return vm;
     }
 }
