@@ -142,6 +142,8 @@ public sealed class MainWindowCompositionTests
         var sync = _server.Services.GetRequiredService<SyncState>();
         var uid = vm.HeadData!.DataUid!;
         string Synced() { lock (sync.Gate) return sync.Snapshot(uid)["docs"]!.ToJsonString(); }
+        // The send may still be on its way when the add returns.
+        for (var i = 0; i < 100 && !Synced().Contains("Buy milk"); i++) await Task.Delay(100);
         StringAssert.Contains(Synced(), "Buy milk");
 
         var prompt = vm.CreateDeleteAccount();
