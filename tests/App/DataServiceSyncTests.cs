@@ -147,6 +147,22 @@ public sealed class DataServiceSyncTests
     }
 
     [TestMethod]
+    public async Task AFriendRequestFromAnotherPerson_ReachesTheCallerThroughASyncPass_AndIsAnnounced()
+    {
+        await StartServerAsync();
+        var bo = await ComputerAsync(Person("bo@example.test"));
+        var ann = await ComputerAsync(Person("ann@example.test"), start: false);
+        await SyncAsync(bo);
+        var announced = new List<FriendRequestView>();
+        bo.FriendRequestsChanged += () => announced.AddRange(bo.ServerFriendRequests!.Incoming);
+
+        var id = await ann.SendFriendRequestAsync("bo@example.test", null);
+        await SyncAsync(bo);
+
+        Assert.AreEqual(id, announced.Single().Id);
+    }
+
+    [TestMethod]
     public async Task ARefusedSharingOrFriendsCall_ThrowsTheServersStatusAndText()
     {
         await StartServerAsync();

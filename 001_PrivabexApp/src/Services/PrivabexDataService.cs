@@ -184,7 +184,9 @@ public sealed class PrivabexDataService
     {
         var session = await TryServerAsync(HttpMethod.Get, "v1/session", null, ct).ConfigureAwait(false);
         if (session is not { } s) return false;
+        var could = CanCollaborate;
         DataUid = s.TryGetProperty("uid", out var uid) ? uid.GetString() : DataUid;
+        if (could != CanCollaborate) CapabilitiesChanged?.Invoke();
         await SyncNowAsync().ConfigureAwait(false);
         return true;
     }
@@ -342,7 +344,7 @@ public sealed class PrivabexDataService
     /// <summary>The requests the last snapshot carried.</summary>
     public IReadOnlyList<FriendRequestView> FriendRequests => V.FriendRequests;
 
-    /// <summary>The server's directory of requests; null until it was fetched.</summary>
+    /// <summary>The server's directory of requests, as last fetched or brought by a snapshot; null until then.</summary>
     public FriendRequestsView? ServerFriendRequests { get; private set; }
 
     public UserSettings? SyncedSettings => V.Settings;
@@ -667,6 +669,12 @@ public sealed class PrivabexDataService
                 Save();
             }
             SnapshotUpdated?.Invoke();
+            if (snapshot["friendRequests"]?.Deserialize<FriendRequestsView>(SyncJson.Options) is { } requests
+                && JsonSerializer.Serialize(requests, SyncJson.Options) != JsonSerializer.Serialize(ServerFriendRequests, SyncJson.Options))
+            {
+                ServerFriendRequests = requests;
+                FriendRequestsChanged?.Invoke();
+            }
         }
         SetConnection(SyncConnection.Online);
     }
