@@ -121,6 +121,10 @@ public sealed class MainWindowCompositionTests
         await Reach(vm, ShellScreen.Main);
         Assert.IsTrue(vm.ExperiencePending);
         Assert.IsFalse(vm.QuickAddCommand.CanExecute(null));
+        // A draft typed while the tour is up: the bar's Add follows the command's last change.
+        var addEnabled = false;
+        vm.QuickAddCommand.CanExecuteChanged += (_, _) => addEnabled = vm.QuickAddCommand.CanExecute(null);
+        vm.QuickAddText = "Buy milk today";
 
         vm.AttachOnboardingHost(new SkippingHost());
         vm.StartPendingExperience();
@@ -136,8 +140,9 @@ public sealed class MainWindowCompositionTests
         await Reach(vm, ShellScreen.Main);
         Assert.IsNotNull(vm.HeadData);
 
-        vm.QuickAddText = "Buy milk today";
-        Assert.IsTrue(await vm.QuickAddAsync());
+        Assert.IsTrue(addEnabled, "the draft typed during the tour can be added once the purchase lands");
+        Assert.IsTrue(await vm.SubmitQuickAddAsync());
+        Assert.AreEqual("", vm.QuickAddText);
         Assert.AreEqual(SidebarSection.Today, vm.SelectedSection);
         Assert.IsTrue(vm.Tasks.Any(t => t.Model.Title == "Buy milk"));
 

@@ -64,8 +64,10 @@ public sealed partial class MainWindowViewModel
             {
                 // The reveal-terminal session write and its enter this computer run inside
                 // the flow's run, before this method can drop the gate — without this, Add
-                // task stayed disabled all session for a real first-open reveal acceptance.
+                // task stayed disabled all session for a real first-open reveal acceptance. The
+                // write gate and the quick-add command read the reveal flag too.
                 OnPropertyChanged(nameof(ExperienceRunning));
+                RaiseFirstValueReadiness();
             });
         }
 

@@ -365,6 +365,7 @@ internal sealed class TaskDetailPane : Gtk.Box
                     break;
                 case nameof(TaskEditViewModel.RecurrenceFrequency):
                     frequency.SetSelected((uint)Math.Max(0, Array.IndexOf(FrequencyValues, _vm.RecurrenceFrequency)));
+                    SyncRecurrence();
                     break;
                 case nameof(TaskEditViewModel.RecurrenceInterval):
                 case nameof(TaskEditViewModel.RecurrenceDays):
