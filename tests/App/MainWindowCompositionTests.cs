@@ -111,15 +111,17 @@ public sealed class MainWindowCompositionTests
     /// <summary>
     /// The whole way in: a first sign-in opens the app under the tour with adding shut; after the
     /// tour an account without a plan is offered the plans; the test's own grant lets it into
-    /// Main; a quick add lands in Today; signing out ends the data session.
+    /// Main; the draft typed during the tour is added from the bar and lands in Today; signing
+    /// out ends the data session.
     /// </summary>
     [TestMethod]
     public async Task SignInPlansGrantMainAndSignOut()
     {
-        var vm = await SignInAndBuyAsync();
+        var (vm, addEnabled) = await SignInAndBuyAsync();
 
-        vm.QuickAddText = "Buy milk today";
-        Assert.IsTrue(await vm.QuickAddAsync());
+        Assert.IsTrue(addEnabled, "the draft typed during the tour can be added once the purchase lands");
+        Assert.IsTrue(await vm.SubmitQuickAddAsync());
+        Assert.AreEqual("", vm.QuickAddText);
         Assert.AreEqual(SidebarSection.Today, vm.SelectedSection);
         Assert.IsTrue(vm.Tasks.Any(t => t.Model.Title == "Buy milk"));
 
@@ -136,9 +138,8 @@ public sealed class MainWindowCompositionTests
     [TestMethod]
     public async Task DeleteAccountPurgesTheSyncedData()
     {
-        var vm = await SignInAndBuyAsync();
-        vm.QuickAddText = "Buy milk today";
-        Assert.IsTrue(await vm.QuickAddAsync());
+        var (vm, _) = await SignInAndBuyAsync();
+        Assert.IsTrue(await vm.SubmitQuickAddAsync());
         var sync = _server.Services.GetRequiredService<SyncState>();
         var uid = vm.HeadData!.DataUid!;
         string Synced() { lock (sync.Gate) return sync.Snapshot(uid)["docs"]!.ToJsonString(); }
@@ -153,7 +154,9 @@ public sealed class MainWindowCompositionTests
         Assert.IsFalse(Synced().Contains("Buy milk"), "the purge was refused");
     }
 
-    private async Task<MainWindowViewModel> SignInAndBuyAsync()
+    /// <summary>The way in, with "Buy milk today" typed during the tour; whether the bar's Add is
+    /// on after the purchase, as the command's last change left it.</summary>
+    private async Task<(MainWindowViewModel Vm, bool AddEnabled)> SignInAndBuyAsync()
     {
         var vm = new MainWindowViewModel(new TestPlatform(_dir));
         await vm.InitializeAsync();
@@ -162,6 +165,9 @@ public sealed class MainWindowCompositionTests
         await Reach(vm, ShellScreen.Main);
         Assert.IsTrue(vm.ExperiencePending);
         Assert.IsFalse(vm.QuickAddCommand.CanExecute(null));
+        var addEnabled = false;
+        vm.QuickAddCommand.CanExecuteChanged += (_, _) => addEnabled = vm.QuickAddCommand.CanExecute(null);
+        vm.QuickAddText = "Buy milk today";
 
         vm.AttachOnboardingHost(new SkippingHost());
         vm.StartPendingExperience();
@@ -176,6 +182,6 @@ public sealed class MainWindowCompositionTests
         await vm.Money!.ConfirmOnOpenAsync();
         await Reach(vm, ShellScreen.Main);
         Assert.IsNotNull(vm.HeadData);
-        return vm;
+        return (vm, addEnabled);
     }
 }
