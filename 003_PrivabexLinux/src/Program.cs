@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using Gio;
 using GLib;
 using Gtk;
@@ -30,6 +31,12 @@ internal static class Program
     [STAThread]
     public static int Main(string[] args)
     {
+        // GirCore 0.8.1 allocates a boxed record it builds itself (new Gdk.RGBA) with g_malloc but
+        // releases it through the type's free function, on GTK 4.8 g_slice_free, which corrupts
+        // GLib's slice allocator (before GLib 2.76). G_SLICE=always-malloc makes g_slice plain
+        // malloc/free; GLib reads it once, when it loads, so it is set before any GLib call.
+        setenv("G_SLICE", "always-malloc", 1);
+
         // A shell launched from a desktop launcher may not have a usable current directory at all, so the working
         // directory is corrected before GTK starts.
         if (OperatingSystem.IsLinux())
@@ -226,4 +233,7 @@ internal static class Program
 
         return app.RunWithSynchronizationContext(null);
     }
+
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
 }
