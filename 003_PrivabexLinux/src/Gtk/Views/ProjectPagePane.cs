@@ -26,6 +26,12 @@ sealed class ProjectPagePane : Box
     readonly Label _name;
     readonly Box _tabRow;
     readonly CustomLayout _tabRowLayout;
+    /// <summary>
+    /// The tab row layout's callbacks. GirCore 0.8.1 wraps gtk_custom_layout_new's callbacks as
+    /// call-scoped (as GTK annotates them) and lets them go when New returns, though GTK calls them
+    /// on every measure and allocate; the pane keeps them for the layout's life.
+    /// </summary>
+    readonly object[] _tabRowCallbacks;
     readonly Box _tabBar;
     private readonly ToggleButton _tasksTab;
     private readonly ToggleButton _notesTab;
@@ -141,7 +147,13 @@ sealed class ProjectPagePane : Box
         _tabRow.Hexpand = true;
         _tabRow.MarginBottom = 8;
         _tabRow.Append(_tabBar);
-        _tabRowLayout = CustomLayout.New(_ => SizeRequestMode.ConstantSize, MeasureTabRow, AllocateTabRow);
+        var requestMode = new global::Gtk.Internal.CustomRequestModeFuncCallHandler(_ => SizeRequestMode.ConstantSize);
+        var measure = new global::Gtk.Internal.CustomMeasureFuncCallHandler(MeasureTabRow);
+        var allocate = new global::Gtk.Internal.CustomAllocateFuncCallHandler(AllocateTabRow);
+        _tabRowCallbacks = [requestMode, measure, allocate];
+        var layout = global::Gtk.Internal.CustomLayout.New(requestMode.NativeCallback, measure.NativeCallback, allocate.NativeCallback);
+        _tabRowLayout = (CustomLayout)GObject.Internal.InstanceWrapper.WrapHandle<CustomLayout>(layout, false);
+        GObject.Internal.Object.Unref(layout);
         _tabRow.SetLayoutManager(_tabRowLayout);
         Append(_tabRow);
 
