@@ -92,7 +92,7 @@ internal static class Program
             action();
             return false;
         });
-        UiDispatcher.Initialize(dispatchOntoUi);
+        Privabex.App.Services.UiDispatcher.Initialize(dispatchOntoUi);
         BravelyAccountGtk.UiDispatcher.Initialize(dispatchOntoUi);
 
         MainWindowViewModel? vm = null;

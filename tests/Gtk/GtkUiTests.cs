@@ -33,22 +33,19 @@ public sealed class GtkUiTests
     }
 
     [TestMethod]
-    public void UiDispatcher_RunsInlineOnUiThreadAndQueuesFromAnother()
+    public void UiDispatcher_QueuesOnTheUiThreadToo_SoOneTurnsChangesMeetInOnePost()
     {
         var queued = new ConcurrentQueue<Action>();
         UiDispatcher.Initialize(queued.Enqueue);
         int runs = 0;
 
         UiDispatcher.Post(() => runs++);
-        Assert.AreEqual(1, runs);
-        Assert.IsTrue(queued.IsEmpty);
-
         var other = new Thread(() => UiDispatcher.Post(() => runs++));
         other.Start();
         other.Join();
-        Assert.AreEqual(1, runs);
-        Assert.IsTrue(queued.TryDequeue(out var pending));
-        pending();
+        Assert.AreEqual(0, runs);
+        Assert.AreEqual(2, queued.Count);
+        while (queued.TryDequeue(out var pending)) pending();
         Assert.AreEqual(2, runs);
     }
 }

@@ -112,7 +112,7 @@ internal sealed class PrivabexSettingsView : Box
         // dispatcher.
         _vm.DiagnosticReportReady += async request =>
         {
-            await UiDispatcher.InvokeAsync(() => PresentDiagnosticResult(request));
+            await Privabex.App.Services.UiDispatcher.InvokeAsync(() => PresentDiagnosticResult(request));
         };
 
         RefreshVmState();
