@@ -188,7 +188,7 @@ internal sealed class ChecklistEditorBox : Box
             box.Append(button);
         }
         pop.SetChild(box);
-        pop.OnClosed += (_, _) => UiDispatcher.Post(pop.Unparent);  // unparent after the close has finished
+        pop.OnClosed += (_, _) => pop.Unparent();
         pop.Popup();
     }
 

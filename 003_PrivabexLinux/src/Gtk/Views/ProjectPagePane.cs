@@ -659,9 +659,7 @@ sealed class ProjectPagePane : Box
         }
 
         pop.SetChild(body);
-        // Unparenting is posted because removing the popover from inside its own closed signal
-        // would tear it down mid-emission.
-        pop.OnClosed += (_, _) => UiDispatcher.Post(pop.Unparent);
+        pop.OnClosed += (_, _) => pop.Unparent();
         pop.Popup();
     }
 
@@ -1002,7 +1000,7 @@ sealed class ProjectPagePane : Box
         }
 
         pop.SetChild(body);
-        pop.OnClosed += (_, _) => UiDispatcher.Post(pop.Unparent);
+        pop.OnClosed += (_, _) => pop.Unparent();
         pop.Popup();
     }
 

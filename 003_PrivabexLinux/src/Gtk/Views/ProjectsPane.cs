@@ -425,9 +425,8 @@ internal sealed class ProjectsPane : Box
 
         pop.SetChild(panel);
         // A new popover is parented to the anchor on every open. Unparenting after close keeps
-        // popovers from piling up on the anchor, and posting it avoids removing the popover inside
-        // its own closed signal.
-        pop.OnClosed += (_, _) => UiDispatcher.Post(pop.Unparent);
+        // popovers from piling up on the anchor.
+        pop.OnClosed += (_, _) => pop.Unparent();
         pop.Popup();
     }
 
@@ -658,7 +657,7 @@ internal sealed class ProjectsPane : Box
         }
 
         pop.SetChild(panel);
-        pop.OnClosed += (_, _) => UiDispatcher.Post(pop.Unparent);
+        pop.OnClosed += (_, _) => pop.Unparent();
         pop.Popup();
     }
 

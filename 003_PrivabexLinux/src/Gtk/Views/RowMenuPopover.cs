@@ -41,9 +41,10 @@ internal static class RowMenuPopover
         scroll.SetPolicy(PolicyType.Never, PolicyType.Automatic);
         scroll.SetChild(box);
         pop.SetChild(scroll);
-        // Unparenting is posted rather than done inside the Closed handler, so the popover is not
-        // detached while its own signal is still running.
-        pop.OnClosed += (_, _) => UiDispatcher.Post(pop.Unparent);
+        // Unparented inside the Closed handler, which GTK emits once the popover is hidden, so its
+        // surface goes at once: a hidden one left for a later turn can take the pointer focus, and
+        // GTK 4.8 then crashes on the next layout after it is gone.
+        pop.OnClosed += (_, _) => pop.Unparent();
         pop.SetPointingTo(new Gdk.Rectangle { X = (int)x, Y = (int)y, Width = 1, Height = 1 });
         pop.Popup();
     }

@@ -512,8 +512,7 @@ sealed class TaskListPane : Box
             _vm.Selection.Enter();
         }));
         pop.SetChild(box);
-        // The popover is unparented on a later turn, not inside its own closed handler.
-        pop.OnClosed += (_, _) => UiDispatcher.Post(pop.Unparent);
+        pop.OnClosed += (_, _) => pop.Unparent();
         pop.Popup();
     }
 

@@ -456,10 +456,9 @@ internal sealed partial class TaskRowWidget
         scroller.SetPolicy(PolicyType.Never, PolicyType.Automatic);
         scroller.SetChild(menu);
         pop.SetChild(scroller);
-        // Unparenting is posted rather than done inline, so the popover is only detached after its
-        // closed signal has finished. A new popover is built and parented on every open, so this
-        // keeps them from piling up on the anchor.
-        pop.OnClosed += (_, _) => UiDispatcher.Post(() => pop.Unparent());
+        // A new popover is built and parented on every open, so unparenting it on close keeps them
+        // from piling up on the anchor.
+        pop.OnClosed += (_, _) => pop.Unparent();
         pop.Popup();
     }
 

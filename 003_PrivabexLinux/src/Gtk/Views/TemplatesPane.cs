@@ -475,10 +475,7 @@ internal sealed class TemplatesPane : Box
         menu.MarginTop = 6;
         menu.MarginBottom = 6;
         popover.SetChild(menu);
-        popover.OnClosed += (_, _) =>
-            // Detach once the popover's close handling has finished, so the
-            // anchor can't drag it back to a half-disposed state.
-            UiDispatcher.Post(popover.Unparent);
+        popover.OnClosed += (_, _) => popover.Unparent();
         return (popover, menu);
     }
 
