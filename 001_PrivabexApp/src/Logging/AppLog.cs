@@ -190,15 +190,12 @@ public static class AppLog
         {
             // Enforce verbose expiry and the minimum level under a single
             // lock acquisition.
-            if (level < _minimumLevel)
+            if (_verboseExpiresUtc is not null && DateTime.UtcNow >= _verboseExpiresUtc.Value)
             {
-                if (_verboseExpiresUtc is not null && DateTime.UtcNow >= _verboseExpiresUtc.Value)
-                {
-                    _verboseExpiresUtc = null;
-                    _minimumLevel = LogLevel.Info;
-                }
-                if (level < _minimumLevel) return;
+                _verboseExpiresUtc = null;
+                _minimumLevel = LogLevel.Info;
             }
+            if (level < _minimumLevel) return;
         }
 
         // The entry is built outside the lock. Under contention, entries can therefore reach the
