@@ -92,14 +92,14 @@ public static class DueTimeInput
         int.Parse(digits, NumberStyles.None, CultureInfo.InvariantCulture);
 
     private static readonly Regex TwentyFourHour = new(
-        @"^(\d{1,2})(?:[:.](\d{2}))?$",
+        @"^([0-9]{1,2})(?:[:.]([0-9]{2}))?$",
         RegexOptions.CultureInvariant);
 
     private static readonly Regex Compact = new(
-        @"^(\d{1,2})(\d{2})$",
+        @"^([0-9]{1,2})([0-9]{2})$",
         RegexOptions.CultureInvariant);
 
     private static readonly Regex TwelveHour = new(
-        @"^(\d{1,2})(?:[:.](\d{2}))?\s*([ap])\.?\s*(?:m\.?)?$",
+        @"^([0-9]{1,2})(?:[:.]([0-9]{2}))?\s*([ap])\.?\s*(?:m\.?)?$",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 }
