@@ -106,11 +106,13 @@ public sealed class NoteService
             {
                 ["title"] = note.Title,
                 ["body"] = note.Body,
+                ["projectId"] = note.ProjectId,
                 ["sortOrder"] = note.SortOrder,
                 ["updatedAt"] = note.UpdatedAt,
             };
-            // Shared notes are written as a Replace of just these fields; projectId is not sent,
-            // because a change of tree has already gone to MoveAsync.
+            // Shared notes are written as a Replace of just these fields; projectId is sent so a
+            // move between projects of the same tree is kept, while a change of tree has already
+            // gone to MoveAsync.
             var op = new SyncOp(SharedNotes, note.Id, SyncOpType.Replace,
                 JsonSerializer.SerializeToElement(fields, SyncJson.Options), tree);
             return _data.MutateAsync([op], ct);
