@@ -325,6 +325,8 @@ public static class TaskOps
         // so edits to the copy don't reach the source.
         copy.AssigneeIds = task.AssigneeIds is { Count: > 0 } assignees ? new List<string>(assignees) : null;
         copy.AssigneeNames = task.AssigneeNames is { Count: > 0 } assigneeNames ? new Dictionary<string, string>(assigneeNames) : null;
+        // The copy carries the share id of the collection the Set goes to.
+        copy.SharedProjectId = sharedProjectId;
         return (copy, [Set(copy, sharedProjectId)]);
     }
 
