@@ -196,7 +196,7 @@ public sealed class FriendsViewModel : ViewModelBase, IDisposable
         OnPropertyChanged(nameof(InboxSharingState));
         OnPropertyChanged(nameof(InboxSharingAction));
         CopyFriendCodeCommand.RaiseCanExecuteChanged();
-        GenerateFriendCodeCommand.RaiseCanExecuteChanged();
+        RaiseCommandStates();
     }
 
     /// <summary>
