@@ -176,23 +176,36 @@ public sealed class NewProjectSheetModel : ViewModelBase
         {
             var changed = new Dictionary<string, object?>(StringComparer.Ordinal);
             var name = _name.Trim();
-            // Each assignment updates the kept record and the change set together, so the two
-            // cannot drift apart.
-            if (!string.Equals(existing.Name, name, StringComparison.Ordinal)) changed["name"] = existing.Name = name;
-            if (!string.Equals(existing.Icon, _icon, StringComparison.Ordinal)) changed["icon"] = existing.Icon = _icon;
-            if (!string.Equals(existing.Color, _color, StringComparison.Ordinal)) changed["color"] = existing.Color = _color;
-            if (!string.Equals(existing.GroupId, _groupId, StringComparison.Ordinal))
+            var icon = _icon;
+            var color = _color;
+            var groupId = _groupId;
+            // The change set is built first; the kept record takes the new values only once the
+            // write has succeeded.
+            if (!string.Equals(existing.Name, name, StringComparison.Ordinal)) changed["name"] = name;
+            if (!string.Equals(existing.Icon, icon, StringComparison.Ordinal)) changed["icon"] = icon;
+            if (!string.Equals(existing.Color, color, StringComparison.Ordinal)) changed["color"] = color;
+            var groupChanged = !string.Equals(existing.GroupId, groupId, StringComparison.Ordinal);
+            if (groupChanged)
             {
-                changed["groupId"] = existing.GroupId = _groupId;
-                changed["sortOrder"] = existing.SortOrder = end;
+                changed["groupId"] = groupId;
+                changed["sortOrder"] = end;
             }
             // Nothing changed: no write, and UpdatedAt keeps its old value.
             if (changed.Count == 0) return existing;
-            existing.UpdatedAt = DateTimeOffset.UtcNow;
-            changed["updatedAt"] = existing.UpdatedAt;
+            var updatedAt = DateTimeOffset.UtcNow;
+            changed["updatedAt"] = updatedAt;
             // Only the fields that really changed are written.
             await _data.MutateAsync(new[] { ProjectService.Merge("projects", existing.Id, changed) })
                 .ConfigureAwait(true);
+            existing.Name = name;
+            existing.Icon = icon;
+            existing.Color = color;
+            if (groupChanged)
+            {
+                existing.GroupId = groupId;
+                existing.SortOrder = end;
+            }
+            existing.UpdatedAt = updatedAt;
             return existing;
         }
         var project = new Project
