@@ -268,9 +268,11 @@ public sealed class ShareProjectViewModel : ViewModelBase, IDisposable
     {
         // The snapshot can key the project either by its own id or by the SharedProjectId stored
         // on the local project, so both ids are matched ordinally.
-        var shared = _data.SharedProjects.FirstOrDefault(s => string.Equals(s.Id, _projectId, StringComparison.Ordinal));
         var reference = _data.Projects.FirstOrDefault(p => string.Equals(p.Id, _projectId, StringComparison.Ordinal)
                                                             || string.Equals(p.SharedProjectId, _projectId, StringComparison.Ordinal));
+        var sharedId = reference?.SharedProjectId;
+        var shared = _data.SharedProjects.FirstOrDefault(s => string.Equals(s.Id, _projectId, StringComparison.Ordinal)
+                                                              || (!string.IsNullOrEmpty(sharedId) && string.Equals(s.Id, sharedId, StringComparison.Ordinal)));
 
         // The local project's IsShared flag counts as shared even before the shared-project record
         // shows up in the snapshot.
