@@ -154,6 +154,7 @@ public sealed class TemplatesViewModel : ViewModelBase, IDisposable
         // Unhooks from the longer-lived data service so this view model can be collected once the
         // screen closes.
         _data.SnapshotUpdated -= OnSnapshotUpdated;
+        if (_starters is not null) _starters.Changed -= OnStartersChanged;
     }
 
     // ----- Re-filing templates (6.2.7), mirroring ProjectsViewModel ---------------------
