@@ -39,8 +39,8 @@ public enum LaunchRoute
     /// Alias of Offer: both hold value 1, so comparisons and switches cannot tell them apart.
     /// </summary>
     TrialChooser = Offer,
-    Welcome,
-    SignInAccountAware,
+    Welcome = Hold + 1,
+    SignInAccountAware = SignIn + 1,
     ConsentConfirm,
     Experience,
     Hold,
