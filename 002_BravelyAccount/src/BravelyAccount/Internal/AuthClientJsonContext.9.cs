@@ -40,14 +40,14 @@ namespace BravelyAccount.Internal;
 [JsonSerializable(typeof(BravelyInstallTokenSummary))]
 [JsonSerializable(typeof(BravelyCreatedInstallToken))]
 [JsonSerializable(typeof(BasResponse))]
-[JsonSerializable(typeof(BravelyAccount.BravelyAccount))]
-[JsonSerializable(typeof(BravelyAccount.EntitlementSnapshot))]
-[JsonSerializable(typeof(BravelyAccount.ActiveEntitlementDetail))]
-[JsonSerializable(typeof(BravelyAccount.AccountEntitlements))]
-[JsonSerializable(typeof(BravelyAccount.AppEntitlement))]
-[JsonSerializable(typeof(BravelyAccount.CheckoutSessionResponse))]
-[JsonSerializable(typeof(BravelyAccount.SubscriptionPortalResponse))]
-[JsonSerializable(typeof(BravelyAccount.Entitlement))]
+[JsonSerializable(typeof(global::BravelyAccount.BravelyAccount))]
+[JsonSerializable(typeof(global::BravelyAccount.EntitlementSnapshot))]
+[JsonSerializable(typeof(global::BravelyAccount.ActiveEntitlementDetail))]
+[JsonSerializable(typeof(global::BravelyAccount.AccountEntitlements))]
+[JsonSerializable(typeof(global::BravelyAccount.AppEntitlement))]
+[JsonSerializable(typeof(global::BravelyAccount.CheckoutSessionResponse))]
+[JsonSerializable(typeof(global::BravelyAccount.SubscriptionPortalResponse))]
+[JsonSerializable(typeof(global::BravelyAccount.Entitlement))]
 internal sealed partial class AuthClientJsonContext : JsonSerializerContext
 {
 }
