@@ -56,9 +56,10 @@ public sealed class AppDataTokenApi
             request,
             AuthClientJsonContext.Default.AppDataTokenRequest);
 
-        // The access token is read once here and captured by the factory below, so a retry
-        // rebuilds the message with this same captured value.
+        // The access token is read once here for the first attempt; a retry reads the token
+        // again so it picks up the refreshed value.
         var accessToken = await _client.Auth.EnsureFreshAccessTokenAsync(cancellationToken);
+        var attempt = 0;
         using var response = await _client.SendWithForceRefreshAsync(
             () =>
             {
@@ -69,7 +70,10 @@ public sealed class AppDataTokenApi
                     new Uri(_client.ServiceBaseUrl, "/api/bravelyaccount/app-data-token"));
                 req.Content = new StringContent(requestJson);
                 req.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+                var token = attempt++ == 0
+                    ? accessToken
+                    : _client.Auth.EnsureFreshAccessTokenAsync(cancellationToken).GetAwaiter().GetResult();
+                req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 return req;
             },
             cancellationToken);
