@@ -105,8 +105,8 @@ public sealed partial class InstallTokensApi
             request,
             AuthClientJsonContext.Default.CreateInstallTokenRequest);
 
-        // Captured by the factory; retries send this same value.
-        var accessToken = await _client.Auth.EnsureFreshAccessTokenAsync(cancellationToken);
+        // Warms the token; the factory reads the current token on every attempt.
+        await _client.Auth.EnsureFreshAccessTokenAsync(cancellationToken);
         using var response = await _client.SendWithForceRefreshAsync(
             () =>
             {
@@ -115,7 +115,8 @@ public sealed partial class InstallTokensApi
                     new Uri(_client.ServiceBaseUrl, "/api/bravelyaccount/install-token/create"));
                 req.Content = new System.Net.Http.StringContent(requestJson);
                 req.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
-                req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
+                var currentToken = _client.Auth.EnsureFreshAccessTokenAsync(cancellationToken).GetAwaiter().GetResult();
+                req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", currentToken);
                 return req;
             },
             cancellationToken);
@@ -151,8 +152,8 @@ public sealed partial class InstallTokensApi
     public async Task<BravelyInstallTokenSummary[]> ListAsync(
         CancellationToken cancellationToken = default)
     {
-        // Captured once for the factory below.
-        var accessToken = await _client.Auth.EnsureFreshAccessTokenAsync(cancellationToken);
+        // Warms the token; the factory reads the current token on every attempt.
+        await _client.Auth.EnsureFreshAccessTokenAsync(cancellationToken);
         using var response = await _client.SendWithForceRefreshAsync(
             () =>
             {
@@ -162,7 +163,8 @@ public sealed partial class InstallTokensApi
                 // Empty JSON object body; the endpoint takes no parameters.
                 req.Content = new System.Net.Http.StringContent("{}");
                 req.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
-                req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
+                var currentToken = _client.Auth.EnsureFreshAccessTokenAsync(cancellationToken).GetAwaiter().GetResult();
+                req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", currentToken);
                 return req;
             },
             cancellationToken);
@@ -209,8 +211,8 @@ public sealed partial class InstallTokensApi
             request,
             AuthClientJsonContext.Default.RevokeInstallTokenRequest);
 
-        // Captured once for every attempt of the send helper.
-        var accessToken = await _client.Auth.EnsureFreshAccessTokenAsync(cancellationToken);
+        // Warms the token; the factory reads the current token on every attempt.
+        await _client.Auth.EnsureFreshAccessTokenAsync(cancellationToken);
         using var response = await _client.SendWithForceRefreshAsync(
             () =>
             {
@@ -219,7 +221,8 @@ public sealed partial class InstallTokensApi
                     new Uri(_client.ServiceBaseUrl, "/api/bravelyaccount/install-token/revoke"));
                 req.Content = new System.Net.Http.StringContent(requestJson);
                 req.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
-                req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
+                var currentToken = _client.Auth.EnsureFreshAccessTokenAsync(cancellationToken).GetAwaiter().GetResult();
+                req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", currentToken);
                 return req;
             },
             cancellationToken);
