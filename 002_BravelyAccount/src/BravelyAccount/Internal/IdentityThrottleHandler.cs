@@ -129,14 +129,23 @@ internal sealed partial class IdentityThrottleHandler : DelegatingHandler
         if (inFlight.TryGetValue(key, out var existing))
         {
             BravelyLog.Event(logger, BravelyLogLevel.Debug, "identity.throttle.coalesced", Tag("path", path));
-            // Followers get a buffered copy so each caller owns and disposes its own response. The
-            // original stays with the caller that started the send.
+            // Every caller, including the one that started the send, gets its own buffered copy to
+            // own and dispose. The shared original is buffered once and never handed out.
             return await CloneResponseAsync(await existing.Value.ConfigureAwait(false), cancellationToken)
                 .ConfigureAwait(false);
         }
 
-        var fresh = new Lazy<Task<HttpResponseMessage>>(() =>
-            SendGuardedAsync(request, isEntitlementRead, requestClass, cancellationToken));
+        var fresh = new Lazy<Task<HttpResponseMessage>>(async () =>
+        {
+            var response = await SendGuardedAsync(request, isEntitlementRead, requestClass, cancellationToken)
+                .ConfigureAwait(false);
+            if (response.Content is not null)
+            {
+                await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false);
+            }
+
+            return response;
+        });
         var winner = inFlight.GetOrAdd(key, fresh);
         // Another caller inserted its entry between the lookup and GetOrAdd, so join that send
         // instead.
@@ -149,7 +158,8 @@ internal sealed partial class IdentityThrottleHandler : DelegatingHandler
 
         try
         {
-            return await fresh.Value.ConfigureAwait(false);
+            return await CloneResponseAsync(await fresh.Value.ConfigureAwait(false), cancellationToken)
+                .ConfigureAwait(false);
         }
         finally
         {
