@@ -138,19 +138,12 @@ public sealed partial class ErrorTelemetryConsent
             if (record.RegionResolved) return;
             record.EuRegion = geoResult.Eu;
             record.RegionResolved = true;
-            // Only an existing record has its enabled state set by region. An absent record keeps
-            // the defaults it loaded with.
-            if (existed)
+            // Only an existing record has its enabled state set by region, and only the EU turns it
+            // off until the opt-in. An absent record keeps the defaults it loaded with.
+            if (existed && geoResult.Eu)
             {
-                if (geoResult.Eu)
-                {
-                    record.Enabled = false;
-                    record.OptInEuShown = false;
-                }
-                else
-                {
-                    record.Enabled = true;
-                }
+                record.Enabled = false;
+                record.OptInEuShown = false;
             }
 
             // Latched before the write, so a disabled result stops reports even if the
