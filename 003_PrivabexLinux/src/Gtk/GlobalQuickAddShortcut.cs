@@ -120,6 +120,7 @@ internal sealed class GlobalQuickAddShortcut : IDisposable
                             {
                                 // _disposed is checked again here because Dispose may run on
                                 // another thread while the signal is handled.
+                                _onActivated?.Invoke();
                                 Activated?.Invoke(this, EventArgs.Empty);
                             }
                         }
