@@ -731,8 +731,10 @@ internal sealed class TrayController : IDisposable
                     ReplyLayout(context);
                     break;
                 case "Event":
-                case "EventGroup":
                     HandleEvent(context);
+                    break;
+                case "EventGroup":
+                    HandleEventGroup(context);
                     break;
                 case "AboutToShow":
                     ReplyAboutToShow(context);
@@ -874,18 +876,7 @@ internal sealed class TrayController : IDisposable
                 // line or the separator, are accepted without effect.
                 if (eventId == "clicked")
                 {
-                    switch (id)
-                    {
-                        case IdOpen:
-                            _owner.RaiseOpen();
-                            break;
-                        case IdQuickAdd:
-                            _owner.RaiseQuickAdd();
-                            break;
-                        case IdQuit:
-                            _owner.RaiseQuit();
-                            break;
-                    }
+                    Clicked(id);
                 }
             }
             catch (Exception ex)
@@ -893,8 +884,53 @@ internal sealed class TrayController : IDisposable
                 Logging.AppLog.Warn("tray", "Menu event parse failed.", ex);
             }
 
-            // Event and EventGroup both get an empty reply.
+            // Event gets an empty reply.
             ReplyEmpty(context, "Event");
+        }
+
+        private void Clicked(int id)
+        {
+            switch (id)
+            {
+                case IdOpen:
+                    _owner.RaiseOpen();
+                    break;
+                case IdQuickAdd:
+                    _owner.RaiseQuickAdd();
+                    break;
+                case IdQuit:
+                    _owner.RaiseQuit();
+                    break;
+            }
+        }
+
+        private void HandleEventGroup(MethodContext context)
+        {
+            try
+            {
+                var reader = context.Request.GetBodyReader();
+                var end = reader.ReadArrayStart(DBusType.Struct);
+                while (reader.HasNext(end))
+                {
+                    reader.AlignStruct();
+                    var id = reader.ReadInt32();
+                    var eventId = reader.ReadString();
+                    reader.ReadVariantValue(); // data
+                    reader.ReadUInt32(); // timestamp
+                    if (eventId == "clicked") Clicked(id);
+                }
+            }
+            catch (Exception ex)
+            {
+                Logging.AppLog.Warn("tray", "Menu event group parse failed.", ex);
+            }
+
+            // EventGroup replies with the ids that were not found: none.
+            if (context.NoReplyExpected) return;
+            using var writer = context.CreateReplyWriter("ai");
+            var ids = writer.WriteArrayStart(DBusType.Int32);
+            writer.WriteArrayEnd(ids);
+            context.Reply(writer.CreateMessage());
         }
 
         private static void ReplyAboutToShow(MethodContext context)
