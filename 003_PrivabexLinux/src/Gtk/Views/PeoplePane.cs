@@ -106,7 +106,9 @@ internal sealed class PeoplePane : Box
         {
             // A new snapshot can change both shared projects and friends, so Refresh rebuilds the
             // detail view (when it is showing) as well as the list.
-            headData.SnapshotUpdated += () => UiDispatcher.Post(Refresh);
+            void OnSnapshot() => UiDispatcher.Post(Refresh);
+            headData.SnapshotUpdated += OnSnapshot;
+            OnUnrealize += (_, _) => headData.SnapshotUpdated -= OnSnapshot;
         }
 
         Refresh();
