@@ -172,7 +172,8 @@ internal static class Program
                 LaunchRequestAction,
                 GLib.Variant.NewString(JsonSerializer.Serialize(args)));
 
-            // A few passes keep the forward alive so the short-lived instance does not quit before it is delivered.
+            // A few passes let pending work run; the connection is then flushed so the short-lived instance does not
+            // quit before the forward is sent.
             var context = GLib.MainContext.Default();
 
             // Fifty non-blocking iterations give the D-Bus call time to flush without waiting for
@@ -180,6 +181,15 @@ internal static class Program
             for (var tick = 0; tick < 50; tick++)
             {
                 context.Iteration(false);
+            }
+
+            try
+            {
+                app.GetDbusConnection()?.FlushSync(null);
+            }
+            catch (Exception ex)
+            {
+                AppLog.Warn("launch", "Sending the launch to the running instance failed.", ex);
             }
 
             return 0;
