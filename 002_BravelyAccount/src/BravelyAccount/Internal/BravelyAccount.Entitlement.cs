@@ -65,13 +65,13 @@ public sealed partial class EntitlementsApi
 
         if (refreshTokenIfNeeded)
         {
-            // This ensure call is followed by a second one below, whose result is the token
+            // This ensure call is followed by the factory's own below, whose result is the token
             // actually sent.
             await _client.Auth.EnsureFreshAccessTokenAsync(cancellationToken);
         }
 
-        // Captured once and reused by every attempt the send helper makes.
-        var accessToken = await _client.Auth.EnsureFreshAccessTokenAsync(cancellationToken);
+        // Warms the token; the factory reads the current token on every attempt.
+        await _client.Auth.EnsureFreshAccessTokenAsync(cancellationToken);
 
         // The factory builds a new message per attempt since a sent message cannot be reused.
         using var response = await _client.SendWithForceRefreshAsync(
@@ -80,7 +80,8 @@ public sealed partial class EntitlementsApi
                 var req = new HttpRequestMessage(
                     HttpMethod.Get,
                     new Uri(_client.ServiceBaseUrl, "/api/bravelyaccount/entitlements"));
-                req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+                var currentToken = _client.Auth.EnsureFreshAccessTokenAsync(cancellationToken).GetAwaiter().GetResult();
+                req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", currentToken);
                 return req;
             },
             cancellationToken);
