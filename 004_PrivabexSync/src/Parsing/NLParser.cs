@@ -31,7 +31,7 @@ public static class NLParser
     private static readonly Regex Tag = new(@"(?<![\p{L}\p{M}\p{N}_#])#(?<name>\p{L}[\p{L}\p{M}\p{N}_-]*)?" + E, Options);
 
     private static readonly Regex Recurring = new(S + "(?:"
-        + $"every(?:{G}(?<n>\\d{{1,3}}))?{G}(?:(?<unit>day|week|year)s?|(?<unit>month)s?(?:{G}on{G}the{G}(?<dom>\\d{{1,2}}){Ordinal})?)"
+        + $"every(?:{G}(?<n>[0-9]{{1,3}}))?{G}(?:(?<unit>day|week|year)s?|(?<unit>month)s?(?:{G}on{G}the{G}(?<dom>[0-9]{{1,2}}){Ordinal})?)"
         + $"|every{G}(?<span>weekday|weekend)s?"
         + $"|every{G}(?<days>(?:{Weekday})(?:(?:{OG},{OG}(?:and{G})?|{G}and{G})(?:{Weekday}))*)"
         + "|(?<adverb>daily|weekly|monthly|yearly|annually)"
@@ -43,16 +43,16 @@ public static class NLParser
         + "(?<rel>today|tomorrow|tmrw)"
         + $"|(?:(?:next|this){G})?(?<wd>{Weekday})"
         + $"|next{G}(?<next>week|month|year)"
-        + $"|in{G}(?<n>\\d{{1,3}}|an?){G}(?<in>day|week|month|year)s?"
+        + $"|in{G}(?<n>[0-9]{{1,3}}|an?){G}(?<in>day|week|month|year)s?"
         + $"|end{G}of{G}(?:the{G})?month"
-        + $"|(?<mon>{Month})\\.?{G}(?<d>\\d{{1,2}}){Ordinal}(?:,?{G}(?<y>\\d{{4}}))?"
-        + $"|(?<d>\\d{{1,2}}){Ordinal}{G}(?:of{G})?(?<mon>{Month})(?:,?{G}(?<y>\\d{{4}}))?"
-        + "|(?<y>\\d{4})-(?<m>\\d{1,2})-(?<d>\\d{1,2})"
+        + $"|(?<mon>{Month})\\.?{G}(?<d>[0-9]{{1,2}}){Ordinal}(?:,?{G}(?<y>[0-9]{{4}}))?"
+        + $"|(?<d>[0-9]{{1,2}}){Ordinal}{G}(?:of{G})?(?<mon>{Month})(?:,?{G}(?<y>[0-9]{{4}}))?"
+        + "|(?<y>[0-9]{4})-(?<m>[0-9]{1,2})-(?<d>[0-9]{1,2})"
         + ")" + E, Options);
 
     private static readonly Regex Time = new(S + "(?:"
-        + $"(?:(?:at|@){G})?(?:(?<h>\\d{{1,2}})(?::(?<min>\\d{{2}}))?{OG}(?<ap>am|pm|a\\.m\\.|p\\.m\\.)|(?<h>\\d{{1,2}}):(?<min>\\d{{2}})|(?<word>noon|midnight))"
-        + $"|(?:at|@){G}(?<h>\\d{{1,2}})"
+        + $"(?:(?:at|@){G})?(?:(?<h>[0-9]{{1,2}})(?::(?<min>[0-9]{{2}}))?{OG}(?<ap>am|pm|a\\.m\\.|p\\.m\\.)|(?<h>[0-9]{{1,2}}):(?<min>[0-9]{{2}})|(?<word>noon|midnight))"
+        + $"|(?:at|@){G}(?<h>[0-9]{{1,2}})"
         + ")" + E, Options);
 
     // A run of exactly two or three bangs; a lone "!" is punctuation.
