@@ -81,6 +81,15 @@ public sealed class NLParserTests
     }
 
     [TestMethod]
+    public void FullWidthDigits_AreLeftUnreadInTheLineAndTheTimeBox()
+    {
+        var parsed = NLParser.Parse("Call mom in ３ days at ９", Now);
+
+        Assert.AreEqual(("Call mom in ３ days at ９", 0), (parsed.Title, parsed.Chips.Count));
+        Assert.IsFalse(DueTimeInput.TryNormalize("１４:３０", out _));
+    }
+
+    [TestMethod]
     public void ProjectTag_TypedAloneQueriesEverythingAndIsStripped()
     {
         var parsed = NLParser.Parse("Plan trip #", Now);
