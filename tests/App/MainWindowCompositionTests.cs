@@ -97,7 +97,8 @@ public sealed class MainWindowCompositionTests
     [TestMethod]
     public async Task AFreshSignedOutStartShowsWelcomeThenSignIn()
     {
-        var vm = new MainWindowViewModel(new TestPlatform(_dir));
+        var platform = new TestPlatform(_dir);
+        var vm = new MainWindowViewModel(platform);
         await vm.InitializeAsync();
         Assert.AreEqual(ShellScreen.Welcome, vm.Screen);
 
@@ -106,6 +107,11 @@ public sealed class MainWindowCompositionTests
         Assert.IsInstanceOfType<SignInViewModel>(vm.OverlayViewModel);
         Assert.IsNull(vm.HeadData, "no data session without an account");
         Assert.IsFalse(vm.OpenSettingsCommand.CanExecute(null));
+
+        // The next start, Welcome seen, goes straight to sign-in.
+        var next = new MainWindowViewModel(platform);
+        await next.InitializeAsync();
+        Assert.AreEqual(ShellScreen.SignIn, next.Screen);
     }
 
     /// <summary>
