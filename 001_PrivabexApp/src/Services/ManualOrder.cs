@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace Privabex.App.Services;
 
 /// <summary>
-/// Manual To Do ordering, as pure functions over plain rows (#121). Every answer here is
+/// Manual To Do ordering, as pure functions over plain rows. Every answer here is
 /// computed from the full desired arrangement.
 /// </summary>
 public static class ManualOrder
@@ -40,8 +40,7 @@ public static class ManualOrder
                       .Select(i => (int)System.Math.Min(int.MaxValue, i * (long)Gap))];
 
     /// <summary>
-    /// The next manual value after everything existing, so earlier tasks keep their slots
-    /// (#164).
+    /// The next manual value after everything existing, so earlier tasks keep their slots.
     /// </summary>
     public static int NewTaskOrder(IEnumerable<int> existing)
     {
@@ -55,7 +54,7 @@ public static class ManualOrder
 
     /// <summary>
     /// Values for <paramref name="count"/> new tasks appended after everything existing,
-    /// consecutive so the first row keeps the slot it is told to hold (#164). Capped where
+    /// consecutive so the first row keeps the slot it is told to hold. Capped where
     /// the column ends.
     /// </summary>
     public static IReadOnlyList<int> NewTaskOrders(IEnumerable<int> existing, int count)
@@ -138,7 +137,7 @@ public static class ManualOrder
     }
 
     /// <summary>
-    /// Where a row moved from another section lands, and the rewrites it costs (#125). The
+    /// Where a row moved from another section lands, and the rewrites it costs. The
     /// destination list excludes the moved row; <paramref name="targetIndex"/> is the slot
     /// between the two neighbours, so no insertion convention applies.
     /// </summary>

@@ -8,12 +8,12 @@ using Privabex.App.Data;
 namespace Privabex.App.Services;
 
 /// <summary>
-/// Note writes (#189). A Notes row lives in the table its tree does: the owner's Notes
+/// Note writes. A Notes row lives in the table its tree does: the owner's Notes
 /// table for an owned tree, or its own row inside the shared doc it belongs to — the same
 /// split <see cref="TaskService"/> makes for tasks. Moving a note across that boundary is
 /// create-then-delete, like a task. Hard deletes are snapshotted onto the undo stack.
 ///
-/// Per #83 every write flows through the data layer exactly once.
+/// Every write flows through the data layer exactly once.
 /// </summary>
 public sealed class NoteService
 {
@@ -25,7 +25,7 @@ public sealed class NoteService
         _data = data ?? throw new ArgumentNullException(nameof(data));
 
         // A move that refused its second half is still finished below: the note already
-        // exists, so the retained row must go (#71, #101). Same handling as task moves.
+        // exists, so the retained row must go. Same handling as task moves.
         _data.MoveNotCompleted += OnMoveNotCompleted;
     }
 
@@ -45,7 +45,7 @@ public sealed class NoteService
     }
 
     /// <summary>
-    /// A write was declined by the client's own permission check (#103, #108).
+    /// A write was declined by the client's own permission check.
     /// </summary>
     public event Action<RefusedWriteMessage.Refusal>? PermissionRefused;
 
@@ -72,7 +72,7 @@ public sealed class NoteService
     }
 
     /// <summary>
-    /// Refuse a note write before it is sent, and say what was refused (#184).
+    /// Refuse a note write before it is sent, and say what was refused.
     /// </summary>
     private Task Refuse(RefusedWriteMessage.Refusal refusal)
     {
@@ -189,7 +189,7 @@ public sealed class NoteService
     /// <summary>
     /// Hard delete, snapshotted to the undo stack. A note inside a shared tree is
     /// removed through its tree so the coalesced post matches how that tree's notes
-    /// are written (#159).
+    /// are written.
     /// </summary>
     public Task DeleteAsync(string noteId, CancellationToken ct = default)
     {

@@ -4,7 +4,7 @@ using BravelyAccount.Onboarding;
 namespace Privabex.App.Services;
 
 /// <summary>
-/// The account footer's plan line (#42): an app trial shows its remaining days, a running
+/// The account footer's plan line: an app trial shows its remaining days, a running
 /// monthly or yearly store trial shows when it ends, and anything else reads as Active.
 /// </summary>
 public static class PlanStatusLabel

@@ -2,7 +2,7 @@ namespace Privabex.App.Services;
 
 /// Plain-language notices for outcomes that happen *alongside* a successful write.
 /// <para>
-/// Kept outside any View so the exact words are pinnable by a unit test (#133).
+/// Kept outside any View so the exact words are pinnable by a unit test.
 /// </para>
 public static class TaskWriteNotice
 {
@@ -16,7 +16,7 @@ public static class TaskWriteNotice
     public const string NotSyncingAccess = "Not syncing right now. We couldn't confirm your access.";
 
     /// <summary>
-    /// The line after a task the person just made is held on this device (<b>#127</b>).
+    /// The line after a task the person just made is held on this device.
     /// <para>
     /// <b>Only when writes were <i>stopping</i> — <see cref="SyncConnection.Stalled"/>.</b>
     /// Any other connection state says nothing now.

@@ -20,7 +20,7 @@ public sealed record TemplateApplyTarget(string? ProjectId, string? SharedProjec
 
 /// <summary>
 /// Assembles the apply picker's targets from the projects the store holds — kept out of
-/// the View so the list is unit-testable (#49).
+/// the View so the list is unit-testable.
 /// </summary>
 public static class TemplateApplyTargets
 {
@@ -44,7 +44,7 @@ public static class TemplateApplyTargets
             new(null, null, InboxName, ProjectAppearance.EmojiForIcon(InboxIcon)),
         };
 
-        // #207: the shared trees the person joined. Null/empty = "don't know"; then no
+        // The shared trees the person joined. Null/empty = "don't know"; then no
         // target carries a shared tree.
         var memberTrees = memberSharedProjectIds is { Count: > 0 }
             ? new HashSet<string>(memberSharedProjectIds, StringComparer.Ordinal)
@@ -75,7 +75,7 @@ public static class TemplateApplyTargets
         return me?.CanAdd != false;
     }
 
-    /// The <c>SharedProjects</c> tree a project's tasks are added under (<b>#207</b>):
+    /// The <c>SharedProjects</c> tree a project's tasks are added under:
     /// the project's <c>SharedProjectId</c>, falling back to its own id.
     /// <para>
     /// Only a shared project whose tree is one the person joined gets it; any other

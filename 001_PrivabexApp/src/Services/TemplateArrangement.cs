@@ -5,7 +5,7 @@ using Privabex.Sync.Models;
 namespace Privabex.App.Services;
 
 /// <summary>
-/// Decides what the template arrangement UI renders (#256): the section
+/// Decides what the template arrangement UI renders: the section
 /// titles, their order, and the strings shown in the pickers.
 ///
 /// A template in a deleted group falls back to the default list instead of
@@ -146,7 +146,7 @@ public static class TemplateArrangement
             : null;
 
     /// <summary>A template, with its item count as the detail line and its own
-    /// emoji as decoration (#317), mirroring the project rows.</summary>
+    /// emoji as decoration, mirroring the project rows.</summary>
     public static TemplateListRow Row(Template template, bool isStarter) =>
         new TemplateListRow(
             template,
@@ -154,7 +154,7 @@ public static class TemplateArrangement
             Detail(template.Items.Count, isStarter),
             isStarter);
 
-    /// <summary>A shared row (#232): the usual item count, then who shared it.</summary>
+    /// <summary>A shared row: the usual item count, then who shared it.</summary>
     public static TemplateListRow SharedRow(Template template) =>
         new TemplateListRow(
             template,

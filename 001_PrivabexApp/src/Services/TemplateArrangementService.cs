@@ -10,7 +10,7 @@ using Privabex.Sync.Sync;
 namespace Privabex.App.Services;
 
 /// <summary>
-/// Reorders and regroups the user's own templates (#256) through the ordinary
+/// Reorders and regroups the user's own templates through the ordinary
 /// SyncCore mutation path.
 /// </summary>
 public sealed class TemplateArrangementService
@@ -28,7 +28,7 @@ public sealed class TemplateArrangementService
     public IReadOnlyList<Template> Mine =>
         _data.Templates.Where(t => !t.IsDeleted && !IsSharedWithMe(t)).ToList();
 
-    /// <summary>Live shared-with-me templates (#232): entries this account
+    /// <summary>Live shared-with-me templates: entries this account
     /// does not own, plus shared rows from other accounts. Templates built
     /// from the entries win over any bare shared row in the rare overlap.</summary>
     public IReadOnlyList<Template> SharedWithMe

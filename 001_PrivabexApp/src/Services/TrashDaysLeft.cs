@@ -3,9 +3,9 @@ namespace Privabex.App.Services;
 using System;
 
 /// <summary>
-/// The Trash page's slices 7 and 8: the two-zone "<c>N days left</c>" label every Trash row
-/// carries from slice 6, and the Trash top bar's "<c>Empty Trash</c>"/"<c>Confirm Delete All</c>"
-/// pair with its click-out cancel affordance (parent task #145).
+/// The Trash page's two-zone "<c>N days left</c>" label every Trash row
+/// carries, and the Trash top bar's "<c>Empty Trash</c>"/"<c>Confirm Delete All</c>"
+/// pair with its click-out cancel affordance.
 ///
 /// Ported faithfully from the mockup
 /// (<c>our-notes/design/mockups/designs-desktop-privabex-trash-2026-05-30/project/Privabex
@@ -37,15 +37,15 @@ public static class TrashDaysLeft
     /// <summary>The mockup's first render arm: <c>&lt;b&gt;Less than a day&lt;/b&gt; left</c>.</summary>
     public const string LessThanADay = "Less than a day left";
 
-    /// <summary>The Trash page's own title — its menu entry (task #145).</summary>
+    /// <summary>The Trash page's own title — its menu entry.</summary>
     public const string PageTitle = "Trash";
 
-    /// <summary>The Trash page's column names, per spec #7 ("same columns as projects page").</summary>
+    /// <summary>The Trash page's column names, the same columns as the projects page.</summary>
     public const string ProjectsHeader = "PROJECTS";
     public const string TemplatesHeader = "TEMPLATES";
     public const string TasksHeader = "TASKS";
 
-    /// <summary>Per-row mockup buttons (task #145).</summary>
+    /// <summary>Per-row mockup buttons.</summary>
     public const string Restore = "Restore";
     public const string DeleteForever = "Delete Forever";
 

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-/// <summary>The undoable mutation kinds the undo contract (#150) defines.</summary>
+/// <summary>The undoable mutation kinds the undo contract defines.</summary>
 public enum UndoKind
 {
     TaskCompleted,
@@ -45,7 +45,7 @@ public sealed class UndoEntry
     /// <summary>
     /// Opaque reversal target: the (async) closure that inverts this entry's original mutation.
     /// Container reversals (<see cref="UndoService.Enqueue"/>'s contract) carry a
-    /// <c>Func&lt;Task&gt;</c>; reconcile (#150) may introduce richer payloads.
+    /// <c>Func&lt;Task&gt;</c>; reconcile may introduce richer payloads.
     /// </summary>
     public object Payload { get; }
 }

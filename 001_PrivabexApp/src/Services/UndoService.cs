@@ -42,7 +42,7 @@ public sealed class UndoService : System.IDisposable
 
     /// <summary>
     /// Fires on each undo use with its kind and whether it was "Undo all" — the reconcile
-    /// channel's <c>undo_used</c> telemetry hook (#150).
+    /// channel's <c>undo_used</c> telemetry hook.
     /// </summary>
     public event Action<UndoKind, bool> Used;
 

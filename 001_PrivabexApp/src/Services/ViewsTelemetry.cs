@@ -4,10 +4,10 @@ using System;
 using System.Collections.Generic;
 
 /// <summary>
-/// The reconcile feature's event-only telemetry channel (#150): a NAMED event carrying discrete
+/// The reconcile feature's event-only telemetry channel: a NAMED event carrying discrete
 /// properties, nothing more. Privacy floor enforced by the callers, not here — no content, titles,
-/// ids, error strings, or object names; counts stay bucketed. Until a sink is wired (#151–#153
-/// route through the app's one transport), events go nowhere.
+/// ids, error strings, or object names; counts stay bucketed. Until a sink is wired to
+/// route through the app's one transport, events go nowhere.
 /// </summary>
 public static class ViewsTelemetry
 {

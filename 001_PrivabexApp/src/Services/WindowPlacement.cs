@@ -63,7 +63,7 @@ public static class WindowPlacement
     /// 
     /// 1. No saved data → centered default on the primary work area, normal.
     /// 2. Saved data that is unusable in itself (non-finite values, or non-positive
-    ///    width/height — corrupt ceilings, cold #105) → centered default on the primary
+    ///    width/height — corrupt ceilings) → centered default on the primary
     ///    work area, carrying the saved maximized flag. The clamp is a size FLOOR, so a
     ///    stored 0×0 normal window would otherwise open as a 900×560 sliver in the
     ///    monitor's corner; a fully-ungrabbable rect cannot be restored by replaying it.
@@ -145,7 +145,7 @@ public static class WindowPlacement
 
     /// <summary>
     /// The clamp rule's grabbable floor on SAVED data itself: non-finite values, or
-    /// non-positive width/height (corrupt ceilings, cold #105) — the size clamp is a
+    /// non-positive width/height (corrupt ceilings) — the size clamp is a
     /// floor, so such a saved window would otherwise "restore" as a 900×560 sliver in the
     /// monitor's top-left corner. Position freedom stays unconstrained: negative left/top,
     /// multi-monitor, and work-area edges all remain legal.
