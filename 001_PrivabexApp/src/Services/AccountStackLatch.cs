@@ -2,8 +2,8 @@ namespace Privabex.App.Services;
 
 /// <summary>Coalesces concurrent stack rebuilds into one in-flight operation. While a rebuild is
 /// in flight, <see cref="RebuildAsync"/> returns that same task rather than tearing down and
-/// rebuilding again ("rebuild-and-await," per the mobile-app cluster design §16 item 7). Eager
-/// rebuild-on-wake (design §7.10, §C7) must never run in parallel with a trigger rebuild, and a
+/// rebuilding again ("rebuild-and-await"). Eager
+/// rebuild-on-wake must never run in parallel with a trigger rebuild, and a
 /// rebuild started by a later account switch must not knock out one a trigger already began.</summary>
 /// <remarks>
 /// The latch is not exclusive by construction — it is a slot holding at most one in-flight

@@ -2,14 +2,14 @@ using Privabex.Sync.Models;
 
 namespace Privabex.App.Services;
 
-/// <summary>Pure classification of a task mutation, shared by both shells (CLAUDE.md hard rule 4 —
-/// one classifier, not two near-identical ones). Given a task before and after a mutation, it says
+/// <summary>Pure classification of a task mutation, shared by both shells
+/// (one classifier, not two near-identical ones). Given a task before and after a mutation, it says
 /// which activity events that mutation produces; the emitters ship each one through
 /// <c>IActivityPublisher</c>. No I/O, no shell types — callable and unit-testable headless. True
-/// top-level class: file-scoped namespace + enums (CLAUDE.md language rules, v0.5.1).</summary>
+/// top-level class: file-scoped namespace + enums.</summary>
 public static class ActivityEvents
 {
-    /// <summary>Collapse window for a member's field edits into one Edited event (RB 3 Q3). A
+    /// <summary>Collapse window for a member's field edits into one Edited event. A
     /// member's edit session on one task — autosave plus every sidebar toggle — reads as one
     /// history line until this much time passes with no new field edit.</summary>
     public static readonly TimeSpan EditedCoalesceWindow = TimeSpan.FromSeconds(60);
@@ -39,8 +39,8 @@ public static class ActivityEvents
         string? TargetName,
         Dictionary<string, string>? Details = null);
 
-    /// <summary>What the mutation ships as. Non-member callers (shared guests, suggesters — design
-    /// §7.2) are rejected by the relay ingress role gate and never call this.</summary>
+    /// <summary>What the mutation ships as. Non-member callers (shared guests, suggesters)
+    /// are rejected by the relay ingress role gate and never call this.</summary>
     public static IReadOnlyList<Planned> EventsFor(TLTask? before, TLTask after, TaskAction action)
     {
         ArgumentNullException.ThrowIfNull(after);
@@ -62,7 +62,7 @@ public static class ActivityEvents
     /// <summary>Whether two task states differ in any field that is shown in activity history.
     /// Order and timestamps are not part of a user-visible "edit"; completion changes are reported
     /// as Completed/Uncompleted, not Edited. Assignee *additions* are not an edit here (they ship
-    /// their own assignee event); assignee *removals* count as an edit — RB 3 has no per-assignee
+    /// their own assignee event); assignee *removals* count as an edit — there is no per-assignee
     /// removed event.</summary>
     public static bool IsEdit(TLTask before, TLTask after)
     {
@@ -95,7 +95,7 @@ public static class ActivityEvents
     }
 
     /// <summary>Whether a field edit at <paramref name="now"/> should emit a new Edited event, or
-    /// extend the last one (coalescing — RB 3 Q3). The caller records the edit time per
+    /// extend the last one (coalescing). The caller records the edit time per
     /// (member, task) and compares here.</summary>
     public static bool ShouldEmitEdited(DateTimeOffset now, DateTimeOffset? lastEditedAt)
         => lastEditedAt is not { } last || now - last >= EditedCoalesceWindow;

@@ -3,18 +3,18 @@ using Privabex.Sync.Models;
 
 namespace Privabex.App.Services;
 
-/// <summary>Pure assembly of the per-board history feed (RB 3 item 4): raw relay events in, the same
+/// <summary>Pure assembly of the per-board history feed: raw relay events in, the same
 /// day-grouped, newest-first lines told on every shipped platform out. Reads nothing — no HTTP, no
 /// session, no clock — so both shells and the tests drive it with plain data. True top-level class:
-/// file-scoped namespace and enums (CLAUDE.md language rules, v0.5.1).</summary>
+/// file-scoped namespace and enums.</summary>
 public static class ActivityFeed
 {
     /// <summary>How many events the board history shows (the relay query limit); anything older is
-    /// silently dropped — there is no explicit 'clear history' action (RB 3 item 6, red line).</summary>
+    /// silently dropped — there is no explicit 'clear history' action.</summary>
     public const int Limit = 50;
 
-    /// <summary>The empty state's copy, shared by the iPhone and Android sheets (RB 3 item 4,
-    /// approved): headline + one line.</summary>
+    /// <summary>The empty state's copy, shared by the iPhone and Android sheets:
+    /// headline + one line.</summary>
     public const string EmptyTitle = "No activity yet";
     public const string EmptyMessage = "Activity will appear here when members make changes.";
 

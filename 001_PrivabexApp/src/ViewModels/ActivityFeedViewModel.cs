@@ -4,7 +4,7 @@ using Privabex.Sync.Models;
 
 namespace Privabex.App.ViewModels;
 
-/// <summary>Drives a shared project's activity feed (§3.8) and records its own changes.</summary>
+/// <summary>Drives a shared project's activity feed and records its own changes.</summary>
 public sealed class ActivityFeedViewModel : ViewModelBase, IDisposable
 {
     private readonly PrivabexDataService _data;

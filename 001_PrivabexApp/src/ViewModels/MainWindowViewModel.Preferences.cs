@@ -141,7 +141,7 @@ public sealed partial class MainWindowViewModel
     }
 
     // Window activeness leads notification delivery, so a click that clears the window's
-    // Inactive state must ask again (docs/plans/firsttime-consent-panels.md decision 3).
+    // Inactive state must ask again.
     public void RefreshNotificationPermission()
     {
         _notificationSwitch?.Refresh();
@@ -217,7 +217,7 @@ public sealed partial class MainWindowViewModel
 
         // Entering Settings re-reads the live permission: the panel only shows State.Allowed
         // when this window's own grant is visibly true, and the label never shows "(off)" for
-        // a toggle that is actually on (docs/plans/firsttime-consent-panels.md decision 4).
+        // a toggle that is actually on.
         _notificationSwitch.Refresh();
         var panel = new NotificationSettingsViewModel(_notificationSwitch, _data, _remindersNeedAppRunning, TrackReminderEvent);
         _notificationSettings = panel;
@@ -333,7 +333,7 @@ public sealed partial class MainWindowViewModel
         }
     }
 
-    // Account loads are deliberate (shared-state.md § Account loads, Issue 6): read roaming
+    // Account loads are deliberate: read roaming
     // settings only when the account is newly entered, once per account per session
     // (settings.md). Online means a fetch finished; Offline is the retryable failure; sign-out
     // resets so the next sign-in gets its one read.

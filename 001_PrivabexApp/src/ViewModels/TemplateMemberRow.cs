@@ -4,8 +4,8 @@ using Privabex.Sync.Models;
 namespace Privabex.App.ViewModels;
 
 /// <summary>
-/// A linked member shown next to a template that is shared in 6.4.4B—who they are and
-/// what they may change. Mirrors <c>ProjectSharingMemberRow</c> (slice 6.2B) so the
+/// A linked member shown next to a shared template—who they are and
+/// what they may change. Mirrors <c>ProjectSharingMemberRow</c> so the
 /// template people section reads like the project one.
 /// </summary>
 /// <remarks>

@@ -76,7 +76,7 @@ public sealed class TemplatesViewModel : ViewModelBase, IDisposable
         if (!string.Equals(a.GroupId, b.GroupId, StringComparison.Ordinal)) return false;
         if (!string.Equals(a.ProjectId, b.ProjectId, StringComparison.Ordinal)) return false;
         if (!string.Equals(a.SharedTemplateId, b.SharedTemplateId, StringComparison.Ordinal)) return false;
-        // "Shared with me" splits on the server's fields (6.4.4B): a template that
+        // "Shared with me" splits on the server's fields: a template that
         // STOPS being shared — the stop-sharing or leave cascade clears both — or is
         // shared by someone else must rebuild the panel, never be silently kept mine.
         if (!string.Equals(a.OwnerName, b.OwnerName, StringComparison.Ordinal)) return false;
@@ -102,7 +102,7 @@ public sealed class TemplatesViewModel : ViewModelBase, IDisposable
         => _service.ApplyAsync(template, projectId);
 
     /// <summary>
-    /// The projects one template screen can put a template's tasks into (6.3.7), from
+    /// The projects one template screen can put a template's tasks into, from
     /// the destination projects and the shared ones. Built where it can be tested
     /// without a button, per the standing rule.
     /// </summary>
@@ -157,13 +157,13 @@ public sealed class TemplatesViewModel : ViewModelBase, IDisposable
         if (_starters is not null) _starters.Changed -= OnStartersChanged;
     }
 
-    // ----- Re-filing templates (6.2.7), mirroring ProjectsViewModel ---------------------
+    // ----- Re-filing templates, mirroring ProjectsViewModel -----------------------------
 
     private TemplateArrangementService Arrange
         => _arrange ??= new TemplateArrangementService(_data);
 
     /// <summary>
-    /// The screen's starters. The <b>device</b> store by default; a synced (6.3.5)
+    /// The screen's starters. The <b>device</b> store by default; a synced
     /// store once sign-in has loaded it — swapping re-subscribes and rebuilds in place.
     /// </summary>
     public StarterTemplateStore Starters
@@ -201,10 +201,10 @@ public sealed class TemplatesViewModel : ViewModelBase, IDisposable
     });
 
     /// <summary>Whether the screen offers bringing hidden starters back — only when
-    /// some are hidden, so it never clutters the empty state (6.2.14).</summary>
+    /// some are hidden, so it never clutters the empty state.</summary>
     public bool ShowsRestoreStarters => Starters.AnyHidden;
 
-    /// <summary>The starter heading (6.2.14), as the starter store names it.</summary>
+    /// <summary>The starter heading, as the starter store names it.</summary>
     public string StarterGroupName => Starters.GroupName;
 
     /// <summary>Every real group, for the panel's In and All sections.</summary>
@@ -213,7 +213,7 @@ public sealed class TemplatesViewModel : ViewModelBase, IDisposable
     /// <summary>Every template in the current snapshot.</summary>
     public IEnumerable<Template> AllTemplates => _data.Templates;
 
-    /// <summary>The templates others share with you (6.4.4B).</summary>
+    /// <summary>The templates others share with you.</summary>
     public IReadOnlyList<Template> SharedWithMeTemplates => Arrange.SharedWithMe;
 
     /// <summary>
@@ -248,18 +248,18 @@ public sealed class TemplatesViewModel : ViewModelBase, IDisposable
     /// <summary>Whether <paramref name="template"/> is one of the shared starters.</summary>
     public bool IsStarter(Template template) => StarterTemplates.IsStarterId(template.Id);
 
-    /// <summary>Whether a template arrives by a share rather than yours — read-only 6.2.6
-    /// (6.4.4B). The match is by identity, against the same snapshot the sections read,
+    /// <summary>Whether a template arrives by a share rather than yours — read-only.
+    /// The match is by identity, against the same snapshot the sections read,
     /// so the editor and the context menu can never disagree with the list.</summary>
     public bool IsSharedWithMe(Template template)
         => Arrange.SharedWithMe.Any(t => t.Id == template.Id);
 
-    /// <summary>A fresh editor for a new template (6.4.4B). Built here rather than in the
+    /// <summary>A fresh editor for a new template. Built here rather than in the
     /// panel so its answers are checkable.</summary>
     public TemplateEditorModel NewEditor()
         => WithSharing(new TemplateEditorModel(_service, null, _data.TemplateGroups), null);
 
-    /// <summary>An editor for an existing template (6.4.4B).</summary>
+    /// <summary>An editor for an existing template.</summary>
     public TemplateEditorModel EditorFor(Template template)
         => WithSharing(new TemplateEditorModel(_service, template, _data.TemplateGroups), template);
 
@@ -275,7 +275,7 @@ public sealed class TemplatesViewModel : ViewModelBase, IDisposable
     }
 
     /// <summary>
-    /// Copies a starter into a template of its own (6.1.6) — a plain Save of a
+    /// Copies a starter into a template of its own — a plain Save of a
     /// <em>new</em> template, so the copy is ordinary and deletable. Appends at the
     /// end of the ungrouped templates, matching
     /// <c>ProjectTemplatesViewModel</c>.
@@ -300,20 +300,19 @@ public sealed class TemplatesViewModel : ViewModelBase, IDisposable
         return copy;
     }
 
-    /// <summary>Hides one starter (6.2.14).</summary>
+    /// <summary>Hides one starter.</summary>
     public void HideStarter(Template starter) => Starters.Hide(starter.Id);
 
-    /// <summary>Hides every starter at once (6.2.15).</summary>
+    /// <summary>Hides every starter at once.</summary>
     public void HideAllStarters() => Starters.HideAll();
 
-    /// <summary>Lets every hidden starter show again (6.2.14).</summary>
+    /// <summary>Lets every hidden starter show again.</summary>
     public void ShowHiddenStarters() => Starters.ShowAll();
 
     /// <summary>Renames the starter group — <c>null</c> returns it to its default name.</summary>
     public void RenameStarterGroup(string? name) => Starters.Rename(name);
 
-    /// <summary>Whether <paramref name="move"/> is possible for <paramref name="template"/>
-    /// (6.2.7).</summary>
+    /// <summary>Whether <paramref name="move"/> is possible for <paramref name="template"/>.</summary>
     public bool CanMove(Template template, ProjectMove move) => Arrange.CanMove(template, move);
 
     /// <summary>Persists <paramref name="template"/>'s new group or order — only for a
@@ -321,16 +320,16 @@ public sealed class TemplatesViewModel : ViewModelBase, IDisposable
     public Task MoveAsync(Template template, ProjectMove move) => Arrange.MoveAsync(template, move);
 
     /// <summary>The real group <c>template</c> is in, or <c>null</c> when it stands
-    /// ungrouped (6.2.7) — what groups a template's slice of a select-items move by.</summary>
+    /// ungrouped — what groups a template's slice of a select-items move by.</summary>
     public string? GroupOf(Template template)
         => TemplateArrangement.ListedGroupId(template, Arrange.Groups.Select(g => g.Id).ToList());
 
     /// <summary>Files <paramref name="template"/> into group <paramref name="groupId"/>,
     /// at the end of it, or takes it out of every real group for <c>null</c> — the panel's
-    /// select-items chooser moves every selected template one at a time (6.2.7).</summary>
+    /// select-items chooser moves every selected template one at a time.</summary>
     public Task MoveToGroupAsync(Template template, string? groupId) => Arrange.MoveToGroupAsync(template, groupId);
 
-    // ----- Groups (6.2.7), mirroring ProjectsViewModel ----------------------------------
+    // ----- Groups, mirroring ProjectsViewModel ------------------------------------------
 
     /// <summary>Whether the <em>group</em> <paramref name="group"/> itself can move by
     /// <c>delta</c> of its own section.</summary>
@@ -356,7 +355,7 @@ public sealed class TemplatesViewModel : ViewModelBase, IDisposable
 
     /// <summary>
     /// Applies <paramref name="template"/> into <paramref name="target"/> and names it,
-    /// so the panel can say "Applied to 4 tasks in Roadmap 2027" (6.3.7) — no guess about
+    /// so the panel can say "Applied to 4 tasks in Roadmap 2027" — no guess about
     /// which project the answer came from.
     /// </summary>
     public async Task<string> ApplyToAsync(Template template, TemplateApplyTarget target)

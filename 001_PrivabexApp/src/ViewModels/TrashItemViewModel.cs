@@ -21,7 +21,7 @@ public sealed class TrashItemViewModel : ViewModelBase
     public DateTimeOffset? DeletedAt { get; }
 
     /// <summary>The name of the shared project this item was a member of—set only
-    /// for a deleted task one of your own shared projects removed (3.2.7), so the
+    /// for a deleted task one of your own shared projects removed, so the
     /// row can say where it was rather than just that it existed.</summary>
     public string? SharedProjectName { get; }
 
@@ -31,8 +31,7 @@ public sealed class TrashItemViewModel : ViewModelBase
     /// </summary>
     public bool IsShared => SharedProjectName is not null;
 
-    /// <summary>The caption under a shared item's row; <c>null</c> for any other item
-    /// (3.2.7).</summary>
+    /// <summary>The caption under a shared item's row; <c>null</c> for any other item.</summary>
     public string? SharedCaption => SharedProjectName is null ? null : $"Shared · {SharedProjectName}";
 
     /// <summary>
