@@ -118,7 +118,7 @@ public sealed class ActivityService
         // different threads.
         lock (_gate)
         {
-            DateTimeOffset? last = _lastEdited.TryGetValue(taskId, out var t) ? t : (DateTimeOffset?)null;
+            DateTimeOffset? last = _lastEdited.TryGetValue(taskId, out var t) ? t : null;
             if (!ActivityEvents.ShouldEmitEdited(now, last)) return false;
             _lastEdited[taskId] = now;
             return true;

@@ -211,7 +211,7 @@ public sealed class StatsFigures
         bool MineCreated(StatsTask t) => MineAfterShared(t.CreatedBy, t.IsShared) && Day(t.CreatedAt, zone) >= monthStart;
 
         // Open-in-week / open-in-month are by DueDate.
-        DateTime? DueDay(StatsTask t) => t.DueDate is { } due ? Day(due, zone).Date : (DateTime?)null;
+        DateTime? DueDay(StatsTask t) => t.DueDate is { } due ? Day(due, zone).Date : null;
         // Only open tasks due in the window make up the rate's denominator. An open task with no
         // due date is never counted.
         bool OpenInWeek(StatsTask t) => !t.IsCompleted && DueDay(t) is { } weekDueDay && weekDueDay >= weekStart && weekDueDay < weekEnd;

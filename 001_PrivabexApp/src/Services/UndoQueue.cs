@@ -150,5 +150,5 @@ public sealed class UndoQueue
 
     /// <summary>Earliest expiry across live entries (entries are immutable, so recompute after mutations).</summary>
     public DateTimeOffset? NextExpiry =>
-        _entries.Count == 0 ? (DateTimeOffset?)null : _entries.Min(e => e.ExpiresAt);
+        _entries.Count == 0 ? null : _entries.Min(e => e.ExpiresAt);
 }
