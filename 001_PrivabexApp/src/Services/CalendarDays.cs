@@ -133,8 +133,7 @@ public static class CalendarDays
     /// <summary>Header title: the month and year in the culture's form.</summary>
     public static string MonthTitle(int year, int month, CultureInfo? culture = null)
     {
-        var name = new DateTime(year, month, 1).ToString("MMMM yyyy", culture ?? CultureInfo.CurrentCulture);
-        return name;
+        return new DateTime(year, month, 1).ToString("MMMM yyyy", culture ?? CultureInfo.CurrentCulture);
     }
 
     /// <summary>
