@@ -221,11 +221,11 @@ public sealed class TemplateService
 
         // One task_created event per task, so counts match tasks added by hand; template tasks
         // never have a due date or recurrence.
-        foreach (var created1 in created)
+        foreach (var createdTask in created)
             ViewsTelemetry.Track("task_created", new Dictionary<string, object>
             {
                 ["has_due_date"] = false, ["has_recurrence"] = false,
-                ["has_project"] = !string.IsNullOrEmpty(created1.ProjectId),
+                ["has_project"] = !string.IsNullOrEmpty(createdTask.ProjectId),
             });
         ViewsTelemetry.Track("template_applied", new Dictionary<string, object>
         {
