@@ -32,7 +32,7 @@ public sealed class DisplayNamePromptViewModel : ViewModelBase
     /// <summary>Renaming rather than the first prompt.</summary>
     public bool IsEdit { get; }
 
-    public int MaxLength => 50;
+    public int MaxLength => DisplayNameRule.MaxLength;
 
     public string Name
     {

@@ -331,7 +331,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, ITaskRowHost
         if (_settings.Views.HasSeenInboxExplainer) return false;
         if (_selectedSection != SidebarSection.Today && _selectedSection != SidebarSection.Inbox) return false;
         var todayShowsIt = TaskViews.IsVisibleInToday(
-            added, DateTimeOffset.Now, ShowUpcoming, _data?.SyncedSettings?.UpcomingDays ?? 14,
+            added, DateTimeOffset.Now, ShowUpcoming, _data?.SyncedSettings?.UpcomingDays ?? Utilities.Constants.Sync.DefaultUpcomingDays,
             HiddenFromTodayProjectIds(), _settings.Views.ToTodayFilter());
         var pid = added.ProjectId;
         // A task with a null or empty project id counts as not landing in an inbox project. So
@@ -610,7 +610,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, ITaskRowHost
             // Completed shows the history groups, each as its own section.
             SidebarSection.Completed => HistoryGroups.Build(tasks, now, _historyProjectFilter)
                 .Select(g => new TaskSection(g.Label, TaskSectionKind.Group, g.Tasks)).ToList(),
-            _ => TaskViews.Today(tasks, now, ShowUpcoming, data.SyncedSettings?.UpcomingDays ?? 14, HiddenFromTodayProjectIds(), _settings.Views.ToTodayFilter())
+            _ => TaskViews.Today(tasks, now, ShowUpcoming, data.SyncedSettings?.UpcomingDays ?? Utilities.Constants.Sync.DefaultUpcomingDays, HiddenFromTodayProjectIds(), _settings.Views.ToTodayFilter())
         };
         foreach (var section in sections)
         {

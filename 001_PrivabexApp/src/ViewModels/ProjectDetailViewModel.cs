@@ -891,9 +891,9 @@ public sealed partial class ProjectDetailViewModel : ViewModelBase, IDisposable,
             vm.Count = ordered.Count;
             // The done column shows 5 cards until expanded, but Count always holds the full
             // number. Example: 12 done cards show 5 with a "show all" toggle.
-            var shown = key == done && !_doneShowAll ? ordered.Take(5) : ordered;
+            var shown = key == done && !_doneShowAll ? ordered.Take(KanbanColumns.DoneCollapsedCount) : ordered;
             foreach (var t in shown) vm.Cards.Add(Card(t));
-            vm.HasDoneToggle = key == done && ordered.Count > 5;
+            vm.HasDoneToggle = key == done && ordered.Count > KanbanColumns.DoneCollapsedCount;
             vm.DoneToggleLabel = _doneShowAll ? "Show less" : KanbanColumns.ShowAll(ordered.Count);
             // The delete plan is worked out against every task, including completed ones, so the
             // label can name how many open cards must move first.

@@ -572,11 +572,11 @@ public sealed class TaskEditViewModel : ViewModelBase
         get
         {
             var letters = _assigneeIds
-                .Take(3)
+                .Take(AssigneeBadges.MaxInitials)
                 .Select(id => AssigneeBadges.Initial(NameOf(id)))
                 .ToList();
-            if (_assigneeIds.Count > 3)
-                letters.Add($"+{_assigneeIds.Count - 3}");
+            if (_assigneeIds.Count > AssigneeBadges.MaxInitials)
+                letters.Add($"+{_assigneeIds.Count - AssigneeBadges.MaxInitials}");
             return letters;
         }
     }
@@ -803,7 +803,7 @@ public sealed class TaskEditViewModel : ViewModelBase
                 // The context says "due time" and offers nothing else, so choosing it
                 // must set a time. Give it one, and make the date it inherits be real.
                 if (!HasDueDate) HasDueDate = true;
-                DueTime = TimeFormat.Canonical(9, 0);
+                DueTime = TimeFormat.Canonical(TimeFormat.DefaultHour, TimeFormat.DefaultMinute);
             }
             else
             {
@@ -816,14 +816,14 @@ public sealed class TaskEditViewModel : ViewModelBase
     {
         // With no stored time, or one that can't be parsed, the hour reads as 9 and the minute as
         // 0. These match the default time set at line 730.
-        get => TimeFormat.ParseStored(DueTime) is { } p ? p.Item1 : 9;
+        get => TimeFormat.ParseStored(DueTime) is { } p ? p.Item1 : TimeFormat.DefaultHour;
         // The minute is read from the current time, so changing the hour keeps the minute.
         set => DueTime = TimeFormat.Canonical(Math.Clamp(value, 0, 23), TimeMinute);
     }
 
     public int TimeMinute
     {
-        get => TimeFormat.ParseStored(DueTime) is { } p ? p.Item2 : 0;
+        get => TimeFormat.ParseStored(DueTime) is { } p ? p.Item2 : TimeFormat.DefaultMinute;
         set => DueTime = TimeFormat.Canonical(TimeHour, Math.Clamp(value, 0, 59));
     }
 
@@ -841,11 +841,11 @@ public sealed class TaskEditViewModel : ViewModelBase
     public bool Use24HourTime => TimeFormatting.Use24Hour;
 
     public string RecurrenceIntervalLabel => EditorFields.IntervalLabel(RecurrenceFrequency, RecurrenceInterval);
-    public bool CanDecrementInterval => RecurrenceInterval > 1;
+    public bool CanDecrementInterval => RecurrenceInterval > EditorFields.MinInterval;
     /// <summary>
     /// The stepper stops at 99 going up and at 1 going down.
     /// </summary>
-    public bool CanIncrementInterval => RecurrenceInterval < 99;
+    public bool CanIncrementInterval => RecurrenceInterval < EditorFields.MaxInterval;
 
     public void IncrementInterval() => RecurrenceInterval += 1;
     public void DecrementInterval() => RecurrenceInterval -= 1;

@@ -63,7 +63,7 @@ public static class TaskSections
         SidebarSection section,
         TaskFilter filter,
         DateTimeOffset now,
-        int upcomingDays = 14,
+        int upcomingDays = Utilities.Constants.Sync.DefaultUpcomingDays,
         ISet<string>? hiddenProjectIds = null,
         bool inboxShowNoDate = true,
         ISet<string>? hiddenFromInboxProjectIds = null)

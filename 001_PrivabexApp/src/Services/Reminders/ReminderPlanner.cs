@@ -300,7 +300,7 @@ public static class ReminderPlanner
         // A date-only due date fires at 9:00 only when the task sets its own
         // reminder minutes.
         return itemMinutes is { } minutes and >= 0
-            ? new ReminderMoment(LocalToInstant(day, 9, 0, zone), false, 9, 0, 0)
+            ? new ReminderMoment(LocalToInstant(day, ReminderContent.UntimedHour, 0, zone), false, ReminderContent.UntimedHour, 0, 0)
             : null;
     }
 
