@@ -90,7 +90,7 @@ internal sealed class LinuxReminderSink : IReminderSink, IDisposable
         var fired = _delivered;
 
         // The device is off: hide the notifications ALREADY SHOWING too, not only
-        // the ones that would have come next (spec on settings offs).
+        // the ones that would have come next.
         if (plan.DeviceOff)
         {
             WithdrawEverything();

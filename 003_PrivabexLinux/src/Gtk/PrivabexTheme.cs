@@ -148,12 +148,12 @@ internal sealed class PrivabexTheme
         window, .bravely-root, .td-root {{ background-color: {canvas}; color: {text}; }}
         .td-surface {{ background-color: {surface}; }}
 
-        /* The 24-Hour Trial banner (#1379): one strip across the top of the main page,
+        /* The 24-Hour Trial banner: one strip across the top of the main page,
            above the sidebar split, where the Mac draws its chip. The pill inside it takes
            the chip's own derived ink, so the shell paints that part beside the chip. */
         .td-trial-banner {{ background-color: {canvas}; border-bottom: 1px solid {border}; }}
 
-        /* Sidebar: ONE surface for the whole column (#766). The class sits on
+        /* Sidebar: ONE surface for the whole column. The class sits on
            both the scroller and the box inside it; the viewport GTK4 inserts
            between them must be cleared too, or the standard sheet's
            `scrolledwindow, viewport {{ background-color: @surface }}` paints a
@@ -172,7 +172,7 @@ internal sealed class PrivabexTheme
             background-color: transparent; background-image: none; border: none;
         }}
         /* The slider defaults to @border, which is tuned for the CONTENT area.
-           Since the light-mode sidebar became grey (#1103) that thumb measured
+           Since the light-mode sidebar became grey that thumb measured
            1.25-1.36:1 against it and effectively vanished. Deriving it from the
            sidebar's own ink tracks the mode: dark ink on the light sidebar,
            white on the dark ones. */
@@ -192,7 +192,7 @@ internal sealed class PrivabexTheme
         button.td-sidebar-row.td-selected {{ background-color: {sidebarSelected}; }}
         button.td-sidebar-row label {{ color: {sidebarText}; }}
 
-        /* Content panes sit DIRECTLY on the canvas (#766, second half). Every
+        /* Content panes sit DIRECTLY on the canvas. Every
            pane wraps its list in a bare ScrolledWindow, and the standard sheet
            paints `scrolledwindow, viewport {{ background-color: @surface }}` —
            an OPAQUE Elevated fill, not the alpha Surface. Inset by the content
@@ -235,7 +235,7 @@ internal sealed class PrivabexTheme
             border-radius: 10px;
         }}
         .td-card.td-selected {{ border-color: {accent}; outline: 1px solid {accent}; }}
-        /* Spec shell X3: the task row that has the keyboard shows it (an accent ring). */
+        /* The task row that has the keyboard shows it (an accent ring). */
         .td-card.td-row:focus-within {{ border-color: {accent}; outline: 2px solid {accent}; }}
         .td-kanban-col {{ background-color: {surface}; border: 1px solid {border}; border-radius: 10px; }}
         .td-drop-hover {{ border-color: {accent}; outline: 2px solid {accent}; }}
@@ -250,13 +250,13 @@ internal sealed class PrivabexTheme
             font-weight: 700;
         }}
         .td-pill.td-accent-pill {{ background-color: {sidebarSelected}; color: {accent}; }}
-        /* #1027 keycap chip. A plain .td-pill is background-color: {surface}, and the popover it
+        /* Keycap chip. A plain .td-pill is background-color: {surface}, and the popover it
            sits in is also {surface}, so the chip reads as bare text and the D stops looking like a
            key. A border is what makes it a keycap; square-ish corners rather than the pill's
            999px, because a keyboard key is not a lozenge. */
         .td-pill.td-keycap {{ border: 1px solid {border}; border-radius: 4px; padding: 1px 6px; }}
 
-        /* Calendar month grid (#947). The pane hand-builds its 6x7 grid — the native
+        /* Calendar month grid. The pane hand-builds its 6x7 grid — the native
            Gtk.Calendar has no per-cell content API, so it could never carry the Mac's
            task dots (its one marker, MarkDay, takes the :selected state and would paint
            a solid accent tile indistinguishable from the selected day). Exactly ONE
@@ -308,7 +308,7 @@ internal sealed class PrivabexTheme
         button.td-ghost:checked label {{ color: {onAccent}; }}
         button.td-flat {{ background: none; background-color: transparent; border: none; box-shadow: none; }}
         button.td-flat:hover {{ background-color: alpha(currentColor, 0.10); }}
-        /* Onboarding chooser doors (#1367): the filled and outlined doors take the
+        /* Onboarding chooser doors: the filled and outlined doors take the
            Windows/Mac door shape, a 13px corner, a 48px-tall button and bold text, so
            they read as a matched pair. min-height is the content box; the shared
            sheet's 10px vertical padding and 1px border make up the rest. Here at
@@ -328,7 +328,7 @@ internal sealed class PrivabexTheme
         }}
         textview.td-input, textview.td-input text {{ background-color: {surface}; color: {text}; }}
         textview.td-input {{ border: 1px solid {border}; border-radius: 8px; }}
-        /* Smart Input (spec smart-input S2, §2.4): the quick-add field takes the accent while
+        /* Smart Input: the quick-add field takes the accent while
            something was read from the draft. */
         entry.td-input.td-glow {{ border-color: {accent}; }}
         /* A reference keyword: monospaced, in the normal text ink on an accent tint. Accent-
@@ -356,7 +356,7 @@ internal sealed class PrivabexTheme
         .td-iconswatch {{ border-radius: 12px; border: 2px solid transparent; }}
         .td-iconswatch.td-selected {{ border-color: {text}; }}
 
-        /* #1941 Today / Inbox: ONE joined control, as the Mac draws it. The two halves and the
+        /* Today / Inbox: ONE joined control, as the Mac draws it. The two halves and the
            slanted divider are painted underneath by the pane; the halves themselves stay flat. */
         button.td-seg, button.td-seg:hover, button.td-seg:checked, button.td-seg:active, button.td-seg:checked:hover {{
             background: none; background-color: transparent; background-image: none;
@@ -374,7 +374,7 @@ internal sealed class PrivabexTheme
         button.td-seg:focus-visible {{ outline: 2px solid {accent}; outline-offset: -3px; }}
         .td-date {{ font-size: 14px; color: {linkInk}; }}
 
-        /* #1962 a project page's Tasks / Notes / Activity bar, the web's tab bar: one rounded tray
+        /* A project page's Tasks / Notes / Activity bar, the web's tab bar: one rounded tray
            4 px in, equal segments; the one in view raised on the card colour with a soft shadow,
            the others muted until hovered. */
         .td-tabbar {{ background-color: {sidebarHover}; border-radius: 12px; padding: 4px; }}
@@ -390,15 +390,15 @@ internal sealed class PrivabexTheme
         button.td-tab:checked label {{ color: {text}; }}
         button.td-tab:focus-visible {{ outline: 2px solid {linkInk}; outline-offset: -2px; }}
 
-        /* The toolbar's Filter (#1941): the Mac's three shrinking lines, drawn as boxes so no icon
+        /* The toolbar's Filter: the Mac's three shrinking lines, drawn as boxes so no icon
            theme can turn it into a missing-image square. On when a filter is on. */
         .td-glyph-line {{ background-color: currentColor; border-radius: 1px; min-height: 2px; }}
         button.td-flat.td-tool-on, button.td-flat.td-tool-on:hover {{ color: {linkInk}; background-color: alpha({accent}, 0.16); }}
 
-        /* The add-a-task bar, fixed to the bottom of the content column (#1941). */
+        /* The add-a-task bar, fixed to the bottom of the content column. */
         .td-quickbar {{ background-color: {canvas}; border-top: 1px solid {border}; padding: 10px 18px 12px 18px; }}
 
-        /* The Projects list (#1941): the Mac's row cards, its group labels and its two add rows. */
+        /* The Projects list: the Mac's row cards, its group labels and its two add rows. */
         .td-list-header {{ font-size: 12px; font-weight: 700; color: {muted}; letter-spacing: 1px; }}
         button.td-flat.td-group-title {{ padding: 4px; min-height: 0; }}
         .td-project-row {{ min-height: 50px; }}

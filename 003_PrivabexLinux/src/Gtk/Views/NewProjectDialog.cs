@@ -7,7 +7,7 @@ using Privabex.Sync.Models;
 namespace Privabex.Linux.Gtk.Views;
 
 /// <summary>
-/// Port of the macOS new-project sheet (ENG-673): name, the full icon grid driven by a
+/// Port of the macOS new-project sheet: name, the full icon grid driven by a
 /// shared <see cref="NewProjectSheetModel"/>, the macOS single-row swatch flow, and the
 /// shared Save with its CreateAsync-then-SetIconAsync sequencing.
 /// </summary>

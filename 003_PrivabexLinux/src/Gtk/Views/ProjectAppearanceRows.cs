@@ -7,7 +7,7 @@ namespace Privabex.Linux.Gtk.Views;
 
 /// <summary>
 /// GTK borrow of the macOS icon/color choosers: an emoji icon grid tied to a view model,
-/// and a custom hex row with a live preview dot (ENG-609 oversized-parity gap).
+/// and a custom hex row with a live preview dot.
 /// </summary>
 internal static class ProjectAppearanceRows
 {

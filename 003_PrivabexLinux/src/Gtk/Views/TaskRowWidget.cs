@@ -11,7 +11,7 @@ using Key = Gdk.Key;
 
 namespace Privabex.Linux.Gtk.Views;
 
-/// A pooled list row (GTK analogue of the macOS <c>TaskRowView</c>, PORTING §14.12.7). All
+/// A pooled list row (GTK analogue of the macOS <c>TaskRowView</c>). All
 /// handlers read the rebound view model; the per-project colour dot has its own style provider,
 /// owned by the row.
 internal sealed partial class TaskRowWidget
@@ -22,7 +22,7 @@ internal sealed partial class TaskRowWidget
     /// The row being rebound: current for clicks and the context-menu capability. Under a
     /// date-grouped order the pooled row can momentarily show a new view model while an old click is
     /// still landing; the macOS `TaskRowView` hit-tests its own frame under the pointer, never a
-    /// pooled sibling's (PORTING §14.12.5).
+    /// pooled sibling's.
     public TaskItemViewModel Vm { get; private set; }
 
     /// The group section header: right-aligned task count, chevron, and a click target that
@@ -467,14 +467,14 @@ internal sealed partial class TaskRowWidget
 
     // ── Keyboard ──
 
-    /// The focused row's key contract (PORTING §14.13): one resolver with the macOS
+    /// The focused row's key contract: one resolver with the macOS
     /// `KeyboardShortcutHandler` where the keys coincide.
     private bool OnKey(uint key, ModifierType state)
     {
         if (Vm.IsHeaderOnly || Host?.Rows is not { } c) { return false; }
         var control = (state & ModifierType.ControlMask) != 0;
         var shift = (state & ModifierType.ShiftMask) != 0;
-        // Alt+Up/Down: reorder the focused row in the user's own order only (PORTING §14.13).
+        // Alt+Up/Down: reorder the focused row in the user's own order only.
         if ((state & ModifierType.AltMask) != 0 && !control && !shift && (key is Key.Up or Key.Down))
         {
             // When reordering is not allowed the key is still consumed and returns true. The chord
