@@ -169,11 +169,11 @@ internal sealed class GlobalQuickAddShortcut : IDisposable
             // The portal exists, but the user has not answered yet, so Settled stays false until
             // BindShortcuts returns.
             SetState(LinuxHotkeyState.Waiting, null, settled: false);
-            var trigger2 = await BindShortcutAsync(connection, sessionHandle).ConfigureAwait(false);
+            var boundTrigger = await BindShortcutAsync(connection, sessionHandle).ConfigureAwait(false);
             // Null or blank means the dialog was dismissed, the two-minute wait ran out, or no
             // trigger came back; each counts as Unbound.
-            SetState(string.IsNullOrWhiteSpace(trigger2) ? LinuxHotkeyState.Waiting : LinuxHotkeyState.Bound, trigger2);
-            AppLog.Info("hotkey", string.IsNullOrWhiteSpace(trigger2)
+            SetState(string.IsNullOrWhiteSpace(boundTrigger) ? LinuxHotkeyState.Waiting : LinuxHotkeyState.Bound, boundTrigger);
+            AppLog.Info("hotkey", string.IsNullOrWhiteSpace(boundTrigger)
                 ? "Global quick-add shortcut requested; the desktop has not bound a key yet."
                 : "Global quick-add shortcut bound by the desktop portal.");
         }

@@ -401,11 +401,11 @@ internal sealed partial class MainShellWindow
 
         foreach (var section in KeyboardShortcuts.Groups)
         {
-            var heading2 = Label.New(section.ToUpperInvariant());
-            heading2.AddCssClass("td-section");
-            heading2.Halign = Align.Start;
-            heading2.MarginTop = 10;
-            root.Append(heading2);
+            var sectionHeading = Label.New(section.ToUpperInvariant());
+            sectionHeading.AddCssClass("td-section");
+            sectionHeading.Halign = Align.Start;
+            sectionHeading.MarginTop = 10;
+            root.Append(sectionHeading);
             foreach (var shortcut
                 in KeyboardShortcuts.OverlayRows(section))
             {

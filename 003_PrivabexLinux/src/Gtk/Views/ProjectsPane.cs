@@ -384,11 +384,11 @@ internal sealed class ProjectsPane : Box
         button.AddCssClass("td-group-title");
         button.Halign = Align.Start;
         button.Valign = Align.Center;
-        if (button.GetChild() is Label label2)
+        if (button.GetChild() is Label buttonLabel)
         {
-            label2.AddCssClass("td-list-header");
-            label2.Halign = Align.Start;
-            label2.Xalign = 0f;
+            buttonLabel.AddCssClass("td-list-header");
+            buttonLabel.Halign = Align.Start;
+            buttonLabel.Xalign = 0f;
         }
 
         button.TooltipText = "Edit Group";

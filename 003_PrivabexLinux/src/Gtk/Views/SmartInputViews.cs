@@ -37,10 +37,10 @@ internal static class SmartInputViews
         var box = GtkUi.Box(Orientation.Vertical, 6);
 
         // Row: Inbox Toast label · [?] · switch (hexpand spacer pushes switch right)
-        var row1 = GtkUi.Box(Orientation.Horizontal, 8);
+        var row = GtkUi.Box(Orientation.Horizontal, 8);
         var label = Label.New("Inbox Toast");
         label.Halign = Align.Start;
-        row1.Append(label);
+        row.Append(label);
 
         // [?] inline help button
         var help = Button.NewWithLabel("?");
@@ -53,13 +53,13 @@ internal static class SmartInputViews
                 "Inbox Toast",
                 "When a task created from Today lands in Inbox instead of Today, Todoing.ly explains why the first time. After that, Inbox Toast gives you the quick reminder when a task without a date or project goes to Inbox.",
                 "Got it");
-        row1.Append(help);
+        row.Append(help);
 
         // Expanding spacer takes the free width so the switch sits at the right edge and the label
         // and help button stay left.
         var spacer = GtkUi.Box(Orientation.Horizontal, 0);
         spacer.Hexpand = true;
-        row1.Append(spacer);
+        row.Append(spacer);
 
         var sw = new Switch { Valign = Align.Center };
         // Set before the handler is attached, so the initial value does not write back to the
@@ -72,8 +72,8 @@ internal static class SmartInputViews
             // visual state for the handler to set.
             return false;
         };
-        row1.Append(sw);
-        box.Append(row1);
+        row.Append(sw);
+        box.Append(row);
 
         // Subtext below switch
         var sub = new Label { Halign = Align.Start, Wrap = true, Xalign = 0 };
