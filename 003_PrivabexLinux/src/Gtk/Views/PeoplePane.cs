@@ -617,7 +617,7 @@ internal sealed class PeoplePane : Box
 
     private static Widget Header(string text)
     {
-        var label = (Widget)Label.New(text.ToUpperInvariant());
+        var label = Label.New(text.ToUpperInvariant());
         label.AddCssClass("td-section");
         label.Halign = Align.Start;
         label.MarginTop = 8;

@@ -215,7 +215,7 @@ internal sealed class ProjectTagStrip : Box
             // work.
             if ((e.State & held) != 0) return false;
             bool shift = (e.State & Gdk.ModifierType.ShiftMask) != 0;
-            var key = (uint)e.Keyval switch
+            var key = e.Keyval switch
             {
                 Gdk.Constants.KEY_Down when !shift => ProjectTagKey.Down,
                 Gdk.Constants.KEY_Up when !shift => ProjectTagKey.Up,

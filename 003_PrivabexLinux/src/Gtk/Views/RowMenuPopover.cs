@@ -28,10 +28,10 @@ internal static class RowMenuPopover
         pop.SetParent(anchor);
         pop.SetHasArrow(false);
         var box = GtkUi.Box(Orientation.Vertical, 2);
-        ((Widget)box).MarginStart = 6;
-        ((Widget)box).MarginEnd = 6;
-        ((Widget)box).MarginTop = 6;
-        ((Widget)box).MarginBottom = 6;
+        box.MarginStart = 6;
+        box.MarginEnd = 6;
+        box.MarginTop = 6;
+        box.MarginBottom = 6;
         foreach (var item in items)
             Add(box, item, pop, rows, task, moveToColumn, surface, nested: false);
 

@@ -111,32 +111,32 @@ internal sealed class TrashPane : Box
         var card = GtkUi.Box(Orientation.Horizontal, 10);
         card.AddCssClass("td-card");
         var row = GtkUi.Box(Orientation.Horizontal, 10);
-        ((Widget)row).MarginStart = 12;
-        ((Widget)row).MarginEnd = 12;
-        ((Widget)row).MarginTop = 9;
-        ((Widget)row).MarginBottom = 9;
-        ((Widget)row).Hexpand = true;
+        row.MarginStart = 12;
+        row.MarginEnd = 12;
+        row.MarginTop = 9;
+        row.MarginBottom = 9;
+        row.Hexpand = true;
 
         var text = GtkUi.Box(Orientation.Vertical, 1);
         text.Hexpand = true;
         var title = Label.New(item.Title);
-        ((Widget)title).Halign = Align.Start;
+        title.Halign = Align.Start;
         title.Xalign = 0f;
         title.Wrap = true;
         text.Append(title);
         if (item.SharedCaption is { } caption)
         {
             var captionLabel = Label.New(caption);
-            ((Widget)captionLabel).AddCssClass("td-muted");
-            ((Widget)captionLabel).Halign = Align.Start;
+            captionLabel.AddCssClass("td-muted");
+            captionLabel.Halign = Align.Start;
             captionLabel.Xalign = 0f;
             text.Append(captionLabel);
         }
         if (item.DaysLeft is { } days)
         {
             var daysLabel = Label.New(days);
-            ((Widget)daysLabel).AddCssClass("td-muted");
-            ((Widget)daysLabel).Halign = Align.Start;
+            daysLabel.AddCssClass("td-muted");
+            daysLabel.Halign = Align.Start;
             daysLabel.Xalign = 0f;
             text.Append(daysLabel);
         }

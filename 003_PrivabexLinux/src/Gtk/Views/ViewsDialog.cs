@@ -36,10 +36,10 @@ internal static class ViewsDialog
     public static global::Gtk.Box Body()
     {
         var box = GtkUi.Box(Orientation.Vertical, 10);
-        ((Widget)box).MarginStart = 20;
-        ((Widget)box).MarginEnd = 20;
-        ((Widget)box).MarginTop = 18;
-        ((Widget)box).MarginBottom = 18;
+        box.MarginStart = 20;
+        box.MarginEnd = 20;
+        box.MarginTop = 18;
+        box.MarginBottom = 18;
         return box;
     }
 
