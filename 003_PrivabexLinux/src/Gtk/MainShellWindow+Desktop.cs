@@ -336,7 +336,7 @@ internal sealed partial class MainShellWindow
             // An editable widget with focus changes how Resolve treats the key, so typing is not
             // taken as a shortcut.
             bool editing = GetFocus() is Editable;
-            if (e.Keyval == 0xff1b /* Escape */
+            if (e.Keyval == Gdk.Constants.KEY_Escape
                 && KeyboardShortcuts.Resolve(
                         new KeyChord("Escape", false, false),
                         new ShortcutContext(editing, false))
@@ -351,7 +351,7 @@ internal sealed partial class MainShellWindow
                     return true;
                 }
             }
-            if (e.Keyval == 0x3f /* '?' */
+            if (e.Keyval == Gdk.Constants.KEY_question
                 && KeyboardShortcuts.Resolve(
                         new KeyChord("?", false, false),
                         new ShortcutContext(editing, false))
@@ -443,7 +443,7 @@ internal sealed partial class MainShellWindow
         var escapeKeys = EventControllerKey.New();
         escapeKeys.OnKeyPressed += (_, e) =>
         {
-            if (e.Keyval != 0xff1b /* Escape */)
+            if (e.Keyval != Gdk.Constants.KEY_Escape)
                 return false;
             dialog.Close();
             return true;

@@ -74,7 +74,7 @@ internal static class PickDateDialog
             // Bare keys only: any Ctrl, Alt or Super combination falls through, so shortcuts like
             // Ctrl+D are not taken as "save". Shift is allowed, so D works as well as d.
             if ((e.State & (Gdk.ModifierType.ControlMask | Gdk.ModifierType.AltMask | Gdk.ModifierType.SuperMask)) == 0 &&
-                (e.Keyval is 0x64 or 0x44 or 0xFF0D))  // d / D / Return
+                (e.Keyval is Gdk.Constants.KEY_d or Gdk.Constants.KEY_D or Gdk.Constants.KEY_Return))
             {
                 onSet(model.Selected);
                 dialog.Close();

@@ -435,9 +435,9 @@ sealed class TaskListPane : Box
             right.Close();
             // The active side gets the stronger tint, 0.18, and the other side 0.06; the two lines
             // below swap these.
-            paint.Color = accent.WithAlpha(Alpha(todayActive ? 0.18 : 0.06));
+            paint.Color = accent.WithAlpha(Alpha(todayActive ? PrivabexTheme.SwitchActiveFill : PrivabexTheme.SwitchIdleFill));
             canvas.DrawPath(left, paint);
-            paint.Color = accent.WithAlpha(Alpha(todayActive ? 0.06 : 0.18));
+            paint.Color = accent.WithAlpha(Alpha(todayActive ? PrivabexTheme.SwitchIdleFill : PrivabexTheme.SwitchActiveFill));
             canvas.DrawPath(right, paint);
         }
 

@@ -21,8 +21,8 @@ internal static class ViewsDialog
         var keys = global::Gtk.EventControllerKey.New();
         keys.OnKeyPressed += (_, e) =>
         {
-            // 0xFF1B is the GDK Escape keysym; returning true stops further handling of the key.
-            if (e.Keyval == 0xFF1B)
+            // Returning true stops further handling of the key.
+            if (e.Keyval == Gdk.Constants.KEY_Escape)
             {
                 dialog.Close();
                 return true;
