@@ -85,8 +85,7 @@ public sealed class BravelyGtkOnboardingHost : IOnboardingHost
             box.Halign = Gtk.Align.Center;
             box.Valign = Gtk.Align.End;
             box.MarginBottom = 48;
-            var label = Label("ok-text", line);
-            box.Append(label);
+            box.Append(Label("ok-text", line));
             toast = box;
             AddLayer(box);
         });

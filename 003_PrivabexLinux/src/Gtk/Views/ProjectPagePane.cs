@@ -461,8 +461,7 @@ sealed class ProjectPagePane : Box
         foreach (var choice in ProjectDetailViewModel.PriorityChoices)
         {
             if (priorityChip == null) break;
-            var captured = choice.Value;
-            SetFilled(priorityChip, captured == _page.PriorityFilter);
+            SetFilled(priorityChip, choice.Value == _page.PriorityFilter);
             priorityChip = priorityChip.GetNextSibling();
         }
 
@@ -646,8 +645,7 @@ sealed class ProjectPagePane : Box
                 () =>
                 {
                     pop.Popdown();
-                    var projects = _shell.ProjectsVm;
-                    var project = projects?.Projects.FirstOrDefault(p => p.Id == _page.ProjectId);
+                    var project = _shell.ProjectsVm?.Projects.FirstOrDefault(p => p.Id == _page.ProjectId);
                     if (project != null) _openSettings(project);
                 }));
 
