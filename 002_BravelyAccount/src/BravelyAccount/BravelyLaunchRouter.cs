@@ -4,7 +4,7 @@ namespace BravelyAccount;
 
 /// <summary>
 /// Pure resolver for the app launch decision. Holds over a stale cached session until the state
-/// query resolves (BRA-2216); never auth-gates pre-auth first-run onboarding (BRA-2221).
+/// query resolves; never auth-gates pre-auth first-run onboarding.
 /// </summary>
 public static class BravelyLaunchRouter
 {
@@ -20,7 +20,7 @@ public static class BravelyLaunchRouter
             return LaunchRoute.Hold;
         }
 
-        // BRA-2216: a cached session is optimistic only. Until the silent restore resolves to
+        // A cached session is optimistic only. Until the silent restore resolves to
         // entitled, holding the launch screen is the safe default — never flash the signed-out
         // entry UI (or the offer) at a user who is likely signed in on another device.
         if (inputs.IsSignedIn && !inputs.AccessResolved)
@@ -30,7 +30,7 @@ public static class BravelyLaunchRouter
             return LaunchRoute.Hold;
         }
 
-        // First-run onboarding completes BEFORE auth (BRA-2221): the welcome gate and any
+        // First-run onboarding completes BEFORE auth: the welcome gate and any
         // pre-auth experience run ahead of sign-in / account-aware gating. A signed-in user whose
         // welcome was never stamped (e.g. a store-reinstalled app that kept its session) still
         // sees it exactly once — completion is stamped at the welcome dismissal, not at sign-in.
@@ -41,7 +41,7 @@ public static class BravelyLaunchRouter
             return LaunchRoute.Welcome;
         }
 
-        // BRA-2215: a signed-in user whose last seed-consent capture must be confirmed against
+        // A signed-in user whose last seed-consent capture must be confirmed against
         // server truth routes to the consent-confirm step before any post-sign-in route.
         if (inputs.IsSignedIn && inputs.ConsentConfirmationRequired)
         {
@@ -50,7 +50,7 @@ public static class BravelyLaunchRouter
             return LaunchRoute.ConsentConfirm;
         }
 
-        // BRA-2223: a signed-in, entitled user may still need to finish the post-sign-in
+        // A signed-in, entitled user may still need to finish the post-sign-in
         // experience. Those steps are NOT pre-auth, so they only run once the session resolves
         // entitled; once there are none left (or onboarding is stamped complete) the app opens.
         if (inputs.IsSignedIn && inputs.IsEntitled)
@@ -93,7 +93,7 @@ public static class BravelyLaunchRouter
 
     /// <summary>
     /// Resolves the route from a typed restore outcome and the entitlement gate. Transport
-    /// failures (network/server) HOLD per BRA-2216 — never sign-in or offer; the caller
+    /// failures (network/server) HOLD — never sign-in or offer; the caller
     /// surfaces a retryable error instead.
     /// </summary>
     public static LaunchRoute Route(RestoreResult restore, bool isEntitled)
@@ -112,8 +112,8 @@ public static class BravelyLaunchRouter
     }
 
     /// <summary>
-    /// Resolves the route from a typed restore outcome with onboarding awareness (BRA-1617).
-    /// Onboarding must complete BEFORE signup/sign-in and entitlement gates (BRA-2221): a
+    /// Resolves the route from a typed restore outcome with onboarding awareness.
+    /// Onboarding must complete BEFORE signup/sign-in and entitlement gates: a
     /// pending welcome routes to <see cref="LaunchRoute.Welcome"/> regardless of session or
     /// entitlement state. Completion is stamped at welcome dismissal — never at sign-in.
     /// </summary>
@@ -127,7 +127,7 @@ public static class BravelyLaunchRouter
         ArgumentNullException.ThrowIfNull(restore);
         ArgumentNullException.ThrowIfNull(state);
 
-        // BRA-2216: a cached session is optimistic only, and a transport failure HOLDS — checked
+        // A cached session is optimistic only, and a transport failure HOLDS — checked
         // first so the welcome gate cannot flash a first-run welcome at a signed-in user while the
         // state query is unresolved or unavailable.
         if (restore.Outcome is RestoreOutcome.Network or RestoreOutcome.ServerError
@@ -163,7 +163,7 @@ public static class BravelyLaunchRouter
         bool consentConfirmationRequired = false,
         bool hasExperienceSteps = false)
     {
-        // The resolved access state is authoritative for a cached session (BRA-2216):
+        // The resolved access state is authoritative for a cached session:
         // Unknown must hold even when the restore itself succeeded offline.
         var resolvedRestore = restore with
         {
@@ -178,7 +178,7 @@ public static class BravelyLaunchRouter
 
     /// <summary>
     /// Post-auth route, applied to a signup/sign-in/verify completion where there was no cached
-    /// session to restore (BRA-2221).
+    /// session to restore.
     /// </summary>
     /// <param name="access">Server-resolved access for the just-authenticated session.</param>
     /// <param name="state">Device-local onboarding / first-run state.</param>
@@ -217,7 +217,7 @@ public static class BravelyLaunchRouter
                 : LaunchRoute.Experience;
         }
 
-        // OnboardingPass (anonymous activation, BRA-1623): allowed to run the experience while the
+        // OnboardingPass (anonymous activation): allowed to run the experience while the
         // offer for full entitlement is still outstanding; with no steps left it goes to the offer.
         if (access.Kind == AccessStateKind.OnboardingPass)
         {
@@ -243,16 +243,16 @@ public static class BravelyLaunchRouter
     public static LaunchRoute RouteAfterExperience(AccessState access) => access.Kind switch
     {
         AccessStateKind.Entitled => LaunchRoute.App,
-        // A live activation trial IS app access (BRA-1623): falling through to the offer here
+        // A live activation trial IS app access: falling through to the offer here
         // would re-show the paywall to the very user the server just granted access to.
         AccessStateKind.TrialActive => LaunchRoute.App,
         // OnboardingPass is activation-onboarding-only: once its steps are done, continue to the
-        // offer — not the app (BRA-1623).
+        // offer — not the app.
         AccessStateKind.OnboardingPass => LaunchRoute.Offer,
         // State query transport failure / unknown: hold rather than flash the offer at an
         // entitled user, matching the pre-auth Hold rule.
         AccessStateKind.Unknown => LaunchRoute.Hold,
-        // BRA-2216/BRA-2219: an access-query failure over a still-valid session is transient,
+        // An access-query failure over a still-valid session is transient,
         // never the offer — hold and retry rather than showing paywall copy to an entitled user.
         AccessStateKind.ReconnectRequired => LaunchRoute.Hold,
         AccessStateKind.TrialExpired or AccessStateKind.Unentitled => LaunchRoute.Offer,

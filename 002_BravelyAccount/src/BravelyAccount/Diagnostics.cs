@@ -5,7 +5,7 @@ using System.Globalization;
 namespace BravelyAccount;
 
 /// <summary>
-/// Opt-in structured diagnostics sink (BRA-2169). The library NEVER logs anything on its own:
+/// Opt-in structured diagnostics sink. The library NEVER logs anything on its own:
 /// with the default <see cref="NullBravelyAccountLogger"/> every instrumented path behaves as if
 /// no logger existed. Construct an <see cref="ActionBravelyAccountLogger"/> (or your own
 /// <see cref="IBravelyAccountLogger"/>) and pass it to the library entry points to receive
@@ -105,7 +105,7 @@ internal static class BravelyLog
     /// <summary>
     /// Emits a failure event with a fixed set of safe keys derived from the exception. Exception
     /// MESSAGES are deliberately not forwarded (server/parser text could carry secret material;
-    /// the BRA-2169 contract is field/status only). For a <see cref="BravelyApiException"/> only
+    /// the diagnostics contract is field/status only). For a <see cref="BravelyApiException"/> only
     /// the numeric status and the structured <c>error</c> code are attached — both server-side
     /// constants, never the message body.
     /// </summary>

@@ -102,7 +102,7 @@ internal sealed class LoopbackListener : IDisposable
                 throw new OperationCanceledException("Sign-in was cancelled.", ct);
             }
 
-            // The lifetime elapsed with no callback (BRA-2169/BRA-2216). Reclassify as a typed
+            // The lifetime elapsed with no callback. Reclassify as a typed
             // SDK error so hosts can swap the launch surface to a sign-in-again prompt —
             // OperationCanceledException is otherwise reserved for caller cancellation.
             // Keep a bounded local receiver alive across the expiry boundary so a browser that

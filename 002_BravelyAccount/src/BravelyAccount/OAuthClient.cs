@@ -59,9 +59,9 @@ public sealed class OAuthClient
     /// WebView2 consumers pass a closure that opens the URL inside a WebView2 control instead.
     /// </param>
     /// <param name="loopbackLifetime">Maximum time to stay listening (default 30 min). Past this the wait fails with a <c>loopback_expired</c> error.</param>
-    /// <param name="expiredGracePeriod">How long an expired-link response keeps serving (BRA-2216).</param>
+    /// <param name="expiredGracePeriod">How long an expired-link response keeps serving.</param>
     /// <param name="logger">
-    /// Opt-in diagnostics sink (BRA-2169). Defaults to <see cref="NullBravelyAccountLogger"/>:
+    /// Opt-in diagnostics sink. Defaults to <see cref="NullBravelyAccountLogger"/>:
     /// events are only surfaced when the consumer supplies a logger.
     /// </param>
     public OAuthClient(
@@ -85,8 +85,8 @@ public sealed class OAuthClient
     /// Drives sign-in and returns the PKCE inputs the session needs to complete the code exchange.
     /// </summary>
     /// <param name="provider">
-    /// Optional sign-in-provider hint forwarded as the authorize <c>provider</c> query parameter
-    /// (BRA-2586). Null omits it — byte-identical to the pre-option URL shape.
+    /// Optional sign-in-provider hint forwarded as the authorize <c>provider</c> query parameter.
+    /// Null omits it — byte-identical to the pre-option URL shape.
     /// </param>
     public Task<AuthorizationCodeResult> AuthorizeAsync(CancellationToken ct = default, ProviderHint? provider = null)
     {
@@ -235,7 +235,7 @@ public sealed class OAuthClient
         query["scope"] = "bravely.account bravely.entitlements";
         // Account-aware sign-in: the explicit account chooser is turned off.
         query["account_chooser"] = "0";
-        // BRA-2586: optional sign-in-provider hint, added to every authorize URL the client builds.
+        // Optional sign-in-provider hint, added to every authorize URL the client builds.
         if (provider is { } hint)
         {
             // An enum value outside the three named ones maps to null rather than an invented

@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 namespace BravelyAccount.Offer;
 
 /// <summary>
-/// WCAG-legibility for links, ITEM-ac331890-aac3-436e-9eb5-4ee5ed94bdbb.
+/// WCAG-legibility for links.
 ///
 /// Existing per-app accents stay untouched (the user validated the warm hues, e.g. the
 /// Diskaroo amber, so "fix" means derive a LEGIBLE TWIN, never replace the accent). An accent

@@ -63,7 +63,7 @@ public static class BravelyOffer
         return result.Take(3).ToList();
     }
 
-    // ─── ITEM-ad69005d: RICH GSO/LTV BONUS HEADLINE (fixed sentence + accent emphasis) ──────
+    // ─── RICH GSO/LTV BONUS HEADLINE (fixed sentence + accent emphasis) ──────
     /// <summary>
     /// The bonus headline on the ANNUAL (GSO) tier.
     /// </summary>
@@ -101,7 +101,7 @@ public static class BravelyOffer
         bool showGuarantee,
         System.Func<string, string>? iconUriForSlug = null,
         OfferPrices? prices = null,
-        OfferIntroOffers? introOffers = null)   // ITEM-ad69005d: optional -> PURE default arg, bind unchanged
+        OfferIntroOffers? introOffers = null)   // optional -> PURE default arg, bind unchanged
     {
         var macPrices = prices ?? OfferPrices.Default;
         var intro = introOffers ?? OfferIntroOffers.Both;
@@ -120,7 +120,7 @@ public static class BravelyOffer
                 Cta = "Get " + label,
                 Badge = null,
                 Bonus = null,
-                Nudge = null,   // ITEM-ad69005d: NO annual-savings line on the one-time HOOK door
+                Nudge = null,   // NO annual-savings line on the one-time HOOK door
                 ShowsGuarantee = showGuarantee,
                 Highlighted = false,
                 CtaVariant = OfferCtaVariant.Ghost,
@@ -157,7 +157,7 @@ public static class BravelyOffer
                     Cta = "Get " + label,
                     Badge = null,
                     Bonus = null,
-                    // ITEM-6c1bc394 monthly-SKU hero: the wedge (annual-savings line) rides the active SKU
+                    // Monthly-SKU hero: the wedge (annual-savings line) rides the active SKU
                     Nudge = OnboardingCopy.AnnualNudge(macPrices),
                     ShowsGuarantee = false,
                     Highlighted = false,
@@ -169,7 +169,7 @@ public static class BravelyOffer
             Title = "Bravely Premium",
             Descriptor = "Annual",
             Tagline = OnboardingCopy.AnnualPitch(label),
-            // ITEM-c003e366: the DEFAULT AND HIGHLIGHTED door (annual GSO).
+            // The DEFAULT AND HIGHLIGHTED door (annual GSO).
             // The active intro (7 days free) rides the headline:
             // "$0.00 FOR 7 DAYS" + "then {price}/yr · cancel anytime".
             PriceBig = intro.Gso ? "$0.00" : macPrices.AnnualDisplay,
