@@ -120,13 +120,13 @@ public static class BravelyAccentInk
 
     private static uint Derive(uint accent, double floor)
     {
-        var lch = BravelyOKLab.FromHex(accent);
+        var lab = BravelyOKLab.FromHex(accent);
         double low = 0.0;              // too-dark end, OKLab L
-        var high = lch.L;              // the accent's own (too-light) lightness
+        var high = lab.L;              // the accent's own (too-light) lightness
         for (var iter = 0; iter < 40; iter++)
         {
             var mid = (low + high) / 2.0;
-            var probe = lch;
+            var probe = lab;
             probe.L = mid;
             var ok = BravelyContrast.WorstOnLightLadder(BravelyOKLab.Hex(probe)) >= floor;
             if (ok)
@@ -138,21 +138,21 @@ public static class BravelyAccentInk
                 high = mid;
             }
         }
-        var derived = lch;
+        var derived = lab;
         derived.L = low;
-        lch = derived;
-        var hex = BravelyOKLab.Hex(lch);
+        lab = derived;
+        var hex = BravelyOKLab.Hex(lab);
         // Float precision trim: step down until the CLEARED pixel itself clears (bounded).
         for (var guard = 0; BravelyContrast.WorstOnLightLadder(hex) < floor && guard < 80; guard++)
         {
-            var trimmed = lch;
-            trimmed.L = lch.L - 0.002;
-            lch = trimmed;
-            if (lch.L <= 0.0)
+            var trimmed = lab;
+            trimmed.L = lab.L - 0.002;
+            lab = trimmed;
+            if (lab.L <= 0.0)
             {
                 return 0u; // ladder collapses to pure black (floor above black's ceiling)
             }
-            hex = BravelyOKLab.Hex(lch);
+            hex = BravelyOKLab.Hex(lab);
         }
         return hex;
     }
