@@ -679,7 +679,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
         if (unreadable.Count == 0) return SetAsideOutcome.Nothing;
         // A null transaction result counts every unreadable key as exhausted.
         SetAsideOutcome outcome = await StorageTransaction.SetAsideOrSupersedeAsync(storage, unreadable, ct).ConfigureAwait(false)
-            ?? new SetAsideOutcome((IReadOnlyList<string>)Array.Empty<string>(), (IReadOnlyList<string>)Array.Empty<string>(), unreadable);
+            ?? new SetAsideOutcome(Array.Empty<string>(), Array.Empty<string>(), unreadable);
         LogSetAside(outcome, record);
         return outcome;
     }

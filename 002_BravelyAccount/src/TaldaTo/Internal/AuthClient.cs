@@ -871,7 +871,7 @@ internal sealed class AuthClient
         InspectDeprecation(resp);
         await EnsureOkAsync(resp, ct).ConfigureAwait(false);
         var parsed = await DeserializeAsync(resp, AuthClientJsonContext.Default.InstallTokenListWire, ct).ConfigureAwait(false);
-        return parsed.Tokens ?? (IReadOnlyList<BravelyInstallTokenSummary>)Array.Empty<BravelyInstallTokenSummary>();
+        return parsed.Tokens ?? Array.Empty<BravelyInstallTokenSummary>();
     }
 
     public async Task<int> RevokeInstallTokensAsync(string bas, string? id, CancellationToken ct)
