@@ -647,7 +647,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
                 endedTokenFingerprints.Add(fingerprint);
                 // The ended-token list is capped at 32 entries and drops the oldest first. A
                 // duplicate is never added twice.
-                if (endedTokenFingerprints.Count > 32)
+                if (endedTokenFingerprints.Count > EndedTokenLimit)
                 {
                     endedTokenFingerprints.RemoveAt(0);
                 }

@@ -54,7 +54,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
                 var delay = StorageTimeout;
                 // With a storage timeout of T the waits are T, 2T, 4T, 8T, 16T and 32T, so the
                 // loop gives up after about 63T.
-                for (var attempt = 0; attempt < 6; attempt++)
+                for (var attempt = 0; attempt < SignOutRetryAttempts; attempt++)
                 {
                     await Task.Delay(delay, StorageClock, lifetime.Token).ConfigureAwait(false);
                     // A sign-in or a cleanup finished elsewhere during the wait ends the loop

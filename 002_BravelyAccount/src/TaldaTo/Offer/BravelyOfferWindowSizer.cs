@@ -72,7 +72,7 @@ public static class BravelyOfferWindowSizer
     {
         OfferWindowStep.SignIn => CompactPreferred(workAreaWidth, workAreaHeight, SignInNaturalWidth, SignInNaturalHeight),
         OfferWindowStep.Welcome => CompactPreferred(workAreaWidth, workAreaHeight, WelcomeNaturalWidth, WelcomeNaturalHeight),
-        OfferWindowStep.Chooser => CompactPreferred(workAreaWidth, workAreaHeight, ChooserNaturalWidth, 520.0),
+        OfferWindowStep.Chooser => CompactPreferred(workAreaWidth, workAreaHeight, ChooserNaturalWidth, ChooserNaturalHeight),
         OfferWindowStep.Experience => CompactPreferred(workAreaWidth, workAreaHeight, ExperienceNaturalWidth, ExperienceNaturalHeight),
         OfferWindowStep.Offer => OfferPreferred(workAreaWidth, workAreaHeight, NaturalWidth, NaturalHeight),
         _ => throw new ArgumentOutOfRangeException(nameof(step), step, "Unknown onboarding window step."),
