@@ -128,8 +128,7 @@ public static class BravelyAccentInk
             var mid = (low + high) / 2.0;
             var probe = lab;
             probe.L = mid;
-            var ok = BravelyContrast.WorstOnLightLadder(BravelyOKLab.Hex(probe)) >= floor;
-            if (ok)
+            if (BravelyContrast.WorstOnLightLadder(BravelyOKLab.Hex(probe)) >= floor)
             {
                 low = mid;
             }
