@@ -1,4 +1,4 @@
-// The older copies of two methods of BravelyAccountManager.3.cs, moved out of it: the newer ones in
+// The older copies of two methods of BravelyAccountManager.EntitlementsAndTrials.cs, moved out of it: the newer ones in
 // the manager's other parts are built, so this file stays out of the build.
 namespace BravelyAccount;
 
