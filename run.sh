@@ -19,7 +19,7 @@ if ! command -v xdg-open >/dev/null 2>&1; then
 fi
 
 dotnet build -v q -nologo "-clp:ErrorsOnly;NoSummary" stubs/Server/StubServer.csproj
-dotnet build -v q -nologo "-clp:ErrorsOnly;NoSummary" 003_PrivabexLinux/Privabex.Linux.csproj
+dotnet build -v q -nologo "-clp:ErrorsOnly;NoSummary" Privabex.Linux/Privabex.Linux.csproj
 dotnet stubs/Server/bin/Debug/net10.0/Privabex.StubServer.dll "$port" --Logging:LogLevel:Default=Warning &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
@@ -28,4 +28,4 @@ for _ in $(seq 100); do
   sleep 0.1
 done
 echo "stand-in server on http://127.0.0.1:$port (make an account paid: curl -X POST http://127.0.0.1:$port/test/grant -H 'content-type: application/json' -d '{\"email\":\"$PRIVABEX_STUB_USER\",\"app_slug\":\"privabex\"}')"
-dotnet 003_PrivabexLinux/bin/Debug/net10.0/Privabex.dll "$@"
+dotnet Privabex.Linux/bin/Debug/net10.0/Privabex.dll "$@"
