@@ -515,7 +515,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
         };
 
     // An older version of TryRefreshSessionOutOfBandAsync; the public one in
-    // BravelyAccountManager.6.cs stands.
+    // BravelyAccountManager.Restore.cs stands.
 
     /// <summary>
     /// Account-level entitlements.
@@ -636,7 +636,7 @@ public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsy
         accountStaleSuppressed = 0;
     }
 
-    // An older version of HasEntitlementAsync; the one in TaldaToManager.2.cs stands.
+    // An older version of HasEntitlementAsync; the one in BravelyAccountManager.OnlineRestore.cs stands.
 
     /// <summary>
     /// Get an app-data token for the current session. The host app passes this Bearer

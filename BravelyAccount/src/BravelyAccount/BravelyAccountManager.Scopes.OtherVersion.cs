@@ -1,5 +1,5 @@
-// Another build's closure classes of this class, moved out of TaldaToManager.cs: nothing refers to
-// them, so this file stays out of the build.
+// Another build's closure classes of this class, moved out of BravelyAccountManager.SignInCore.cs:
+// nothing refers to them, so this file stays out of the build.
 namespace BravelyAccount;
 
 public sealed partial class BravelyAccountManager

@@ -18,8 +18,8 @@ using global::BravelyAccount.Onboarding;
 
 public sealed partial class BravelyAccountManager : INotifyPropertyChanged, IAsyncDisposable, IStallObserver
 {
-    // Closure classes of another build of this class stand in TaldaToManager.OtherVersion.cs,
-    // out of the build: nothing refers to them.
+    // Closure classes of another build of this class stand in
+    // BravelyAccountManager.Scopes.OtherVersion.cs, out of the build: nothing refers to them.
 
     /// <summary>
     /// Signs in by obtaining a code, exchanging it, persisting the session and then resolving
