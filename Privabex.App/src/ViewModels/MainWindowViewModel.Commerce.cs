@@ -30,7 +30,7 @@ public sealed partial class MainWindowViewModel
         try
         {
             // Preparing before the reveal runs while the cards stand and the reveal is still
-            // blocked (docs/plans/first-value-gate.md) — not during it: the reveal's window
+            // blocked — not during it: the reveal's window
             // title names the app, a panel's does not, and the hold verdict reads the app
             // name out of that title.
             await PrepareFirstValueAccessAsync().ConfigureAwait(false);
@@ -77,15 +77,15 @@ public sealed partial class MainWindowViewModel
         await RouteAfterExperienceAsync(true).ConfigureAwait(false);
     }
 
-    // docs/plans/first-value-gate.md: the reveal runs before access resolves, so acting during
+    // The reveal runs before access resolves, so acting during
     // it is only worth allowing once this computer can truly write tasks for the account. The
-    // entitlement read rides the launch anonymous writes (docs/plans/session-auth.md) — without
+    // entitlement read rides the launch anonymous writes — without
     // a pass in the session it is an anonymous read and cannot fail while offline, so this
-    // computer is asked for its pass first, the same one hold-on-unresolved (route-decisions.md)
+    // computer is asked for its pass first, the same one hold-on-unresolved
     // already asks for, and the derived session write then runs: this computer is the one that
     // re-activates the trial the sign-in refresh benched, and a new computer's first real write
-    // against an expired trial is the start (time-trial.md) — tasks already written are never
-    // taken back (shared-state.md: hide no accepted task).
+    // against an expired trial is the start — tasks already written are never
+    // taken back.
     private async Task PrepareFirstValueAccessAsync()
     {
         // This returns at once once the write path is ready or a preparation is already in flight,
@@ -117,7 +117,7 @@ public sealed partial class MainWindowViewModel
                     var pass = await account.RequestOnboardingPassAsync().ConfigureAwait(false);
                     // The seating refresh writes app_meta.entitlement through the pass — this
                     // gesture's write authority — and leaves that row proven-and-absent by
-                    // construction on EVERY failure (shared-state.md table; the sync-level
+                    // construction on EVERY failure (the sync-level
                     // tombstone guard hides it locally, it is never re-persisted as a clear —
                     // still shutting down the last-write-loss gamble it once encoded) —
                     // conveying, never resting. This computer's own seating still ends honestly
@@ -151,9 +151,9 @@ public sealed partial class MainWindowViewModel
             if (afterSignIn is AccessStateKind.Unknown or AccessStateKind.Unentitled
                 or AccessStateKind.ReconnectRequired)
             {
-                // Unresolved access must leave an operative failure path on the shell
-                // (plans/hardening-wave-one-findings.md), and Retry must arm a refresh that can
-                // actually run (plans/onboarding-lifecycle-hardening.md) — the reveal is still
+                // Unresolved access must leave an operative failure path on the shell,
+                // and Retry must arm a refresh that can
+                // actually run — the reveal is still
                 // blocked here, and its end re-reads this access and holds when unresolved.
                 SetAccessRefreshFailed(true);
                 // Returning leaves _firstValueWritePathReady unchanged, so the gate stays shut.
@@ -177,7 +177,7 @@ public sealed partial class MainWindowViewModel
 
     // One shared counter: any settlement of an accepted reveal — app, plans, or the no-offers
     // keep — means this person saw the app, so the expiry chooser can no longer be their first
-    // look (time-trial.md §Open decision 2).
+    // look.
     private void FireFirstTaskSignal()
     {
         _signals.Fire("first_task");
@@ -219,11 +219,10 @@ public sealed partial class MainWindowViewModel
             }).ConfigureAwait(false);
             // The reveal is itself a potential first write: it runs over gated cards, and
             // settling it actions first (seats Walk-through + the single action result) while
-            // the session's completion write follows its settlement (after-reveal-session-seat.md
-            // § Entrance routing discipline). The first-value gate opens only after this
+            // the session's completion write follows its settlement. The first-value gate opens only after this
             // preparation succeeds; an unreachable gateway leaves the gate shut AND — the
             // reveal being blocked — holds the app open as Loading with a Try again path
-            // (route-decisions.md) rather than letting the reveal's own expiry self-release.
+            // rather than letting the reveal's own expiry self-release.
             await PrepareFirstValueAccessAsync().ConfigureAwait(false);
             // The app is entered on the UI thread, and the experience itself starts later from the
             // pending flag set there.
@@ -247,7 +246,7 @@ public sealed partial class MainWindowViewModel
 
     // Opens the app with the runner welcoming over it. The experience is never given the shell
     // to drive: EnterMainAsync does its part and the runner overlays, so the list is real and
-    // present the whole time (docs/plans/first-run-experience-plans.md).
+    // present the whole time.
     internal async Task EnterAppWithExperienceAsync()
     {
         _experiencePending = true;
@@ -297,7 +296,7 @@ public sealed partial class MainWindowViewModel
                     break;
                 case Privabex.App.Onboarding.PostExperienceStep.FinalWall:
                     // The full plans surface at its forced reading, with both routes offered —
-                    // extend here is the same managed call as ever (onboarding.md §4.5).
+                    // extend here is the same managed call as ever.
                     ShowMoney(MoneySurfaceKind.FinalWall);
                     break;
                 default:
@@ -307,8 +306,8 @@ public sealed partial class MainWindowViewModel
         });
     }
 
-    // Unresolved access holds the app open as Loading with a bounded Try again path
-    // (plans/onboarding-lifecycle-hardening.md). The button takes the guarded refresh; the loop
+    // Unresolved access holds the app open as Loading with a bounded Try again path.
+    // The button takes the guarded refresh; the loop
     // below reuses the flow's own RunRefreshAsync, so it can never overlap a user-initiated
     // refresh and never flaps a resolved state into an error path.
     private async Task HoldForUnresolvedAccessAsync(bool freshSignIn)
@@ -387,11 +386,11 @@ public sealed partial class MainWindowViewModel
         CancelLaunchHold();
     }
 
-    // docs/plans/entitlement-truth.md: SENSE (startup, auth, resume, manual refresh, and the
+    // SENSE (startup, auth, resume, manual refresh, and the
     // after-a-grant re-reads choreographed by the seating refresh's sequel) routes on SENSE: the
     // instant gateway answer first (proven now), so sign-in, the consent shortcut, and the
     // unreachable screen never wait behind the StoreKit run; Launch only ever routes on what
-    // StoreKit itself confirms (PROCON22 decision 1).
+    // StoreKit itself confirms.
     private async Task<AccessState> ResolveAccessAsync()
     {
         // With no account this returns Unknown without touching _access.
@@ -409,7 +408,7 @@ public sealed partial class MainWindowViewModel
         catch (Exception ex)
         {
             // A failed read may not downgrade the last resolved verdict — the gateway's own
-            // answering envelope (docs/plans/entitlement-truth.md): a storekit_unavailable error
+            // answering envelope: a storekit_unavailable error
             // carries entitled:false while the account is genuinely paid, and blindly adopting it
             // dropped Pro to Free mid-session. Routing holds on whatever the service last resolved.
             AppLog.Warn("shell", "Entitlement read did not resolve; routing on the last resolved verdict.", ex);
@@ -435,7 +434,7 @@ public sealed partial class MainWindowViewModel
         }
 
         CancelAccessHold();
-        // A landing banner queued by the return routing (docs/plans/launch-entitlement-resilience.md)
+        // A landing banner queued by the return routing
         // rides whatever surface opens next, once — so "downgrade to Free anyway" under Manage
         // reads as actioned instead of cancelling to nothing, and the restored expiry surface
         // keeps the voice that opened it.
@@ -443,7 +442,7 @@ public sealed partial class MainWindowViewModel
         // The pending status is consumed once: whichever surface opens next takes it, and it is
         // cleared.
         _pendingActivationStatus = null;
-        // The shortcut (monetization.md §2 decision, Screen 4): never eligible, free-for-life, or
+        // The shortcut: never eligible, free-for-life, or
         // permanent-admin accounts short-cut to the three plans — the destination the "Compare all
         // plans" link would have reached — with the screen-impression defenses untouched.
         if (surface == MoneySurfaceKind.Chooser
@@ -476,9 +475,9 @@ public sealed partial class MainWindowViewModel
         _ = money.ConfirmOnOpenAsync();
     }
 
-    // docs/commerce/trial-expiry-gate.md §3.6 and §4: a wall already up confirms at this
+    // A wall already up confirms at this
     // activation instead of waiting for another expiry-sensitive write, and a Main that resumes
-    // reads the access again (storekit-provider-behavior.md §3.3).
+    // reads the access again.
     public void NotifyWindowActivated()
     {
         // A plan screen that is already open confirms again on activation, and the resume read is
@@ -490,7 +489,7 @@ public sealed partial class MainWindowViewModel
             return;
         }
 
-        // Main only (navigation.md): the resume read closes the no-input gap (the 60-second tick
+        // Main only: the resume read closes the no-input gap (the 60-second tick
         // is the other part), never raced against a first-open launch read still in flight.
         if (!Privabex.App.Onboarding.TrialAccessWatch.ShouldReadOnResume(
             _trialWatchReadAt, DateTimeOffset.UtcNow))
@@ -506,7 +505,7 @@ public sealed partial class MainWindowViewModel
     }
 
     // An honest resume read only: the focus-loss and suspend reads
-    // (storekit-provider-behavior.md §3.2, .3) are swept asynchronously and their landing emits a
+    // are swept asynchronously and their landing emits a
     // fresh read event through ResolveAsync, which lands here after the moment this window came back.
     private void FollowUpTheResume()
     {
@@ -560,8 +559,8 @@ public sealed partial class MainWindowViewModel
         }
     }
 
-    // Raised when the person carried the full surface's close link (docs/commerce/monetization.md
-    // §2 decision, Screen 4): the app closes, exactly as the destructive exit does.
+    // Raised when the person carried the full surface's close link: the app closes, exactly as the
+    // destructive exit does.
     public event Action? QuitRequested;
 
     public void ContinueToPlans()
@@ -592,8 +591,7 @@ public sealed partial class MainWindowViewModel
 
         try
         {
-            // The plan owns the day's gate and its record (offer-screens-v2 §nudge cadence
-            // decision): its throttle rides the launches > N axis.
+            // The plan owns the day's gate and its record: its throttle rides the launches > N axis.
             var cadence = Privabex.App.Onboarding.PrivabexOffers.NudgeCadence(account.OfferScreensNow());
             var eligible = await flow.ShouldShowTrialNudgeAsync(
                 account.Trial?.StartedAt, cadence).ConfigureAwait(false);
@@ -615,8 +613,8 @@ public sealed partial class MainWindowViewModel
         return true;
     }
 
-    // Real plans exist only with a real account: read them, cache only problem-free sets
-    // (onboarding-access-v2.md §9), and adopt whatever is usable; otherwise built-in
+    // Real plans exist only with a real account: read them, cache only problem-free sets,
+    // and adopt whatever is usable; otherwise built-in
     // fallbacks remain in force.
     private async Task PrepareOfferScreensAsync()
     {
@@ -629,7 +627,7 @@ public sealed partial class MainWindowViewModel
         await account.OfferScreensAsync().ConfigureAwait(false);
     }
 
-    // docs/commerce/trial-expiry-gate.md §3.5 and §4: a wall already up when the clock passes the
+    // A wall already up when the clock passes the
     // expiry confirms immediately because clock movement is expiry-sensitive, but its still-false
     // result means the access read can be stale — a trial that began elsewhere while this window
     // slept — so the egress that acts on it refreshes once before believing it; the base
@@ -643,7 +641,7 @@ public sealed partial class MainWindowViewModel
         }
 
         // Per-minute freshness only: coarser than an hour, so the expiry chooser's countdown
-        // wording is never more than a minute stale (trial-expiry-gate.md §4.2).
+        // wording is never more than a minute stale.
         _chipTimer = new System.Timers.Timer(TimeSpan.FromMinutes(1).TotalMilliseconds) { AutoReset = true };
         // Timer ticks arrive on a thread-pool thread and are posted to the UI thread before
         // touching shell state.
@@ -657,7 +655,7 @@ public sealed partial class MainWindowViewModel
         _chipTimer.Start();
     }
 
-    // The always-posture's backstop (onboarding.md §4.5): the trial's expiry verdict can arrive
+    // The always-posture's backstop: the trial's expiry verdict can arrive
     // behaviorally, between observable entitlement changes — window still open, IAP still
     // installed, no purchase to confirm — so nothing else would ever flip the screen.
     private void ReWallIfTheTrialJustEnded()
@@ -730,8 +728,7 @@ public sealed partial class MainWindowViewModel
             if (before == AccessStateKind.TrialActive && _access.Kind == AccessStateKind.Entitled)
             {
                 // A purchase that landed while no offers window was open: the gate closes here
-                // rather than at this screen — no blocker stands for it
-                // (trial-expiry-gate.md §3.2 step 3).
+                // rather than at this screen — no blocker stands for it.
                 AppLog.Info("commerce", "Trial access watch: a purchase landed; taking the chip down without an offers open.");
             }
 
@@ -756,7 +753,7 @@ public sealed partial class MainWindowViewModel
         }
     }
 
-    // From the balance chip during the trial: the plans screen with our own voice (Screen 3).
+    // From the balance chip during the trial: the plans screen with our own voice.
     public void ShowOffersFromChip()
     {
         // The chip opens plans only during an active trial. In any other state the click does
@@ -769,7 +766,7 @@ public sealed partial class MainWindowViewModel
         ShowMoney(MoneySurfaceKind.Offers, OffersOrigin.Chip);
     }
 
-    // Fired once per launch from every route that shows the app (docs/plans/onboarding.md §4.6):
+    // Fired once per launch from every route that shows the app:
     // the app_landed counter. Best-effort — the flow asks the gateway before sending; a failure
     // sends it on the next launch.
     private Task EmitAppLandedOnceAsync()

@@ -16,18 +16,17 @@ public sealed partial class MainWindowViewModel
 
     public string AccessRefreshRetryLabel => "Try again";
 
-    // docs/plans/first-value-gate.md — true while PrepareFirstValueAccessAsync runs: the
-    // empty-state page disables its write gesture and says preparing while this is up
-    // (empty-state.md §7 access preparing).
+    // True while PrepareFirstValueAccessAsync runs: the
+    // empty-state page disables its write gesture and says preparing while this is up.
     public bool PreparingFirstValueAccess => _preparingFirstValueAccess;
 
-    // docs/plans/first-value-gate.md — the window's structural write gate, read by the empty
+    // The window's structural write gate, read by the empty
     // page's Add task: decided from whether the reveal is running and whether this computer's
     // write path is ready.
     public bool FirstValueWritePathReady =>
         Privabex.App.Onboarding.FirstValueGate.CanCreate(_experienceRunning, _firstValueWritePathReady);
 
-    // docs/move-all-tasks-error.md (Fixed): called after access resolves to Pro, since this device's
+    // Called after access resolves to Pro, since this device's
     // bootstrap with no entitlement (anonymous) is a no-op. No-op when signed-out or anonymous.
     public async Task<bool> RefreshEntitlementSessionAsync()
     {
@@ -38,11 +37,11 @@ public sealed partial class MainWindowViewModel
             return true;
         }
 
-        // Truth of this computer's seating (before-truth.md) — not an event outcome:
+        // Truth of this computer's seating — not an event outcome:
         // refreshed (for example when the confirm dialog's Recheck lands Pro after an
         // unreadable reason), still expired, or not signed in all hold the persistent error
-        // path; the warm-process retry is rescheduled only when retryable (one settlement,
-        // docs/plans/entitlement-truth.md). True exactly when the seating is accepted (including
+        // path; the warm-process retry is rescheduled only when retryable (one settlement).
+        // True exactly when the seating is accepted (including
         // the honest "no entitlement to write" outcome of a fresh Free or anonymous computer);
         // false holds the consent path and resolution's access-ensuring retry.
         bool refreshed;
@@ -67,8 +66,7 @@ public sealed partial class MainWindowViewModel
     public async Task RetryAccessRefreshAsync()
     {
         // First-value gate preparation re-runs its acquire/compose/re-sense rather than the
-        // seating-only refresh: the gate must reach the same truth a cold preparation would
-        // (docs/plans/first-value-gate.md).
+        // seating-only refresh: the gate must reach the same truth a cold preparation would.
         if (_experienceRunning && !_firstValueWritePathReady)
         {
             await PrepareFirstValueAccessAsync().ConfigureAwait(false);
@@ -100,7 +98,7 @@ public sealed partial class MainWindowViewModel
     // Every transition the empty page's Add gate reads: the reveal flag, the write-path flag,
     // and the preparing flag — repairing preparation raises the write-path's true-to-false edge
     // too, so the held empty page re-offers Add (Continue) the moment access prepares, while its
-    // own consent lower-bound keeper stays armed (docs/plans/first-value-gate.md).
+    // own consent lower-bound keeper stays armed.
     private void RaiseFirstValueReadiness()
     {
         OnPropertyChanged(nameof(PreparingFirstValueAccess));
@@ -109,7 +107,7 @@ public sealed partial class MainWindowViewModel
         AccessRefreshStateChanged?.Invoke();
     }
 
-    // docs/plans/firsttime-consent-panels.md — the page reads and flips these live; the write
+    // The page reads and flips these live; the write
     // lives in the view-model (Screens.cs), the arbiter, stores, and the gateway.
     public NotificationSwitch? HeadNotifications => _notificationSwitch;
     public ReminderCoordinator? HeadReminders => _reminders;
@@ -223,8 +221,8 @@ public sealed partial class MainWindowViewModel
         _notificationSettings = panel;
         settings.Notifications = panel;
 
-        // Any close path must release the panel's subscriptions (supervised handlers,
-        // per daemon.md Application lifecycle); SignedOut covers the tear-down close
+        // Any close path must release the panel's subscriptions (supervised handlers);
+        // SignedOut covers the tear-down close
         // that fires on the background thread. Dispose marshals where needed.
         Action release = () =>
         {
@@ -301,7 +299,7 @@ public sealed partial class MainWindowViewModel
 
     private void TrackReminderEvent(string name, IDictionary<string, object?>? properties)
     {
-        // No reminder text or account identity rides this (reminders.md privacy).
+        // No reminder text or account identity rides this.
         _analytics?.Track(name, properties);
     }
 
@@ -312,7 +310,7 @@ public sealed partial class MainWindowViewModel
     }
 
     // The account value wins when present; the local one stands in otherwise. Writing moves
-    // the open screens live; the account write is skipped while signed out (settings.md).
+    // the open screens live; the account write is skipped while signed out.
     public void SetShowInboxToast(bool value)
     {
         // Comparing with the effective value means setting what the account already holds writes
@@ -334,8 +332,8 @@ public sealed partial class MainWindowViewModel
     }
 
     // Account loads are deliberate: read roaming
-    // settings only when the account is newly entered, once per account per session
-    // (settings.md). Online means a fetch finished; Offline is the retryable failure; sign-out
+    // settings only when the account is newly entered, once per account per session.
+    // Online means a fetch finished; Offline is the retryable failure; sign-out
     // resets so the next sign-in gets its one read.
     private void NoteAccountLoaded(SyncStatus status)
     {
