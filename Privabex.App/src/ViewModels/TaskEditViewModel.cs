@@ -52,7 +52,7 @@ public sealed class TaskEditViewModel : ViewModelBase
         AvailableProjects = projects ?? Array.Empty<Project>();
 
         _title = task.Title;
-        // For a new task this is null, so the priority reading at line 229 sees no title to
+        // For a new task this is null, so the priority reading on save sees no title to
         // compare against.
         _openedTitle = isNew ? null : task.Title;
         _notes = task.Notes;
@@ -234,7 +234,7 @@ public sealed class TaskEditViewModel : ViewModelBase
         var storedReminder = IsNew ? null : _service.StoredReminderFacts(_task.Id);
         // For an existing task the reminder is resolved against the stored facts the service
         // reports, and a new task uses the control's own value. A null result means no reminder
-        // value is written, and line 244 then leaves ReminderMinutes as it was.
+        // value is written, and ReminderMinutes is then left as it was.
         int? reminderMinutes = storedReminder is { } facts
             ? Reminder.MinutesToWriteOnto(facts.Item1, facts.Item2)
             : Reminder.MinutesToWrite;
@@ -289,8 +289,8 @@ public sealed class TaskEditViewModel : ViewModelBase
         // The task object already carries the edited fields at this point.
         if (!saveOk)
             return;
-        // The assignee counts are reported only after the save succeeded. They were computed at
-        // line 257, before ApplyAssignees replaced the task's list.
+        // The assignee counts are reported only after the save succeeded. They were computed by
+        // ApplyAssignees, before it replaced the task's list.
         _service.TrackAssigneesChanged(assigneeChange.added, assigneeChange.removed);
 
         Reminder.NotifySaved();
@@ -815,7 +815,7 @@ public sealed class TaskEditViewModel : ViewModelBase
     public int TimeHour
     {
         // With no stored time, or one that can't be parsed, the hour reads as 9 and the minute as
-        // 0. These match the default time set at line 730.
+        // 0. These match the default time HasDueTime sets.
         get => TimeFormat.ParseStored(DueTime) is { } p ? p.Item1 : TimeFormat.DefaultHour;
         // The minute is read from the current time, so changing the hour keeps the minute.
         set => DueTime = TimeFormat.Canonical(Math.Clamp(value, 0, 23), TimeMinute);
