@@ -56,10 +56,8 @@ public sealed class AppDataTokenApi
             request,
             AuthClientJsonContext.Default.AppDataTokenRequest);
 
-        // The access token is read once here for the first attempt; a retry reads the token
-        // again so it picks up the refreshed value.
-        var accessToken = await _client.Auth.EnsureFreshAccessTokenAsync(cancellationToken);
-        var attempt = 0;
+        // Warms the token; the factory reads the current token on every attempt.
+        await _client.Auth.EnsureFreshAccessTokenAsync(cancellationToken);
         using var response = await _client.SendWithForceRefreshAsync(
             () =>
             {
@@ -70,10 +68,8 @@ public sealed class AppDataTokenApi
                     new Uri(_client.ServiceBaseUrl, "/api/bravelyaccount/app-data-token"));
                 req.Content = new StringContent(requestJson);
                 req.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                var token = attempt++ == 0
-                    ? accessToken
-                    : _client.Auth.EnsureFreshAccessTokenAsync(cancellationToken).GetAwaiter().GetResult();
-                req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                var currentToken = _client.Auth.EnsureFreshAccessTokenAsync(cancellationToken).GetAwaiter().GetResult();
+                req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", currentToken);
                 return req;
             },
             cancellationToken);
