@@ -50,4 +50,11 @@ public sealed class OfferScreensTests
                 screens.Offers.Select(c => c.Product.StoreId).ToList());
         }
     }
+
+    [TestMethod]
+    public void BonusCardsShowTheirOwnAppsIcons()
+    {
+        var apps = BravelyOffer.BonusApps("privabex", slug => "icon:" + slug);
+        CollectionAssert.AreEqual(apps.Select(a => "icon:" + a.Slug).ToList(), apps.Select(a => a.IconUri).ToList());
+    }
 }

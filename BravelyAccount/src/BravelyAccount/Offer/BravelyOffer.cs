@@ -50,7 +50,7 @@ public static class BravelyOffer
         var apps = new[]
         {
             new BonusApp("Scry", "scry", "Remote desktop", iconUriForSlug?.Invoke("scry")),
-            new BonusApp("PrintScreen.ly", "printscreenly", "Screenshots & recording", iconUriForSlug?.Invoke("")),
+            new BonusApp("PrintScreen.ly", "printscreenly", "Screenshots & recording", iconUriForSlug?.Invoke("printscreenly")),
             new BonusApp("ASAPDF", "asapdf", "PDF edit, sign, share", iconUriForSlug?.Invoke("asapdf")),
         };
         var normalized = (appSlug ?? string.Empty).ToLowerInvariant();
